@@ -1,0 +1,43 @@
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using ClosedXML.Excel;
+using Dapper;
+using Microsoft.Data.SqlClient;
+using Evtavan.RenvaLin.Manager.Config;
+
+namespace LordeNix.Views
+{
+    public class SchemaView : BaseView
+    {
+        public override async Task<string> GetSchemaTxtAsync(string bidUid = null)
+        {
+            var builder = new StringBuilder();
+            using (SqlConnection conn = await SqlConnectionFactory.ConnectWargsConfigDbAsync(bidUid))
+            {
+                var tableNames = (await conn.QueryAsync("SELECT T.Name FROM dbo.SYSOBJECTS AS T WHERE (T.XType = N'U') ORDER BY T.Name")).ToList();
+
+                foreach (var tableRow in tableNames)
+                {
+                    var tableName = tableRow.Name;
+                    builder.AppendLine(tableName);
+                    var tableColumns = await conn.QueryAsync(@"
+                        SELECT C.name ColumnName, T.name ColumnType FROM sys.columns C INNER JOIN sys.types T ON C.system_type_id = T.system_type_id WHERE C.object_id = OBJECT_ID(@tableName)
+                    ", new { tableName = (string)tableName });
+
+                    foreach (var columnRow in tableColumns)
+                    {
+                        var columnName = columnRow.ColumnName;
+                        var columnType = columnRow.ColumnType;
+                        builder.AppendLine($"    {columnName} - {columnType}");
+                    }
+
+                    builder.AppendLine();
+                }
+            }
+
+            return builder.ToString();
+        }
+    }
+}
