@@ -1,6 +1,7 @@
 using LordeNix.Data;
 using LordeNix.Views;
 using Evtavan.Licensing;
+using Evtavan.Licensing.WindowsForms;
 
 namespace LordeNix
 {
@@ -33,7 +34,6 @@ namespace LordeNix
             }
             catch { /* never let telemetry init fail startup */ }
 
-            DevLicense.SeedIfNeeded(LicenseOpts);
             License = new LicenseService(LicenseOpts);
             if (!License.IsActivated && !License.IsTrialActive)
             {

@@ -169,7 +169,7 @@ namespace LordeNix.Theme
 
         /// <summary>Flat primary or outline button.</summary>
         public static Button MakeButton(string text, bool primary = false, int width = 0,
-                                        bool danger = false, int height = 30)
+                                        bool danger = false, int height = 30, bool rounded = false)
         {
             var b = new Button
             {
@@ -202,6 +202,11 @@ namespace LordeNix.Theme
                 b.BackColor = BgCard; b.ForeColor = TextDark;
                 b.FlatAppearance.BorderColor = CardBorder;
                 b.FlatAppearance.MouseOverBackColor = HoverBg;
+            }
+            if (rounded)
+            {
+                b.FlatAppearance.BorderSize = 0;
+                b.Resize += (s, e) => b.Region = RoundedRegion(b.ClientRectangle, 6);
             }
             return b;
         }
@@ -385,6 +390,17 @@ namespace LordeNix.Theme
             path.AddArc(x, y + h - r * 2, r * 2, r * 2, 90, 90);
             path.CloseFigure();
             g.FillPath(b, path);
+        }
+
+        private static Region RoundedRegion(Rectangle r, int radius)
+        {
+            using var path = new System.Drawing.Drawing2D.GraphicsPath();
+            path.AddArc(r.X, r.Y, radius * 2, radius * 2, 180, 90);
+            path.AddArc(r.Right - radius * 2, r.Y, radius * 2, radius * 2, 270, 90);
+            path.AddArc(r.Right - radius * 2, r.Bottom - radius * 2, radius * 2, radius * 2, 0, 90);
+            path.AddArc(r.X, r.Bottom - radius * 2, radius * 2, radius * 2, 90, 90);
+            path.CloseFigure();
+            return new Region(path);
         }
 
         /// <summary>Draws a rounded rectangle outline (border).</summary>

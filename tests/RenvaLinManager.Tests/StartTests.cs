@@ -1,0 +1,9 @@
+using Xunit;
+
+namespace RenvaLinManager.Tests;
+
+public class StartTests
+{
+    [Fact]
+    public void Placeholder() => Assert.True(true);
+}
