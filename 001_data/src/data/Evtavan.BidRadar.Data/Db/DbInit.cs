@@ -32,6 +32,7 @@ CREATE TABLE IF NOT EXISTS Leads (
     RemodelingCost REAL NULL,
 
     Stage TEXT NULL,
+    StatusReason TEXT NULL,
     SeenUtc TEXT NOT NULL,
 
     Score INTEGER NOT NULL DEFAULT 0,
@@ -61,7 +62,7 @@ CREATE TABLE IF NOT EXISTS Leads (
     CompanyLicense TEXT NULL
 );
 
-CREATE UNIQUE INDEX IF NOT EXISTS IX_Leads_SourceUrl ON Leads(SourceUrl);
+CREATE UNIQUE INDEX IF NOT EXISTS UX_Leads_Source_Address_Name ON Leads(Source, Address, Name);
 ";
 
         await using (var cmd = con.CreateCommand())
@@ -92,6 +93,8 @@ CREATE UNIQUE INDEX IF NOT EXISTS IX_Leads_SourceUrl ON Leads(SourceUrl);
                 addSql.Add($"ALTER TABLE Leads ADD COLUMN {name} {type} NULL;");
             }
         }
+
+        Add("StatusReason", "TEXT");
 
         Add("TotalCost", "REAL");
         Add("NewAdditionCost", "REAL");
@@ -135,7 +138,7 @@ CREATE UNIQUE INDEX IF NOT EXISTS IX_Leads_SourceUrl ON Leads(SourceUrl);
 
         await using (var cmd = con.CreateCommand())
         {
-            cmd.CommandText = "CREATE UNIQUE INDEX IF NOT EXISTS IX_Leads_SourceUrl ON Leads(SourceUrl);";
+            cmd.CommandText = "CREATE UNIQUE INDEX IF NOT EXISTS UX_Leads_Source_Address_Name ON Leads(Source, Address, Name);";
             await cmd.ExecuteNonQueryAsync();
         }
     }

@@ -157,6 +157,8 @@ CREATE TABLE IF NOT EXISTS Leads (
             EnsureColumn(con, "CompanyZip", "TEXT");
             EnsureColumn(con, "CompanyLicense", "TEXT");
 
+            DropLegacyUniqueSourceUrlIndexes(con);
+
             // Normalize existing values (trim + safe SourceUrl)
             con.Execute(@"UPDATE Leads
 SET
@@ -190,7 +192,6 @@ WHERE Id NOT IN (
     GROUP BY Source, Address, Name
 );");
 
-            DropLegacyUniqueSourceUrlIndexes(con);
             TryCreateUniqueKeyIndex(con);
 
             con.Execute(@"CREATE INDEX IF NOT EXISTS IX_Leads_SeenUtc
