@@ -79,7 +79,7 @@ public sealed class LeadRepositoryTests : IDisposable
         await using (var con = new SqliteConnection($"Data Source={DbPath}"))
         {
             if (sourceUrlUnique)
-                await con.ExecuteAsync("CREATE UNIQUE INDEX IX_Leads_SourceUrl ON Leads(SourceUrl);");
+                await con.ExecuteAsync("CREATE UNIQUE INDEX IF NOT EXISTS IX_Leads_SourceUrl ON Leads(SourceUrl);");
             await con.ExecuteAsync(@"INSERT INTO Leads (Source, Name, Address, SeenUtc, SourceUrl) VALUES
 ('Permits', 'Roof', '1 Main St', '2026-01-01T00:00:00.0000000Z', 'https://gis.example/q?f=json'),
 ('Permits', 'Deck', '1 Main St', '2026-01-02T00:00:00.0000000Z', 'https://gis.example/q?f=html');");
