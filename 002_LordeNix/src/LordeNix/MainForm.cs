@@ -20,6 +20,7 @@ public class MainForm : Form
     private readonly List<(string Title, Func<DatabaseConnection, BaseView> Create)> _views = new()
     {
         ("Diagnostics",           db => new DiagnosticsView(db)),
+        ("Schema Inspector", db => new SchemaView(db)),
     };
 
     /// <summary>The area next to the navigation that views fill.</summary>

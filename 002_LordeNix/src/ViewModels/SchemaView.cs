@@ -1,5 +1,4 @@
 #define TRACE
-using LordeNix.Services;
 using Dapper;
 using System;
 using System.Linq;

@@ -16,8 +16,6 @@ using Microsoft.ApplicationInsights.DataContracts;
 using Evtavan.Licensing;
 using System.Runtime.InteropServices;
 using LordeNix.Theme;
-using LordeNix.SearchEngine;
-using Galrinex.Utilities;
 
 namespace LordeNix.Views
 {
@@ -85,35 +83,16 @@ namespace LordeNix.Views
 
             btn.Click += async (s, e) =>
             {
-                var csvPath = await action();
-                if (string.IsNullOrEmpty(csvPath)) return;
-
-                _result  = null;
-                _builder = this;
-                _apply   = null;
-
-                ApplyAndRender(csvPath, null);
-
-                SalMDataGridView? csvGrid = _hostForm.Controls
-                    .Find("SearchContainer", true).FirstOrDefault()
-                    ?.Controls.Find("CSVSearchGrid", false).FirstOrDefault()
-                    as SalMDataGridView;
-
-                if (csvGrid == null) return;
-
-                csvGrid.VisibleChanged += (_, _) => { if (csvGrid.Visible) _ = csvGrid.RefreshAsync(); };
-                
-                csvGrid.DataSourceChanged += (_, _) => _ = csvGrid.RefreshAsync();
-
-                if (csvGrid.DataSource is DataTable dt)
+                if (needsBid && GetSelectedBid() == null)
                 {
-                    csvGrid.DataSource = dt; 
-                    await csvGrid.RefreshAsync();
+                    _output.Text = "Select a bid first: this query runs against the bid chosen in the Bid list.";
+                    SetStatus("No bid selected");
+                    return;
                 }
-                else
-                {
-                    _ = csvGrid.RefreshAsync();
-                }
+
+                _activeQuery = id;
+                RefreshNavActive(nav, activeBg);
+                await RunQuery(label, action);
 
                 btn.Invalidate();
                 nav.Invalidate();
@@ -144,6 +123,18 @@ namespace LordeNix.Views
         {
             var bid = GetSelectedBid();
             return DumpBidSettingsAsync(bid.Uid);
+        }
+
+        // ── Full diagnostic: every dump of the selected bid, one after another ──
+        private async Task<string> GetFullDiagnostic(BidItem? bid)
+        {
+            var sb = new System.Text.StringBuilder();
+            sb.AppendLine(await DumpGCDataAsync(bid.Uid));
+            sb.AppendLine(await DumpBidRecapDataAsync(bid.Uid));
+            sb.AppendLine(await DumpBidSettingsAsync(bid.Uid));
+            sb.AppendLine(await DumpBidLaborRatesAsync(bid.Uid));
+            sb.AppendLine(await _DumpCrewData(bid.Uid));
+            return sb.ToString();
         }
     }
 }

@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Dapper;
 using Microsoft.Data.SqlClient;
-using LordeNix.Services;
-using LordeNix.Models.Views;
 
 namespace LordeNix.Views
 {

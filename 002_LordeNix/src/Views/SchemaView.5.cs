@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using LordeNix.Dialogs;
-using LordeNix.Services;
 using Dapper;
 
 namespace LordeNix.Views
@@ -18,7 +16,7 @@ namespace LordeNix.Views
             var summary = new System.Text.StringBuilder();
             try
             {
-                using var connection = new Microsoft.Data.SqlClient.SqlConnection(DatabaseService.Instance.ConnectionString);
+                using var connection = await _db.OpenConnectionAsync();
 
                 // Get bid type
                 var bidType = await connection.QueryFirstOrDefaultAsync<string>(
@@ -132,6 +130,15 @@ namespace LordeNix.Views
             }
 
             return summary.ToString();
+        }
+
+        private static readonly MethodTrace _logger = new();
+
+        /// <summary>Writes the name of the method being left to the trace listeners.</summary>
+        private sealed class MethodTrace
+        {
+            public void LogMethodExit([System.Runtime.CompilerServices.CallerMemberName] string method = "")
+                => System.Diagnostics.Trace.WriteLine("Exit " + method);
         }
     }
 }

@@ -2,8 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
 using System.Text;
-using LordeNix.Core;
-using LordeNix.Models;
 using System.Linq;
 using System.Windows.Forms;
 using Dapper;

@@ -9,7 +9,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using LordeNix;
-using LordeNix.Services;
 
 namespace LordeNix.Views
 {
@@ -387,6 +386,21 @@ namespace LordeNix.Views
 
             return sb.ToString();
         }
+
+        // Columns of one dbo table: OrdinalPosition, ColumnName, DataType
+        private async Task<List<dynamic>> GetTableColumnsAsync(string tbl)
+        {
+            using var conn = await _db.OpenConnectionAsync();
+            return (await conn.QueryAsync(
+                @"SELECT ORDINAL_POSITION AS OrdinalPosition, COLUMN_NAME AS ColumnName, DATA_TYPE AS DataType
+                  FROM INFORMATION_SCHEMA.COLUMNS
+                  WHERE TABLE_NAME=@tbl AND TABLE_SCHEMA='dbo'
+                  ORDER BY ORDINAL_POSITION", new { tbl })).ToList();
+        }
+
+        // Columns grouped by data type, in order of first appearance
+        private static IEnumerable<(string name, List<dynamic> list)> Group(List<dynamic> cols) =>
+            cols.GroupBy(c => (string)c.DataType).Select(g => (g.Key, g.ToList()));
 
     }
 }

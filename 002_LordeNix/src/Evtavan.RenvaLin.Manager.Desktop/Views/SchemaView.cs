@@ -1,4 +1,3 @@
-using LordeNix.BaseClasses;
 using Dapper;
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using System.Text;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using LordeNix.Services;
 using Dapper;
 using Microsoft.Data.SqlClient;
 

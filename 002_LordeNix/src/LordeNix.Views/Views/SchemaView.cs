@@ -2,7 +2,6 @@ using System.Data.Common;
 using LordeNix.Theme;
 using LordeNix.Helpers;
 using LordeNix.Data;
-using LordeNix.Models;
 using Dapper;
 using Microsoft.Data.SqlClient;
 using ClosedXML.Excel;
@@ -245,34 +244,34 @@ namespace LordeNix.Views
             int y = 6;
             var activeBg = AppTheme.AccentSubtle;
 
-            void AddSection(string title) { AddSectionHeader(nav, title, ref y, sideBg); }
+            void AddSection(string title) { NavSec(nav, sideBg, title, ref y); }
             void AddBtn(string icon, string label, Color accent,
                         Func<Task<string>> query, bool needsBid)
-            { AddNavBtn(nav, icon, label, accent, query, needsBid, ref y, activeBg); }
+            { NavBtn(nav, activeBg, icon, label, accent, query, ref y, needsBid); }
             void AddGap() { y += 8; }
 
             // Bid Analysis
             AddSection("Bid Analysis");
-            AddBtn("⚡", "GC Data Dump",   AppTheme.Blue,   () => GetGcData(_bidCombo?.SelectedItem as BidItem),      true);
-            AddBtn("📊", "Recap Data",      AppTheme.Teal,    () => GetRecapData(_bidCombo?.SelectedItem as BidItem),     true);
-            AddBtn("⚙",  "Bid Settings",    AppTheme.Purple,  () => GetBidSetting(_bidCombo?.SelectedItem as BidItem),    true);
-            AddBtn("🔢", "Labor Rates (Bid)",AppTheme.Orange,  () => GetLaborRates(_bidCombo?.SelectedItem as BidItem),   true);
-            AddBtn("👷", "Crew Data Dump",   AppTheme.Green,   () => GetCrewsData(_bidCombo?.SelectedItem as BidItem),    true);
+            AddBtn("⚡", "GC Data Dump",   AppTheme.Blue,   () => DumpSelectedBidGCDataAsync(),      true);
+            AddBtn("📊", "Recap Data",      AppTheme.Teal,    () => DumpSelectedBidRecapDataAsync(),     true);
+            AddBtn("⚙",  "Bid Settings",    AppTheme.Purple,  () => DumpSelectedBidSettingsAsync(),    true);
+            AddBtn("🔢", "Labor Rates (Bid)",AppTheme.Orange,  () => DumpBidLaborRatesAsync(GetSelectedBid().Uid),   true);
+            AddBtn("👷", "Crew Data Dump",   AppTheme.Green,   () => _DumpCrewData(GetSelectedBid().Uid),    true);
             AddGap();
             // Schema
             AddSection("Schema");
-            AddBtn("🔍", "GC Schema",       AppTheme.Blue,    () => GetGCSchema(),          false);
-            AddBtn("📋", "Recap Schema",    AppTheme.Teal,    () => GetRecapSchema(),       false);
-            AddBtn("📐", "All Tables + Counts", AppTheme.Purple, () => GetTableCounts(),  false);
-            AddBtn("🔑", "Indexes & Keys",  AppTheme.Orange,  () => GetIndexes(),          false);
-            AddBtn("📎", "Foreign Keys",    AppTheme.Yellow,  () => GetForeignKeys(),      false);
+            AddBtn("🔍", "GC Schema",       AppTheme.Blue,    () => GetSchemaSummaryAsync(),          false);
+            AddBtn("📋", "Recap Schema",    AppTheme.Teal,    () => GetSchemaTextAsync(),       false);
+            AddBtn("📐", "All Tables + Counts", AppTheme.Purple, () => DumpAllTablesAsync(),  false);
+            AddBtn("🔑", "Indexes & Keys",  AppTheme.Orange,  () => DumpIndexesAsync(),          false);
+            AddBtn("📎", "Foreign Keys",    AppTheme.Yellow,  () => DumpForeignKeysAsync(),      false);
             AddGap();
 
             // Master Data
             AddSection("Master Data");
-            AddBtn("👷", "Labor Classes + Rates",  AppTheme.Green,   () => GetLaborClasses(),    false);
-            AddBtn("🧱", "Material Catalog",        AppTheme.Blue,    () => GetMaterialCatalog(), false);
-            AddBtn("🌍", "Labor Regions",           AppTheme.Teal,    () => GetRegions(),          false);
+            AddBtn("👷", "Labor Classes + Rates",  AppTheme.Green,   () => DumpMasterLaborAsync(),    false);
+            AddBtn("🧱", "Material Catalog",        AppTheme.Blue,    () => DumpMaterialCatalogAsync(), false);
+            AddBtn("🌍", "Labor Regions",           AppTheme.Teal,    () => DumpLaborRegionsAsync(),          false);
             AddGap();
 
             // Combined

@@ -7,8 +7,6 @@ using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
 using Dapper;
 using ClosedXML.Excel;
-using LordeNix.Controls;
-using LordeNix.Services;
 
 namespace LordeNix.Views
 

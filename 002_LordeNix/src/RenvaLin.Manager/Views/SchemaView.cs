@@ -5,16 +5,15 @@ using System.Windows.Forms;
 using ClosedXML.Excel;
 using Dapper;
 using Microsoft.Data.SqlClient;
-using Evtavan.RenvaLin.Manager.Config;
 
 namespace LordeNix.Views
 {
-    public class SchemaView : BaseView
+    public partial class SchemaView : BaseView
     {
-        public override async Task<string> GetSchemaTxtAsync(string bidUid = null)
+        public async Task<string> GetSchemaTxtAsync(string bidUid = null)
         {
             var builder = new StringBuilder();
-            using (SqlConnection conn = await SqlConnectionFactory.ConnectWargsConfigDbAsync(bidUid))
+            using (SqlConnection conn = await _db.OpenConnectionAsync())
             {
                 var tableNames = (await conn.QueryAsync("SELECT T.Name FROM dbo.SYSOBJECTS AS T WHERE (T.XType = N'U') ORDER BY T.Name")).ToList();
 

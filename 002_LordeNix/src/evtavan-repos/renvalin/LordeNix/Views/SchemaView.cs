@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using LordeNix.Services;
 using Dapper;
 
 namespace LordeNix.Views
@@ -307,8 +306,8 @@ namespace LordeNix.Views
                     var recRows    = rows.Where(r => { try { return (bool)r.IsReoccurring; } catch { return false; } }).ToList();
                     var nonRecRows = rows.Where(r => { try { return !(bool)r.IsReoccurring; } catch { return false; } }).ToList();
 
-                    sb.AppendLine($"RECURRING   -  Labor: {Sum(recRows,"LAmt"):N2}  Mat: {Sum(recRows,"MAmt"):N2}  Equip: {Sum(recRows,"EAmt"):N2}  Other: {Sum(recRows,"OAmt"):N2}  Total: {Sum(recRows,"Total"):N2}");
-                    sb.AppendLine($"NON-RECUR   -  Labor: {Sum(nonRecRows,"LAmt"):N2}  Mat: {Sum(nonRecRows,"MAmt"):N2}  Equip: {Sum(nonRecRows,"EAmt"):N2}  Other: {Sum(nonRecRows,"OAmt"):N2}  Total: {Sum(nonRecRows,"Total"):N2}");
+                    sb.AppendLine($"RECURRING   -  Labor: {SumColumn(recRows,"LAmt"):N2}  Mat: {SumColumn(recRows,"MAmt"):N2}  Equip: {SumColumn(recRows,"EAmt"):N2}  Other: {SumColumn(recRows,"OAmt"):N2}  Total: {SumColumn(recRows,"Total"):N2}");
+                    sb.AppendLine($"NON-RECUR   -  Labor: {SumColumn(nonRecRows,"LAmt"):N2}  Mat: {SumColumn(nonRecRows,"MAmt"):N2}  Equip: {SumColumn(nonRecRows,"EAmt"):N2}  Other: {SumColumn(nonRecRows,"OAmt"):N2}  Total: {SumColumn(nonRecRows,"Total"):N2}");
 
                     sb.AppendLine("\nPer-item breakdown (Exp M5/UOM = recurring Method=5 duration multiplier applied):");
 
