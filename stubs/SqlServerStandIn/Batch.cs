@@ -407,8 +407,10 @@ public sealed class Batch
         string ColumnName(string pgName)
         {
             if (pgName == "?column?") return "";
+            if (pgName != pgName.ToLowerInvariant()) return pgName;   // quoted: already spelled
             if (names.TryGetValue(pgName, out var spelled)) return spelled;
-            return stmt.Any(x => x.Text.Equals(pgName, StringComparison.OrdinalIgnoreCase)) || pgName is "case" or "coalesce" ? "" : pgName;
+            // an expression without alias is named after its function in PostgreSQL, and has no name in SQL Server
+            return stmt.Any(x => x.Kind == TokKind.Word && x.Text.Equals(pgName, StringComparison.OrdinalIgnoreCase)) || pgName is "case" or "coalesce" or "int4" or "text" ? "" : pgName;
         }
         var isDdl = stmt[0].Is("CREATE") || stmt[0].Is("ALTER") || stmt[0].Is("DROP");
         await InSavepointAsync(async () =>

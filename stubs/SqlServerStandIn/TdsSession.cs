@@ -383,6 +383,17 @@ static class ParamReader
                 var s = t is 0xE7 or 0xEF ? Encoding.Unicode.GetString(bytes) : Encoding.Latin1.GetString(bytes);
                 return (s, NpgsqlDbType.Unknown);
             }
+            case 0x63: case 0x23: case 0x22:   // NTEXT / TEXT / IMAGE
+            {
+                r.ReadInt32();
+                if (t != 0x22) r.ReadBytes(5);
+                var len = r.ReadInt32();
+                if (len < 0) return (null, t == 0x22 ? NpgsqlDbType.Bytea : NpgsqlDbType.Unknown);
+                var bytes = r.ReadBytes(len);
+                return t == 0x63 ? (Encoding.Unicode.GetString(bytes), NpgsqlDbType.Unknown)
+                     : t == 0x23 ? (Encoding.Latin1.GetString(bytes), NpgsqlDbType.Unknown)
+                     : (bytes, NpgsqlDbType.Bytea);
+            }
             case 0xA5: case 0xAD:   // VARBINARY / BINARY
             {
                 var max = r.ReadUInt16();

@@ -387,11 +387,14 @@ public static class Translator
         if (afterDot && i > 1 && cat.Schemas.ContainsKey(t[i - 2].Text) && cat.Relations.TryGetValue(k.Text, out var inSchema))
             spelled = inSchema.FirstOrDefault(r => r.schema.Equals(t[i - 2].Text, StringComparison.OrdinalIgnoreCase)).name;
         if (spelled == null && beforeDot && !afterDot && cat.Schemas.TryGetValue(k.Text, out var schema)) spelled = schema;
-        if (spelled == null)
+        // after "x." where x is no schema of this database, only a column can follow
+        var qualifiedByAlias = afterDot && i > 1 && !cat.Schemas.ContainsKey(t[i - 2].Text) && !(i > 3 && t[i - 3].IsSym("."));
+        var unknownSchema = afterDot && !qualifiedByAlias && i > 1 && !cat.Schemas.ContainsKey(t[i - 2].Text);
+        if (spelled == null && !unknownSchema)
             spelled = ctx.Referenced.SelectMany(r => cat.Columns[r.schema + "." + r.name])
                                     .FirstOrDefault(c => c.name.Equals(k.Text, StringComparison.OrdinalIgnoreCase)).name;
-        if (spelled == null && cat.Relations.TryGetValue(k.Text, out var rels)) spelled = rels[0].name;
-        if (spelled == null)
+        if (spelled == null && !afterDot && cat.Relations.TryGetValue(k.Text, out var rels)) spelled = rels[0].name;
+        if (spelled == null && !unknownSchema)
         {
             var all = cat.Columns.Values.SelectMany(c => c).Where(c => c.name.Equals(k.Text, StringComparison.OrdinalIgnoreCase))
                          .Select(c => c.name).Distinct().ToList();
@@ -431,7 +434,11 @@ public static class Translator
         List<Tok> DatePart(List<Tok> a) => new() { new Tok(TokKind.Str, "'" + a[0].Text.ToLowerInvariant() + "'") };
         switch (name)
         {
-            case "ISNULL": return Call("COALESCE", args);
+            case "ISNULL":
+                // ISNULL(bitColumn, 0/1): the replacement is a bit too
+                if (args.Count == 2 && args[1].Count == 1 && args[1][0].Text is "0" or "1" && args[0].Count > 0 && IsBoolColumn(args[0][^1], ctx))
+                    args[1] = new() { W(args[1][0].Text == "1" ? "TRUE" : "FALSE") };
+                return Call("COALESCE", args);
             case "IIF":
             {
                 var r = new List<Tok> { W("CASE"), W("WHEN") };

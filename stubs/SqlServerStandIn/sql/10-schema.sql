@@ -4,7 +4,7 @@
 
 CREATE TABLE dbo."Bid" (
     "Uid" uuid PRIMARY KEY DEFAULT gen_random_uuid(),
-    "BidNo" varchar(50),
+    "BidNo" integer,
     "BidName" varchar(200),
     "Name" varchar(200),
     "BidTypeId" integer,
