@@ -49,7 +49,7 @@ namespace LordeNix.Views
 
                 foreach (var m in top)
                 {
-                    string dt = m.UpdatedDate != null && m.UpdatedDate != DBNull.Value ? ((DateTime)m.UpdatedDate).ToString("yyyy-MM-dd") : "none";
+                    string dt = m.UpdatedDate != null && (object)m.UpdatedDate != DBNull.Value ? ((DateTime)m.UpdatedDate).ToString("yyyy-MM-dd") : "none";
                     sb.AppendLine(string.Format("{0,-40} {1,-10} ${2,11:N4} {3}",
                         m.Code, m.UOM, m.Price, dt));
                 }
