@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using Evtavan.Licensing;
 using Evtavan.Plans.Services;
@@ -22,6 +23,7 @@ public partial class App : Application
             ProductName = "Evtavan Plans",
             AppFolder = @"Evtavan\Plans",
             StoreUrl = "https://www.shop.example/store/evtavan-plans",
+            TrialDays = 30,
         });
 
     // Shared, app-lifetime settings — loaded once and used by every window
@@ -81,6 +83,9 @@ public partial class App : Application
             .Where(p => !string.IsNullOrWhiteSpace(p) && File.Exists(p))
             .ToArray();
         var main = new MainWindow();
+        // The gate's dialogs must not end the app (ShutdownMode in App.xaml); from here the main window does.
+        MainWindow = main;
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
         main.Show();
         if (startupPaths.Length > 0)
         {
