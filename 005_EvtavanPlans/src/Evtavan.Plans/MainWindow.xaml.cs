@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Windows;
 using System.Windows.Input;
-using Evtavan.Licensing.Wpf.Mvvm;
 using Evtavan.Plans.Services;
 using Evtavan.Plans.ViewModels;
 using Microsoft.Win32;
@@ -19,14 +18,9 @@ public partial class MainWindow : Window
         InitializeComponent();
         _vm = new MainViewModel(App.Settings);
         _autosave = new AutosaveService(_vm, App.Settings);
-        OpenCommand = new RelayCommand(_ => OnOpenClick(this, new RoutedEventArgs()));
-        SaveCommand = new RelayCommand(_ => OnSaveClick(this, new RoutedEventArgs()));
         DataContext = _vm;
         App.Settings.ApplyTo(this);
     }
-
-    public ICommand OpenCommand { get; }
-    public ICommand SaveCommand { get; }
 
     /// <summary>Opens the files passed on the command line; the first one that opens becomes the document.</summary>
     public async Task OpenStartupPathsAsync(string[] paths)
@@ -55,14 +49,14 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void OnOpenClick(object sender, RoutedEventArgs e)
+    private async void OnOpen(object sender, ExecutedRoutedEventArgs e)
     {
         var dlg = new OpenFileDialog { Filter = "Plans and PDFs (*.versoplans;*.pdf)|*.versoplans;*.pdf" };
         if (dlg.ShowDialog(this) == true)
             await TryOpenAsync(dlg.FileName);
     }
 
-    private async void OnSaveClick(object sender, RoutedEventArgs e)
+    private async void OnSave(object sender, ExecutedRoutedEventArgs e)
     {
         try
         {
