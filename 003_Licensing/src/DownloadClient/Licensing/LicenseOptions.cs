@@ -7,7 +7,9 @@ namespace Evtavan.Licensing
     public class LicenseOptions
     {
         /// <summary>URL of the Evtavan license-server, e.g. https://license.example</summary>
-        public string ApiBaseUrl { get; set; } = "https://license.example";
+        // Override with the EVTAVAN_LICENSE_API_URL env var to use another license-server.
+        public string ApiBaseUrl { get; set; } =
+            Environment.GetEnvironmentVariable("EVTAVAN_LICENSE_API_URL") is { } url && !string.IsNullOrWhiteSpace(url) ? url : "https://license.example";
 
         /// <summary>The product's slug as registered on the license-server (e.g. "evtavan-companion").</summary>
         public string ProductSlug { get; set; } = "";
