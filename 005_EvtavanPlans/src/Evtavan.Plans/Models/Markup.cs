@@ -28,14 +28,15 @@ public enum MarkupKind
 /// <summary>
 /// One drawn item on a page. Points are in page units, y-down. Saved in the
 /// <c>.versoplans</c> project as a list of the base type; the "$type" member keeps the kind's class.
+/// A kind this version doesn't know loads as a plain markup.
 /// </summary>
-[JsonPolymorphic]
+[JsonPolymorphic(IgnoreUnrecognizedTypeDiscriminators = true)]
 [JsonDerivedType(typeof(ShapeMarkup), "shape")]
 [JsonDerivedType(typeof(MeasurementMarkup), "measurement")]
 [JsonDerivedType(typeof(CountMarkup), "count")]
 [JsonDerivedType(typeof(StampMarkup), "stamp")]
 [JsonDerivedType(typeof(TextMarkup), "text")]
-public abstract class Markup
+public class Markup
 {
     public MarkupKind Kind { get; set; }
     public int PageIndex { get; set; }
