@@ -19,6 +19,7 @@ public class MainForm : Form
     /// <summary>Navigation entries: title and how the view is created.</summary>
     private readonly List<(string Title, Func<DatabaseConnection, BaseView> Create)> _views = new()
     {
+        ("Database Manager",      db => new DatabasesView(db)),
         ("Diagnostics",           db => new DiagnosticsView(db)),
     };
 
@@ -77,6 +78,7 @@ public class MainForm : Form
         Controls.Add(Content);
         Controls.Add(_nav);
         UpdateCaption();
+        Activated += (s, e) => UpdateCaption();   // back from a view's dialog, e.g. after a database switch
 
         Shown += async (s, e) => { if (_views.Count > 0) await OpenViewAsync(_views[0].Title); };
     }
