@@ -21,6 +21,7 @@ public class MainForm : Form
     {
         ("Database Manager",      db => new DatabasesView(db)),
         ("Diagnostics",           db => new DiagnosticsView(db)),
+        ("Schema Inspector", db => new SchemaView(db)),
     };
 
     /// <summary>The area next to the navigation that views fill.</summary>
