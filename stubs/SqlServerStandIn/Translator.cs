@@ -193,6 +193,10 @@ public static class Translator
     /// <summary>Translates one statement; <paramref name="names"/> receives the spellings the query uses.</summary>
     public static string Translate(List<Tok> stmt, Context ctx, Dictionary<string, string> names)
     {
+        // a result column is spelled as its alias (SELECT fk.name AS FK), other names as first written
+        foreach (var (tok, i) in stmt.Select((t, i) => (t, i)))
+            if ((tok.Kind == TokKind.Word || tok.Kind == TokKind.Quoted) && i > 0 && stmt[i - 1].Is("AS"))
+                names.TryAdd(tok.Text.ToLowerInvariant(), tok.Text);
         foreach (var (tok, i) in stmt.Select((t, i) => (t, i)))
             if ((tok.Kind == TokKind.Word || tok.Kind == TokKind.Quoted) && !(i + 1 < stmt.Count && stmt[i + 1].IsSym("(")))
                 names.TryAdd(tok.Text.ToLowerInvariant(), tok.Text);
@@ -393,7 +397,9 @@ public static class Translator
         if (spelled == null && !unknownSchema)
             spelled = ctx.Referenced.SelectMany(r => cat.Columns[r.schema + "." + r.name])
                                     .FirstOrDefault(c => c.name.Equals(k.Text, StringComparison.OrdinalIgnoreCase)).name;
-        if (spelled == null && !afterDot && cat.Relations.TryGetValue(k.Text, out var rels)) spelled = rels[0].name;
+        // an unqualified name several relations spell differently (an alias such as "AS Columns") is left to PostgreSQL
+        if (spelled == null && !afterDot && cat.Relations.TryGetValue(k.Text, out var rels) && rels.Select(r => r.name).Distinct().Count() == 1)
+            spelled = rels[0].name;
         if (spelled == null && !unknownSchema)
         {
             var all = cat.Columns.Values.SelectMany(c => c).Where(c => c.name.Equals(k.Text, StringComparison.OrdinalIgnoreCase))

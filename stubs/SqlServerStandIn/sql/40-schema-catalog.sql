@@ -173,3 +173,18 @@ ALTER TABLE dbo."BidGCItem" ALTER COLUMN "TypeSource" TYPE varchar(30) USING NUL
 UPDATE dbo."BidGCItem" SET "TypeSource" = 'LABOR' WHERE "Uid" = '6c000000-0000-0000-0000-000000000001';
 UPDATE dbo."BidGCItem" SET "TypeSource" = 'EQUIPMENT' WHERE "Uid" = '6c000000-0000-0000-0000-000000000002';
 UPDATE dbo."BidGCItem" SET "TypeSource" = 'GRANDCALC' WHERE "Uid" = '6c000000-0000-0000-0000-000000000003';
+
+-- the keys between a bid's tables that RenvaLin's database declares, and indexes on them (the sample DDL above gives
+-- only the primary keys); NOT VALID: rows loaded before are not checked, as WITH NOCHECK
+ALTER TABLE dbo."Bid" ADD CONSTRAINT "FK_Bid_BidProject" FOREIGN KEY ("BidProjectUid") REFERENCES dbo."BidProject" ("Uid") NOT VALID;
+ALTER TABLE dbo."BidTotal" ADD CONSTRAINT "FK_BidTotal_Bid" FOREIGN KEY ("BidUid") REFERENCES dbo."Bid" ("Uid") NOT VALID;
+ALTER TABLE dbo."BidItem" ADD CONSTRAINT "FK_BidItem_Bid" FOREIGN KEY ("BidUid") REFERENCES dbo."Bid" ("Uid") NOT VALID;
+ALTER TABLE dbo."BidItemLaborRow" ADD CONSTRAINT "FK_BidItemLaborRow_BidItem" FOREIGN KEY ("ItemUid") REFERENCES dbo."BidItem" ("Uid") NOT VALID;
+ALTER TABLE dbo."BidGCItem" ADD CONSTRAINT "FK_BidGCItem_Bid" FOREIGN KEY ("BidUid") REFERENCES dbo."Bid" ("Uid") NOT VALID;
+ALTER TABLE dbo."GCSettings" ADD CONSTRAINT "FK_GCSettings_Bid" FOREIGN KEY ("BidUid") REFERENCES dbo."Bid" ("Uid") NOT VALID;
+ALTER TABLE dbo."BidLaborClass" ADD CONSTRAINT "FK_BidLaborClass_Bid" FOREIGN KEY ("BidUid") REFERENCES dbo."Bid" ("Uid") NOT VALID;
+ALTER TABLE dbo."BidLaborClassItem" ADD CONSTRAINT "FK_BidLaborClassItem_BidLaborClass"
+    FOREIGN KEY ("LaborClassUid") REFERENCES dbo."BidLaborClass" ("Uid") NOT VALID;
+CREATE INDEX "IX_Bid_BidProjectUid" ON dbo."Bid" ("BidProjectUid");
+CREATE INDEX "IX_BidItem_BidUid" ON dbo."BidItem" ("BidUid");
+CREATE INDEX "IX_BidGCItem_BidUid_Order" ON dbo."BidGCItem" ("BidUid", "Order");

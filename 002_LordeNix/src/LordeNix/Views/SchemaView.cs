@@ -35,14 +35,13 @@ namespace LordeNix.Views
                 {
                     var dt = System.Linq.Enumerable.ToList<dynamic>(await conn.QueryAsync<dynamic>(
                         @"
-                SELECT t.name AS TblName, COUNT(c.column_id) AS ColCount,
+                SELECT t.name AS TblName, (SELECT COUNT(*) FROM sys.columns c WHERE c.object_id=t.object_id) AS ColCount,
                     SUM(p.rows) AS RowCnt,
                     CAST(SUM(a.total_pages)*8.0/1024 AS DECIMAL(10,2)) AS SizeMB
                 FROM sys.tables t
-                JOIN sys.columns c ON c.object_id=t.object_id
                 JOIN sys.partitions p ON p.object_id=t.object_id AND p.index_id IN(0,1)
-                JOIN sys.allocation_units a ON a.container_id=p.partition_id
-                GROUP BY t.name ORDER BY SUM(p.rows) DESC"));
+                JOIN (SELECT container_id, SUM(total_pages) AS total_pages FROM sys.allocation_units GROUP BY container_id) a ON a.container_id=p.partition_id
+                GROUP BY t.name, t.object_id ORDER BY SUM(p.rows) DESC"));
                     foreach (var t in dt)
                         sb.AppendLine(string.Format("{0,-50} {1,6} {2,10:N0} {3,10}",
                             t.TblName, t.ColCount, t.RowCnt, t.SizeMB));

@@ -1,0 +1,135 @@
+using System.Diagnostics;
+using System.Reflection;
+using LordeNix.Views;
+using Xunit;
+
+namespace RenvaLinManager.Tests;
+
+/// <summary>
+/// The Schema Inspector against the SQL Server stand-in: the view loaded into a shown form as MainForm does,
+/// a bid picked in its Bid list and its navigation entries clicked.
+/// </summary>
+[Collection("SqlStandIn")]
+public sealed class SchemaViewTests : IDisposable
+{
+    private readonly Form _form = new() { Width = 1200, Height = 800 };
+    private readonly Panel _host = new() { Dock = DockStyle.Fill };
+    private readonly SchemaView _view;
+
+    public SchemaViewTests(SqlStandInFixture sql)
+    {
+        _form.Controls.Add(_host);
+        _form.Show();
+        _view = new SchemaView(sql.Db);
+        var load = _view.LoadAsync(_host);
+        Pump(() => load.IsCompleted);
+    }
+
+    public void Dispose() => _form.Dispose();
+
+    private static void Pump(Func<bool> done)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!done() && sw.Elapsed < TimeSpan.FromSeconds(60)) { Application.DoEvents(); Thread.Sleep(5); }
+        Assert.True(done(), "timed out");
+    }
+
+    private IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+    private TextBox Output => All(_host).OfType<TextBox>().Single(t => t.Multiline);
+    private ComboBox Bids => All(_host).OfType<ComboBox>().Single();
+    private Label Status => All(_host).OfType<FlowLayoutPanel>().Single().Controls.OfType<Label>().Single();
+
+    /// <summary>Picks a project in the Bid list; the view moves on to its first bid.</summary>
+    private void SelectProject(string project) =>
+        Bids.SelectedIndex = Bids.Items.Cast<object>().ToList().FindIndex(i => i.ToString()!.Contains(project));
+
+    /// <summary>Clicks a navigation entry and waits for the text it shows.</summary>
+    private string Click(string entry)
+    {
+        var btn = All(_host).OfType<Panel>().Single(p => Equals(p.Tag, entry));
+        Status.Text = "";
+        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(btn, new object[] { EventArgs.Empty });
+        Pump(() => Status.Text.Contains("Done") || Status.Text.Contains("Error") || Status.Text.Contains("No bid"));
+        return Output.Text;
+    }
+
+    [Fact]
+    public void BidAnalysis_EachEntryDumpsTheSelectedBid()
+    {
+        // the list opens on a project heading: no bid chosen yet
+        Assert.Contains("Select a bid first", Click("GC Data Dump"));
+        Assert.Contains("No bid selected", Status.Text);
+
+        SelectProject("#1001");
+
+        var gc = Click("GC Data Dump");
+        Assert.Contains("GRANDCALC DATA  (BidUid = b0000000-0000-0000-0000-000000000001)", gc);
+        Assert.Contains("Total GCItems catalog items: 3", gc);
+        Assert.Contains("LABOR                x 1      -- Labor Items", gc);
+        Assert.Contains("Superintendent", gc);
+        var recap = Click("Recap Data");
+        Assert.Contains("BondRate               = 1.2000", recap);
+        var settings = Click("Bid Settings");
+        Assert.Contains("GCSettings rows for this bid: 1", settings);
+        Assert.Contains("BidTotal rows: 1", settings);
+        var rates = Click("Labor Rates (Bid)");
+        Assert.Contains("LABOR RATES FOR BID", rates);
+        var crew = Click("Crew Data Dump");
+        Assert.Contains("Project #1001 - Riverside Medical Office  |  Bid 1: Base Bid", crew);
+        Assert.Contains("Total classes: 2", crew);
+        foreach (var text in new[] { gc, recap, settings, rates, crew })
+            Assert.DoesNotContain("ERROR", text);
+    }
+
+    [Fact]
+    public void Schema_EachEntryDumpsTheDatabaseStructure()
+    {
+        var gc = Click("GC Schema");
+        Assert.Contains("-- BidGCItem ---", gc);
+        Assert.Contains("TypeSource                               nvarchar(30)", gc);
+        var recap = Click("Recap Schema");
+        Assert.Contains("-- BidTotal ---", recap);
+        var tables = Click("All Tables + Counts");
+        Assert.Matches(@"\nBid +10 +8 ", tables);
+        Assert.Contains("Total: 45 tables", tables);
+        var indexes = Click("Indexes & Keys");
+        Assert.Contains("  Bid_pkey                                           [PK UNIQUE CLUSTERED]  (Uid)", indexes);
+        Assert.Contains("  IX_BidGCItem_BidUid_Order                          [NONCLUSTERED]  (BidUid, Order)", indexes);
+        var fks = Click("Foreign Keys");
+        Assert.Contains("-- Bid\n  BidProjectUid                  -> BidProject.Uid   (FK: FK_Bid_BidProject)", fks.Replace("\r", ""));
+        foreach (var text in new[] { gc, recap, tables, indexes, fks })
+            Assert.DoesNotContain("ERROR", text);
+    }
+
+    [Fact]
+    public void MasterData_EachEntryDumpsTheMasterTables()
+    {
+        var labor = Click("Labor Classes + Rates");
+        Assert.Contains("3 classes   3 regions", labor);
+        Assert.Contains("  North                     Base Labor Rate                Reg:62.64  OT:93.96  DT:125.28", labor);
+        var catalog = Click("Material Catalog");
+        Assert.Contains("CON-3000                                 CY         $   145.0000 2026-11-20", catalog);
+        var regions = Click("Labor Regions");
+        Assert.Contains("  [01] North  (Uid: a0000000-0000-0000-0000-000000000002)", regions);
+        foreach (var text in new[] { labor, catalog, regions })
+            Assert.DoesNotContain("ERROR", text);
+    }
+
+    [Fact]
+    public void Combined_FullDiagnosticHoldsEveryDumpOfTheBid_AndCopyTakesIt()
+    {
+        SelectProject("#1001");
+
+        var text = Click("Full Diagnostic");
+
+        Assert.Contains("GRANDCALC DATA", text);
+        Assert.Contains("BID RECAP DATA", text);
+        Assert.Contains("GCSettings rows for this bid: 1", text);
+        Assert.Contains("LABOR RATES FOR BID", text);
+        Assert.Contains("CREW DATA DUMP", text);
+
+        All(_host).OfType<Button>().Single(b => b.Text == "Copy").PerformClick();
+        Assert.Equal(text, Clipboard.GetText());
+        Assert.Contains("Copied to clipboard", Status.Text);
+    }
+}
