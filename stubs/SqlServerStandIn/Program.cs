@@ -1,8 +1,9 @@
 // SQL Server stand-in for RenvaLin Manager: a TDS 7.4 server on 127.0.0.1 (the part Microsoft.Data.SqlClient 5.1 uses)
 // that rewrites each T-SQL statement for PostgreSQL and runs it there, one PostgreSQL database per SQL Server database.
-//   SqlServerStandIn [port] [--reset Db1,Db2,...] [--pg "<Npgsql connection string>"]
+//   SqlServerStandIn [port] [--reset Db1,Db2,...] [--prefix p] [--pg "<Npgsql connection string>"]
 // --reset (re)creates the named sample databases from every sql/*.sql file (name order), and "master" from the
-// sql/0*.sql files (the T-SQL compatibility layer), before listening.
+// sql/0*.sql files (the T-SQL compatibility layer), before listening. With --prefix the PostgreSQL databases are named
+// prefix + database, so stand-ins on other ports (tests) keep databases of their own.
 using System.Net;
 using System.Net.Sockets;
 using Npgsql;
@@ -12,6 +13,7 @@ namespace SqlServerStandIn;
 public static class Program
 {
     public static string PgBase = "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres";
+    public static string Prefix = "";
 
     public static async Task<int> Main(string[] args)
     {
@@ -21,6 +23,7 @@ public static class Program
         {
             if (args[i] == "--reset") reset = args[++i];
             else if (args[i] == "--pg") PgBase = args[++i];
+            else if (args[i] == "--prefix") Prefix = args[++i];
             else port = int.Parse(args[i]);
         }
         if (reset != null)
@@ -43,15 +46,20 @@ public static class Program
     static async Task ResetDatabasesAsync(string[] databases, string sqlDir)
     {
         var files = Directory.GetFiles(sqlDir, "*.sql").OrderBy(f => Path.GetFileName(f), StringComparer.Ordinal).ToList();
+        await DropStaleAsync();
         foreach (var db in databases.Append("master"))
         {
+            var pgName = Prefix + db;
             await using (var admin = new NpgsqlConnection(PgBase + ";Database=postgres;Pooling=false"))
             {
                 await admin.OpenAsync();
-                await new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{db}\" WITH (FORCE)", admin).ExecuteNonQueryAsync();
-                await new NpgsqlCommand($"CREATE DATABASE \"{db}\"", admin).ExecuteNonQueryAsync();
+                await new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{pgName}\" WITH (FORCE)", admin).ExecuteNonQueryAsync();
+                await new NpgsqlCommand($"CREATE DATABASE \"{pgName}\"", admin).ExecuteNonQueryAsync();
+                // the SQL Server name, for DB_NAME() and the sql files
+                await new NpgsqlCommand($"ALTER DATABASE \"{pgName}\" SET tsql.database_name = '{db}'", admin).ExecuteNonQueryAsync();
+                await new NpgsqlCommand($"ALTER DATABASE \"{pgName}\" SET tsql.database_prefix = '{Prefix}'", admin).ExecuteNonQueryAsync();
             }
-            await using var conn = new NpgsqlConnection(PgBase + $";Database={db};Pooling=false");
+            await using var conn = new NpgsqlConnection(PgBase + $";Database={pgName};Pooling=false");
             await conn.OpenAsync();
             foreach (var f in files.Where(f => db != "master" || Path.GetFileName(f).StartsWith('0')))
             {
@@ -59,6 +67,24 @@ public static class Program
                 catch (Exception ex) { throw new Exception($"{Path.GetFileName(f)} in {db}: {ex.Message}", ex); }
             }
             Console.WriteLine($"database {db} ready");
+        }
+    }
+
+    /// <summary>Drops the databases of test stand-ins (prefix p&lt;port&gt;_) that no longer listen.</summary>
+    static async Task DropStaleAsync()
+    {
+        await using var admin = new NpgsqlConnection(PgBase + ";Database=postgres;Pooling=false");
+        await admin.OpenAsync();
+        var names = new List<string>();
+        await using (var r = await new NpgsqlCommand("SELECT datname FROM pg_database WHERE datname ~ '^p[0-9]+_'", admin).ExecuteReaderAsync())
+            while (await r.ReadAsync()) names.Add(r.GetString(0));
+        foreach (var name in names.Where(n => n[..(n.IndexOf('_') + 1)] != Prefix))
+        {
+            var port = int.Parse(name[1..name.IndexOf('_')]);
+            using var probe = new TcpClient();
+            try { await probe.ConnectAsync(IPAddress.Loopback, port); continue; }
+            catch (SocketException) { }
+            await new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{name}\" WITH (FORCE)", admin).ExecuteNonQueryAsync();
         }
     }
 }

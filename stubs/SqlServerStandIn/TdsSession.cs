@@ -170,7 +170,7 @@ public sealed class TdsSession
         {
             await admin.OpenAsync();
             var cmd = new NpgsqlCommand("SELECT datname FROM pg_database WHERE lower(datname) = lower(@n) AND NOT datistemplate ORDER BY datname = @n DESC LIMIT 1", admin);
-            cmd.Parameters.AddWithValue("n", name);
+            cmd.Parameters.AddWithValue("n", Program.Prefix + name);
             pgName = await cmd.ExecuteScalarAsync() as string
                      ?? throw new InvalidOperationException($"Database '{name}' does not exist.");
         }
@@ -179,8 +179,8 @@ public sealed class TdsSession
         if (Pg != null) await Pg.DisposeAsync();
         Pg = conn;
         Transaction = null;
-        w.EnvChange(1, pgName, old ?? Database);
-        Database = pgName;
+        w.EnvChange(1, pgName[Program.Prefix.Length..], old ?? Database);
+        Database = pgName[Program.Prefix.Length..];
     }
 
     // ── RPC ──────────────────────────────────────────────────────────

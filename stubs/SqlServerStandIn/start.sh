@@ -2,6 +2,7 @@
 # SQL Server stand-in for RenvaLin Manager: starts PostgreSQL's cluster if it is not running (password auth for
 # 127.0.0.1, user postgres / postgres), (re)creates the sample databases RenvaLin and RenvaLin_Archive from sql/*.sql,
 # and runs the stand-in (a TDS server handing the program's T-SQL to PostgreSQL) on 127.0.0.1:PORT (default 1433).
+# On another port than 1433 the PostgreSQL databases are named p<PORT>_<name>, so test runs keep their own.
 #   stubs/SqlServerStandIn/start.sh [PORT]
 set -e
 cd "$(dirname "$0")"
@@ -15,4 +16,6 @@ for i in $(seq 1 30); do su postgres -c "psql -qAtc 'SELECT 1'" >/dev/null 2>&1 
 su postgres -c "psql -qc \"ALTER USER postgres PASSWORD 'postgres'\""
 
 dotnet build -nologo -v q SqlServerStandIn.csproj >/dev/null
-exec dotnet bin/Debug/net10.0/SqlServerStandIn.dll "$PORT" --reset RenvaLin,RenvaLin_Archive
+PREFIX=""
+[ "$PORT" != 1433 ] && PREFIX="p${PORT}_"
+exec dotnet bin/Debug/net10.0/SqlServerStandIn.dll "$PORT" --reset RenvaLin,RenvaLin_Archive --prefix "$PREFIX"

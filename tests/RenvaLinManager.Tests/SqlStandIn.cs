@@ -6,12 +6,12 @@ using Xunit;
 namespace RenvaLinManager.Tests;
 
 /// <summary>
-/// Starts PostgreSQL and the SQL Server stand-in (stubs/SqlServerStandIn/start.sh) on a port of its own, with freshly
-/// created sample databases, and gives a <see cref="DatabaseConnection"/> configured for both known databases.
+/// Starts PostgreSQL and the SQL Server stand-in (stubs/SqlServerStandIn/start.sh) on a free port of its own, with
+/// freshly created sample databases, and gives a <see cref="DatabaseConnection"/> configured for both known databases.
 /// </summary>
 public sealed class SqlStandInFixture : IDisposable
 {
-    public const int Port = 14330;
+    public int Port { get; } = FreePort();
     public DatabaseConnection Db { get; } = new();
     public AppConfig Config { get; }
     readonly Process _standIn;
@@ -50,6 +50,15 @@ public sealed class SqlStandInFixture : IDisposable
             FavoriteDatabase = "RenvaLin",
         };
         Db.LoadFromConfig(Config);
+    }
+
+    static int FreePort()
+    {
+        var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
     }
 
     public void Dispose()

@@ -126,10 +126,15 @@ CREATE FUNCTION tsql.col_length(text, text) RETURNS integer STABLE LANGUAGE sql 
     FROM pg_attribute a JOIN pg_type t ON t.oid = a.atttypid
     WHERE a.attrelid = tsql.object_id($1)::oid AND lower(a.attname) = lower($2) AND a.attnum > 0 AND NOT a.attisdropped $$;
 
-CREATE FUNCTION tsql.db_id(text DEFAULT NULL) RETURNS integer STABLE LANGUAGE sql AS $$
-    SELECT oid::bigint::integer FROM pg_database WHERE lower(datname) = lower(coalesce($1, current_database())) $$;
+-- a stand-in may keep its databases under a prefix (tsql.database_prefix); SQL Server names leave it out
 CREATE FUNCTION tsql.db_name(integer DEFAULT NULL) RETURNS text STABLE LANGUAGE sql AS $$
-    SELECT CASE WHEN $1 IS NULL THEN current_database() ELSE (SELECT datname::text FROM pg_database WHERE oid = $1::oid) END $$;
+    SELECT CASE WHEN $1 IS NULL THEN coalesce(nullif(current_setting('tsql.database_name', true), ''), current_database())
+        ELSE (SELECT substr(datname, length(coalesce(current_setting('tsql.database_prefix', true), '')) + 1)
+              FROM pg_database WHERE oid = $1::oid) END $$;
+CREATE FUNCTION tsql.db_id(text DEFAULT NULL) RETURNS integer STABLE LANGUAGE sql AS $$
+    SELECT oid::bigint::integer FROM pg_database
+    WHERE CASE WHEN $1 IS NULL THEN datname = current_database()
+          ELSE lower(datname) = lower(coalesce(current_setting('tsql.database_prefix', true), '') || $1) END $$;
 
 CREATE FUNCTION tsql.serverproperty(text) RETURNS text STABLE LANGUAGE sql AS $$
     SELECT CASE lower($1)
@@ -144,14 +149,14 @@ CREATE FUNCTION tsql.serverproperty(text) RETURNS text STABLE LANGUAGE sql AS $$
 -- INFORMATION_SCHEMA with SQL Server type names
 CREATE SCHEMA "INFORMATION_SCHEMA";
 CREATE VIEW "INFORMATION_SCHEMA"."TABLES" AS
-    SELECT current_database()::varchar(128) AS "TABLE_CATALOG", table_schema::varchar(128) AS "TABLE_SCHEMA",
+    SELECT tsql.db_name()::varchar(128) AS "TABLE_CATALOG", table_schema::varchar(128) AS "TABLE_SCHEMA",
            table_name::varchar(128) AS "TABLE_NAME",
            (CASE table_type WHEN 'VIEW' THEN 'VIEW' ELSE 'BASE TABLE' END)::varchar(10) AS "TABLE_TYPE"
     FROM information_schema.tables
     WHERE table_schema NOT IN ('pg_catalog', 'information_schema', 'tsql', 'INFORMATION_SCHEMA', 'sys');
 
 CREATE VIEW "INFORMATION_SCHEMA"."COLUMNS" AS
-    SELECT current_database()::varchar(128) AS "TABLE_CATALOG", table_schema::varchar(128) AS "TABLE_SCHEMA",
+    SELECT tsql.db_name()::varchar(128) AS "TABLE_CATALOG", table_schema::varchar(128) AS "TABLE_SCHEMA",
            table_name::varchar(128) AS "TABLE_NAME", column_name::varchar(128) AS "COLUMN_NAME",
            ordinal_position::integer AS "ORDINAL_POSITION", column_default::varchar(4000) AS "COLUMN_DEFAULT",
            is_nullable::varchar(3) AS "IS_NULLABLE",

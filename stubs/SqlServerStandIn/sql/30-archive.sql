@@ -2,7 +2,7 @@
 -- compare and sync: the newest project and its bids are missing, a labor rate and a material price are older.
 DO $$
 BEGIN
-    IF current_database() = 'RenvaLin_Archive' THEN
+    IF tsql.db_name() = 'RenvaLin_Archive' THEN
         DELETE FROM dbo."BidTotal" WHERE "BidUid" IN (SELECT "Uid" FROM dbo."Bid" WHERE "BidProjectUid" = 'b1000000-0000-0000-0000-000000000004');
         DELETE FROM dbo."Bid" WHERE "BidProjectUid" = 'b1000000-0000-0000-0000-000000000004';
         DELETE FROM dbo."BidProject" WHERE "Uid" = 'b1000000-0000-0000-0000-000000000004';
