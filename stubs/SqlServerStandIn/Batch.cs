@@ -1,6 +1,7 @@
 // SQL Server stand-in: runs one T-SQL batch. Splits it into statements, carries out DECLARE/SET @v, IF/ELSE,
 // BEGIN..END, USE, BEGIN/COMMIT/ROLLBACK TRAN and EXEC itself, and sends every other statement, translated, to
-// PostgreSQL, writing its rows and DONE tokens.
+// PostgreSQL, writing its rows and DONE tokens. EXEC proc and DBCC NAME call PostgreSQL functions of that name
+// (proc / dbcc_name, e.g. defined by a sql/0*.sql file); StatementRewrites takes other statements PostgreSQL lacks.
 using Npgsql;
 using NpgsqlTypes;
 
@@ -14,6 +15,12 @@ public sealed class Batch
         "DROP","TRUNCATE","MERGE","RETURN","DBCC","COMMIT","ROLLBACK","WHILE",
     };
     static readonly Dictionary<string, Catalog> Catalogs = new();   // by database
+
+    /// <summary>
+    /// Statement rewrites tried before a statement is run: each gets the statement's tokens and returns replacement
+    /// T-SQL (run in its place) or null. For statements PostgreSQL has no form of (ALTER INDEX, ...).
+    /// </summary>
+    public static readonly List<Func<List<Tok>, string?>> StatementRewrites = new();
 
     readonly TdsSession _session;
     readonly TokenWriter _w;
@@ -202,7 +209,24 @@ public sealed class Batch
     // ── simple statements ───────────────────────────────────────────
     async Task RunSimpleAsync(List<Tok> s)
     {
+        foreach (var rewrite in StatementRewrites)
+            if (rewrite(s) is { } replaced)
+            {
+                var toks = Translator.Tokenize(replaced);
+                var j = 0;
+                while (j < toks.Count) await RunStatementAsync(toks, ref j);
+                return;
+            }
         var k = s[0];
+        if (k.Is("DBCC"))
+        {
+            // DBCC NAME (args) [WITH options]: the PostgreSQL function dbcc_name(args), like EXEC
+            var args = s.Count > 2 && s[2].IsSym("(") ? s.GetRange(3, Translator.Close(s, 2) - 3) : new List<Tok>();
+            var exec = new List<Tok> { new(TokKind.Word, "EXEC"), new(TokKind.Word, "dbcc_" + s[1].Text.ToLowerInvariant()) };
+            exec.AddRange(args);
+            await ExecAsync(exec);
+            return;
+        }
         if (k.Is("DECLARE")) { await DeclareAsync(s); return; }
         if (k.Is("SET"))
         {

@@ -16,6 +16,9 @@ CREATE OPERATOR tsql.= (LEFTARG = integer, RIGHTARG = boolean, FUNCTION = tsql.i
 CREATE OPERATOR tsql.<> (LEFTARG = boolean, RIGHTARG = integer, FUNCTION = tsql.bool_ne_int);
 CREATE OPERATOR tsql.<> (LEFTARG = integer, RIGHTARG = boolean, FUNCTION = tsql.int_ne_bool);
 
+-- 0/1 can be stored into a bit column (INSERT ... VALUES/SELECT, UPDATE ... SET) as in T-SQL
+UPDATE pg_cast SET castcontext = 'a' WHERE castsource = 'integer'::regtype AND casttarget = 'boolean'::regtype;
+
 -- SUM over int stays int, as in T-SQL
 CREATE AGGREGATE tsql.sum(integer) (SFUNC = int4pl, STYPE = integer);
 
