@@ -39,7 +39,6 @@ public sealed class Batch
             var toks = Translator.Tokenize(sql);
             var i = 0;
             while (i < toks.Count) await RunStatementAsync(toks, ref i);
-            _w.EndLastDone();
             if (rpc) { _w.ReturnStatus(0); _w.Done(0, 0, 0, TokenWriter.DONEPROC); }
             else if (!_w.EndLastDone()) _w.Done(0, 0, 0, TokenWriter.DONE);
         }

@@ -188,6 +188,7 @@ public static class Translator
         public required Catalog Catalog;
         public required Func<string, string> Global;   // @@ names → SQL
         public List<(string schema, string name)> Referenced = new();
+        public Dictionary<string, (string schema, string name)> Aliases = new(StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>Translates one statement; <paramref name="names"/> receives the spellings the query uses.</summary>
@@ -198,6 +199,17 @@ public static class Translator
                 names.TryAdd(tok.Text.ToLowerInvariant(), tok.Text);
         ctx.Referenced = stmt.Where(t => t.Kind is TokKind.Word or TokKind.Quoted && ctx.Catalog.Relations.ContainsKey(t.Text))
                              .SelectMany(t => ctx.Catalog.Relations[t.Text]).Distinct().ToList();
+        // table aliases: relation [AS] alias
+        for (var i = 0; i + 1 < stmt.Count; i++)
+        {
+            if (stmt[i].Kind is not (TokKind.Word or TokKind.Quoted) || !ctx.Catalog.Relations.TryGetValue(stmt[i].Text, out var rels)) continue;
+            if (i + 1 < stmt.Count && stmt[i + 1].IsSym(".")) continue;
+            var a = stmt[i + 1].Is("AS") ? i + 2 : i + 1;
+            if (a >= stmt.Count || stmt[a].Kind is not (TokKind.Word or TokKind.Quoted) || Reserved.Contains(stmt[a].Text) && stmt[a].Kind == TokKind.Word) continue;
+            var schema = i > 1 && stmt[i - 1].IsSym(".") ? stmt[i - 2].Text : null;
+            var rel = rels.FirstOrDefault(r => schema == null || r.schema.Equals(schema, StringComparison.OrdinalIgnoreCase));
+            if (rel.name != null) ctx.Aliases.TryAdd(stmt[a].Text, rel);
+        }
         stmt = RewriteUpdateFrom(stmt);
         return Emit(Rewrite(stmt, 0, stmt.Count, ctx));
     }
@@ -390,6 +402,8 @@ public static class Translator
         // after "x." where x is no schema of this database, only a column can follow
         var qualifiedByAlias = afterDot && i > 1 && !cat.Schemas.ContainsKey(t[i - 2].Text) && !(i > 3 && t[i - 3].IsSym("."));
         var unknownSchema = afterDot && !qualifiedByAlias && i > 1 && !cat.Schemas.ContainsKey(t[i - 2].Text);
+        if (spelled == null && qualifiedByAlias && ctx.Aliases.TryGetValue(t[i - 2].Text, out var aliased))
+            spelled = cat.Columns[aliased.schema + "." + aliased.name].FirstOrDefault(c => c.name.Equals(k.Text, StringComparison.OrdinalIgnoreCase)).name;
         if (spelled == null && !unknownSchema)
             spelled = ctx.Referenced.SelectMany(r => cat.Columns[r.schema + "." + r.name])
                                     .FirstOrDefault(c => c.name.Equals(k.Text, StringComparison.OrdinalIgnoreCase)).name;

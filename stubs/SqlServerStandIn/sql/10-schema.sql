@@ -227,7 +227,7 @@ CREATE TABLE dbo."BidGCItem" (
     "NonReocurringValueLaborAmount" numeric(18,2),
     "NonReocurringLaborPercent" numeric(18,4),
     "NonReocurringLaborDays" numeric(18,4),
-    "TypeSource" integer,
+    "TypeSource" varchar(50),
     "ItemCode" varchar(50),
     "ItemName" varchar(200),
     "Units" varchar(50),

@@ -219,11 +219,11 @@ INSERT INTO dbo."BidGCItem" ("Uid", "BidUid", "IsReoccurring", "GroupUid", "Sect
     "LaborHoursPer", "HrsPerWeek", "QtyAmount", "MaterialPrice", "EquipmentPrice", "SubsPrice", "OtherPrice", "TypeSource",
     "ItemCode", "ItemName", "Units", "IsRecap") VALUES
  ('6c000000-0000-0000-0000-000000000001', 'b0000000-0000-0000-0000-000000000001', true, '6a000000-0000-0000-0000-000000000001', '5e000000-0000-0000-0000-000000000001', 1,
-  'Project superintendent', '7b000000-0000-0000-0000-000000000001', 1, 5, 1, '6b000000-0000-0000-0000-000000000001', 1, 1, 40, 40, 1, 0, 0, 0, 0, 0, 'GC-010', 'Superintendent', 'MO', false),
+  'Project superintendent', '7b000000-0000-0000-0000-000000000001', 1, 5, 1, '6b000000-0000-0000-0000-000000000001', 1, 1, 40, 40, 1, 0, 0, 0, 0, 'LABOR', 'GC-010', 'Superintendent', 'MO', false),
  ('6c000000-0000-0000-0000-000000000002', 'b0000000-0000-0000-0000-000000000001', true, '6a000000-0000-0000-0000-000000000002', '5e000000-0000-0000-0000-000000000001', 2,
-  'Site trailer rental', NULL, 0, 5, 1, '6b000000-0000-0000-0000-000000000001', 0, 1, 0, 0, 1, 650, 0, 0, 0, 0, 'GC-020', 'Site trailer', 'MO', false),
+  'Site trailer rental', NULL, 0, 5, 1, '6b000000-0000-0000-0000-000000000001', 0, 1, 0, 0, 1, 650, 0, 0, 0, 'GENERAL', 'GC-020', 'Site trailer', 'MO', false),
  ('6c000000-0000-0000-0000-000000000003', 'b0000000-0000-0000-0000-000000000001', false, '6a000000-0000-0000-0000-000000000002', NULL, 3,
-  'Temporary fencing', NULL, 0, 1, 2, '6b000000-0000-0000-0000-000000000002', 0, 2, 0, 0, 400, 3.75, 0, 0, 0, 0, 'GC-030', 'Temp fence', 'LF', false);
+  'Temporary fencing', NULL, 0, 1, 2, '6b000000-0000-0000-0000-000000000002', 0, 2, 0, 0, 400, 3.75, 0, 0, 0, 'GENERAL', 'GC-030', 'Temp fence', 'LF', false);
 
 -- master items with sections, categories, manufacturers and their material rows (some prices stale)
 INSERT INTO dbo."MasterFormatSection" ("Uid", "SectionCode", "Name") VALUES
