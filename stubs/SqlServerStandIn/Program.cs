@@ -1,6 +1,6 @@
 // SQL Server stand-in for RenvaLin Manager: a TDS 7.4 server on 127.0.0.1 (the part Microsoft.Data.SqlClient 5.1 uses)
 // that rewrites each T-SQL statement for PostgreSQL and runs it there, one PostgreSQL database per SQL Server database.
-//   SqlServerStandIn [port] [--reset Db1,Db2,...] [--prefix p] [--pg "<Npgsql connection string>"]
+//   SqlServerStandIn [port] [--reset Db1,Db2,...] [--sql dir] [--prefix p] [--pg "<Npgsql connection string>"]
 // --reset (re)creates the named sample databases from every sql/*.sql file (name order), and "master" from the
 // sql/0*.sql files (the T-SQL compatibility layer), before listening. With --prefix the PostgreSQL databases are named
 // prefix + database, so stand-ins on other ports (tests) keep databases of their own.
@@ -19,16 +19,17 @@ public static class Program
     {
         var port = 1433;
         string? reset = null;
+        var sqlDir = Path.Combine(AppContext.BaseDirectory, "sql");
         for (var i = 0; i < args.Length; i++)
         {
             if (args[i] == "--reset") reset = args[++i];
             else if (args[i] == "--pg") PgBase = args[++i];
             else if (args[i] == "--prefix") Prefix = args[++i];
+            else if (args[i] == "--sql") sqlDir = args[++i];
             else port = int.Parse(args[i]);
         }
         if (reset != null)
         {
-            var sqlDir = Path.Combine(AppContext.BaseDirectory, "sql");
             await ResetDatabasesAsync(reset.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), sqlDir);
         }
 

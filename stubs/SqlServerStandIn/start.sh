@@ -15,7 +15,10 @@ fi
 for i in $(seq 1 30); do su postgres -c "psql -qAtc 'SELECT 1'" >/dev/null 2>&1 && break; sleep 1; done
 su postgres -c "psql -qc \"ALTER USER postgres PASSWORD 'postgres'\""
 
-dotnet build -nologo -v q SqlServerStandIn.csproj >/dev/null
+DLL=bin/Debug/net10.0/SqlServerStandIn.dll
+if [ ! -f "$DLL" ] || [ -n "$(find . -path ./bin -prune -o -path ./obj -prune -o \( -name '*.cs' -o -name '*.csproj' \) -newer "$DLL" -print)" ]; then
+    dotnet build -nologo -v q SqlServerStandIn.csproj >/dev/null
+fi
 PREFIX=""
 [ "$PORT" != 1433 ] && PREFIX="p${PORT}_"
-exec dotnet bin/Debug/net10.0/SqlServerStandIn.dll "$PORT" --reset RenvaLin,RenvaLin_Archive --prefix "$PREFIX"
+exec dotnet "$DLL" "$PORT" --reset RenvaLin,RenvaLin_Archive --sql "$PWD/sql" --prefix "$PREFIX"

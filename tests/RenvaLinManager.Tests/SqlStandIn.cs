@@ -18,8 +18,8 @@ public sealed class SqlStandInFixture : IDisposable
 
     public SqlStandInFixture()
     {
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs", "SqlServerStandIn"))) root = Path.GetDirectoryName(root)!;
+        var root = FindRoot(AppContext.BaseDirectory) ?? FindRoot(Environment.CurrentDirectory)
+                   ?? throw new DirectoryNotFoundException("stubs/SqlServerStandIn not found above the test folder.");
         _standIn = Process.Start(new ProcessStartInfo("bash", $"stubs/SqlServerStandIn/start.sh {Port}")
         {
             WorkingDirectory = root,
@@ -50,6 +50,12 @@ public sealed class SqlStandInFixture : IDisposable
             FavoriteDatabase = "RenvaLin",
         };
         Db.LoadFromConfig(Config);
+    }
+
+    static string? FindRoot(string? dir)
+    {
+        while (dir != null && !Directory.Exists(Path.Combine(dir, "stubs", "SqlServerStandIn"))) dir = Path.GetDirectoryName(dir);
+        return dir;
     }
 
     static int FreePort()
