@@ -66,6 +66,7 @@ public sealed class SchemaViewTests : IDisposable
         Assert.Contains("GRANDCALC DATA  (BidUid = b0000000-0000-0000-0000-000000000001)", gc);
         Assert.Contains("Total GCItems catalog items: 3", gc);
         Assert.Contains("LABOR                x 1      -- Labor Items", gc);
+        Assert.Contains("GENERAL              x 2      -- General Company Terms", gc);
         Assert.Contains("Superintendent", gc);
         var recap = Click("Recap Data");
         Assert.Contains("BondRate               = 1.2000", recap);
@@ -86,7 +87,7 @@ public sealed class SchemaViewTests : IDisposable
     {
         var gc = Click("GC Schema");
         Assert.Contains("-- BidGCItem ---", gc);
-        Assert.Contains("TypeSource                               nvarchar(30)", gc);
+        Assert.Contains("TypeSource                               nvarchar(50)", gc);
         var recap = Click("Recap Schema");
         Assert.Contains("-- BidTotal ---", recap);
         var tables = Click("All Tables + Counts");

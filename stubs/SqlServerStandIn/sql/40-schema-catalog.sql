@@ -168,12 +168,6 @@ CREATE VIEW dbo.sysobjects AS
     FROM sys.objects o;
 COMMENT ON VIEW dbo.sysobjects IS 'SQL Server system view';
 
--- BidGCItem.TypeSource is the item's source label the GC data dump groups by (GRANDCALC, LABOR, EQUIPMENT, ...)
-ALTER TABLE dbo."BidGCItem" ALTER COLUMN "TypeSource" TYPE varchar(30) USING NULL;
-UPDATE dbo."BidGCItem" SET "TypeSource" = 'LABOR' WHERE "Uid" = '6c000000-0000-0000-0000-000000000001';
-UPDATE dbo."BidGCItem" SET "TypeSource" = 'EQUIPMENT' WHERE "Uid" = '6c000000-0000-0000-0000-000000000002';
-UPDATE dbo."BidGCItem" SET "TypeSource" = 'GRANDCALC' WHERE "Uid" = '6c000000-0000-0000-0000-000000000003';
-
 -- the keys between a bid's tables that RenvaLin's database declares, and indexes on them (the sample DDL above gives
 -- only the primary keys); NOT VALID: rows loaded before are not checked, as WITH NOCHECK
 ALTER TABLE dbo."Bid" ADD CONSTRAINT "FK_Bid_BidProject" FOREIGN KEY ("BidProjectUid") REFERENCES dbo."BidProject" ("Uid") NOT VALID;
