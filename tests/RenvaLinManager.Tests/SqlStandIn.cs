@@ -20,21 +20,19 @@ public sealed class SqlStandInFixture : IDisposable
     {
         var root = FindRoot(AppContext.BaseDirectory) ?? FindRoot(Environment.CurrentDirectory)
                    ?? throw new DirectoryNotFoundException("stubs/SqlServerStandIn not found above the test folder.");
-        _standIn = Process.Start(new ProcessStartInfo("bash", $"stubs/SqlServerStandIn/start.sh {Port}")
+        _standIn = Process.Start(new ProcessStartInfo("bash", $"-c \"exec stubs/SqlServerStandIn/start.sh {Port} >/dev/null\"")
         {
             WorkingDirectory = root,
             UseShellExecute = false,
-            RedirectStandardOutput = true,
         })!;
-        var ready = new TaskCompletionSource<bool>();
-        _standIn.OutputDataReceived += (_, e) =>
+        // the stand-in listens once its databases are loaded
+        var deadline = DateTime.UtcNow.AddMinutes(5);
+        while (!Listening(Port))
         {
-            if (e.Data == null) ready.TrySetResult(false);
-            else if (e.Data.Contains("listening")) ready.TrySetResult(true);
-        };
-        _standIn.BeginOutputReadLine();
-        if (!ready.Task.Wait(TimeSpan.FromMinutes(5)) || !ready.Task.Result)
-            throw new InvalidOperationException("The SQL Server stand-in did not start (see stubs/SqlServerStandIn/start.sh).");
+            if (_standIn.HasExited || DateTime.UtcNow > deadline)
+                throw new InvalidOperationException("The SQL Server stand-in did not start (see stubs/SqlServerStandIn/start.sh).");
+            Thread.Sleep(250);
+        }
 
         Config = new AppConfig
         {
@@ -56,6 +54,13 @@ public sealed class SqlStandInFixture : IDisposable
     {
         while (dir != null && !Directory.Exists(Path.Combine(dir, "stubs", "SqlServerStandIn"))) dir = Path.GetDirectoryName(dir);
         return dir;
+    }
+
+    static bool Listening(int port)
+    {
+        using var client = new TcpClient();
+        try { client.Connect("127.0.0.1", port); return true; }
+        catch (SocketException) { return false; }
     }
 
     static int FreePort()
