@@ -164,7 +164,8 @@ public sealed class TokenWriter
 
     static Column DecimalColumn(string name, int? scale, List<object?[]> rows, int i)
     {
-        var s = scale ?? rows.Select(r => r[i] is decimal d ? d.Scale : 0).DefaultIfEmpty(0).Max();
+        // a computed numeric has no declared scale: the rows' own, at most 6 (T-SQL's scale for AVG and division)
+        var s = scale ?? Math.Min(rows.Select(r => r[i] is decimal d ? d.Scale : 0).DefaultIfEmpty(0).Max(), 6);
         return new Column(name, Kind.Decimal, 17, 38, (byte)Math.Min(s, 18));
     }
 

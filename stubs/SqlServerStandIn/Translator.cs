@@ -415,7 +415,10 @@ public static class Translator
             if (all.Count == 1) spelled = all[0];
         }
         if (spelled != null) return new Tok(TokKind.Quoted, spelled);
-        return k.Kind == TokKind.Quoted ? k : k;
+        // an unknown [Name] folds like an unquoted one, so it matches the same name written without brackets
+        if (k.Kind == TokKind.Quoted && k.Text.Length > 0 && !char.IsDigit(k.Text[0]) && k.Text.All(c => char.IsLetterOrDigit(c) || c == '_'))
+            return new Tok(TokKind.Quoted, k.Text.ToLowerInvariant());
+        return k;
     }
 
     static List<Tok> Map(List<Tok> arg, Context ctx) => arg.Count == 0 ? arg : Rewrite(arg, 0, arg.Count, ctx);
