@@ -185,6 +185,7 @@ public sealed class Batch
             if (depth > 0) continue;
             if (k.IsSym(";")) return j + 1;
             if (k.Kind != TokKind.Word) continue;
+            if (k.Is("VALUES") && first.Is("INSERT")) selectAllowed = 0;   // INSERT ... VALUES (...) SELECT: a new statement
             if (k.Is("CASE")) { cases++; continue; }
             if (k.Is("END")) { if (cases > 0) { cases--; continue; } return j; }
             if (k.Is("ELSE") && cases == 0) return j;
