@@ -71,13 +71,15 @@ public static class Program
         }
     }
 
-    /// <summary>Drops the databases of test stand-ins (prefix p&lt;port&gt;_) that no longer listen.</summary>
+    /// <summary>Drops the databases of test stand-ins (prefix p&lt;port&gt;_) that no longer listen (and are not being loaded).</summary>
     static async Task DropStaleAsync()
     {
         await using var admin = new NpgsqlConnection(PgBase + ";Database=postgres;Pooling=false");
         await admin.OpenAsync();
         var names = new List<string>();
-        await using (var r = await new NpgsqlCommand("SELECT datname FROM pg_database WHERE datname ~ '^p[0-9]+_'", admin).ExecuteReaderAsync())
+        await using (var r = await new NpgsqlCommand(
+            "SELECT datname FROM pg_database d WHERE datname ~ '^p[0-9]+_' " +
+            "AND (pg_stat_file('base/' || d.oid || '/PG_VERSION')).modification < now() - interval '10 minutes'", admin).ExecuteReaderAsync())
             while (await r.ReadAsync()) names.Add(r.GetString(0));
         foreach (var name in names.Where(n => n[..(n.IndexOf('_') + 1)] != Prefix))
         {
