@@ -87,7 +87,8 @@ public static class Program
             using var probe = new TcpClient();
             try { await probe.ConnectAsync(IPAddress.Loopback, port); continue; }
             catch (SocketException) { }
-            await new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{name}\" WITH (FORCE)", admin).ExecuteNonQueryAsync();
+            try { await new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{name}\" WITH (FORCE)", admin).ExecuteNonQueryAsync(); }
+            catch (PostgresException) { }   // another stand-in dropped it first
         }
     }
 }
