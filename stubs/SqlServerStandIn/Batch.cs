@@ -190,7 +190,7 @@ public sealed class Batch
             if ((k.Is("UPDATE") || k.Is("DELETE")) && prev.Is("ON")) continue;
             if (k.Is("WITH") && j + 1 < t.Count && t[j + 1].IsSym("(")) continue;
             if (k.Is("IF") && first.Is("DROP")) continue;
-            if (first.Is("CREATE") || first.Is("ALTER")) continue;
+            if (first.Is("CREATE") || first.Is("ALTER") || first.Is("DBCC")) continue;
             if (first.Is("INSERT") && (k.Is("EXEC") || k.Is("EXECUTE"))) continue;
             if (k.Is("SELECT") && first.Is("DECLARE") && prev.IsSym("=")) continue;
             if (k.Is("SELECT") && (prev.IsSym("=") || prev.Is("AS") || prev.Is("EXISTS"))) continue;

@@ -135,7 +135,8 @@ CREATE FUNCTION tsql.serverproperty(text) RETURNS text STABLE LANGUAGE sql AS $$
     SELECT CASE lower($1)
         WHEN 'productversion' THEN '16.0.2000.5' WHEN 'productlevel' THEN 'RTM'
         WHEN 'productmajorversion' THEN '16'
-        WHEN 'edition' THEN 'Developer Edition (64-bit)' WHEN 'engineedition' THEN '3'
+        WHEN 'edition' THEN 'Developer Edition (64-bit)'
+        WHEN 'engineedition' THEN CASE WHEN current_setting('server_version_num')::int >= 120000 THEN '3' ELSE '2' END   -- online rebuilds: REINDEX CONCURRENTLY
         WHEN 'machinename' THEN 'SQLSTANDIN' WHEN 'servername' THEN 'SQLSTANDIN'
         WHEN 'collation' THEN 'SQL_Latin1_General_CP1_CI_AS' WHEN 'ishadrenabled' THEN '0'
         WHEN 'isclustered' THEN '0' WHEN 'isfulltextinstalled' THEN '0'
