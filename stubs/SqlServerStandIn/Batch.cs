@@ -20,7 +20,7 @@ public sealed class Batch
     /// Statement rewrites tried before a statement is run: each gets the statement's tokens and returns replacement
     /// T-SQL (run in its place) or null. For statements PostgreSQL has no form of (ALTER INDEX, ...).
     /// </summary>
-    public static readonly List<Func<List<Tok>, string?>> StatementRewrites = new();
+    public static readonly List<Func<List<Tok>, string?>> StatementRewrites = new() { Translator.AlterIndexRebuild };
 
     readonly TdsSession _session;
     readonly TokenWriter _w;
@@ -221,6 +221,7 @@ public sealed class Batch
         {
             // DBCC NAME (args) [WITH options]: the PostgreSQL function dbcc_name(args), like EXEC
             var args = s.Count > 2 && s[2].IsSym("(") ? s.GetRange(3, Translator.Close(s, 2) - 3) : new List<Tok>();
+            args = args.Select(a => a.Kind == TokKind.Word && !a.Text.StartsWith('@') ? new Tok(TokKind.Str, "'" + a.Text + "'") : a).ToList();   // options (TRUNCATEONLY, ...)
             var exec = new List<Tok> { new(TokKind.Word, "EXEC"), new(TokKind.Word, "dbcc_" + s[1].Text.ToLowerInvariant()) };
             exec.AddRange(args);
             await ExecAsync(exec);

@@ -214,30 +214,23 @@ public static class Translator
             var rel = rels.FirstOrDefault(r => schema == null || r.schema.Equals(schema, StringComparison.OrdinalIgnoreCase));
             if (rel.name != null) ctx.Aliases.TryAdd(stmt[a].Text, rel);
         }
-        if (Maintenance(stmt, ctx) is { } maintenance) return maintenance;
         stmt = RewriteUpdateFrom(stmt);
         return Emit(Rewrite(stmt, 0, stmt.Count, ctx));
     }
 
     /// <summary>
-    /// Maintenance as its PostgreSQL counterpart: ALTER INDEX ALL|name ON t REBUILD [WITH (ONLINE=ON)] → REINDEX TABLE|INDEX
-    /// [CONCURRENTLY]; DBCC CHECKDB → the amcheck check of sql/41-diagnostics-catalog.sql; DBCC SHRINKFILE → CHECKPOINT
-    /// (the log is PostgreSQL's write-ahead log, released by a checkpoint). EXEC sp_updatestats is a function there too.
+    /// ALTER INDEX ALL|name ON t REBUILD [WITH (ONLINE=ON)] → REINDEX TABLE t | INDEX name [CONCURRENTLY], one of
+    /// <see cref="Batch.StatementRewrites"/>. (DBCC CHECKDB / SHRINKFILE and sp_updatestats: sql/41-diagnostics-catalog.sql.)
     /// </summary>
-    static string? Maintenance(List<Tok> t, Context ctx)
+    public static string? AlterIndexRebuild(List<Tok> t)
     {
-        if (t.Count > 4 && t[0].Is("ALTER") && t[1].Is("INDEX"))
-        {
-            int on = t.FindIndex(x => x.Is("ON")), rebuild = t.FindIndex(x => x.Is("REBUILD")), online = t.FindIndex(x => x.Is("ONLINE"));
-            if (on < 0 || rebuild < on) return null;
-            var concurrently = online > rebuild && online + 2 < t.Count && t[online + 2].Is("ON") ? "CONCURRENTLY " : "";
-            return t[2].Is("ALL")
-                ? "REINDEX TABLE " + concurrently + Emit(Rewrite(t, on + 1, rebuild, ctx))
-                : "REINDEX INDEX " + concurrently + Emit(t.GetRange(2, on - 2));
-        }
-        if (t.Count > 1 && t[0].Is("DBCC") && t[1].Is("CHECKDB")) return "CALL tsql.dbcc_checkdb()";
-        if (t.Count > 1 && t[0].Is("DBCC") && t[1].Is("SHRINKFILE")) return "CHECKPOINT";
-        return null;
+        if (t.Count < 5 || !t[0].Is("ALTER") || !t[1].Is("INDEX")) return null;
+        int on = t.FindIndex(x => x.Is("ON")), rebuild = t.FindIndex(x => x.Is("REBUILD")), online = t.FindIndex(x => x.Is("ONLINE"));
+        if (on < 0 || rebuild < on) return null;
+        var concurrently = online > rebuild && online + 2 < t.Count && t[online + 2].Is("ON") ? "CONCURRENTLY " : "";
+        return t[2].Is("ALL")
+            ? "REINDEX TABLE " + concurrently + Emit(t.GetRange(on + 1, rebuild - on - 1))
+            : "REINDEX INDEX " + concurrently + Emit(t.GetRange(2, on - 2));
     }
 
     /// <summary>UPDATE a SET .. FROM T a JOIN U u ON c .. WHERE w  →  UPDATE T a SET .. FROM U u .. WHERE c AND (w).</summary>

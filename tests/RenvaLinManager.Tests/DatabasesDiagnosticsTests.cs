@@ -191,7 +191,7 @@ public sealed class DatabasesDiagnosticsTests : IDisposable
         {
             run.PerformClick();
             Pump(() => run.Enabled);
-            Assert.StartsWith("✓", run.Parent!.Controls.OfType<Label>().Single().Text);
+            Assert.True(run.Parent!.Controls.OfType<Label>().Single().Text.StartsWith("✓"), All(_host).OfType<RichTextBox>().Single().Text);
         }
         Assert.Equal(4, _dialogs.Count(d => d.StartsWith("Confirm: Run '")));
         Assert.DoesNotContain("✕", All(_host).OfType<RichTextBox>().Single().Text);

@@ -10,7 +10,8 @@
 --   sys.dm_db_missing_index_*      foreign-key columns no index leads with, on tables read by sequential scans
 --   sys.dm_os_wait_stats    I/O, log and checkpoint time of the cluster's statistics, and current lock waits
 --   sys.dm_exec_requests / sys.dm_exec_sql_text  the active statements of pg_stat_activity
---   sp_updatestats          ANALYZE;  DBCC CHECKDB: amcheck over every table and B-tree index (tsql.dbcc_checkdb)
+--   sp_updatestats          ANALYZE;  DBCC CHECKDB: amcheck over every table and B-tree index;  DBCC SHRINKFILE of the
+--                           log: CHECKPOINT (the stand-in runs DBCC NAME as the function dbcc_name)
 CREATE SCHEMA IF NOT EXISTS sys;
 CREATE EXTENSION IF NOT EXISTS pg_freespacemap SCHEMA tsql;
 CREATE EXTENSION IF NOT EXISTS pgstattuple SCHEMA tsql;
@@ -24,13 +25,13 @@ CREATE FUNCTION tsql.free_pages(regclass) RETURNS bigint STABLE LANGUAGE sql AS 
     SELECT coalesce(sum(avail), 0)::bigint / 8192 FROM tsql.pg_freespace($1) $$;
 
 CREATE VIEW sys.database_files AS
-    SELECT 1 AS file_id, current_database()::varchar(128) AS name,
+    SELECT 1 AS file_id, tsql.db_name()::varchar(128) AS name,
            (current_setting('data_directory') || '/base/' || d.oid)::varchar(260) AS physical_name,
            0::smallint AS type, 'ROWS'::varchar(60) AS type_desc, 0::smallint AS state, 'ONLINE'::varchar(60) AS state_desc,
            (pg_database_size(d.oid) / 8192)::integer AS size, -1 AS max_size, 8192 AS growth, false AS is_percent_growth
     FROM pg_database d WHERE d.datname = current_database()
     UNION ALL
-    SELECT 2, (current_database() || '_log')::varchar(128), (current_setting('data_directory') || '/pg_wal')::varchar(260),
+    SELECT 2, (tsql.db_name() || '_log')::varchar(128), (current_setting('data_directory') || '/pg_wal')::varchar(260),
            1::smallint, 'LOG', 0::smallint, 'ONLINE',
            (SELECT coalesce(sum(size), 0) / 8192 FROM pg_ls_waldir())::integer, -1, 8192, false;
 
@@ -127,7 +128,7 @@ CREATE VIEW sys.pg_missing_indexes AS
 
 CREATE VIEW sys.dm_db_missing_index_details AS
     SELECT m.index_handle, tsql.db_id() AS database_id, m.relid::bigint::integer AS object_id,
-           ('[' || current_database() || '].[' || n.nspname || '].[' || c.relname || ']')::varchar(4000) AS statement,
+           ('[' || tsql.db_name() || '].[' || n.nspname || '].[' || c.relname || ']')::varchar(4000) AS statement,
            m.equality_columns::varchar(4000) AS equality_columns, NULL::varchar(4000) AS inequality_columns,
            NULL::varchar(4000) AS included_columns
     FROM sys.pg_missing_indexes m JOIN pg_class c ON c.oid = m.relid JOIN pg_namespace n ON n.oid = c.relnamespace;
@@ -194,7 +195,7 @@ CREATE OR REPLACE FUNCTION tsql.datalength(text) RETURNS integer IMMUTABLE LANGU
 CREATE FUNCTION tsql.sp_updatestats() RETURNS void LANGUAGE plpgsql AS $$ BEGIN ANALYZE; END $$;
 
 -- DBCC CHECKDB: every table's heap and every B-tree (with all heap tuples present in it) checked by amcheck
-CREATE PROCEDURE tsql.dbcc_checkdb() LANGUAGE plpgsql AS $$
+CREATE FUNCTION tsql.dbcc_checkdb() RETURNS void LANGUAGE plpgsql AS $$
 DECLARE
     r record;
     problem text;
@@ -209,4 +210,20 @@ BEGIN
              JOIN pg_class c ON c.oid = i.indexrelid JOIN pg_am a ON a.oid = c.relam WHERE a.amname = 'btree' LOOP
         PERFORM tsql.bt_index_check(r.indexrelid, true);
     END LOOP;
+END $$;
+
+-- DBCC SHRINKFILE (file [, option]): the log (the write-ahead log) is released by a checkpoint; a data file's free
+-- pages only by VACUUM, which cannot run in a function, so it stays as it is. Answers the file's sizes afterwards.
+CREATE FUNCTION tsql.dbcc_shrinkfile(text, text DEFAULT NULL)
+RETURNS TABLE ("DbId" integer, "FileId" integer, "CurrentSize" integer, "MinimumSize" integer, "UsedPages" integer, "EstimatedPages" integer)
+LANGUAGE plpgsql AS $$
+BEGIN
+    IF NOT EXISTS (SELECT 1 FROM sys.database_files f WHERE lower(f.name) = lower($1)) THEN
+        RAISE EXCEPTION 'Could not locate file ''%'' for database ''%'' in sys.database_files.', $1, tsql.db_name();
+    END IF;
+    IF EXISTS (SELECT 1 FROM sys.database_files f WHERE lower(f.name) = lower($1) AND f.type = 1) THEN
+        CHECKPOINT;
+    END IF;
+    RETURN QUERY SELECT tsql.db_id(), f.file_id, f.size, 0, tsql.fileproperty(f.name, 'SpaceUsed'), tsql.fileproperty(f.name, 'SpaceUsed')
+                 FROM sys.database_files f WHERE lower(f.name) = lower($1);
 END $$;
