@@ -218,6 +218,21 @@ public static class Translator
         return Emit(Rewrite(stmt, 0, stmt.Count, ctx));
     }
 
+    /// <summary>
+    /// ALTER INDEX ALL|name ON t REBUILD [WITH (ONLINE=ON)] → REINDEX TABLE t | INDEX name [CONCURRENTLY], one of
+    /// <see cref="Batch.StatementRewrites"/>. (DBCC CHECKDB / SHRINKFILE and sp_updatestats: sql/41-diagnostics-catalog.sql.)
+    /// </summary>
+    public static string? AlterIndexRebuild(List<Tok> t)
+    {
+        if (t.Count < 5 || !t[0].Is("ALTER") || !t[1].Is("INDEX")) return null;
+        int on = t.FindIndex(x => x.Is("ON")), rebuild = t.FindIndex(x => x.Is("REBUILD")), online = t.FindIndex(x => x.Is("ONLINE"));
+        if (on < 0 || rebuild < on) return null;
+        var concurrently = online > rebuild && online + 2 < t.Count && t[online + 2].Is("ON") ? "CONCURRENTLY " : "";
+        return t[2].Is("ALL")
+            ? "REINDEX TABLE " + concurrently + Emit(t.GetRange(on + 1, rebuild - on - 1))
+            : "REINDEX INDEX " + concurrently + Emit(t.GetRange(2, on - 2));
+    }
+
     /// <summary>UPDATE a SET .. FROM T a JOIN U u ON c .. WHERE w  →  UPDATE T a SET .. FROM U u .. WHERE c AND (w).</summary>
     static List<Tok> RewriteUpdateFrom(List<Tok> t)
     {
