@@ -9,6 +9,7 @@ dotnet build RenvaLin.sln -nologo -v q || exit 1
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
 runner=${packages%/}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 
+export NUGET_PACKAGES="$packages"
 profile=$(mktemp -d)
 export HOME="$profile" XDG_CONFIG_HOME="$profile/.config" XDG_DATA_HOME="$profile/.local/share"
 export DOTNET_CLI_HOME="$profile" DOTNET_NOLOGO=1 DOTNET_SKIP_FIRST_TIME_EXPERIENCE=1
