@@ -433,5 +433,16 @@ namespace LordeNix.Theme
             ["Contract Copy"]= (Color.FromArgb(204, 251, 241), Color.FromArgb(17, 94, 89)),
             ["On Table"]     = (Color.FromArgb(237, 233, 254), Color.FromArgb(91, 33, 182)),
         };
+
+        // ── Labor tokens ──
+        public static Color SurfaceHover => HoverBg;
+
+        /// <summary>Outline button that runs <paramref name="onClick"/> when clicked.</summary>
+        public static Button MakeButton(string text, EventHandler onClick)
+        {
+            var b = MakeButton(text);
+            b.Click += onClick;
+            return b;
+        }
     }
 }

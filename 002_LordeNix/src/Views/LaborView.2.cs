@@ -7,6 +7,8 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.Windows.Forms;
 using System.Linq;
+using System.Threading.Tasks;
+using Dapper;
 using LordeNix.Data;
 using LordeNix.Theme;
 
@@ -64,6 +66,24 @@ namespace LordeNix.Views
                 e.Graphics.DrawLine(pen, 0, 0, 0, _editorPanel.Height);
             };
             _editorPanel.BringToFront();
+        }
+
+        // ── Add a region (last in order) and reload the class ─────────────────
+        private async Task AddRegion()
+        {
+            if (_selectedClass == null) return;
+            try
+            {
+                using (var conn = await _db.OpenConnectionAsync())
+                    await conn.ExecuteAsync(@"INSERT INTO dbo.LaborRegions (Uid, Name, [Order])
+        SELECT NEWID(), 'Region ' + CAST(COUNT(*) + 1 AS varchar(10)), ISNULL(MAX([Order]), 0) + 1
+        FROM dbo.LaborRegions");
+                await LoadClassRatesAsync(_selectedClass);
+            }
+            catch (Exception ex)
+            {
+                EvtavanDialog.Show("Error: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         private static List<string> OrderRateItems(List<dynamic> rows)
@@ -207,92 +227,6 @@ namespace LordeNix.Views
             };
             table.RowChanged += (s, e) => MarkDirty();
             grid.RowsAdded += (s, e) => { ApplyGridRowHighlight(); };
-        }
-
-        private void ShowRegionEditor(LaborRegion region, LaborClass cls)
-        {
-            if (_selectedClass == null) return;
-
-            _selectedRegion = region;
-            ApplyGridRowHighlight();
-            _editorPanel.Width = 390;
-            _editorPanel.Controls.Clear();
-            var ep = _editorPanel;
-
-            Color hColor = GroupColors[0];
-            var edBorder = AppTheme.SurfaceHover;
-            var edSmallFont = AppTheme.UiFont;
-
-            // Header panel.
-            var edHdr = new Panel { Dock = DockStyle.Top, Height = 52, BackColor = AppTheme.SurfaceMuted };
-            edHdr.Paint += (s, e) =>
-            {
-                var g = e.Graphics;
-                g.SmoothingMode = SmoothingMode.AntiAlias;
-                g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
-                using var bp = new Pen(edBorder, 1f);
-                g.DrawLine(bp, 0, edHdr.Height - 1, edHdr.Width, edHdr.Height - 1);
-
-                // Title: region name
-                using var titleF = new Font(AppTheme.GridFont.FontFamily, 11f, FontStyle.Bold);
-                using var titleBrush = new SolidBrush(hColor);
-                g.DrawString(region.Name, titleF, titleBrush, new PointF(14, 8));
-
-                // Class name below region name
-                using var descBrush = new SolidBrush(AppTheme.TextMedium);
-                g.DrawString(cls.Name, edSmallFont, descBrush, new PointF(14, 30));
-            };
-
-            // Close button
-            var btnClose = AppTheme.MakeCloseButton((s, e) =>
-            {
-                ep.Width = 0;
-                _selectedRegion = null;
-                ApplyGridRowHighlight();
-                _grid?.ClearSelection();
-            });
-
-            void ResizeHeader() => btnClose.Left = ep.Width - btnClose.Width - 6;
-            edHdr.Resize += (s, e) => { ResizeHeader(); EditorResized(); };
-
-            // Inputs Setup
-            var inputs = new Dictionary<string, (TextBox reg, TextBox ot, TextBox dt)>();
-            int y = 85;
-
-            foreach (var item in _rateItems)
-            {
-                var row = new Panel { Left = 14, Top = y, Width = 360, Height = 22 };
-                var lbl = new Label { Text = item, Width = 140, Font = AppTheme.UiFont, ForeColor = AppTheme.TextMedium, TextAlign = ContentAlignment.MiddleLeft };
-
-                var rRaw = region.Rates.GetValueOrDefault($"{item}_Reg", 0);
-                var oRaw = region.Rates.GetValueOrDefault($"{item}_OT", 0);
-                var dRaw = region.Rates.GetValueOrDefault($"{item}_DT", 0);
-
-                var reg = AppTheme.MakeTextBox(rRaw.ToString("N2"));
-                var ot = AppTheme.MakeTextBox(oRaw.ToString("N2"));
-                var dt = AppTheme.MakeTextBox(dRaw.ToString("N2"));
-
-                row.Controls.AddRange(new Control[] { lbl, reg, ot, dt });
-                ep.Controls.Add(row);
-                inputs[item] = (reg, ot, dt);
-                y += 30;
-            }
-
-            // Button helper: builds MakeButton, wires click, resizes, returns the button.
-            Button NewControlledButton(string text, EventHandler onClick)
-            {
-                var b = AppTheme.MakeButton(text, onClick);
-                b.Width = 180; b.Height = 40; b.Top = ep.Height - 65; b.Left = 14;
-                b.Anchor = AnchorStyles.Bottom;
-                return b;
-            }
-
-            var btnS = NewControlledButton("Save Changes", async (s, e) => await SaveRatesAsync(cls));
-            var btnFill = NewControlledButton("Fill from Default", (s, e) => FillFromDefault(region, inputs));
-            btnFill.Left = 206;
-
-            ep.Controls.AddRange(new Control[] { edHdr, btnClose, btnS, btnFill });
-            ResizeHeader();
         }
     }
 }

@@ -18,7 +18,9 @@ namespace LordeNix.Views
     {
         private async void SaveRates(string region, LaborClass cls, Dictionary<string, double> inputs)
         {
-            await ash.SaveRegionRatesAsync(region, cls, inputs);
+            TextBox Box(string key) => new() { Text = inputs.GetValueOrDefault(key).ToString() };
+            await SaveRegionRatesAsync(_regions.First(r => r.Name == region),
+                _rateItems.ToDictionary(item => item, item => (Box($"{item}_Reg"), Box($"{item}_OT"), Box($"{item}_DT"))), cls);
         }
 
         private static void PaintItemGroup(Graphics g, Panel group, string item, Color accent, Color border)

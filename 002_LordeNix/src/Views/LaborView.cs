@@ -1,5 +1,4 @@
 using LordeNix.Theme;
-using LordeNix.Utils;
 using Microsoft.Data.SqlClient;
 using System.Data;
 using System.Drawing.Drawing2D;

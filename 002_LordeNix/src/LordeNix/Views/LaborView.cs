@@ -1,5 +1,6 @@
+using Dapper;
+using LordeNix.Data;
 using LordeNix.Helpers;
-using LordeNix.Services;
 using LordeNix.Theme;
 using System;
 using System.Collections.Generic;
@@ -15,6 +16,70 @@ namespace LordeNix.Views
 {
     public partial class LaborView : BaseView
     {
+        // ── State ─────────────────────────────────────────────────────────────
+        private List<LaborClass> _classes = new();
+        private List<LaborRegion> _regions = new();
+        private List<string> _rateItems = new();
+        private Dictionary<(Guid, string), RateCell> _cells = new();
+        private LaborClass? _selectedClass;
+        private LaborRegion? _selectedRegion;
+        private bool _dirty;
+        private decimal _pctAmount;
+
+        // ── Layout ────────────────────────────────────────────────────────────
+        private Panel? _classList;
+        private Panel? _rightPanel;
+        private Panel? _editorPanel;
+        private Panel _toolbar;
+        private Label _toolbarClassBadge;
+        private DataGridView? _grid;
+        private Label? _statusLabel;
+        private Button? _btnSave;
+        private readonly Panel _pctOverlay = new() { Visible = false };
+        private readonly Button _btnPctToggle = new();
+
+        public LaborView(DatabaseConnection db) : base(db) { }
+
+        // ===================================================================
+        // LOAD
+        // ===================================================================
+        public override async Task LoadAsync(Panel panel)
+        {
+            panel.Controls.Clear();
+            panel.Controls.Add(ViewHelper.CreateSpinner("Loading labor classes..."));
+
+            try
+            {
+                using (var conn = await _db.OpenConnectionAsync())
+                    _classes = (await conn.QueryAsync<LaborClass>(SqlQueries.AllLaborClasses)).ToList();
+            }
+            catch (Exception ex)
+            {
+                panel.Controls.Clear();
+                panel.Controls.Add(ViewHelper.CreateError($"Error: {ex.Message}"));
+                return;
+            }
+
+            // Left: search box over the class list
+            var left = new Panel { Dock = DockStyle.Left, Width = 240, BackColor = BgInset, Padding = new Padding(8) };
+            var search = new TextBox { Dock = DockStyle.Top, Font = GridFont, BackColor = InputBg, ForeColor = TextDark };
+            search.TextChanged += (s, e) => FilterClassList(search.Text.Trim());
+            _classList = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = BgInset };
+            left.Controls.Add(_classList);
+            left.Controls.Add(search);
+
+            // Right: placeholder until a class is chosen
+            _rightPanel = new Panel { Dock = DockStyle.Fill, BackColor = BgMain };
+
+            panel.Controls.Clear();
+            panel.Controls.Add(_rightPanel);
+            panel.Controls.Add(left);
+            panel.Controls.Add(ViewHelper.CreatePageHeader("Labor Rates", $"{_classes.Count} labor classes", Teal));
+
+            PopulateClassList(_classes);
+            ShowPlaceholder();
+        }
+
         // ===================================================================
         // CLASS LIST
         // ===================================================================
@@ -138,12 +203,10 @@ namespace LordeNix.Views
                 _rateItems = new List<string>();
                 _regions = new List<LaborRegion>();
                 _cells = new Dictionary<(Guid, string), RateCell>();
-                (_regions, _rateItems, _cells) = await LaborService.LoadClassRatesAsync(cls);
+                await RateClassWithWait(cls);
                 Bidmgr.RateItems = _rateItems;
                 Bidmgr.ClassCells = _cells;
                 spinner.Stop();
-                ShowHiddenColumnsPanel(cls);
-                BuildRatePanel(cls);
             }
             catch (Exception ex)
             {
@@ -172,11 +235,11 @@ namespace LordeNix.Views
             void AddTbBtn(Control b, int gap = 6) { b.Left = tx; b.Anchor = AnchorStyles.Left | AnchorStyles.Top; toolbar.Controls.Add(b); tx += b.Width + gap; }
 
             var btnPush = MkTbBtn("⬇  Push Default", Green, 130);
-            btnPush.Click += async (s, e) => await PushDefaultAsync(cls);
+            btnPush.Click += async (s, e) => await CopyDefaultToAllAsync(cls);
             AddTbBtn(btnPush, 4);
 
             var btnScale = MkTbBtn("↕  Scale Rates", Purple, 120);
-            btnScale.Click += (s, e) => _ = ShowScaleDialogAsync(cls);
+            btnScale.Click += (s, e) => ShowBulkPercentDialog(cls);
             AddTbBtn(btnScale, 14);
 
             var sep = new Panel { Width = 1, Height = 26, BackColor = borderC };
@@ -212,7 +275,7 @@ namespace LordeNix.Views
                     else
                     {
                         _pctAmount = pctCap > 0 ? 0.01m * pctCap : -0.01m * Math.Abs(pctCap);
-                        ApplyPct();
+                        ApplyQuickScale(_pctAmount, cls);
                     }
                 };
                 AddTbBtn(btn, 4);
@@ -232,7 +295,7 @@ namespace LordeNix.Views
 
             _btnSave = MakeButton("💾  Save Changes", true, 130, false, 30);
             _btnSave.Dock = DockStyle.Right;
-            _btnSave.Click += async (s, e) => await SaveAsync();
+            _btnSave.Click += async (s, e) => await SaveRatesAsync(cls);
             toolbar.Controls.Add(_btnSave);
 
             var btnExport = new Button
@@ -249,7 +312,7 @@ namespace LordeNix.Views
             };
             btnExport.FlatAppearance.BorderColor = Color.FromArgb(80, Teal);
             btnExport.FlatAppearance.BorderSize = 1;
-            btnExport.Click += (s, e) => ExportResults();
+            btnExport.Click += async (s, e) => await ExportAllClassesAsync();
             toolbar.Controls.Add(btnExport);
 
 
@@ -457,7 +520,7 @@ namespace LordeNix.Views
             btnClose.FlatAppearance.BorderSize = 0;
             void PositionEdClose() => btnClose.Left = edHeader.Width - btnClose.Width - 8;
             PositionEdClose();
-            btnClose.Click += (s, e) => { _editorPanel.Width = 0; _editorPanel.Controls.Clear(); ClearGridRowHighlight(); _selectedRegion = null; };
+            btnClose.Click += (s, e) => { _editorPanel.Width = 0; _editorPanel.Controls.Clear(); _selectedRegion = null; ApplyGridRowHighlight(); };
             edHeader.Controls.Add(btnClose);
 
             // Inputs scroll area
@@ -543,11 +606,10 @@ namespace LordeNix.Views
             btnSaveRegion.Top = 48; btnSaveRegion.Left = 14;
             btnSaveRegion.Click += async (s, e) =>
             {
-                var updates = _rateItems.Select(item =>
-                    (item, inputs[item].Reg.Text, inputs[item].OT.Text, inputs[item].DT.Text)).ToList();
-                int count = await LaborService.SaveRegionAsync(region, cls, updates);
-                _statusLabel.Text = count > 0 ? $"✓ {count} changes saved." : "No changes detected.";
+                int count = await SaveRegionRatesAsync(region, inputs, cls);
+                _rightPanel.Controls.Clear();
                 BuildRatePanel(cls);
+                _statusLabel.Text = count > 0 ? $"✓ {count} changes saved." : "No changes detected.";
             };
 
             var btnCopyDefault = MakeButton("⬇  Copy Default", false, 124, false, 26);
@@ -561,7 +623,7 @@ namespace LordeNix.Views
                 {
                     if (!_cells.TryGetValue((defRegion.Uid, item), out var defCell)) continue;
                     if (_cells.TryGetValue((region.Uid, item), out var target))
-                    { target.Reg = defCell.Reg; target.OT = defCell.OT; target.DT = defCell.DT; }
+                    { target.Reg = defCell.Reg; target.OT = defCell.OT; target.DT = defCell.DT; target.ChangeType = 1; }
                     else
                         _cells[(region.Uid, item)] = new RateCell { Reg = defCell.Reg, OT = defCell.OT, DT = defCell.DT, ChangeType = 1 };
 
@@ -584,6 +646,18 @@ namespace LordeNix.Views
 
             _editorPanel.ResumeLayout(true);
             ApplyGridRowHighlight();
+        }
+
+        // Editor opened over unsaved grid edits: keep the pending-changes state showing
+        private void RefreshEditorState()
+        {
+            if (_dirty) MarkDirty();
+        }
+
+        private static string Initials(string name)
+        {
+            var p = name.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            return p.Length >= 2 ? $"{p[0][0]}{p[^1][0]}" : name.Length > 0 ? name[..1] : "?";
         }
     }
 }

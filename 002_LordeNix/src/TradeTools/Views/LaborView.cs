@@ -1,4 +1,3 @@
-using LordeNix.Licensing;
 using LordeNix.Theme;
 using ClosedXML.Excel;
 using Dapper;
@@ -18,6 +17,7 @@ public partial class LaborView : BaseView
     {
         public Guid    ItemUid;
         public decimal Reg, OT, DT, RatePct;
+        public int     ChangeType;   // 1 = values changed in the editor, not saved yet
         public bool    IsNew => ItemUid == Guid.Empty;
     }
 

@@ -1,7 +1,5 @@
-using LordeNix.Forms;
 using LordeNix.Theme;
 using LordeNix.Data;
-using LordeNix.Infrastructure;
 using System.Data;
 using Dapper;
 using System.Windows.Forms;
@@ -96,7 +94,7 @@ public partial class LaborView
         }
     }
 
-    private async Task SaveRegionRatesAsync(LaborRegion region, Dictionary<string, (TextBox Reg, TextBox Ot, TextBox Dt)> inputs, LaborClass cls)
+    private async Task<int> SaveRegionRatesAsync(LaborRegion region, Dictionary<string, (TextBox Reg, TextBox Ot, TextBox Dt)> inputs, LaborClass cls)
     {
         try
         {
@@ -112,6 +110,7 @@ public partial class LaborView
                 var reg = ParseRate(t.Reg.Text);
                 var ot = ParseRate(t.Ot.Text);
                 var dtv = ParseRate(t.Dt.Text);
+                if (cell.ChangeType == 0 && reg == cell.Reg && ot == cell.OT && dtv == cell.DT) continue;
 
                 try
                 {
@@ -143,6 +142,7 @@ public partial class LaborView
                     cell.Reg = reg;
                     cell.OT = ot;
                     cell.DT = dtv;
+                    cell.ChangeType = 0;
                     saved++;
                 }
                 catch { errors++; }
@@ -175,7 +175,9 @@ public partial class LaborView
             }
             if (errors == 0) _dirty = false;
             _rightPanel?.Invalidate(true);
+            return saved;
         }
         catch (Exception ex) { EvtavanDialog.Show("Save error: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+        return 0;
     }
 }

@@ -6,10 +6,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Data.SqlClient;
 using Dapper;
-using LordeNix.Database;
 using LordeNix.Helpers;
-using LordeNix.Models;
-using LordeNix.Views.Common;
 
 namespace LordeNix.Views
 {
@@ -58,6 +55,11 @@ namespace LordeNix.Views
                     .GroupBy(r => (string)r.RateItem)
                     .OrderBy(g => (int)g.First().ItemOrder)
                     .Select(g => g.Key)
+                    .ToList();
+
+                _regions = rows
+                    .GroupBy(r => Guid.Parse((string)r.RegionUid.ToString()))
+                    .Select(g => new LaborRegion(g.Key, (string)g.First().RegionName, Convert.ToInt32(g.First().RegionOrder)))
                     .ToList();
 
                 _cells.Clear();
