@@ -201,7 +201,6 @@ namespace LordeNix.Views
             {
                 _selectedClass = cls;
                 _rateItems = new List<string>();
-                _regions = new List<LaborRegion>();
                 _cells = new Dictionary<(Guid, string), RateCell>();
                 await RateClassWithWait(cls);
                 Bidmgr.RateItems = _rateItems;
