@@ -4,6 +4,7 @@ using ClosedXML.Excel;
 using Dapper;
 using LordeNix;
 using LordeNix.Data;
+using RenvaLinManager.Tests.Licensing;
 using Xunit;
 
 namespace RenvaLinManager.Tests;
@@ -20,6 +21,7 @@ public class LaborViewTests : IDisposable
 
     readonly SqlStandInFixture _sql;
     readonly SynchronizationContext? _context = SynchronizationContext.Current;
+    readonly TempProfile _profile = new(licenseServerUrl: "");   // a new user's settings; licensing is not used here
     readonly MainForm _main = new();
     readonly Form _window = new() { Width = 1280, Height = 800 };
     readonly List<string> _dialogs = new();
@@ -28,6 +30,7 @@ public class LaborViewTests : IDisposable
     public LaborViewTests(SqlStandInFixture sql)
     {
         _sql = sql;
+        WinFormsThreadAttribute.OnThisThread();   // the constructor drives the view before the test's Before runs
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         Application.ThreadException += OnUiError;
         _main.Database.LoadFromConfig(sql.Config);
@@ -50,6 +53,7 @@ public class LaborViewTests : IDisposable
         EvtavanDialog.Responder = null;
         _window.Dispose();
         _main.Dispose();
+        _profile.Dispose();
         SynchronizationContext.SetSynchronizationContext(_context);
         Assert.Empty(_uiErrors);
     }
