@@ -96,24 +96,24 @@ namespace LordeNix.Views
                     Guid classUid = Guid.Empty;
                     try { classUid = (Guid)row.ClassUid; } catch { }
 
-                    string region = SafeString(row.Region);
+                    string region = DynText(row.Region);
                     if (!string.IsNullOrEmpty(region) && region != "(no region)")
                         lastRegion = region;
 
-                    decimal rt = SafeDecimal(row.RTRate);
+                    decimal rt = DynDec(row.RTRate);
                     decimal rtHrs = 8m;
 
                     decimal rtDays = daysByClass.TryGetValue(classUid, out var d) ? d : 0;
                     if (rtDays == 0) continue;
-                    string className = SafeString(row.ClassName);
-                    bool   otOn      = SafeBool(row.OTEnabled);
+                    string className = DynText(row.ClassName);
+                    bool   otOn      = LineToBool(row.OTEnabled);
                     decimal burden     = rt * rtHrs;
-                    decimal burdenRate = SafeDecimal(row.BurdenRate);
+                    decimal burdenRate = DynDec(row.BurdenRate);
 
                     crewRows.Add(new CrewRow(
                         classUid, className, otOn,
                         burden, burdenRate,
-                        rt, SafeDecimal(row.OTRate), SafeDecimal(row.DTRate),
+                        rt, DynDec(row.OTRate), DynDec(row.DTRate),
                         Math.Round(rtDays, 0)
                     ));
                 }

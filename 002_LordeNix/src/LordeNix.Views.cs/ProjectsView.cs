@@ -7,16 +7,19 @@ using System.Linq;
 using System.Windows.Forms;
 using LordeNix.Data;
 using LordeNix.Theme;
-using LordeNix.Theme.Controls;
 
 namespace LordeNix.Views
 {
     public partial class ProjectsView : BaseView
     {
+        // Recap tree canvas: row height, and the label column width when the canvas is narrow
+        private const int CanvasRowH = 30;
+        private const int CanvasLabelW = 200;
+
         private static Panel BuildRecapTreeGrid(dynamic bid, List<dynamic> sections, List<dynamic> items)
         {
-            decimal bidLabor = ToDecimal((object)bid.Labor), bidMat = ToDecimal((object)bid.Material), bidEq = ToDecimal((object)bid.Equipment), bidSub = ToDecimal((object)bid.Subcontract), bidOther = ToDecimal((object)bid.Other);
-            decimal bidTotal = ToDecimal((object)bid.Total);
+            decimal bidLabor = DynDec((object)bid.Labor), bidMat = DynDec((object)bid.Material), bidEq = DynDec((object)bid.Equipment), bidSub = DynDec((object)bid.Subcontract), bidOther = DynDec((object)bid.Other);
+            decimal bidTotal = DynDec((object)bid.Total);
             string bidNumber = $"{(int)bid.BidNo + 1}.0";
 
             // Dynamic recap rows: one per section with the sums of its items
@@ -27,21 +30,21 @@ namespace LordeNix.Views
                 {
                     Guid secUid = Guid.Empty;
                     try { secUid = (Guid)sec.Uid; } catch { }
-                    string secName = ToText((object)sec.SectionName);
+                    string secName = DynText((object)sec.SectionName);
                     string code = "";
-                    try { code = ToText((object)sec.SectionCode); } catch { }
+                    try { code = DynText((object)sec.SectionCode); } catch { }
                     string desc = !string.IsNullOrWhiteSpace(code) ? $"{code} - {secName}" : secName;
 
                     var secItems = items.Where(i => {
                         try { return i.BidSectionUid != null && (Guid)i.BidSectionUid == secUid; } catch { return false; }
                     }).ToList();
 
-                    decimal lab = secItems.Sum(i => ToDecimal((object)i.Labor));
-                    decimal mat = secItems.Sum(i => ToDecimal((object)i.Material));
-                    decimal eq = secItems.Sum(i => ToDecimal((object)i.Equipment));
-                    decimal sub = secItems.Sum(i => ToDecimal((object)i.Subcontract));
-                    decimal other = secItems.Sum(i => ToDecimal((object)i.Other));
-                    decimal total = secItems.Sum(i => ToDecimal((object)i.Total));
+                    decimal lab = secItems.Sum(i => DynDec((object)i.Labor));
+                    decimal mat = secItems.Sum(i => DynDec((object)i.Material));
+                    decimal eq = secItems.Sum(i => DynDec((object)i.Equipment));
+                    decimal sub = secItems.Sum(i => DynDec((object)i.Subcontract));
+                    decimal other = secItems.Sum(i => DynDec((object)i.Other));
+                    decimal total = secItems.Sum(i => DynDec((object)i.Total));
 
                     recapData.Add(new RecapRow(RecapRowKind.Section, code, desc, lab, mat, eq, sub, other, total) { SectionUid = secUid });
                 }
@@ -63,7 +66,7 @@ namespace LordeNix.Views
             rows.Add(new RecapRow(RecapRowKind.SectionSub, "TOTALS", "Adjust Section Totals", bidLabor, bidMat, bidEq, bidSub, bidOther, bidTotal));
             rows.Add(new RecapRow(RecapRowKind.GroupLabel, "IND", "▼  Indirect Costs", 0, 0, 0, 0, 0, 0));
             rows.Add(new RecapRow(RecapRowKind.SectionSub, "IND", "Indirect Costs Total", 0, 0, 0, 0, 0, 0));
-            rows.Add(new RecapRow(RecapRowKind.GrandTotal, "", $"{bidNumber} · {bid.Name}  -  Bid Total", bidLabor, bidMat, bidEq, bidSub, bidOther, bidTotal));
+            rows.Add(new RecapRow(RecapRowKind.BidTotal, "", $"{bidNumber} · {bid.Name}  -  Bid Total", bidLabor, bidMat, bidEq, bidSub, bidOther, bidTotal));
 
             // Column positions (table-like: Labor | Material | Equipment | Subcontract | Other | Total | Active)
             int[] colWidths = { 0, 82, 82, 88, 88, 66, 92, 56 }; // col 0 = fill
@@ -153,7 +156,7 @@ namespace LordeNix.Views
                 switch (row.Kind)
                 {
                     case RecapRowKind.Section:
-                    case RecapRowKind.GrandTotal:
+                    case RecapRowKind.BidTotal:
                         rowBg = Color.FromArgb(240, 246, 252);
                         textClr = AppTheme.TextDark;
                         divClr = AppTheme.BorderLight;
@@ -165,7 +168,7 @@ namespace LordeNix.Views
                         textClr = AppTheme.TextDark;
                         divClr = AppTheme.BorderLight;
                         break;
-                    case RecapRowKind.LineItem:
+                    case RecapRowKind.Item:
                         rowBg = i % 2 == 0 ? Color.White : Color.FromArgb(248, 249, 250);
                         textClr = AppTheme.TextMedium;
                         divClr = AppTheme.BorderLight;
@@ -186,12 +189,12 @@ namespace LordeNix.Views
                 // Column 0 = description label
                 bool hasIcon = row.Kind == RecapRowKind.Section || row.Kind == RecapRowKind.SectionSub;
                 Color iconColor = row.Kind == RecapRowKind.GroupLabel 
-                    ? (row.Label == "IND" ? AppTheme.Orange : AppTheme.Gold)
+                    ? (row.Code == "IND" ? AppTheme.Orange : AppTheme.Gold)
                     : (row.Kind == RecapRowKind.Section 
                         ? AppTheme.Blue
-                        : (row.Kind == RecapRowKind.SectionSub && row.Label == "TOTALS" ? AppTheme.Green : AppTheme.TextMedium));
+                        : (row.Kind == RecapRowKind.SectionSub && row.Code == "TOTALS" ? AppTheme.Green : AppTheme.TextMedium));
                 g.FillRectangle(new SolidBrush(iconColor), x, y + 8, hasIcon ? 18 : 14, 14);
-                g.DrawString(row.Label, AppTheme.FontBody,
+                g.DrawString(row.Desc, AppTheme.FontBody,
                     new SolidBrush(row.Kind == RecapRowKind.GroupLabel || row.Kind == RecapRowKind.Section || row.Kind == RecapRowKind.SectionSub ? 
                         AppTheme.TextDark : textClr),
                     x + (hasIcon ? 22 : 10), y + rowH / 2, new StringFormat { LineAlignment = StringAlignment.Center });
@@ -205,10 +208,10 @@ namespace LordeNix.Views
                 x += labelW + 8;
 
                 // Value columns
-                decimal[] vals = row.Kind == RecapRowKind.Section || row.Kind == RecapRowKind.GrandTotal ? 
+                decimal[] vals = row.Kind == RecapRowKind.Section || row.Kind == RecapRowKind.BidTotal ? 
                     new decimal[] { row.L, row.M, row.E, row.S, row.O, row.T } :
                     row.Kind == RecapRowKind.SectionSub ? new decimal[] { row.L, row.M, row.E, row.S, row.O, row.T } :
-                    row.Kind == RecapRowKind.LineItem ? new decimal[] { row.L, row.M, row.E, row.S, row.O, row.T } :
+                    row.Kind == RecapRowKind.Item ? new decimal[] { row.L, row.M, row.E, row.S, row.O, row.T } :
                     new decimal[] { 0, 0, 0, 0, 0, 0 };
 
                 for (int c = 1; c < colWidths.Length; c++)

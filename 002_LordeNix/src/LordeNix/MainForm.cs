@@ -19,6 +19,7 @@ public class MainForm : Form
     /// <summary>Navigation entries: title and how the view is created.</summary>
     private readonly List<(string Title, Func<DatabaseConnection, BaseView> Create)> _views = new()
     {
+        ("Project Explorer",      db => new ProjectsView(db)),
         ("Diagnostics",           db => new DiagnosticsView(db)),
     };
 

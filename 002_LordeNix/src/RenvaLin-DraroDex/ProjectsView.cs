@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using LordeNix.Controls;
 using LordeNix.Theme;
 using ClosedXML.Excel;
 using Evtavan.Licensing;
@@ -110,29 +109,29 @@ namespace LordeNix.Views
 
             foreach (dynamic row in rows)
             {
-                decimal qty     = D(row.Qty);
-                decimal lAmt    = D(row.LAmt);
-                decimal mUnit   = D(row.MUnit);
-                decimal mAmt    = D(row.MAmt);
-                decimal eUnit   = D(row.EUnit);
-                decimal eAmt    = D(row.EAmt);
-                decimal sUnit   = D(row.SUnit);
-                decimal sAmt    = D(row.SAmt);
-                decimal oUnit   = D(row.OUnit);
-                decimal oAmt    = D(row.OAmt);
-                decimal tot     = D(row.Total);
-                decimal hourly  = D(row.Hourly);
-                decimal durQty  = D(row.DurQty);
-                decimal hrsP    = D(row.HrsPerUOM);
-                decimal nrVal   = D(row.NRValue);
-                decimal nrPct   = D(row.NRPctDays);
-                decimal nrDays  = D(row.NRDays);
+                decimal qty     = DynDec(row.Qty);
+                decimal lAmt    = DynDec(row.LAmt);
+                decimal mUnit   = DynDec(row.MUnit);
+                decimal mAmt    = DynDec(row.MAmt);
+                decimal eUnit   = DynDec(row.EUnit);
+                decimal eAmt    = DynDec(row.EAmt);
+                decimal sUnit   = DynDec(row.SUnit);
+                decimal sAmt    = DynDec(row.SAmt);
+                decimal oUnit   = DynDec(row.OUnit);
+                decimal oAmt    = DynDec(row.OAmt);
+                decimal tot     = DynDec(row.Total);
+                decimal hourly  = DynDec(row.Hourly);
+                decimal durQty  = DynDec(row.DurQty);
+                decimal hrsP    = DynDec(row.HrsPerUOM);
+                decimal nrVal   = DynDec(row.NRValue);
+                decimal nrPct   = DynDec(row.NRPctDays);
+                decimal nrDays  = DynDec(row.NRDays);
 
-                string code    = T(row.Code);
-                string item    = T(row.Item);
-                string uom     = T(row.UOM);
-                string cls     = T(row.LaborClass);
-                string durUOM  = T(row.DurUOM);
+                string code    = DynText(row.Code);
+                string item    = DynText(row.Item);
+                string uom     = DynText(row.UOM);
+                string cls     = DynText(row.LaborClass);
+                string durUOM  = DynText(row.DurUOM);
 
                 tL += lAmt; tM += mAmt; tE += eAmt; tS += sAmt; tO += oAmt; tT += tot;
 

@@ -84,6 +84,31 @@ namespace LordeNix.Theme
         public static readonly Font PillValueFont = new Font("Segoe UI Semibold", 11.5f, FontStyle.Regular);
         public static readonly Font ButtonFont    = new Font("Segoe UI Semibold", 9, FontStyle.Regular);
 
+        // ── Project Explorer tokens ──
+        public static Color BorderLight    { get; private set; }
+        public static Color BorderMedium   { get; private set; }
+        public static Color BorderFaint    { get; private set; }
+        public static Color BorderFocus    { get; private set; }
+        public static Color BorderAccent   { get; private set; }
+        public static Color SelectedBg     { get; private set; }
+        public static Color SelectedAccent { get; private set; }
+        public static Color RowAlt         { get; private set; }
+        public static Color TextSubtle     { get; private set; }
+        public static Color TextSoft       { get; private set; }
+        public static Color TextGhost      { get; private set; }
+        public static Color BluePale       { get; private set; }
+        public static Color Gold           { get; private set; }
+        public static Color ToolbarBg      { get; private set; }
+        public const int BtnRefDelay = 100;   // ms a refresh button waits before it repaints
+        public static readonly Font FontBody        = BodyFont;
+        public static readonly Font FontSmall       = SmallFont;
+        public static readonly Font FontSmallBold   = GridHeaderFont;
+        public static readonly Font FontBtnSm       = ButtonFont;
+        public static readonly Font FontSubheading  = SubtitleFont;
+        public static readonly Font FontMicroSpaced = BadgeFont;
+        // A new font each time: callers may dispose it
+        public static Font FontMicroLabelSpaced => new Font(BadgeFont, BadgeFont.Style);
+
         // ── Initialise with light theme ──
         static AppTheme() => ApplyLight();
 
@@ -121,6 +146,22 @@ namespace LordeNix.Theme
             InputBorder= Color.FromArgb(225, 223, 221);
             HoverBg    = Color.FromArgb(243, 244, 246);
             AccentSubtle = Color.FromArgb(235, 243, 252);
+
+            // Project Explorer
+            BorderLight    = Color.FromArgb(225, 223, 221);  // = CardBorder
+            BorderMedium   = Color.FromArgb(225, 223, 221);  // = InputBorder
+            BorderFaint    = Color.FromArgb(243, 242, 241);  // = GridBorder
+            BorderFocus    = Blue;
+            BorderAccent   = Blue;
+            SelectedBg     = Color.FromArgb(235, 243, 252);  // = AccentSubtle
+            SelectedAccent = Blue;
+            RowAlt         = Color.FromArgb(250, 250, 250);  // = GridAltRow
+            TextSubtle     = Color.FromArgb(161, 159, 157);  // = TextLight
+            TextSoft       = Color.FromArgb(96, 94, 92);     // = TextMedium
+            TextGhost      = Color.FromArgb(161, 159, 157);  // = TextLight
+            BluePale       = Blue;
+            Gold           = Yellow;
+            ToolbarBg      = Color.FromArgb(250, 250, 250);  // = BgInset
         }
 
         public static void ApplyDark()
@@ -156,6 +197,22 @@ namespace LordeNix.Theme
             InputBorder= Color.FromArgb(35, 55, 95);       // #23375F
             HoverBg    = Color.FromArgb(28, 40, 66);
             AccentSubtle= Color.FromArgb(20, 40, 78);      // navy accent subtle
+
+            // Project Explorer
+            BorderLight    = Color.FromArgb(51, 65, 85);     // = CardBorder
+            BorderMedium   = Color.FromArgb(35, 55, 95);     // = InputBorder
+            BorderFaint    = Color.FromArgb(51, 65, 85);     // = GridBorder
+            BorderFocus    = Blue;
+            BorderAccent   = Blue;
+            SelectedBg     = Color.FromArgb(20, 40, 78);     // = AccentSubtle
+            SelectedAccent = Blue;
+            RowAlt         = Color.FromArgb(22, 33, 54);     // = GridAltRow
+            TextSubtle     = Color.FromArgb(139, 154, 178);  // = TextLight
+            TextSoft       = Color.FromArgb(176, 190, 210);  // = TextMedium
+            TextGhost      = Color.FromArgb(139, 154, 178);  // = TextLight
+            BluePale       = Blue;
+            Gold           = Yellow;
+            ToolbarBg      = Color.FromArgb(18, 28, 52);     // = BgInset
         }
 
         // ── Legacy alias properties (preserved so existing code keeps working) ──

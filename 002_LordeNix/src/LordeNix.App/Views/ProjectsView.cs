@@ -8,7 +8,7 @@ using LordeNix.Helpers;
 
 public partial class ProjectsView : BaseView
 {
-    private async void ShowBidDetail(Guid projectUid)
+    protected async Task ShowBidDetail(Panel panel, Guid projectUid)
     {
         panel.Controls.Clear();
         try
@@ -155,9 +155,19 @@ toolBar.Controls.Add(durationLabel);
             }
             if (bidCombo.Items.Count > 0) bidCombo.SelectedIndex = 0;
 
+            // Shows one bid in the GC and Bid Recap panels
+            Guid currentBidUid = Guid.Empty;
+            async Task ShowBidGC(Guid bidUid)
+            {
+                currentBidUid = bidUid;
+                await LoadGCTabAsync(gcScroll, bidUid, durationLabel);
+                await LoadBidRecapAsync(bidPanel, bidUid);
+            }
+
             bidCombo.SelectedIndexChanged += (s, ev) => {
                 if (bidCombo.SelectedItem is BidComboItem bi) {
                     ShowBidGC((Guid)bi.Uid);
+                    LoadCrewTabAsync(crewScroll, bi.Uid);
                 }
             };
 
@@ -167,12 +177,12 @@ toolBar.Controls.Add(durationLabel);
             btnGC.Click += (s, ev) => { gcScroll.Visible = true; bidPanel.Visible = false; crewScroll.Visible = false;
 
             // Auto-refresh duration label
-            if (currentBidUid != Guid.Empty) RefreshDurationLabel(currentBidUid);
+            if (currentBidUid != Guid.Empty) LoadGCTabAsync(gcScroll, currentBidUid, durationLabel);
 };
             btnBid.Click += (s, ev) => { gcScroll.Visible = false; bidPanel.Visible = true; crewScroll.Visible = false;
 
             // Auto-refresh duration label
-            if (currentBidUid != Guid.Empty) RefreshDurationLabel(currentBidUid);
+            if (currentBidUid != Guid.Empty) LoadGCTabAsync(gcScroll, currentBidUid, durationLabel);
 };
             btnCrew.Click += (s, ev) => { gcScroll.Visible = false; bidPanel.Visible = false; crewScroll.Visible = true; };
             toolBar.Controls.Add(btnBid);
@@ -193,9 +203,10 @@ toolBar.Controls.Add(durationLabel);
 
             // Auto-select first bid so GC and Bid panels have data
             if (bids.Count > 0) {
-                ShowBidGC((Guid)bids[0].Uid);
-                LoadCrew(crewScroll, btnCrew);
+                await ShowBidGC((Guid)bids[0].Uid);
+                await LoadCrewTabAsync(crewScroll, currentBidUid);
             }
+            else crewScroll.Controls.Add(ViewHelper.CreateInfo("This project has no bids."));
         }
         catch (Exception ex) { panel.Controls.Clear(); panel.Controls.Add(ViewHelper.CreateError("Error: " + ex.Message)); }
     }

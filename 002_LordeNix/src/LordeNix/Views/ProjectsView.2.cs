@@ -4,10 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using LordeNix.Forms;
 using LordeNix.Helpers;
-using LordeNix.Models;
-using LordeNix.State;
 using LordeNix.Theme;
 using Dapper;
 using Microsoft.Data.SqlClient;
@@ -286,8 +283,8 @@ namespace LordeNix.Views
                     return;
                 }
 
-                var recurRows  = allRows.Where(r => (bool)IsRecurringRow(r)).ToList();
-                var nonRecRows = allRows.Where(r => !(bool)IsRecurringRow(r)).ToList();
+                var recurRows  = allRows.Where(r => (bool)IsReoccurringRow(r)).ToList();
+                var nonRecRows = allRows.Where(r => !(bool)IsReoccurringRow(r)).ToList();
 
                 // ── Build GC Totals section ──
                 BuildGCTotals(panel, allRows, workDuration, workWeek);

@@ -97,13 +97,13 @@ namespace LordeNix.Views
                 foreach (var r in rows)
                 {
                     // City / State: handle nulls and varchar(255) padding
-                    string city  = AsString(r.City);
-                    string state = AsString(r.State);
+                    string city  = DynText(r.City);
+                    string state = DynText(r.State);
                     string loc   = string.IsNullOrEmpty(city) ? state
                                  : string.IsNullOrEmpty(state) ? city
                                  : $"{city}, {state}";
 
-                    string due   = AsString(r.DueDate);
+                    string due   = DynText(r.DueDate);
                     string dueTxt = "";
                     var dueColor = Color.FromArgb(120, 130, 145);
                     if (!string.IsNullOrEmpty(due) && DateTime.TryParse(due, out var dt))
@@ -114,8 +114,8 @@ namespace LordeNix.Views
                     }
 
                     allRows.Add(new ProjRow(
-                        (Guid)r.Uid, AsString(r.Num), AsString(r.Name),
-                        city, state, dueTxt, dueColor, AsDecimal(r.ActiveValue), alt++ % 2 == 0));
+                        (Guid)r.Uid, DynText(r.Num), DynText(r.Name),
+                        city, state, dueTxt, dueColor, DynDec(r.ActiveValue), alt++ % 2 == 0, (int)DynDec(r.Bids)));
                 }
 
                 // ── Canvas state ───────────────────────────────────────
@@ -480,7 +480,7 @@ namespace LordeNix.Views
                     if (pg != null && pg.Content != null)
                     {
                         pg.Content.Controls.Clear();
-                        var bidsView = new ProjectBidsView(proj.Uid, proj.Name, proj.ProjectNum);
+                        var bidsView = new ProjectBidsView(_db, proj.Uid, proj.Name, proj.ProjectNum);
                         bidsView.Dock = DockStyle.Fill;
                         pg.Content.Controls.Add(bidsView);
                         await bidsView.LoadAsync(pg.Content);
@@ -610,6 +610,49 @@ namespace LordeNix.Views
                 Guid capUid = projectUid; QueueDetailTask(DetailTaskType.RelatedContent, "bidProject:" + capUid, panel, gp, 854, 40);
             }
             catch (Exception ex) { panel.Controls.Add(ViewHelper.CreateError("Error: " + ex.Message)); }
+        }
+
+        // ── Detail pane helpers ──
+        private static void Lbl(Panel p, string text, Font font, Color color, int x, int y)
+        {
+            p.Controls.Add(new Label { Text = text, Font = font, ForeColor = color,
+                BackColor = Color.Transparent, AutoSize = true, Left = x, Top = y });
+        }
+
+        // One caption/value line of a detail column; moves row down by the line height
+        private static void AddRow(Panel p, ref int row, int x, int w, int h, string caption, string value)
+        {
+            p.Controls.Add(new Label { Text = caption, Font = AppTheme.SmallFont, ForeColor = AppTheme.TextLight,
+                BackColor = Color.Transparent, AutoSize = true, Left = x, Top = row + 9 });
+            p.Controls.Add(new Label { Text = value, Font = AppTheme.BodyFont, ForeColor = AppTheme.TextDark,
+                BackColor = Color.Transparent, AutoSize = true, MaximumSize = new Size(w - 75, h),
+                Left = x + 75, Top = row + 7 });
+            row += h;
+        }
+
+        // A 1px divider line at (x, y), w wide
+        private static void Div(Panel p, int x, int w, int y)
+        {
+            p.Controls.Add(new Panel { Left = x, Top = y, Width = w, Height = 1, BackColor = AppTheme.BorderFaint });
+        }
+
+        private static void AddDateHistory(Panel p, int x, int y,
+            DateTime? created, DateTime? recorded, DateTime? due, DateTime? locked)
+        {
+            Lbl(p, "DATE HISTORY", AppTheme.FontMicroLabelSpaced, AppTheme.BluePale, x, y + 2); y += 20;
+            foreach (var (caption, date) in new[] { ("Created", created), ("Recorded", recorded), ("Due", due), ("Locked", locked) })
+                AddRow(p, ref y, x, 295, 34, caption, date?.ToString("MM/dd/yyyy") ?? "--");
+        }
+
+        // Extra content of the detail pane at (x, y): the project site link for ProjectMap.
+        // The RenvaLin database holds no related content, so RelatedContent adds nothing.
+        private static void QueueDetailTask(DetailTaskType type, string arg, Panel panel, Panel gp, int x, int y)
+        {
+            if (type != DetailTaskType.ProjectMap) return;
+            var link = new LinkLabel { Text = arg, Font = AppTheme.BodyFont, LinkColor = AppTheme.Blue,
+                BackColor = Color.Transparent, AutoSize = true, Left = x, Top = y };
+            link.LinkClicked += (s, e) => { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = arg, UseShellExecute = true }); } catch { } };
+            gp.Controls.Add(link);
         }
 
         // ── Nav tab helpers ──

@@ -4,7 +4,6 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using Dapper;
 using LordeNix.Data;
-using LordeNix.Services;
 using LordeNix.Theme;
 
 namespace LordeNix.Views

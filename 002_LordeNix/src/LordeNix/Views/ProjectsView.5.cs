@@ -1,7 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using LordeNix.Models;
-using LordeNix.Services;
 
 namespace LordeNix.Views;
 
@@ -38,7 +36,7 @@ public partial class ProjectsView : BaseView
     }
 
     private sealed record ProjRow(Guid Uid, string Num, string Name, string City, string State,
-                                  string DueStr, Color DueFg, decimal ActVal, bool Even);
+                                  string DueDate, Color DueColor, decimal ActiveValue, bool IsAlt, int Bids);
 
     private sealed class RecapRow
     {
@@ -84,4 +82,19 @@ public partial class ProjectsView : BaseView
     }
 
     private partial record GcCol(string Label, int W, bool Right, int Cat);
+
+    /// <summary>A bid in the bid picker of a project's bids screen.</summary>
+    private sealed class BidComboItem
+    {
+        public Guid Uid;
+        public string Label = "";
+        public override string ToString() => Label;
+    }
+
+    /// <summary>Extra content the project pane adds below its columns.</summary>
+    private enum DetailTaskType
+    {
+        ProjectMap,
+        RelatedContent,
+    }
 }

@@ -4,29 +4,16 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Printing;
 using System.Linq;
 using System.Windows.Forms;
-using LordeNix.Models;
-using LordeNix.Services;
 using LordeNix.Theme;
-using LordeNix.Utilities;
 
 namespace LordeNix.Views
 {
-    public class ProjectsView : BaseView
+    public partial class ProjectsView : BaseView
     {
 
         // ═══════════════════════════════════════════════
         // STATIC HELPERS
         // ═══════════════════════════════════════════════
-
-        // Table column widths — static so Columns.Add closures can use them
-        private static readonly int[] _cW = { 70, 0, 150, 80, 100, 100, 90, 130, 100, 160, 120, 160 };
-        private static readonly int _cFixed = Array.FindAll(_cW, w => w != 0).Sum();
-
-        // Typography static fonts
-        private static readonly Font _fTblHdr =
-            new("Segoe UI Semibold", 9.5f);
-        private static readonly Font _fCardSub =
-            new("Segoe UI", 9f);
 
         private static void DrawPie(Graphics g,
             Panel panel,

@@ -1,12 +1,4 @@
 using Microsoft.Data.SqlClient;
-using LordeNix.Common;
-using LordeNix.Controls;
-using LordeNix.Common.Environment;
-using LordeNix.IDbModels;
-using LordeNix.Dto.Common;
-using LordeNix.Dto.Enum;
-using LordeNix.Dto.QuickPrice;
-using LordeNix.ViewModels;
 using Dapper;
 using DocumentFormat.OpenXml.Drawing.Diagrams;
 

@@ -1,6 +1,5 @@
 using System.Drawing.Drawing2D;
 using System.Drawing.Printing;
-using LordeNix.Schema;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -8,9 +7,7 @@ using System.Drawing.Text;
 using System.Windows.Forms;
 using Microsoft.Data.SqlClient;
 using LordeNix.Data;
-using LordeNix.Services;
 using LordeNix.Theme;
-using LordeNix.UserThemes;
 
 
 
@@ -84,7 +81,11 @@ public partial class ProjectsView : BaseView
 
 
 
+    // The view the project pane's buttons act for (finds the MainForm)
+    private readonly Control? _owner;
+
     public ProjectsView(DatabaseConnection db) : base(db)
     {
+        _owner = this;
     }
 }

@@ -1,6 +1,4 @@
-using LordeNix.Cache;
 using LordeNix.Data;
-using LordeNix.Models;
 using ClosedXML.Excel;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.Data.SqlClient;

@@ -1,8 +1,6 @@
 using LordeNix.Helpers;
 using Microsoft.Data.SqlClient;
 using Dapper;
-using LordeNix.Models;
-using LordeNix.Services;
 using LordeNix.Theme;
 using ClosedXML.Excel;
 
@@ -23,12 +21,12 @@ namespace LordeNix.Views
         private static Panel BuildRecapSummaryCard(dynamic bid, List<dynamic> markups, List<dynamic> adjustments, List<dynamic>? indirectMarkups = null)
         {
             // 内訳
-            decimal lb = Cd(bid.Labor);
-            decimal mat = Cd(bid.Material);
-            decimal eq  = Cd(bid.Equipment);
-            decimal sub = Cd(bid.Subcontract);
-            decimal oth = Cd(bid.Other);
-            decimal total = Cd(bid.Total);
+            decimal lb = DynDec(bid.Labor);
+            decimal mat = DynDec(bid.Material);
+            decimal eq  = DynDec(bid.Equipment);
+            decimal sub = DynDec(bid.Subcontract);
+            decimal oth = DynDec(bid.Other);
+            decimal total = DynDec(bid.Total);
 
             // ---- テーブル行データ（固定コスト → 直接経費 → 小計 → 間接経費 → 合計）----
 
@@ -43,9 +41,9 @@ namespace LordeNix.Views
             decimal runningNet = costTotal;
             foreach (var adj in adjustments)
             {
-                decimal amt = Cd(adj.Amount);
+                decimal amt = DynDec(adj.Amount);
                 decimal pct = runningNet > 0 ? Math.Abs(amt / runningNet) * 100 : 0;
-                summRows.Add((S(adj.Name), pct, amt, 0, AppTheme.Teal));
+                summRows.Add((DynText(adj.Name), pct, amt, 0, AppTheme.Teal));
                 runningNet += amt;
             }
 
@@ -55,9 +53,9 @@ namespace LordeNix.Views
             {
                 foreach (var im in indirectMarkups)
                 {
-                    decimal pctV = Cd(im.Pct);
-                    decimal amt = Cd(im.Amount);
-                    string iname = S(im.Name);
+                    decimal pctV = DynDec(im.Pct);
+                    decimal amt = DynDec(im.Amount);
+                    string iname = DynText(im.Name);
                     if (string.IsNullOrWhiteSpace(iname)) continue;
                     if (amt == 0 && pctV > 0 && runningNet > 0)
                         amt = runningNet * pctV / 100m;
@@ -72,11 +70,11 @@ namespace LordeNix.Views
             // マークアップ
             foreach (var ov in markups)
             {
-                decimal pctV = Cd(ov.Pct);
-                decimal amt  = Cd(ov.Amount);
+                decimal pctV = DynDec(ov.Pct);
+                decimal amt  = DynDec(ov.Amount);
                 if (amt == 0 && pctV > 0 && runningNet > 0)
                     amt = runningNet * pctV / 100m;   // 金額は小計に各％を掛けて算出
-                string oname = S(ov.Name);
+                string oname = DynText(ov.Name);
                 bool isP = oname.Contains("Margin", StringComparison.OrdinalIgnoreCase)
                         || oname.Contains(" GM ", StringComparison.OrdinalIgnoreCase);
                 if (isP) foundMargin = true;
@@ -109,7 +107,7 @@ namespace LordeNix.Views
 
             // ---- 項目合計（行高さから逆算）
             const int headerH = 56, colHdrH = 28;
-            int tableContentH = summRows.Sum(r => RowH(r.Bar));
+            int tableContentH = summRows.Sum(r => RowHeightForStyle(r.Bar));
 
             // ---- ラッパーパネル（BgCard + フチ線）----
             var card = new Panel
@@ -187,7 +185,7 @@ namespace LordeNix.Views
                     var (alt, pct, rawAmt, bar, rawColor) = row;
                     var pmt   = rawAmt;
                     var color = rawColor;
-                    int rh    = RowH(bar);
+                    int rh    = RowHeightForStyle(bar);
                     int ryTop = vcalc - vpos;
 
                     if (ryTop + rh <= 0)           { vcalc += rh; ri++; continue; }
