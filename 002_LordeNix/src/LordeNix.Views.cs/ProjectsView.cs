@@ -106,7 +106,7 @@ namespace LordeNix.Views
                 int x = 8;
                 for (int c = 0; c < colWidths.Length; c++)
                 {
-                    int w = c == 0 ? hdrPnl.Width - x - 8 : colWidths[c];
+                    int w = c == 0 ? hdrPnl.Width - x - 24 - colWidths.Sum() : colWidths[c];
                     if (c == 0 || colWidths[c] > 0)
                     {
                         pe.Graphics.FillRectangle(new SolidBrush(colHdrBg[c]), x, 0, w, 32);
@@ -140,7 +140,7 @@ namespace LordeNix.Views
 
                 // Recalculate column widths dynamically (scales to container width)
                 int w = canvas.Width;
-                int fixedW = colWidths[1] + colWidths[2] + colWidths[3] + colWidths[4] + colWidths[5] + 24;
+                int fixedW = colWidths[1] + colWidths[2] + colWidths[3] + colWidths[4] + colWidths[5] + colWidths[6] + colWidths[7] + 24;
                 int availW = w - 16;
                 if (availW > fixedW)
                     labelW = availW - fixedW;

@@ -141,12 +141,14 @@ toolBar.Controls.Add(durationLabel);
                 if (durationLabel.Top != compY) durationLabel.Top = compY;
                 if (bidCombo.Top != compY) bidCombo.Top = compY;
                 
-                bidLabel.Left = 12;
                 int targetWidth = toolBar.Width > 352 ? 280 : Math.Max(160, toolBar.Width - 80);
                 if (bidCombo.Width != targetWidth) bidCombo.Width = targetWidth;
                 bidCombo.Height = compH;
                 int dW = durationLabel.Width;
                 durationLabel.Left = toolBar.Width - dW - 12;
+                // Bid picker right-aligned before the duration, clear of the tab buttons
+                bidCombo.Left = durationLabel.Left - bidCombo.Width - 12;
+                bidLabel.Left = bidCombo.Left - bidLabel.Width - 6;
             };
 
             foreach (var bid in bids)

@@ -461,9 +461,9 @@ namespace LordeNix.Views
                         BackColor=Color.Transparent, AutoSize=false,
                         Width=r.Width, Height=r.Height, Left=r.X, Top=r.Y,
                         TextAlign=ContentAlignment.MiddleCenter };
-                    viewBidBtn.Controls.RemoveByKey("eyeIcon");
-                    eyeIcon.Name="eyeIcon";
-                    viewBidBtn.Controls.Add(eyeIcon);
+                    // Add the icon once: adding a control while painting paints again
+                    if (viewBidBtn.Controls["eyeIcon"] is Label shownEye) { shownEye.ForeColor = eyeIcon.ForeColor; eyeIcon.Dispose(); }
+                    else { eyeIcon.Name="eyeIcon"; viewBidBtn.Controls.Add(eyeIcon); }
                     // "View Bids" text below
                     var lblSz = TextRenderer.MeasureText(pe.Graphics,"View Bids",AppTheme.FontMicroSpaced);
                     pe.Graphics.DrawString("View Bids",AppTheme.FontMicroSpaced,
@@ -513,9 +513,8 @@ namespace LordeNix.Views
                         BackColor=Color.Transparent, AutoSize=false,
                         Width=r.Width, Height=r.Height, Left=r.X, Top=r.Y,
                         TextAlign=ContentAlignment.MiddleCenter };
-                    attBtn.Controls.RemoveByKey("paperclip");
-                    paperclip.Name="paperclip";
-                    attBtn.Controls.Add(paperclip);
+                    if (attBtn.Controls["paperclip"] is Label shownClip) { shownClip.ForeColor = paperclip.ForeColor; paperclip.Dispose(); }
+                    else { paperclip.Name="paperclip"; attBtn.Controls.Add(paperclip); }
                     var lblSz = TextRenderer.MeasureText(pe.Graphics,"Plan Room",AppTheme.FontMicroSpaced);
                     pe.Graphics.DrawString("Plan Room",AppTheme.FontMicroSpaced,
                         new SolidBrush(_attPress||_attHov ? Color.White : Color.FromArgb(23,97,63)),
