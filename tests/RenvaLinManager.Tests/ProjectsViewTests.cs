@@ -120,7 +120,7 @@ public class ProjectsViewTests
     public void BidRecap_SummarySubtotal_AddsAdjustmentsIndirectCostsAndMarkups()
     {
         var summary = ((IEnumerable)Captured(BidScreen(Riverside), "summRows").Single()).Cast<object>()
-            .Select(r => ((string)r.GetType().GetField("Item1").GetValue(r), (decimal)r.GetType().GetField("Item3").GetValue(r)))
+            .Select(r => ((string)Props(r)["Item1"], (decimal)Props(r)["Item3"]))
             .ToList();
         Assert.Equal(1715000m, summary.First(r => r.Item1 == "Cost").Item2);
         Assert.Equal(1715000m - 12500m + 10500m + 4200m + 145000m + 79750m, summary.Single(r => r.Item1 == "Subtotal").Item2);
@@ -162,7 +162,7 @@ public class ProjectsViewTests
         Closures(root).Where(c => Field(c, "mAmt") != null && (string?)Field(c, "item") == item)
             .Select(c => new[] { "title", "lAmt", "mAmt", "eAmt", "sAmt", "tot" }.ToDictionary(n => n, n => Field(c, n))).Single();
 
-    static Dictionary<string, object?> RecapRow(Control root, string section) =>
+    static Dictionary<string, object> RecapRow(Control root, string section) =>
         ((IEnumerable)Captured(root, "rows").OfType<IEnumerable>().First(r => r.GetType().IsGenericType)).Cast<object>()
             .Select(Props).Single(r => r["Kind"].ToString() == "Section" && (string)r["Desc"] == section);
 
@@ -207,7 +207,7 @@ public class ProjectsViewTests
     }
 
     static List<object> Captured(Control root, string name) =>
-        Closures(root).Select(c => Field(c, name)).Where(v => v != null).Distinct().ToList()!;
+        Closures(root).Select(c => Field(c, name)).OfType<object>().Distinct().ToList();
 
     // A captured variable, looked up in the closure and the enclosing scopes it links to
     static object? Field(object closure, string name)
@@ -220,8 +220,9 @@ public class ProjectsViewTests
         return null;
     }
 
-    static Dictionary<string, object?> Props(object o) =>
-        o.GetType().GetProperties().Select(p => (p.Name, p.GetValue(o)))
-            .Concat(o.GetType().GetFields().Select(f => (f.Name, f.GetValue(o))))
-            .ToDictionary(p => p.Name, p => p.Item2);
+    // Public properties and fields of a row object (values that are null left out)
+    static Dictionary<string, object> Props(object o) =>
+        o.GetType().GetProperties().Select(p => (p.Name, Value: p.GetValue(o)))
+            .Concat(o.GetType().GetFields().Select(f => (f.Name, Value: f.GetValue(o))))
+            .Where(p => p.Value != null).ToDictionary(p => p.Name, p => p.Value!);
 }
