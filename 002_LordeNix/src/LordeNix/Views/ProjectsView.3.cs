@@ -455,15 +455,10 @@ namespace LordeNix.Views
                         pe.Graphics.FillEllipse(new SolidBrush(Color.FromArgb(239,246,255)), r);
                         pe.Graphics.DrawEllipse(new Pen(AppTheme.Blue, 1.5f), r);
                     }
-                    // Eye icon
-                    var eyeIcon = new Label { Text="👁", Font=new Font("Segoe UI Emoji",16f),
-                        ForeColor=_viewPress||_viewHov ? Color.White : AppTheme.Blue,
-                        BackColor=Color.Transparent, AutoSize=false,
-                        Width=r.Width, Height=r.Height, Left=r.X, Top=r.Y,
-                        TextAlign=ContentAlignment.MiddleCenter };
-                    // Add the icon once: adding a control while painting paints again
-                    if (viewBidBtn.Controls["eyeIcon"] is Label shownEye) { shownEye.ForeColor = eyeIcon.ForeColor; eyeIcon.Dispose(); }
-                    else { eyeIcon.Name="eyeIcon"; viewBidBtn.Controls.Add(eyeIcon); }
+                    // Eye icon, drawn rather than a child label (a control added while painting paints again, and takes the clicks)
+                    using var eyeFont = new Font("Segoe UI Emoji",16f);
+                    TextRenderer.DrawText(pe.Graphics, "👁", eyeFont, r, _viewPress||_viewHov ? Color.White : AppTheme.Blue,
+                        TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                     // "View Bids" text below
                     var lblSz = TextRenderer.MeasureText(pe.Graphics,"View Bids",AppTheme.FontMicroSpaced);
                     pe.Graphics.DrawString("View Bids",AppTheme.FontMicroSpaced,
@@ -508,13 +503,9 @@ namespace LordeNix.Views
                         pe.Graphics.FillEllipse(new SolidBrush(Color.FromArgb(209,250,244)), r);
                         pe.Graphics.DrawEllipse(new Pen(Color.FromArgb(16,140,110), 1.5f), r);
                     }
-                    var paperclip = new Label { Text="📎", Font=new Font("Segoe UI Emoji",15f),
-                        ForeColor=_attPress||_attHov ? Color.White : Color.FromArgb(16,120,90),
-                        BackColor=Color.Transparent, AutoSize=false,
-                        Width=r.Width, Height=r.Height, Left=r.X, Top=r.Y,
-                        TextAlign=ContentAlignment.MiddleCenter };
-                    if (attBtn.Controls["paperclip"] is Label shownClip) { shownClip.ForeColor = paperclip.ForeColor; paperclip.Dispose(); }
-                    else { paperclip.Name="paperclip"; attBtn.Controls.Add(paperclip); }
+                    using var clipFont = new Font("Segoe UI Emoji",15f);
+                    TextRenderer.DrawText(pe.Graphics, "📎", clipFont, r, _attPress||_attHov ? Color.White : Color.FromArgb(16,120,90),
+                        TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                     var lblSz = TextRenderer.MeasureText(pe.Graphics,"Plan Room",AppTheme.FontMicroSpaced);
                     pe.Graphics.DrawString("Plan Room",AppTheme.FontMicroSpaced,
                         new SolidBrush(_attPress||_attHov ? Color.White : Color.FromArgb(23,97,63)),
