@@ -6,35 +6,33 @@ using Xunit;
 namespace RenvaLinManager.Tests;
 
 /// <summary>
-/// Starts PostgreSQL and the SQL Server stand-in (stubs/SqlServerStandIn/start.sh) on a port of its own, with freshly
-/// created sample databases, and gives a <see cref="DatabaseConnection"/> configured for both known databases.
+/// Starts PostgreSQL and the SQL Server stand-in (stubs/SqlServerStandIn/start.sh) on a free port of its own, with
+/// freshly created sample databases, and gives a <see cref="DatabaseConnection"/> configured for both known databases.
 /// </summary>
 public sealed class SqlStandInFixture : IDisposable
 {
-    public const int Port = 14330;
+    public int Port { get; } = FreePort();
     public DatabaseConnection Db { get; } = new();
     public AppConfig Config { get; }
     readonly Process _standIn;
 
     public SqlStandInFixture()
     {
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs", "SqlServerStandIn"))) root = Path.GetDirectoryName(root)!;
-        _standIn = Process.Start(new ProcessStartInfo("bash", $"stubs/SqlServerStandIn/start.sh {Port}")
+        var root = FindRoot(AppContext.BaseDirectory) ?? FindRoot(Environment.CurrentDirectory)
+                   ?? throw new DirectoryNotFoundException("stubs/SqlServerStandIn not found above the test folder.");
+        _standIn = Process.Start(new ProcessStartInfo("bash", $"-c \"exec stubs/SqlServerStandIn/start.sh {Port} >/dev/null\"")
         {
             WorkingDirectory = root,
             UseShellExecute = false,
-            RedirectStandardOutput = true,
         })!;
-        var ready = new TaskCompletionSource<bool>();
-        _standIn.OutputDataReceived += (_, e) =>
+        // the stand-in listens once its databases are loaded
+        var deadline = DateTime.UtcNow.AddMinutes(5);
+        while (!Listening(Port))
         {
-            if (e.Data == null) ready.TrySetResult(false);
-            else if (e.Data.Contains("listening")) ready.TrySetResult(true);
-        };
-        _standIn.BeginOutputReadLine();
-        if (!ready.Task.Wait(TimeSpan.FromMinutes(5)) || !ready.Task.Result)
-            throw new InvalidOperationException("The SQL Server stand-in did not start (see stubs/SqlServerStandIn/start.sh).");
+            if (_standIn.HasExited || DateTime.UtcNow > deadline)
+                throw new InvalidOperationException("The SQL Server stand-in did not start (see stubs/SqlServerStandIn/start.sh).");
+            Thread.Sleep(250);
+        }
 
         Config = new AppConfig
         {
@@ -50,6 +48,28 @@ public sealed class SqlStandInFixture : IDisposable
             FavoriteDatabase = "RenvaLin",
         };
         Db.LoadFromConfig(Config);
+    }
+
+    static string? FindRoot(string? dir)
+    {
+        while (dir != null && !Directory.Exists(Path.Combine(dir, "stubs", "SqlServerStandIn"))) dir = Path.GetDirectoryName(dir);
+        return dir;
+    }
+
+    static bool Listening(int port)
+    {
+        using var client = new TcpClient();
+        try { client.Connect("127.0.0.1", port); return true; }
+        catch (SocketException) { return false; }
+    }
+
+    static int FreePort()
+    {
+        var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
     }
 
     public void Dispose()
