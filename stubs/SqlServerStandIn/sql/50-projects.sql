@@ -23,7 +23,7 @@ INSERT INTO dbo."BidGCItem" ("Uid", "BidUid", "IsReoccurring", "GroupUid", "Orde
 -- The archive keeps a project that was entered but never bid.
 DO $$
 BEGIN
-    IF current_database() = 'RenvaLin_Archive' THEN
+    IF tsql.db_name() = 'RenvaLin_Archive' THEN
         INSERT INTO dbo."BidProject" ("Uid", "ProjectNum", "Name", "City", "State", "Zip", "Address", "Created",
             "RecordDate", "RecordDueDate", "BidProjectClassUid", "LeadEstimatorUid") VALUES
          ('b1000000-0000-0000-0000-000000000101', '0998', 'Maple Street Warehouse', 'Decatur', 'IL', '62521', '40 Maple St',
