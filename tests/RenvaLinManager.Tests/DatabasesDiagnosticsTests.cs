@@ -95,11 +95,11 @@ public sealed class DatabasesDiagnosticsTests : IDisposable
 
         // cards: both samples online with their counts, the database with nothing behind it offline
         var cards = ((System.Collections.IEnumerable)Get(view, "_dbs")!).Cast<object>().ToDictionary(d => (string)Get(d, "Name")!);
-        long live = Scalar<long>("RenvaLin", "SELECT COUNT(*) FROM dbo.BidProject");
-        long archive = Scalar<long>("RenvaLin_Archive", "SELECT COUNT(*) FROM dbo.BidProject");
+        long live = Scalar<long>("RenvaLin", "SELECT COUNT(*) FROM dbo.Bid WHERE IsDeleted=0");
+        long archive = Scalar<long>("RenvaLin_Archive", "SELECT COUNT(*) FROM dbo.Bid WHERE IsDeleted=0");
         Assert.NotEqual(live, archive);
-        Assert.Equal(live, (long)(int)Get(cards["RenvaLin"], "Projects")!);
-        Assert.Equal(archive, (long)(int)Get(cards["RenvaLin_Archive"], "Projects")!);
+        Assert.Equal(live, (long)(int)Get(cards["RenvaLin"], "Bids")!);
+        Assert.Equal(archive, (long)(int)Get(cards["RenvaLin_Archive"], "Bids")!);
         Assert.True((bool)Get(cards["RenvaLin_Archive"], "Online")!);
         Assert.False((bool)Get(cards["RenvaLin_Offline"], "Online")!);
 
@@ -107,8 +107,8 @@ public sealed class DatabasesDiagnosticsTests : IDisposable
         Pump(() => All(_host).OfType<DataGridView>().Any());
         var compare = All(_host).OfType<DataGridView>().Single();
         Assert.Equal(new[] { "Metric", "RenvaLin", "RenvaLin_Archive" }, compare.Columns.Cast<DataGridViewColumn>().Select(c => c.Name));
-        Assert.Equal($"{live:N0}", Cell(compare, "Metric", "Projects", "RenvaLin"));
-        Assert.Equal($"{archive:N0}", Cell(compare, "Metric", "Projects", "RenvaLin_Archive"));
+        Assert.Equal($"{live:N0}", Cell(compare, "Metric", "Bids", "RenvaLin"));
+        Assert.Equal($"{archive:N0}", Cell(compare, "Metric", "Bids", "RenvaLin_Archive"));
 
         // Sync labor rates from the active database into the archive
         var syncPanel = (Panel)Get(view, "_syncPanel")!;

@@ -106,7 +106,7 @@ public sealed class SchemaViewTests : IDisposable
     public void MasterData_EachEntryDumpsTheMasterTables()
     {
         var labor = Click("Labor Classes + Rates");
-        Assert.Contains("3 classes   3 regions", labor);
+        Assert.Contains("5 classes   3 regions", labor);
         Assert.Contains("  North                     Base Labor Rate                Reg:62.64  OT:93.96  DT:125.28", labor);
         var catalog = Click("Material Catalog");
         Assert.Contains("CON-3000                                 CY         $   145.0000 2026-11-20", catalog);
