@@ -20,6 +20,11 @@ public class MainForm : Form
     private readonly List<(string Title, Func<DatabaseConnection, BaseView> Create)> _views = new()
     {
         ("Diagnostics",           db => new DiagnosticsView(db)),
+        ("All Bids",              db => new BidsView(db)),
+        ("Bid Comparison",        db => new BidCompareView(db)),
+        ("Reports",               db => new ReportsView(db)),
+        ("Win Rate Analytics",    db => new WinRateView(db)),
+        ("Estimators",            db => new EstimatorsView(db)),
     };
 
     /// <summary>The area next to the navigation that views fill.</summary>

@@ -7,6 +7,7 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.Windows.Forms;
 using Dapper;
+using LordeNix.Controls;
 using LordeNix.Data;
 using LordeNix.Helpers;
 using LordeNix.Theme;
@@ -403,35 +404,8 @@ namespace LordeNix.Views
         }
 
         // ── KPI card ──────────────────────────────────────────────────────────
-        private static Panel MakeKpi(string label, string value, string sub, Color accent)
-        {
-            var card = new Panel
-            {
-                Dock      = DockStyle.Fill,
-                Margin    = new Padding(4, 0, 4, 0),
-                BackColor = AppTheme.BgCard
-            };
-            card.Paint += (s, e) =>
-            {
-                var g = e.Graphics;
-                g.SmoothingMode     = SmoothingMode.AntiAlias;
-                g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
-                using var accBr = new SolidBrush(accent);
-                AppTheme.FillRoundedRectangle(g, accBr, 0, 0, card.Width, 3, 2);
-                using var bPen  = new Pen(AppTheme.CardBorder);
-                AppTheme.DrawRoundedRectangle(g, bPen, 0, 0, card.Width - 1, card.Height - 1, 4);
-                using var lblFont = new Font("Segoe UI Semibold", 7.5f);
-                using var fBrush = new SolidBrush(AppTheme.TextLight);
-                g.DrawString(label, lblFont, fBrush, new PointF(10, 8));
-                using var valFont = new Font("Segoe UI Semibold", 18f);
-                using var vBrush = new SolidBrush(AppTheme.TextDark);
-                g.DrawString(value, valFont, vBrush, new PointF(10, 22));
-                using var subFont = new Font("Segoe UI", 7.5f);
-                using var sBrush = new SolidBrush(AppTheme.TextLight);
-                g.DrawString(sub, subFont, sBrush, new PointF(10, 54));
-            };
-            return card;
-        }
+        private static Panel MakeKpi(string label, string value, string sub, Color accent) =>
+            new StatCard { Label = label, Value = value, Subtitle = sub, AccentColor = accent };
 
         // ── Bar chart card ────────────────────────────────────────────────────
         private Panel MakeBarCard(string title, Color accent,

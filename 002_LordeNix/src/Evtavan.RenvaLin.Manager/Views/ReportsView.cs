@@ -433,6 +433,8 @@ public class ReportsView : BaseView
     private static StatCard Card(string label, string value, Color accent)
         => new StatCard { Label = label, Value = value, AccentColor = accent, Subtitle = "" };
 
+    private static string FmtMoney(decimal v) => BidCompareView.FmtMoney(v);
+
     private static Panel BuildSectionLabel(string text)
     {
         var p = new Panel { Dock = DockStyle.Top, Height = 28, BackColor = AppTheme.BgMain };

@@ -548,7 +548,7 @@ namespace LordeNix.Views
             catch { return 0; }
         }
 
-        private static string FmtMoney(decimal v)
+        internal static string FmtMoney(decimal v)
         {
             if (v >= 1_000_000) return $"${v / 1_000_000:N2}M";
             if (v >= 1_000)     return $"${v / 1_000:N0}K";

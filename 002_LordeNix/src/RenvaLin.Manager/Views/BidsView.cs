@@ -43,7 +43,7 @@ public class BidsView : BaseView {
                 if (e.ColumnIndex < 0 || e.RowIndex < 0) return;
                 if (grid.Columns[e.ColumnIndex].Name == "Status" && e.Value != null) {
                     if (AppTheme.StatusBadge.TryGetValue(e.Value.ToString()!, out var badge))
-                        e.CellStyle.ForeColor = badge.Text;
+                        e.CellStyle.ForeColor = badge.Fg;
                 }
             };
             panel.Controls.Add(grid); panel.Controls.Add(toolbar); panel.Controls.Add(header);
