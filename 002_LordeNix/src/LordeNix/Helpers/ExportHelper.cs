@@ -29,6 +29,12 @@ public static class ExportHelper
         return btn;
     }
 
+    /// <summary>
+    /// When set, answers the save dialog in place of the user (given the proposed
+    /// file name, returns the path to write or null to cancel); tests set it.
+    /// </summary>
+    public static Func<string, string?>? SavePathResponder { get; set; }
+
     public static void ExportToExcel(DataTable table, string fileBaseName, string sheetTitle)
     {
         using var sfd = new SaveFileDialog
@@ -38,7 +44,12 @@ public static class ExportHelper
             FileName   = $"{fileBaseName}_{DateTime.Now:yyyyMMdd}.xlsx",
             DefaultExt = "xlsx"
         };
-        if (sfd.ShowDialog() != DialogResult.OK) return;
+        if (SavePathResponder is { } answer)
+        {
+            if (answer(sfd.FileName) is not { } path) return;
+            sfd.FileName = path;
+        }
+        else if (sfd.ShowDialog() != DialogResult.OK) return;
 
         try
         {

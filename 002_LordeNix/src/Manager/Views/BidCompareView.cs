@@ -408,6 +408,7 @@ namespace LordeNix.Views
                         BackColor = AppTheme.BgCard,
                     };
                     string valStr   = isPct ? $"{val:N1}%" : FmtMoney(val);
+                    cell.Tag        = valStr;
                     cell.Paint += (s, e) =>
                     {
                         var g2 = e.Graphics;
