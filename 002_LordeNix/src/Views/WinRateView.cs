@@ -417,6 +417,7 @@ namespace LordeNix.Views
                 Dock      = DockStyle.Fill,
                 Margin    = margin,
                 BackColor = AppTheme.BgCard,
+                Text      = title,
                 Tag       = rows,
             };
             card.Paint += (s, e) =>
