@@ -21,10 +21,10 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
         bool IsWon, bool IsLost, bool IsActive, decimal Total, decimal L, decimal M, decimal E, decimal S, decimal O,
         string Estimator, string Sector, string Office, string Month);
 
-    List<SampleBid> SampleBids()
+    async Task<List<SampleBid>> SampleBids()
     {
-        using var conn = sql.Db.OpenConnectionAsync().GetAwaiter().GetResult();
-        return conn.Query(@"
+        using var conn = await sql.Db.OpenConnectionAsync();
+        return (await conn.QueryAsync(@"
             SELECT bp.Name AS Project, bp.ProjectNum, b.BidNo, b.BidName, bs.Name AS Status, bs.IsWon, bs.IsLost, b.IsActive,
                    bt.RealTotalAmount AS Total, bt.LRealTotalAmount AS L, bt.MRealTotalAmount AS M, bt.ERealTotalAmount AS E,
                    bt.SRealTotalAmount AS S, bt.ORealTotalAmount AS O, e.FirstName, e.LastName, bpc.Name AS Sector,
@@ -36,7 +36,7 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
             LEFT JOIN dbo.Employee e ON bp.LeadEstimatorUid=e.Uid
             LEFT JOIN dbo.BidProjectClass bpc ON bp.BidProjectClassUid=bpc.Uid
             LEFT JOIN dbo.CompanyInfo c ON bp.CompanyInfoUid=c.Uid
-            WHERE b.IsDeleted=0").Select(r => new SampleBid(
+            WHERE b.IsDeleted=0")).Select(r => new SampleBid(
                 (string)r.Project, Convert.ToString(r.ProjectNum), Convert.ToString(r.BidNo), (string)r.BidName, (string)r.Status,
                 (bool)r.IsWon, (bool)r.IsLost, (bool)r.IsActive, Dec(r.Total), Dec(r.L), Dec(r.M), Dec(r.E), Dec(r.S), Dec(r.O),
                 r.FirstName == null ? "(Unassigned)" : $"{r.FirstName} {r.LastName}", (string?)r.Sector ?? "(Uncategorized)",
@@ -59,7 +59,7 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
     [Fact]
     public void AllBids_ListsEveryBidByStatus_ColoursStatus_AndExportsTheGrid() => OnUiThread(async () =>
     {
-        var bids = SampleBids();
+        var bids = await SampleBids();
         using var form = HostForm(out var host);
         await new BidsView(sql.Db).LoadAsync(host);
 
@@ -82,7 +82,7 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
     [Fact]
     public void BidComparison_ShowsTheLmesoSplitOfTwoChosenBids_AndAsksForTwo() => OnUiThread(async () =>
     {
-        var bids = SampleBids();
+        var bids = await SampleBids();
         using var form = HostForm(out var host);
         await new BidCompareView(sql.Db).LoadAsync(host);
         var combos = Find<ComboBox>(host).OrderBy(c => c.Left).ToList();
@@ -118,7 +118,7 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
     [Fact]
     public void Reports_ShowsOverviewAndSummaryByOffice_AndExportsIt() => OnUiThread(async () =>
     {
-        var bids = SampleBids();
+        var bids = await SampleBids();
         using var form = HostForm(out var host);
         await new ReportsView(sql.Db).LoadAsync(host);
 
@@ -145,7 +145,7 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
     [InlineData("Active only", "Contoso Construction")]
     public void Reports_FiltersNarrowTheBidList(string status, string? office) => OnUiThread(async () =>
     {
-        var bids = SampleBids();
+        var bids = await SampleBids();
         using var form = HostForm(out var host);
         await new ReportsView(sql.Db).LoadAsync(host);
 
@@ -166,7 +166,7 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
     [Fact]
     public void Reports_SummaryByMonth_GroupsBidsByTheProjectsMonth() => OnUiThread(async () =>
     {
-        var bids = SampleBids();
+        var bids = await SampleBids();
         using var form = HostForm(out var host);
         await new ReportsView(sql.Db).LoadAsync(host);
 
@@ -181,7 +181,7 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
     [Fact]
     public void WinRate_ShowsWonLostRate_AndRatesByEstimatorSectorAndSize() => OnUiThread(async () =>
     {
-        var bids = SampleBids();
+        var bids = await SampleBids();
         using var form = HostForm(out var host);
         await new WinRateView(sql.Db).LoadAsync(host);
 
@@ -215,7 +215,7 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
     [InlineData("All", "patel")]
     public void Estimators_ExportsTheShownTeamWithBidsWonLostAndWinRate(string tab, string search) => OnUiThread(async () =>
     {
-        var bids = SampleBids();
+        var bids = await SampleBids();
         List<dynamic> employees;
         using (var conn = await sql.Db.OpenConnectionAsync())
             employees = (await conn.QueryAsync("SELECT FirstName, LastName, EMail, Position FROM dbo.Employee")).ToList();
