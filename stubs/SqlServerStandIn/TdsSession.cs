@@ -170,7 +170,7 @@ public sealed class TdsSession
         {
             await admin.OpenAsync();
             var cmd = new NpgsqlCommand("SELECT datname FROM pg_database WHERE lower(datname) = lower(@n) AND NOT datistemplate ORDER BY datname = @n DESC LIMIT 1", admin);
-            cmd.Parameters.AddWithValue("n", name);
+            cmd.Parameters.AddWithValue("n", Program.Prefix + name);
             pgName = await cmd.ExecuteScalarAsync() as string
                      ?? throw new InvalidOperationException($"Database '{name}' does not exist.");
         }
@@ -179,8 +179,8 @@ public sealed class TdsSession
         if (Pg != null) await Pg.DisposeAsync();
         Pg = conn;
         Transaction = null;
-        w.EnvChange(1, pgName, old ?? Database);
-        Database = pgName;
+        w.EnvChange(1, pgName[Program.Prefix.Length..], old ?? Database);
+        Database = pgName[Program.Prefix.Length..];
     }
 
     // ── RPC ──────────────────────────────────────────────────────────
@@ -382,6 +382,17 @@ static class ParamReader
                 if (bytes == null) return (null, NpgsqlDbType.Unknown);
                 var s = t is 0xE7 or 0xEF ? Encoding.Unicode.GetString(bytes) : Encoding.Latin1.GetString(bytes);
                 return (s, NpgsqlDbType.Unknown);
+            }
+            case 0x63: case 0x23: case 0x22:   // NTEXT / TEXT / IMAGE
+            {
+                r.ReadInt32();
+                if (t != 0x22) r.ReadBytes(5);
+                var len = r.ReadInt32();
+                if (len < 0) return (null, t == 0x22 ? NpgsqlDbType.Bytea : NpgsqlDbType.Unknown);
+                var bytes = r.ReadBytes(len);
+                return t == 0x63 ? (Encoding.Unicode.GetString(bytes), NpgsqlDbType.Unknown)
+                     : t == 0x23 ? (Encoding.Latin1.GetString(bytes), NpgsqlDbType.Unknown)
+                     : (bytes, NpgsqlDbType.Bytea);
             }
             case 0xA5: case 0xAD:   // VARBINARY / BINARY
             {

@@ -4,7 +4,7 @@
 
 CREATE TABLE dbo."Bid" (
     "Uid" uuid PRIMARY KEY DEFAULT gen_random_uuid(),
-    "BidNo" varchar(50),
+    "BidNo" integer,
     "BidName" varchar(200),
     "Name" varchar(200),
     "BidTypeId" integer,
@@ -227,7 +227,7 @@ CREATE TABLE dbo."BidGCItem" (
     "NonReocurringValueLaborAmount" numeric(18,2),
     "NonReocurringLaborPercent" numeric(18,4),
     "NonReocurringLaborDays" numeric(18,4),
-    "TypeSource" integer,
+    "TypeSource" varchar(50),
     "ItemCode" varchar(50),
     "ItemName" varchar(200),
     "Units" varchar(50),

@@ -58,14 +58,14 @@ INSERT INTO dbo."BidProject" ("Uid", "ProjectNum", "Name", "City", "State", "Zip
 
 -- bid types: 0 Base Bid, 1 Revision, 2 Alternate, 3 Change Order
 INSERT INTO dbo."Bid" ("Uid", "BidNo", "BidName", "Name", "BidTypeId", "BidStatusUid", "BidProjectUid", "BidDueDate", "IsActive", "IsDeleted") VALUES
- ('b0000000-0000-0000-0000-000000000001', '1001-01', 'Base Bid', 'Riverside Base Bid', 0, '5a000000-0000-0000-0000-000000000002', 'b1000000-0000-0000-0000-000000000001', LOCALTIMESTAMP - interval '250 days', false, false),
- ('b0000000-0000-0000-0000-000000000002', '1001-02', 'Alternate 1 - Canopy', 'Riverside Alternate 1', 2, '5a000000-0000-0000-0000-000000000003', 'b1000000-0000-0000-0000-000000000001', LOCALTIMESTAMP - interval '250 days', false, false),
- ('b0000000-0000-0000-0000-000000000003', '1002-01', 'Base Bid', 'Lincoln Base Bid', 0, '5a000000-0000-0000-0000-000000000001', 'b1000000-0000-0000-0000-000000000002', LOCALTIMESTAMP + interval '14 days', true, false),
- ('b0000000-0000-0000-0000-000000000004', '1002-02', 'Revision 1', 'Lincoln Revision 1', 1, '5a000000-0000-0000-0000-000000000004', 'b1000000-0000-0000-0000-000000000002', LOCALTIMESTAMP + interval '21 days', true, false),
- ('b0000000-0000-0000-0000-000000000005', '1003-01', 'Base Bid', 'Harbor Base Bid', 0, '5a000000-0000-0000-0000-000000000003', 'b1000000-0000-0000-0000-000000000003', LOCALTIMESTAMP - interval '40 days', false, false),
- ('b0000000-0000-0000-0000-000000000006', '1003-02', 'Change Order 1', 'Harbor Change Order 1', 3, '5a000000-0000-0000-0000-000000000002', 'b1000000-0000-0000-0000-000000000003', LOCALTIMESTAMP - interval '20 days', false, false),
- ('b0000000-0000-0000-0000-000000000007', '1004-01', 'Base Bid', 'Library Base Bid', 0, '5a000000-0000-0000-0000-000000000001', 'b1000000-0000-0000-0000-000000000004', LOCALTIMESTAMP + interval '30 days', true, false),
- ('b0000000-0000-0000-0000-000000000008', '1004-99', 'Old Draft', 'Library Old Draft', 0, '5a000000-0000-0000-0000-000000000001', 'b1000000-0000-0000-0000-000000000004', NULL, false, true);
+ ('b0000000-0000-0000-0000-000000000001', 0, 'Base Bid', 'Riverside Base Bid', 0, '5a000000-0000-0000-0000-000000000002', 'b1000000-0000-0000-0000-000000000001', LOCALTIMESTAMP - interval '250 days', false, false),
+ ('b0000000-0000-0000-0000-000000000002', 1, 'Alternate 1 - Canopy', 'Riverside Alternate 1', 2, '5a000000-0000-0000-0000-000000000003', 'b1000000-0000-0000-0000-000000000001', LOCALTIMESTAMP - interval '250 days', false, false),
+ ('b0000000-0000-0000-0000-000000000003', 0, 'Base Bid', 'Lincoln Base Bid', 0, '5a000000-0000-0000-0000-000000000001', 'b1000000-0000-0000-0000-000000000002', LOCALTIMESTAMP + interval '14 days', true, false),
+ ('b0000000-0000-0000-0000-000000000004', 1, 'Revision 1', 'Lincoln Revision 1', 1, '5a000000-0000-0000-0000-000000000004', 'b1000000-0000-0000-0000-000000000002', LOCALTIMESTAMP + interval '21 days', true, false),
+ ('b0000000-0000-0000-0000-000000000005', 0, 'Base Bid', 'Harbor Base Bid', 0, '5a000000-0000-0000-0000-000000000003', 'b1000000-0000-0000-0000-000000000003', LOCALTIMESTAMP - interval '40 days', false, false),
+ ('b0000000-0000-0000-0000-000000000006', 1, 'Change Order 1', 'Harbor Change Order 1', 3, '5a000000-0000-0000-0000-000000000002', 'b1000000-0000-0000-0000-000000000003', LOCALTIMESTAMP - interval '20 days', false, false),
+ ('b0000000-0000-0000-0000-000000000007', 0, 'Base Bid', 'Library Base Bid', 0, '5a000000-0000-0000-0000-000000000001', 'b1000000-0000-0000-0000-000000000004', LOCALTIMESTAMP + interval '30 days', true, false),
+ ('b0000000-0000-0000-0000-000000000008', 9, 'Old Draft', 'Library Old Draft', 0, '5a000000-0000-0000-0000-000000000001', 'b1000000-0000-0000-0000-000000000004', NULL, false, true);
 
 INSERT INTO dbo."BidTotal" ("BidUid", "LRealTotalAmount", "MRealTotalAmount", "ERealTotalAmount", "SRealTotalAmount", "ORealTotalAmount", "RealTotalAmount", "TotalAmount") VALUES
  ('b0000000-0000-0000-0000-000000000001', 420000, 610000, 85000, 560000, 40000, 1715000, 1715000),
@@ -219,11 +219,11 @@ INSERT INTO dbo."BidGCItem" ("Uid", "BidUid", "IsReoccurring", "GroupUid", "Sect
     "LaborHoursPer", "HrsPerWeek", "QtyAmount", "MaterialPrice", "EquipmentPrice", "SubsPrice", "OtherPrice", "TypeSource",
     "ItemCode", "ItemName", "Units", "IsRecap") VALUES
  ('6c000000-0000-0000-0000-000000000001', 'b0000000-0000-0000-0000-000000000001', true, '6a000000-0000-0000-0000-000000000001', '5e000000-0000-0000-0000-000000000001', 1,
-  'Project superintendent', '7b000000-0000-0000-0000-000000000001', 1, 5, 1, '6b000000-0000-0000-0000-000000000001', 1, 1, 40, 40, 1, 0, 0, 0, 0, 0, 'GC-010', 'Superintendent', 'MO', false),
+  'Project superintendent', '7b000000-0000-0000-0000-000000000001', 1, 5, 1, '6b000000-0000-0000-0000-000000000001', 1, 1, 40, 40, 1, 0, 0, 0, 0, 'LABOR', 'GC-010', 'Superintendent', 'MO', false),
  ('6c000000-0000-0000-0000-000000000002', 'b0000000-0000-0000-0000-000000000001', true, '6a000000-0000-0000-0000-000000000002', '5e000000-0000-0000-0000-000000000001', 2,
-  'Site trailer rental', NULL, 0, 5, 1, '6b000000-0000-0000-0000-000000000001', 0, 1, 0, 0, 1, 650, 0, 0, 0, 0, 'GC-020', 'Site trailer', 'MO', false),
+  'Site trailer rental', NULL, 0, 5, 1, '6b000000-0000-0000-0000-000000000001', 0, 1, 0, 0, 1, 650, 0, 0, 0, 'GENERAL', 'GC-020', 'Site trailer', 'MO', false),
  ('6c000000-0000-0000-0000-000000000003', 'b0000000-0000-0000-0000-000000000001', false, '6a000000-0000-0000-0000-000000000002', NULL, 3,
-  'Temporary fencing', NULL, 0, 1, 2, '6b000000-0000-0000-0000-000000000002', 0, 2, 0, 0, 400, 3.75, 0, 0, 0, 0, 'GC-030', 'Temp fence', 'LF', false);
+  'Temporary fencing', NULL, 0, 1, 2, '6b000000-0000-0000-0000-000000000002', 0, 2, 0, 0, 400, 3.75, 0, 0, 0, 'GENERAL', 'GC-030', 'Temp fence', 'LF', false);
 
 -- master items with sections, categories, manufacturers and their material rows (some prices stale)
 INSERT INTO dbo."MasterFormatSection" ("Uid", "SectionCode", "Name") VALUES
