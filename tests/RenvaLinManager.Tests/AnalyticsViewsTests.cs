@@ -1,4 +1,3 @@
-using System.Runtime.ExceptionServices;
 using ClosedXML.Excel;
 using Dapper;
 using LordeNix;
@@ -251,22 +250,39 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
     });
 
     // ── Helpers ───────────────────────────────────────────────────────────
-    /// <summary>Runs a UI test on its own thread with a WinForms synchronization context and message pump.</summary>
+    /// <summary>
+    /// Runs a UI test on one long-lived UI thread (a WinForms message loop shared by these tests: under Mono a
+    /// second thread that creates windows after the first one ended hangs) and waits for it.
+    /// </summary>
     static void OnUiThread(Func<Task> body)
     {
-        Exception? error = null;
+        var done = new TaskCompletionSource<bool>();
+        UiContext.Value.Post(async _ =>
+        {
+            _uiError = null;
+            try { await body(); done.SetResult(true); }
+            catch (Exception ex) { done.SetException(ex); }
+        }, null);
+        done.Task.GetAwaiter().GetResult();
+        if (_uiError != null) throw new InvalidOperationException("The message loop raised: " + _uiError.Message, _uiError);
+    }
+
+    static Exception? _uiError;
+
+    static readonly Lazy<SynchronizationContext> UiContext = new(() =>
+    {
+        var ready = new TaskCompletionSource<SynchronizationContext>();
         var thread = new Thread(() =>
         {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            var task = body();
-            while (!task.IsCompleted) { Application.DoEvents(); Thread.Sleep(5); }
-            error = task.Exception?.InnerException;
-        });
+            ready.SetResult(SynchronizationContext.Current!);
+            Application.ThreadException += (_, e) => _uiError ??= e.Exception;
+            Application.Run();
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        thread.Join();
-        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
-    }
+        return ready.Task.Result;
+    });
 
     static Form HostForm(out Panel host)
     {

@@ -394,7 +394,7 @@ namespace LordeNix.Views
             estTableWrapper.Controls.Add(MakeEstimatorTable(ests));
 
             // Charts and table side by side
-            var mainRow = new Panel { Dock = DockStyle.Fill, BackColor = AppTheme.BgMain };
+            var mainRow = new Panel { Dock = DockStyle.Fill, BackColor = AppTheme.BgMain, Size = panel.ClientSize };
             mainRow.Controls.Add(page);
             mainRow.Controls.Add(estTableWrapper);
 
