@@ -56,7 +56,7 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
 
     // ── All Bids ──────────────────────────────────────────────────────────
     [Fact]
-    public void AllBids_ListsEveryBidByStatus_ColoursStatus_AndExportsTheGrid() => OnUiThread(async () =>
+    public void AllBids_ListsEveryBidByStatus_ColoursStatus_AndExportsTheGrid() => UiThread.Run(async () =>
     {
         var bids = await SampleBids();
         using var form = HostForm(out var host);
@@ -79,7 +79,7 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
 
     // ── Bid Comparison ────────────────────────────────────────────────────
     [Fact]
-    public void BidComparison_ShowsTheLmesoSplitOfTwoChosenBids_AndAsksForTwo() => OnUiThread(async () =>
+    public void BidComparison_ShowsTheLmesoSplitOfTwoChosenBids_AndAsksForTwo() => UiThread.Run(async () =>
     {
         var bids = await SampleBids();
         using var form = HostForm(out var host);
@@ -115,7 +115,7 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
 
     // ── Reports ───────────────────────────────────────────────────────────
     [Fact]
-    public void Reports_ShowsOverviewAndSummaryByOffice_AndExportsIt() => OnUiThread(async () =>
+    public void Reports_ShowsOverviewAndSummaryByOffice_AndExportsIt() => UiThread.Run(async () =>
     {
         var bids = await SampleBids();
         using var form = HostForm(out var host);
@@ -142,7 +142,7 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
     [InlineData("Lost", null)]
     [InlineData("Open (undecided)", "(No office)")]
     [InlineData("Active only", "Contoso Construction")]
-    public void Reports_FiltersNarrowTheBidList(string status, string? office) => OnUiThread(async () =>
+    public void Reports_FiltersNarrowTheBidList(string status, string? office) => UiThread.Run(async () =>
     {
         var bids = await SampleBids();
         using var form = HostForm(out var host);
@@ -163,7 +163,7 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
     });
 
     [Fact]
-    public void Reports_SummaryByMonth_GroupsBidsByTheProjectsMonth() => OnUiThread(async () =>
+    public void Reports_SummaryByMonth_GroupsBidsByTheProjectsMonth() => UiThread.Run(async () =>
     {
         var bids = await SampleBids();
         using var form = HostForm(out var host);
@@ -178,7 +178,7 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
 
     // ── Win Rate Analytics ────────────────────────────────────────────────
     [Fact]
-    public void WinRate_ShowsWonLostRate_AndRatesByEstimatorSectorAndSize() => OnUiThread(async () =>
+    public void WinRate_ShowsWonLostRate_AndRatesByEstimatorSectorAndSize() => UiThread.Run(async () =>
     {
         var bids = await SampleBids();
         using var form = HostForm(out var host);
@@ -212,7 +212,7 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
     [InlineData("Active", "")]
     [InlineData("New", "")]
     [InlineData("All", "patel")]
-    public void Estimators_ExportsTheShownTeamWithBidsWonLostAndWinRate(string tab, string search) => OnUiThread(async () =>
+    public void Estimators_ExportsTheShownTeamWithBidsWonLostAndWinRate(string tab, string search) => UiThread.Run(async () =>
     {
         var bids = await SampleBids();
         List<dynamic> employees;
@@ -239,7 +239,7 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
 
     // ── Navigation ────────────────────────────────────────────────────────
     [Fact]
-    public void MainForm_NavigationOpensEachAnalyticsView() => OnUiThread(async () =>
+    public void MainForm_NavigationOpensEachAnalyticsView() => UiThread.Run(async () =>
     {
         using var form = new MainForm();
         form.Database.LoadFromConfig(sql.Config);
@@ -250,40 +250,6 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
     });
 
     // ── Helpers ───────────────────────────────────────────────────────────
-    /// <summary>
-    /// Runs a UI test on one long-lived UI thread (a WinForms message loop shared by these tests: under Mono a
-    /// second thread that creates windows after the first one ended hangs) and waits for it.
-    /// </summary>
-    static void OnUiThread(Func<Task> body)
-    {
-        var done = new TaskCompletionSource<bool>();
-        UiContext.Value.Post(async _ =>
-        {
-            _uiError = null;
-            try { await body(); done.SetResult(true); }
-            catch (Exception ex) { done.SetException(ex); }
-        }, null);
-        done.Task.GetAwaiter().GetResult();
-        if (_uiError != null) throw new InvalidOperationException("The message loop raised: " + _uiError.Message, _uiError);
-    }
-
-    static Exception? _uiError;
-
-    static readonly Lazy<SynchronizationContext> UiContext = new(() =>
-    {
-        var ready = new TaskCompletionSource<SynchronizationContext>();
-        var thread = new Thread(() =>
-        {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            ready.SetResult(SynchronizationContext.Current!);
-            Application.ThreadException += (_, e) => _uiError ??= e.Exception;
-            Application.Run();
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return ready.Task.Result;
-    });
-
     static Form HostForm(out Panel host)
     {
         var form = new Form { Size = new Size(1280, 800) };
