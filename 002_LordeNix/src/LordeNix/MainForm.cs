@@ -20,10 +20,15 @@ public class MainForm : Form
     private readonly List<(string Title, Func<DatabaseConnection, BaseView> Create)> _views = new()
     {
         ("Project Explorer",      db => new ProjectsView(db)),
-        ("Labor Rates", db => new LaborView(db)),
+        ("All Bids",              db => new BidsView(db)),
+        ("Bid Comparison",        db => new BidCompareView(db)),
+        ("Reports",               db => new ReportsView(db)),
+        ("Win Rate Analytics",    db => new WinRateView(db)),
+        ("Estimators",            db => new EstimatorsView(db)),
+        ("Labor Rates",           db => new LaborView(db)),
         ("Database Manager",      db => new DatabasesView(db)),
         ("Diagnostics",           db => new DiagnosticsView(db)),
-        ("Schema Inspector", db => new SchemaView(db)),
+        ("Schema Inspector",      db => new SchemaView(db)),
     };
 
     /// <summary>The area next to the navigation that views fill.</summary>

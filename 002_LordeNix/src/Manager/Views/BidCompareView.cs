@@ -408,6 +408,7 @@ namespace LordeNix.Views
                         BackColor = AppTheme.BgCard,
                     };
                     string valStr   = isPct ? $"{val:N1}%" : FmtMoney(val);
+                    cell.Tag        = valStr;
                     cell.Paint += (s, e) =>
                     {
                         var g2 = e.Graphics;
@@ -548,7 +549,7 @@ namespace LordeNix.Views
             catch { return 0; }
         }
 
-        private static string FmtMoney(decimal v)
+        internal static string FmtMoney(decimal v)
         {
             if (v >= 1_000_000) return $"${v / 1_000_000:N2}M";
             if (v >= 1_000)     return $"${v / 1_000:N0}K";
