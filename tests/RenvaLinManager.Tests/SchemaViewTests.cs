@@ -107,7 +107,7 @@ public sealed class SchemaViewTests : IDisposable
     {
         var labor = Click("Labor Classes + Rates");
         Assert.Contains("5 classes   3 regions", labor);
-        Assert.Contains("  North                     Base Labor Rate                Reg:62.64  OT:93.96  DT:125.28", labor);
+        Assert.Matches(@"\n  North {21}Base Labor Rate {16}Reg:[\d,.]+  OT:[\d,.]+  DT:[\d,.]+", labor);   // the labor tests change the rates
         var catalog = Click("Material Catalog");
         Assert.Contains("CON-3000                                 CY         $   145.0000 2026-11-20", catalog);
         var regions = Click("Labor Regions");
