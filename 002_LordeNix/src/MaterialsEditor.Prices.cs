@@ -12,6 +12,7 @@ using LordeNix.Helpers;
 using LordeNix.Theme;
 using Dapper;
 using HtmlAgilityPack;
+using HtmlDocument = HtmlAgilityPack.HtmlDocument;
 
 namespace LordeNix.Views
 {
@@ -304,6 +305,41 @@ namespace LordeNix.Views
             return (double)hits / Math.Max(ours.Count, 1);
         }
 
+        // Best product of a price list for one row, scored like the myFBM code pass: the
+        // normalized code equal to the SKU or MFG# (1.0), one containing the other (0.9),
+        // else token overlap with SKU + MFG# + name (x 0.8). Below 0.5 is no match.
+        private static (FbmProduct? best, string matchType) FindBestFbmMatch(string itemCode, string description,
+            List<FbmProduct> catalog)
+        {
+            string ourNorm = NormalizeCode(StripVariantSuffix(itemCode));
+            var ourTokens  = Tokenize(StripVariantSuffix(itemCode) + " " + description);
+
+            FbmProduct? best = null;
+            double bestScore = 0;
+            string bestType  = "";
+            foreach (var p in catalog)
+            {
+                string sku = NormalizeCode(p.Sku ?? ""), mfg = NormalizeCode(p.Mfg ?? "");
+                double score;
+                string type;
+                if (ourNorm.Length > 0 && (sku == ourNorm || mfg == ourNorm))
+                {
+                    score = 1.0; type = sku == ourNorm ? "SKU match" : "MFG# match";
+                }
+                else if (ourNorm.Length >= 4 && new[] { sku, mfg }.Any(c => c.Length >= 4 && (c.Contains(ourNorm) || ourNorm.Contains(c))))
+                {
+                    score = 0.9; type = "Partial code";
+                }
+                else
+                {
+                    score = TokenOverlapScore(ourTokens, Tokenize(p.Sku + " " + p.Mfg + " " + p.Name)) * 0.8;
+                    type  = "Name match";
+                }
+                if (score > bestScore) { best = p; bestScore = score; bestType = type; }
+            }
+            return bestScore >= 0.5 ? (best, bestType) : (null, "");
+        }
+
         private async Task<(decimal? price, string url)> FetchFbmSearchAsync(string itemCode, string description)
         {
             if (string.IsNullOrWhiteSpace(itemCode) && string.IsNullOrWhiteSpace(description))
@@ -354,7 +390,7 @@ namespace LordeNix.Views
             }
             if (query.Length < 2) return (null, "");
 
-            var searchUrl = $"https://www.myfbm.com/search?q={Uri.EscapeDataString(query)}";
+            var searchUrl = $"{_fbmBaseUrl}/search?q={Uri.EscapeDataString(query)}";
             if (_scanLblSub != null)
             {
                 _scanLblSub.Text = $"Searching: {query}";
@@ -411,7 +447,7 @@ namespace LordeNix.Views
 
                 foreach (var (href, score) in scored)
                 {
-                    var fullUrl = href.StartsWith("http") ? href : "https://www.myfbm.com" + href;
+                    var fullUrl = href.StartsWith("http") ? href : _fbmBaseUrl + href;
 
                     if (_scanLblSub != null)
                     {
@@ -453,6 +489,36 @@ namespace LordeNix.Views
             catch { }
 
             return (null, "");
+        }
+
+        // ── Gator Gypsum lookup ─────
+        // Searches Gator Gypsum for the code and reads the bulk unit price off the product page
+        // whose URL carries the same normalized code. -1 means the Gator login is needed.
+        private async Task<decimal?> ScrapeGatorGypsumAsync(string code)
+        {
+            string baseCode = StripLengthSuffix(StripVariantSuffix(code.Trim()));
+            if (baseCode.Length < 2) return null;
+            try
+            {
+                var html = await _http.GetStringAsync($"{_gatorBaseUrl}/search?q={Uri.EscapeDataString(baseCode)}");
+                var doc  = new HtmlDocument();
+                doc.LoadHtml(html);
+                var href = doc.DocumentNode.SelectNodes("//a[@href]")
+                    ?.Select(a => a.GetAttributeValue("href", ""))
+                    .FirstOrDefault(h => h.Contains("/p/") && NormalizeCode(h.Split('/').Last().Split('?')[0]) == NormalizeCode(baseCode));
+                string page = html;
+                if (href != null)
+                {
+                    page = await _http.GetStringAsync(href.StartsWith("http") ? href : _gatorBaseUrl + href);
+                    var price = ExtractBulkUnitPrice(page);
+                    if (price is > 0) return price;
+                }
+                bool looksLikeLogin = page.Contains("login", StringComparison.OrdinalIgnoreCase) &&
+                                      (page.Contains("sign in", StringComparison.OrdinalIgnoreCase)
+                                       || page.Contains("password", StringComparison.OrdinalIgnoreCase));
+                return looksLikeLogin ? -1m : null;
+            }
+            catch { return null; }
         }
 
         private async Task RefreshRawAsync()

@@ -20,6 +20,8 @@ public class MainForm : Form
     private readonly List<(string Title, Func<DatabaseConnection, BaseView> Create)> _views = new()
     {
         ("Diagnostics",           db => new DiagnosticsView(db)),
+        ("Materials", db => new MaterialsView(db)),
+        ("Material Price Alerts", db => new MaterialAlertsView(db)),
     };
 
     /// <summary>The area next to the navigation that views fill.</summary>

@@ -417,6 +417,17 @@ namespace LordeNix.Theme
             g.DrawPath(pen, path);
         }
 
+        // ── Materials tokens ──
+        public static Color BorderLight => CardBorder;
+
+        /// <summary>MakeButton that can keep to its container's top-right corner (topRight) as it resizes.</summary>
+        public static Button MakeButton(string text, bool primary, int width, int height, bool topRight)
+        {
+            var b = MakeButton(text, primary, width, false, height);
+            if (topRight) b.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+            return b;
+        }
+
         /// <summary>Status badge colors (background, foreground) keyed by status name.</summary>
         public static readonly Dictionary<string, (Color Bg, Color Fg)> StatusBadge =
             new(StringComparer.OrdinalIgnoreCase)

@@ -1,8 +1,5 @@
-using LordeNix.Architecture;
-using LordeNix.Constants;
 using LordeNix.Data;
 using LordeNix.Helpers;
-using LordeNix.Styling;
 using LordeNix.Theme;
 using ClosedXML.Excel;
 using System;
@@ -41,8 +38,8 @@ namespace LordeNix.Views
 
             _cmbSection = MkCombo(secItems, 145, "Section");
             _cmbCostCode = MkCombo(ccItems, 155, "Category");
-            _cmbSection.SelectedIndexChanged  += (s, e) => UpdateGrid();
-            _cmbCostCode.SelectedIndexChanged += (s, e) => UpdateGrid();
+            _cmbSection.SelectedIndexChanged  += (s, e) => BuildRows();
+            _cmbCostCode.SelectedIndexChanged += (s, e) => BuildRows();
 
             var btnClear = MkBtn("✕  Clear", tbBdr, 68);
             btnClear.Click += (s, e) => { _cmbSection.SelectedIndex = 0; _cmbCostCode.SelectedIndex = 0; };
@@ -53,10 +50,10 @@ namespace LordeNix.Views
             var btnMyFBM = MkBtn("⇩  Scrape myFBM",      AppTheme.Green,  124);
             var btnGator = MkBtn("⇩  Scrape GatorGypsum", AppTheme.Orange, 148);
             var btnRefresh = MkBtn("↺  Refresh", isDk ? Color.FromArgb(36,54,90) : Color.FromArgb(75,100,140), 80);
-            btnUpdate.Click  += (s, e) => OpenUpdatePriceDialog();
-            btnMyFBM.Click += (s, e) => _ = RunScraperAsync("myfbm.js");
-            btnGator.Click += (s, e) => _ = RunScraperAsync("gatorgypsum.js");
-            btnRefresh.Click += (s, e) => { LoadData(); UpdateGrid(); };
+            btnUpdate.Click  += (s, e) => _ = HandlePriceEditAsync();
+            btnMyFBM.Click += (s, e) => _ = StartScrapeAsync("myFBM");
+            btnGator.Click += (s, e) => _ = StartScrapeAsync("GatorGypsum");
+            btnRefresh.Click += async (s, e) => { await RefreshRawAsync(); BuildRows(); UpdateGrid(); };
             foreach (var b in new[] { btnUpdate, btnMyFBM, btnGator, btnRefresh }) Pos(b, 4);
 
 
@@ -77,7 +74,7 @@ namespace LordeNix.Views
                     TextAlign = ContentAlignment.MiddleLeft,
                 };
                 lblStaleTop.Width = TextRenderer.MeasureText(lblStaleTop.Text, lblStaleTop.Font).Width + 18;
-                lblStaleTop.Click += (s, e) => { _priceFilter = _priceFilter == "Stale" ? "All" : "Stale"; UpdateGrid(); RefreshFilterBtnStyles(); };
+                lblStaleTop.Click += (s, e) => { _priceFilter = _priceFilter == "Stale" ? "All" : "Stale"; BuildRows(); RefreshFilterBtnStyles(); };
                 Pos(lblStaleTop, 0);
             }
 
@@ -104,8 +101,8 @@ namespace LordeNix.Views
                 var b = new System.Windows.Forms.Button { Text = fn, Width = bw };
                 b.FlatStyle = FlatStyle.Flat; b.Font = AppTheme.GridFont;
                 b.Cursor = Cursors.Hand; b.Tag = fn;
-                StyleFilterBtn(b, fn == _priceFilter);
-                b.Click += (s, e) => { _priceFilter = fn; UpdateGrid(); RefreshFilterBtnStyles(); };
+                MaterialAlertsView.SetFilterBtn(b, fn == _priceFilter);
+                b.Click += (s, e) => { _priceFilter = fn; BuildRows(); RefreshFilterBtnStyles(); };
                 P2(b, 4); _filterBtns.Add(b);
             }
 
@@ -120,7 +117,7 @@ namespace LordeNix.Views
             var nud = new NumericUpDown { Minimum=30, Maximum=3650, Value = _staleAgeDays,
                 Font = AppTheme.GridFont, Width = 62,
                 BackColor = AppTheme.InputBg, ForeColor = AppTheme.TextDark };
-            nud.ValueChanged += (s, e) => { _staleAgeDays = (int)nud.Value; UpdateGrid(); UpdateScrapeStatus(); };
+            nud.ValueChanged += (s, e) => { _staleAgeDays = (int)nud.Value; BuildRows(); UpdateScrapeStatus(); };
             P2(nud, 3);
             {
                 var lblDay = new Label { Text = "day", Width = 28, Font = AppTheme.GridFont,
@@ -132,7 +129,7 @@ namespace LordeNix.Views
             _searchBox = new System.Windows.Forms.TextBox { Font = AppTheme.GridFont,
                 Width = 200, BackColor = AppTheme.InputBg, ForeColor = AppTheme.TextDark,
                 PlaceholderText = "Search item code, description..." };
-            _searchBox.TextChanged += (s, e) => UpdateGrid();
+            _searchBox.TextChanged += (s, e) => BuildRows();
             P2(_searchBox, 2);
 
             // ✕ clear search link
@@ -149,7 +146,7 @@ namespace LordeNix.Views
                 BackColor = Color.Transparent, Cursor = Cursors.Hand,
                 Checked = _hideNoPrice, CheckAlign = ContentAlignment.MiddleLeft };
             chkHide.TextAlign = ContentAlignment.MiddleLeft;
-            chkHide.CheckedChanged += (s, e) => { _hideNoPrice = chkHide.Checked; UpdateGrid(); };
+            chkHide.CheckedChanged += (s, e) => { _hideNoPrice = chkHide.Checked; BuildRows(); };
             P2(chkHide, 0);
 
             // ── Count label (right edge, vertically centred in toolbar) ──

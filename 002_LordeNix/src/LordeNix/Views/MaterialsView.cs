@@ -197,26 +197,20 @@ public partial class MaterialsView : BaseView
         };
 
         // Wire Save
-        btnSave.Click += (_,__) => {
+        btnSave.Click += async (_,__) => {
             btnSave.Enabled = false; btnSave.Text = "Saving...";
             var selected = _scrapeResults.Where((r,i) => r.CanSave && i < checkBoxes.Count && checkBoxes[i].Checked).ToList();
             int saved = 0, failed = 0;
-            var db = new LordeNix.Services.DatabaseService();
             foreach (var r in selected)
             {
-                try
-                {
-                    db.UpdateItemPrice(r.Target.SbdItemID, r.Price, r.Uom, vendor, r.SourceUrl,
-                        r.VendorPrice > 0m && r.VendorPrice != r.Price ? r.VendorPrice : null);
-                    saved++;
-                }
-                catch { failed++; }
+                var (ok, _) = await SavePriceAsync(r.Target, r.Price);
+                if (ok) saved++; else failed++;
             }
             summaryLbl.Text    = $"Saved {saved} prices to SBD items" + (failed > 0 ? $"; {failed} failed" : "");
             summaryLbl.ForeColor = Color.FromArgb(22, 140, 55);
             btnSave.Text    = "✓ Saved";
             btnSave.BackColor = Color.FromArgb(22, 140, 55);
-            if (selected.Count > 0) _ = LoadAsync();
+            if (selected.Count > 0) _ = LoadAsync(_hostPanel);
         };
 
         // Add in correct Dock order (last added = first processed)

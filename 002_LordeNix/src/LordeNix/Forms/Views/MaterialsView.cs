@@ -23,7 +23,7 @@ namespace LordeNix.Views
             int idx = _grid.CurrentRow.Index;
             if (idx < 0 || idx >= _rows.Count) return;
             var row = _rows[idx];
-            if (row.Kind == RowKind.Section) return;
+            if (row.Kind == RowKind.SectionHeader) return;
             try
             {
                 using var dlg = new Form
@@ -132,7 +132,7 @@ namespace LordeNix.Views
                 {
                     row.Price = nPr; row.Total = nPr * row.Qty;
                     row.LastChanged = DateTime.Today; row.NoPrice = nPr == 0m; row.IsStale = false;
-                    var sec = _rows.FirstOrDefault(r => r.Kind == RowKind.Section && r.Section == row.Section);
+                    var sec = _rows.FirstOrDefault(r => r.Kind == RowKind.SectionHeader && r.Section == row.Section);
                     if (sec != null) sec.SectionTotal = _rows.Where(r => r.Kind == RowKind.Item && r.Section == row.Section).Sum(r => r.Total);
                     _grid?.InvalidateRow(idx);
                     await RefreshRawAsync(); BuildStatsSidebar();
@@ -185,7 +185,7 @@ namespace LordeNix.Views
             string filePath = dlg.FileName;
             _scrapeResults.Clear();
             _scrapeCancelled = false;
-            BuildScanPhase(vendorLabel + " Import");
+            BuildScanPhase(vendorLabel, _rows.Count(r => r.Kind == RowKind.Item && (r.NoPrice || r.IsStale)));
 
             UpdateScanProgress(0, 1, "Parsing file...",
                 System.IO.Path.GetFileName(filePath));
