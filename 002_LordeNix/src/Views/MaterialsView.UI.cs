@@ -54,7 +54,12 @@ namespace LordeNix.Views
             btnMyFBM.Click += (s, e) => _ = StartScrapeAsync("myFBM");
             btnGator.Click += (s, e) => _ = StartScrapeAsync("GatorGypsum");
             btnRefresh.Click += async (s, e) => { await RefreshRawAsync(); BuildRows(); UpdateGrid(); };
-            foreach (var b in new[] { btnUpdate, btnMyFBM, btnGator, btnRefresh }) Pos(b, 4);
+            var btnImport = MkBtn("⇪  Import", AppTheme.Purple, 80);
+            var importMenu = new ContextMenuStrip { Renderer = new DarkMenuRenderer() };
+            importMenu.Items.Add("FBM price list...", null, (s, e) => _ = ImportFbmPriceListAsync());
+            importMenu.Items.Add("GatorGypsum price file...", null, (s, e) => _ = ImportGatorPriceListAsync());
+            btnImport.Click += (s, e) => importMenu.Show(btnImport, 0, btnImport.Height);
+            foreach (var b in new[] { btnUpdate, btnMyFBM, btnGator, btnImport, btnRefresh }) Pos(b, 4);
 
 
             // Stale banner label

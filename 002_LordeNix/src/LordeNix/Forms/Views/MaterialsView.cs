@@ -409,8 +409,9 @@ namespace LordeNix.Views
                 }
                 else if (fbmPrice > 0m)
                 {
-                    var (sysPrice, conversion) = ConvertVendorPriceToSystem(fbmPrice.Value, t);
-                    _scrapeResults.Add(new ScrapeResult(t, code, sysPrice, "MLF/MSF match", true, fbmPrice.Value, conversion, debugInfo));
+                    // The page's MLF/MSF/MCF/MBF price is per 1,000 units; the conversion takes an each price.
+                    var (sysPrice, conversion) = ConvertVendorPriceToSystem(fbmPrice.Value / 1000m, t);
+                    _scrapeResults.Add(new ScrapeResult(t, code, sysPrice, "MLF/MSF match", true, fbmPrice.Value / 1000m, conversion, debugInfo));
                 }
                 else if (fbmPrice == null)
                 {
