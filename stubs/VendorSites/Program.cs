@@ -15,10 +15,7 @@ using System.Text.RegularExpressions;
 
 namespace VendorSites;
 
-public sealed record Product(string Sites, string Sku, string Name, decimal Price, string Uom)
-{
-    public string Slug => "base_" + Sku;
-}
+public sealed record Product(string Sites, string Sku, string Name, decimal Price, string Uom);
 
 public static class Program
 {
@@ -28,8 +25,8 @@ public static class Program
         int gatorPort = args.Length > 1 ? int.Parse(args[1]) : fbmPort + 1;
         var products  = LoadProducts(Path.Combine(AppContext.BaseDirectory, "products.csv"));
 
-        var fbm   = new Site("myFBM", products.Where(p => p.Sites.Contains("myfbm")).ToList(), loginRequired: false);
-        var gator = new Site("Gator Gypsum", products.Where(p => p.Sites.Contains("gator")).ToList(), loginRequired: true);
+        var fbm   = new Site("myFBM", products.Where(p => p.Sites.Contains("myfbm")).ToList(), loginRequired: false, slugPrefix: "base_");
+        var gator = new Site("Gator Gypsum", products.Where(p => p.Sites.Contains("gator")).ToList(), loginRequired: true, slugPrefix: "");
         Console.WriteLine($"myFBM on http://127.0.0.1:{fbmPort}, Gator Gypsum on http://127.0.0.1:{gatorPort} ({products.Count} products)");
         await Task.WhenAll(fbm.RunAsync(fbmPort), gator.RunAsync(gatorPort));
     }
@@ -44,7 +41,8 @@ public static class Program
             .ToList();
 }
 
-public sealed class Site(string name, List<Product> products, bool loginRequired)
+// One vendor site; product URLs are /p/<slugPrefix><SKU> (myFBM's are "base_<SKU>").
+public sealed class Site(string name, List<Product> products, bool loginRequired, string slugPrefix)
 {
     public async Task RunAsync(int port)
     {
@@ -71,7 +69,7 @@ public sealed class Site(string name, List<Product> products, bool loginRequired
             ctx.Response.StatusCode = 302;
             ctx.Response.RedirectLocation = "/login?returnUrl=" + Uri.EscapeDataString(path);
         }
-        else if (path.StartsWith("/p/") && products.FirstOrDefault(p => p.Slug.Equals(path[3..], StringComparison.OrdinalIgnoreCase)) is { } product)
+        else if (path.StartsWith("/p/") && products.FirstOrDefault(p => (slugPrefix + p.Sku).Equals(path[3..], StringComparison.OrdinalIgnoreCase)) is { } product)
             Send(ctx, 200, ProductPage(product));
         else if (path == "/login")
             Send(ctx, 200, LoginPage());
@@ -95,7 +93,7 @@ public sealed class Site(string name, List<Product> products, bool loginRequired
         var hits = Search(products, query).ToList();
         var sb = new StringBuilder($"<p class=\"count\">{hits.Count} results for &quot;{WebUtility.HtmlEncode(query)}&quot;</p>\n<ul class=\"results\">\n");
         foreach (var p in hits)
-            sb.Append($"  <li class=\"product\"><a href=\"/p/{p.Slug}\">{WebUtility.HtmlEncode(p.Name)}</a> <span class=\"sku\">{p.Sku}</span></li>\n");
+            sb.Append($"  <li class=\"product\"><a href=\"/p/{slugPrefix}{p.Sku}\">{WebUtility.HtmlEncode(p.Name)}</a> <span class=\"sku\">{p.Sku}</span></li>\n");
         sb.Append("</ul>");
         return Page("Search", sb.ToString());
     }

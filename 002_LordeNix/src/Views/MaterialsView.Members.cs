@@ -15,9 +15,9 @@ namespace LordeNix.Views
     public partial class MaterialsView : BaseView
     {
         // ── Grid rows: a section header followed by its items ──
-        private enum RowKind { Item, SectionHeader }
+        internal enum RowKind { Item, SectionHeader }
 
-        private sealed class MatRow
+        internal sealed class MatRow
         {
             public RowKind   Kind;
             public string    ItemCode = "", Section = "", Description = "", CostCode = "";
@@ -30,7 +30,7 @@ namespace LordeNix.Views
 
         // ── One vendor lookup / import result for a row ──
         // Price is in the row's own unit; VendorPrice is what the vendor quoted before conversion.
-        private sealed record ScrapeResult(MatRow Target, string Sku, decimal Price, string Confidence, bool CanSave,
+        internal sealed record ScrapeResult(MatRow Target, string Sku, decimal Price, string Confidence, bool CanSave,
                                            decimal VendorPrice = 0m, string ConvLabel = "", string SourceUrl = "");
 
         // ── Vendor sites ──
