@@ -390,7 +390,7 @@ namespace LordeNix.Views
             }
             if (query.Length < 2) return (null, "");
 
-            var searchUrl = $"{_fbmBaseUrl}/search?q={Uri.EscapeDataString(query)}";
+            var searchUrl = $"{FbmBaseUrl}/search?q={Uri.EscapeDataString(query)}";
             if (_scanLblSub != null)
             {
                 _scanLblSub.Text = $"Searching: {query}";
@@ -447,7 +447,7 @@ namespace LordeNix.Views
 
                 foreach (var (href, score) in scored)
                 {
-                    var fullUrl = href.StartsWith("http") ? href : _fbmBaseUrl + href;
+                    var fullUrl = href.StartsWith("http") ? href : FbmBaseUrl + href;
 
                     if (_scanLblSub != null)
                     {
@@ -500,7 +500,7 @@ namespace LordeNix.Views
             if (baseCode.Length < 2) return null;
             try
             {
-                var html = await _http.GetStringAsync($"{_gatorBaseUrl}/search?q={Uri.EscapeDataString(baseCode)}");
+                var html = await _http.GetStringAsync($"{GatorBaseUrl}/search?q={Uri.EscapeDataString(baseCode)}");
                 var doc  = new HtmlDocument();
                 doc.LoadHtml(html);
                 var href = doc.DocumentNode.SelectNodes("//a[@href]")
@@ -509,7 +509,7 @@ namespace LordeNix.Views
                 string page = html;
                 if (href != null)
                 {
-                    page = await _http.GetStringAsync(href.StartsWith("http") ? href : _gatorBaseUrl + href);
+                    page = await _http.GetStringAsync(href.StartsWith("http") ? href : GatorBaseUrl + href);
                     var price = ExtractBulkUnitPrice(page);
                     if (price is > 0) return price;
                 }

@@ -35,9 +35,9 @@ namespace LordeNix.Views
 
         // ── Vendor sites ──
         // EVTAVAN_MYFBM_URL / EVTAVAN_GATORGYPSUM_URL point the lookups at another address (e.g. a local copy).
-        private static readonly string _fbmBaseUrl =
+        private static string FbmBaseUrl =>
             (Environment.GetEnvironmentVariable("EVTAVAN_MYFBM_URL") ?? "https://www.myfbm.com").TrimEnd('/');
-        private static readonly string _gatorBaseUrl =
+        private static string GatorBaseUrl =>
             (Environment.GetEnvironmentVariable("EVTAVAN_GATORGYPSUM_URL") ?? "https://www.gatorgypsum.com").TrimEnd('/');
 
         private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };

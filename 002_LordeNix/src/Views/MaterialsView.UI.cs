@@ -55,10 +55,10 @@ namespace LordeNix.Views
             btnGator.Click += (s, e) => _ = StartScrapeAsync("GatorGypsum");
             btnRefresh.Click += async (s, e) => { await RefreshRawAsync(); BuildRows(); UpdateGrid(); };
             var btnImport = MkBtn("⇪  Import", AppTheme.Purple, 80);
-            var importMenu = new ContextMenuStrip { Renderer = new DarkMenuRenderer() };
-            importMenu.Items.Add("FBM price list...", null, (s, e) => _ = ImportFbmPriceListAsync());
-            importMenu.Items.Add("GatorGypsum price file...", null, (s, e) => _ = ImportGatorPriceListAsync());
-            btnImport.Click += (s, e) => importMenu.Show(btnImport, 0, btnImport.Height);
+            btnImport.ContextMenuStrip = new ContextMenuStrip { Renderer = new DarkMenuRenderer() };
+            btnImport.ContextMenuStrip.Items.Add("FBM price list...", null, (s, e) => _ = ImportFbmPriceListAsync());
+            btnImport.ContextMenuStrip.Items.Add("GatorGypsum price file...", null, (s, e) => _ = ImportGatorPriceListAsync());
+            btnImport.Click += (s, e) => btnImport.ContextMenuStrip.Show(btnImport, 0, btnImport.Height);
             foreach (var b in new[] { btnUpdate, btnMyFBM, btnGator, btnImport, btnRefresh }) Pos(b, 4);
 
 
