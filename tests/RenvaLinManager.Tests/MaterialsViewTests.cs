@@ -1,11 +1,253 @@
+using System.Diagnostics;
 using System.Reflection;
+using Dapper;
 using LordeNix.Views;
 using Xunit;
 
 namespace RenvaLinManager.Tests;
 
-public class MaterialsViewTests
+/// <summary>Starts the vendor sites stand-in (stubs/VendorSites) and points the program's vendor addresses at it.</summary>
+public sealed class VendorSitesFixture : IDisposable
 {
+    readonly Process _sites;
+
+    public VendorSitesFixture()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "stubs", "VendorSites"))) root = Path.GetDirectoryName(root)!;
+        using (var build = Process.Start(new ProcessStartInfo("dotnet", "build -nologo -v q stubs/VendorSites")
+                   { WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true })!)
+        {
+            build.StandardOutput.ReadToEnd();
+            build.WaitForExit();
+        }
+        int fbmPort = SqlStandInFixture.FreePort(), gatorPort = SqlStandInFixture.FreePort();
+        _sites = Process.Start(new ProcessStartInfo("dotnet", $"stubs/VendorSites/bin/Debug/net10.0/VendorSites.dll {fbmPort} {gatorPort}")
+            { WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true })!;
+        var ready = new TaskCompletionSource<bool>();
+        _sites.OutputDataReceived += (_, e) => ready.TrySetResult(e.Data?.Contains("myFBM on") == true);
+        _sites.BeginOutputReadLine();
+        if (!ready.Task.Wait(TimeSpan.FromMinutes(1)) || !ready.Task.Result)
+            throw new InvalidOperationException("The vendor sites stand-in did not start (stubs/VendorSites).");
+        Environment.SetEnvironmentVariable("EVTAVAN_MYFBM_URL", $"http://127.0.0.1:{fbmPort}");
+        Environment.SetEnvironmentVariable("EVTAVAN_GATORGYPSUM_URL", $"http://127.0.0.1:{gatorPort}");
+    }
+
+    public void Dispose()
+    {
+        try { _sites.Kill(); } catch (InvalidOperationException) { }
+        _sites.Dispose();
+    }
+}
+
+[Collection("SqlStandIn")]
+public class MaterialsViewTests(SqlStandInFixture sql) : IClassFixture<VendorSitesFixture>
+{
+    // ── Helpers: the view on a WinForms thread ──
+
+    // One WinForms thread with a message loop for all the steps (under Mono, awaits on a second UI thread do not
+    // resume), so the view's async handlers, timers and modal dialogs run as they do in the program.
+    static readonly Lazy<Control> UiThread = new(() =>
+    {
+        var ready = new TaskCompletionSource<Control>();
+        var thread = new Thread(() =>
+        {
+            var invoker = new Control();
+            invoker.CreateControl();
+            ready.SetResult(invoker);
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return ready.Task.Result;
+    });
+
+    // Runs the steps in a shown form on the UI thread and waits for them.
+    static void OnUiThread(Func<Panel, Task> steps)
+    {
+        var done = new TaskCompletionSource<bool>();
+        UiThread.Value.BeginInvoke(new Action(async () =>
+        {
+            var host = new Form { Size = new Size(1280, 800) };
+            var panel = new Panel { Dock = DockStyle.Fill };
+            host.Controls.Add(panel);
+            host.Show();
+            try { await steps(panel); done.SetResult(true); }
+            catch (Exception ex) { done.SetException(ex); }
+            finally { host.Close(); }
+        }));
+        if (!done.Task.Wait(TimeSpan.FromMinutes(3))) throw new TimeoutException();
+    }
+
+    static async Task Until(Func<bool> done, int seconds = 30)
+    {
+        for (var end = DateTime.Now.AddSeconds(seconds); !done(); await Task.Delay(100))
+            if (DateTime.Now > end) throw new TimeoutException();
+    }
+
+    static T? Find<T>(Control root, Func<T, bool>? match = null) where T : Control =>
+        root.Controls.OfType<T>().FirstOrDefault(c => match?.Invoke(c) ?? true)
+        ?? root.Controls.Cast<Control>().Select(c => Find(c, match)).FirstOrDefault(c => c != null);
+
+    static Button Btn(Control root, string text) => Find<Button>(root, b => b.Text.Contains(text))!;
+
+    // Answers the next modal window titled <title> (a dialog the view opens) once it is up.
+    static void Answer(string title, Action<Form> act)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (s, e) =>
+        {
+            var dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.Visible);
+            if (dlg == null) return;
+            timer.Dispose();
+            act(dlg);
+        };
+        timer.Start();
+    }
+
+    // Item rows of the grid as (code, description); section headers as ("", "§ " + section).
+    static List<(string Code, string Desc)> Rows(DataGridView g) =>
+        g.Rows.Cast<DataGridViewRow>().Select(r => ((string)r.Cells["ItemCode"].Value, (string)r.Cells["Description"].Value))
+              .Select(r => r.Item1.Length == 0 ? ("", "§ " + r.Item2) : r).ToList();
+
+    async Task<decimal> StoredPrice(string code)
+    {
+        using var conn = await sql.Db.OpenConnectionAsync();
+        return await conn.ExecuteScalarAsync<decimal>(
+            "SELECT r.Price FROM dbo.MasterItemMaterialRow r JOIN dbo.MasterItem mi ON mi.MaterialRowUid = r.Uid WHERE mi.Code = @code",
+            new { code });
+    }
+
+    async Task<(MaterialsView view, DataGridView grid)> OpenMaterialsAsync(Panel panel)
+    {
+        var view = new MaterialsView(sql.Db);
+        await view.LoadAsync(panel);
+        return (view, Find<DataGridView>(panel)!);
+    }
+
+    static List<MaterialsView.ScrapeResult> Results(MaterialsView view) =>
+        (List<MaterialsView.ScrapeResult>)typeof(MaterialsView).GetField("_scrapeResults", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(view)!;
+
+    // ── Jobs ──
+
+    [Fact]
+    public void Catalogue_ShowsItemsBySection_AndFiltersNarrowIt() => OnUiThread(async panel =>
+    {
+        var (_, grid) = await OpenMaterialsAsync(panel);
+        var rows = Rows(grid);
+        Assert.Equal(new[] { "§ 03", "§ 05", "§ 06", "§ 09" }, rows.Where(r => r.Code == "").Select(r => r.Desc));
+        Assert.Equal(11, rows.Count(r => r.Code != ""));
+        Assert.Equal(("", "§ 05"), rows[rows.IndexOf(("STUD-362", "Metal stud 3-5/8in 20ga")) - 1]);
+
+        Find<ComboBox>(panel, c => c.Items.Contains("All Sections"))!.SelectedItem = "05";
+        Assert.Equal(new[] { "", "STUD-362", "TRK-362" }, Rows(grid).Select(r => r.Code));
+
+        Find<ComboBox>(panel, c => c.Items.Contains("All Sections"))!.SelectedIndex = 0;
+        Btn(panel, "No Price").PerformClick();
+        Assert.Equal(new[] { "", "JC-AP" }, Rows(grid).Select(r => r.Code));
+
+        Btn(panel, "All").PerformClick();
+        Find<TextBox>(panel, t => t.Width == 200)!.Text = "gypsum";
+        Assert.Equal(new[] { "", "GWB12", "GWB58X" }, Rows(grid).Select(r => r.Code));
+    });
+
+    [Theory]
+    [InlineData("abc", null)]               // not a number: nothing changes
+    [InlineData("$1,412.50", "1412.50")]
+    public void UpdatePrice_StoresAndShowsANumber(string typed, string? expected) => OnUiThread(async panel =>
+    {
+        decimal before = await StoredPrice("GWB12");
+        var (_, grid) = await OpenMaterialsAsync(panel);
+        int idx = Rows(grid).FindIndex(r => r.Code == "GWB12");
+        grid.CurrentCell = grid.Rows[idx].Cells["ItemCode"];
+
+        bool answered = false;
+        Answer("Update Price", dlg =>
+        {
+            Find<TextBox>(dlg)!.Text = typed;
+            answered = true;
+            ((Button)dlg.AcceptButton).PerformClick();
+        });
+        Btn(panel, "Update Price").PerformClick();
+        await Until(() => answered);
+        decimal want = expected is null ? before : decimal.Parse(expected);
+        await Until(() => (string)grid.Rows[idx].Cells["Price"].Value == want.ToString("N4"));
+        Assert.Equal(want, await StoredPrice("GWB12"));
+    });
+
+    [Fact]
+    public void Lookup_OfStaleRows_FindsVendorPrices_AndSaveSelectedStoresThem() => OnUiThread(async panel =>
+    {
+        var (view, grid) = await OpenMaterialsAsync(panel);
+        grid.ClearSelection();
+        Btn(panel, "Scrape myFBM").PerformClick();
+        await Until(() => Btn(panel, "Save Selected") != null, 90);
+
+        var results = Results(view);
+        Assert.Equal(8, results.Count);
+        Assert.Equal(new[] { ("GWB58X", 452.00m, "$0.4520/EA × 1,000 = $452.00 /1000"), ("XSFNP18084-16", 1045.00m, "$1.0450/EA × 1,000 = $1,045.00 /1000") },
+            results.Where(r => r.CanSave).Select(r => (r.Target.ItemCode, r.Price, r.ConvLabel)));
+        Assert.Equal("⚠ No bulk price on page", results.Single(r => r.Target.ItemCode == "JC-AP").Confidence);
+
+        var summary = Find<Label>(panel, l => l.Text.StartsWith("✓"))!;
+        Btn(panel, "Save Selected").PerformClick();
+        await Until(() => summary.Text.StartsWith("Saved"));
+        Assert.Equal("Saved 2 prices to SBD items", summary.Text);
+        Assert.Equal(452.00m, await StoredPrice("GWB58X"));
+        Assert.Equal(1045.00m, await StoredPrice("XSFNP18084-16"));
+    });
+
+    [Fact]
+    public void Lookup_OnGatorGypsum_ReportsLoginNeeded() => OnUiThread(async panel =>
+    {
+        var (view, grid) = await OpenMaterialsAsync(panel);
+        grid.ClearSelection();
+        grid.Rows[Rows(grid).FindIndex(r => r.Code == "GWB58X")].Selected = true;
+        Btn(panel, "Scrape GatorGypsum").PerformClick();
+        await Until(() => Btn(panel, "Save Selected") != null, 60);
+        Assert.Equal("🔒 Gator login needed", Results(view).Single().Confidence);
+    });
+
+    [Fact]
+    public void ImportPriceList_MatchesCsvRowsToItems() => OnUiThread(async panel =>
+    {
+        var csv = Path.Combine(Path.GetTempPath(), "fbm-prices.csv");
+        File.WriteAllText(csv, "SKU,Description,Price\nJCAP,Joint compound all purpose,17.90\nACT-2424-P,Acoustic tile,\"$1.72\"\n" +
+                               "XX-99,Form plywood 3/4in,44.00\nZZ-1,Paint,9.99\n");
+        var (view, _) = await OpenMaterialsAsync(panel);
+        Answer("Import FBM Price List", dlg =>
+        {
+            Find<ComboBox>(dlg, c => c.DropDownStyle == ComboBoxStyle.DropDown)!.Text = csv;
+            Btn(dlg, "Open").PerformClick();
+        });
+        Btn(panel, "Import").ContextMenuStrip.Items[0].PerformClick();
+        await Until(() => Btn(panel, "Save Selected") != null);
+
+        Assert.Equal(new[] { ("ACT-2424", "ACT-2424-P", 1.72m, "Partial code"), ("FRM-PLY", "XX-99", 44.00m, "Name match"), ("JC-AP", "JCAP", 17.90m, "SKU match") },
+            Results(view).Where(r => r.CanSave).Select(r => (r.Target.ItemCode, r.Sku, r.Price, r.Confidence)).OrderBy(r => r.Item1));
+    });
+
+    [Fact]
+    public void Alerts_ListStaleBidMaterials_BySeverity_AndDismissHidesACard() => OnUiThread(async panel =>
+    {
+        var view = new MaterialAlertsView(sql.Db);
+        await view.LoadAsync(panel);
+        var items = ((System.Collections.IEnumerable)typeof(MaterialAlertsView)
+            .GetField("_items", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(view)!).Cast<object>()
+            .Select(i => (Material: (string)Field(i, "Material"), Severity: (string)Field(i, "Severity"), Total: (decimal)Field(i, "Total")))
+            .ToList();
+        Assert.Equal(new[] { ("Form plywood 3/4in", "CRITICAL", 3360m), ("Rebar #4", "WARNING", 3570m), ("Metal stud 3-5/8in 20ga", "WARNING", 14640m) }, items);
+        Assert.Equal(21570m, items.Sum(i => i.Total));
+
+        var summary = Find<Label>(panel, l => l.Text.StartsWith("Showing"))!;
+        Btn(panel, "Critical").PerformClick();
+        Assert.Equal("Showing 1 of 3 items", summary.Text);
+        Btn(panel, "All").PerformClick();
+        Find<Button>(panel, b => b.Text == "✕")!.PerformClick();
+        Assert.Equal("Showing 2 of 2 items", summary.Text);
+    });
+
+    static object Field(object o, string name) => o.GetType().GetField(name)!.GetValue(o)!;
     // ── Matching and unit-conversion rules (private statics of MaterialsView) ──
 
     static object? Rule(string name, params object?[] args) =>

@@ -58,7 +58,7 @@ public sealed class SqlStandInFixture : IDisposable
         return dir;
     }
 
-    static int FreePort()
+    internal static int FreePort()
     {
         var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
         l.Start();

@@ -190,6 +190,7 @@ namespace LordeNix.Views
                 Font = AppTheme.GridFont,
                 DefaultCellStyle = new DataGridViewCellStyle
                 {
+                    Font = AppTheme.GridFont,   // Mono's grid does not fill a missing default-style font from the grid's
                     BackColor = AppTheme.BgCard, ForeColor = AppTheme.TextDark,
                     SelectionBackColor = AppTheme.IsDark ? Color.FromArgb(35,62,120) : Color.FromArgb(205,220,252),
                     SelectionForeColor = AppTheme.TextDark,
