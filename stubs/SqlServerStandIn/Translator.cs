@@ -194,6 +194,10 @@ public static class Translator
     /// <summary>Translates one statement; <paramref name="names"/> receives the spellings the query uses.</summary>
     public static string Translate(List<Tok> stmt, Context ctx, Dictionary<string, string> names)
     {
+        // a result column is spelled as its alias (SELECT fk.name AS FK), other names as first written
+        foreach (var (tok, i) in stmt.Select((t, i) => (t, i)))
+            if ((tok.Kind == TokKind.Word || tok.Kind == TokKind.Quoted) && i > 0 && stmt[i - 1].Is("AS"))
+                names.TryAdd(tok.Text.ToLowerInvariant(), tok.Text);
         foreach (var (tok, i) in stmt.Select((t, i) => (t, i)))
             if ((tok.Kind == TokKind.Word || tok.Kind == TokKind.Quoted) && !(i + 1 < stmt.Count && stmt[i + 1].IsSym("(")))
                 names.TryAdd(tok.Text.ToLowerInvariant(), tok.Text);
@@ -212,6 +216,21 @@ public static class Translator
         }
         stmt = RewriteUpdateFrom(stmt);
         return Emit(Rewrite(stmt, 0, stmt.Count, ctx));
+    }
+
+    /// <summary>
+    /// ALTER INDEX ALL|name ON t REBUILD [WITH (ONLINE=ON)] → REINDEX TABLE t | INDEX name [CONCURRENTLY], one of
+    /// <see cref="Batch.StatementRewrites"/>. (DBCC CHECKDB / SHRINKFILE and sp_updatestats: sql/41-diagnostics-catalog.sql.)
+    /// </summary>
+    public static string? AlterIndexRebuild(List<Tok> t)
+    {
+        if (t.Count < 5 || !t[0].Is("ALTER") || !t[1].Is("INDEX")) return null;
+        int on = t.FindIndex(x => x.Is("ON")), rebuild = t.FindIndex(x => x.Is("REBUILD")), online = t.FindIndex(x => x.Is("ONLINE"));
+        if (on < 0 || rebuild < on) return null;
+        var concurrently = online > rebuild && online + 2 < t.Count && t[online + 2].Is("ON") ? "CONCURRENTLY " : "";
+        return t[2].Is("ALL")
+            ? "REINDEX TABLE " + concurrently + Emit(t.GetRange(on + 1, rebuild - on - 1))
+            : "REINDEX INDEX " + concurrently + Emit(t.GetRange(2, on - 2));
     }
 
     /// <summary>UPDATE a SET .. FROM T a JOIN U u ON c .. WHERE w  →  UPDATE T a SET .. FROM U u .. WHERE c AND (w).</summary>
@@ -407,7 +426,9 @@ public static class Translator
         if (spelled == null && !unknownSchema)
             spelled = ctx.Referenced.SelectMany(r => cat.Columns[r.schema + "." + r.name])
                                     .FirstOrDefault(c => c.name.Equals(k.Text, StringComparison.OrdinalIgnoreCase)).name;
-        if (spelled == null && !afterDot && cat.Relations.TryGetValue(k.Text, out var rels)) spelled = rels[0].name;
+        // an unqualified name several relations spell differently (an alias such as "AS Columns") is left to PostgreSQL
+        if (spelled == null && !afterDot && cat.Relations.TryGetValue(k.Text, out var rels) && rels.Select(r => r.name).Distinct().Count() == 1)
+            spelled = rels[0].name;
         if (spelled == null && !unknownSchema)
         {
             var all = cat.Columns.Values.SelectMany(c => c).Where(c => c.name.Equals(k.Text, StringComparison.OrdinalIgnoreCase))

@@ -19,7 +19,11 @@ public class MainForm : Form
     /// <summary>Navigation entries: title and how the view is created.</summary>
     private readonly List<(string Title, Func<DatabaseConnection, BaseView> Create)> _views = new()
     {
+        ("Project Explorer",      db => new ProjectsView(db)),
+        ("Labor Rates", db => new LaborView(db)),
+        ("Database Manager",      db => new DatabasesView(db)),
         ("Diagnostics",           db => new DiagnosticsView(db)),
+        ("Schema Inspector", db => new SchemaView(db)),
         ("Materials", db => new MaterialsView(db)),
         ("Material Price Alerts", db => new MaterialAlertsView(db)),
     };
@@ -79,6 +83,7 @@ public class MainForm : Form
         Controls.Add(Content);
         Controls.Add(_nav);
         UpdateCaption();
+        Activated += (s, e) => UpdateCaption();   // back from a view's dialog, e.g. after a database switch
 
         Shown += async (s, e) => { if (_views.Count > 0) await OpenViewAsync(_views[0].Title); };
     }
