@@ -45,8 +45,8 @@ public class MaterialsViewTests(SqlStandInFixture sql) : IClassFixture<VendorSit
 {
     // ── Helpers: the view on a WinForms thread ──
 
-    // One WinForms thread with a message loop for all the steps (under Mono, awaits on a second UI thread do not
-    // resume), so the view's async handlers, timers and modal dialogs run as they do in the program.
+    // One WinForms thread with a message loop for all the steps, so the view's async handlers, timers and modal
+    // dialogs run as they do in the program.
     static readonly Lazy<Control> UiThread = new(() =>
     {
         var ready = new TaskCompletionSource<Control>();
@@ -68,6 +68,7 @@ public class MaterialsViewTests(SqlStandInFixture sql) : IClassFixture<VendorSit
         var done = new TaskCompletionSource<bool>();
         UiThread.Value.BeginInvoke(new Action(async () =>
         {
+            WinFormsThreadAttribute.OnThisThread();   // the awaits' message target back on this thread (see WinFormsThread)
             var host = new Form { Size = new Size(1280, 800) };
             var panel = new Panel { Dock = DockStyle.Fill };
             host.Controls.Add(panel);
