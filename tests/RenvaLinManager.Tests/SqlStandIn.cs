@@ -63,7 +63,7 @@ public sealed class SqlStandInFixture : IDisposable
         catch (SocketException) { return false; }
     }
 
-    static int FreePort()
+    internal static int FreePort()
     {
         var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
         l.Start();

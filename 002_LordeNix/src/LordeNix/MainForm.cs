@@ -25,6 +25,8 @@ public class MainForm : Form
         ("Reports",               db => new ReportsView(db)),
         ("Win Rate Analytics",    db => new WinRateView(db)),
         ("Estimators",            db => new EstimatorsView(db)),
+        ("Materials",             db => new MaterialsView(db)),
+        ("Material Price Alerts", db => new MaterialAlertsView(db)),
         ("Labor Rates",           db => new LaborView(db)),
         ("Database Manager",      db => new DatabasesView(db)),
         ("Diagnostics",           db => new DiagnosticsView(db)),
