@@ -127,8 +127,7 @@ public class EstimatorsView : BaseView
 
         var dv=new Panel{Width=1,Height=18,BackColor=AppTheme.CardBorder}; Add(dv,8);
 
-        const string ph="Search name, position, email…";
-        var box=new TextBox{BorderStyle=BorderStyle.None,Font=AppTheme.GridFont,BackColor=AppTheme.InputBg,ForeColor=AppTheme.TextLight,Text=ph,Width=210,Left=8};
+        var box=new TextBox{BorderStyle=BorderStyle.None,Font=AppTheme.GridFont,BackColor=AppTheme.InputBg,ForeColor=AppTheme.TextDark,PlaceholderText="Search name, position, email…",Width=210,Left=8};
         var clr=new Label{Text="✕",Width=22,Height=24,Left=220,Top=0,Font=AppTheme.SmallFont,ForeColor=AppTheme.TextLight,TextAlign=ContentAlignment.MiddleCenter,Cursor=Cursors.Hand,BackColor=AppTheme.InputBg};
         box.Top = Math.Max(0, ((26 - box.PreferredHeight) / 2) - 1); // center text vertically
         clr.Click+=(_,_)=>{box.Text="";box.Focus();}; clr.MouseEnter+=(_,_)=>clr.ForeColor=AppTheme.Red; clr.MouseLeave+=(_,_)=>clr.ForeColor=AppTheme.TextLight;
@@ -136,9 +135,7 @@ public class EstimatorsView : BaseView
         sWrap.Controls.Add(box); sWrap.Controls.Add(clr);
         Add(sWrap, 8);
 
-        box.GotFocus+=(_,_)=>{ if(box.Text==ph) box.Text=""; box.ForeColor=AppTheme.TextDark; };
-        box.LostFocus+=(_,_)=>{ if(string.IsNullOrWhiteSpace(box.Text)){ box.Text=ph; box.ForeColor=AppTheme.TextLight; } };
-        box.TextChanged+=(_,_)=>{ _search=box.Text==ph?"":box.Text.Trim(); Refilter(); };
+        box.TextChanged+=(_,_)=>{ _search=box.Text.Trim(); Refilter(); };
 
         var btnExp=AppTheme.MakeButton("Export",false,86,false,28); btnExp.Click+=(_,_)=>DoExport();
         Add(btnExp, 0);
