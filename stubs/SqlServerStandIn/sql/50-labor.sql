@@ -1,4 +1,4 @@
--- Labor rates view sample rows: master labor classes whose regions are incomplete, for the copy rules (Push Default
+-- SQL Server stand-in: Labor rates view sample rows: master labor classes whose regions are incomplete, for the copy rules (Push Default
 -- inserts what a region lacks; a region editor saving a copy of Default inserts new cells) of the labor rates view.
 -- Their item [Order] counts from 0, as the view numbers the items it inserts.
 INSERT INTO dbo."MasterLaborClass" ("Uid", "Name", "Order") VALUES
