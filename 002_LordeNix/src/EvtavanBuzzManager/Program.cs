@@ -7,7 +7,7 @@ namespace LordeNix
 {
     internal static class Program
     {
-        // Licensing: seeds a dev license if needed, with a 7-day trial fallback.
+        // Licensing: a licence key, with a 7-day trial fallback.
         private static readonly LicenseOptions LicenseOpts = new()
         {
             ProductSlug = "evtavan-renvalin-manager",
