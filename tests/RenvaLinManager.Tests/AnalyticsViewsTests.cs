@@ -259,8 +259,7 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
         return form;
     }
 
-    static IEnumerable<T> Find<T>(Control root) where T : Control =>
-        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : Array.Empty<T>()).Concat(Find<T>(c)));
+    static IEnumerable<T> Find<T>(Control root) where T : Control => UiThread.Descendants(root).OfType<T>();
 
     static ComboBox Combo(Control root, string firstItem) =>
         Find<ComboBox>(root).Single(c => c.Items.Count > 0 && c.Items[0].ToString() == firstItem);

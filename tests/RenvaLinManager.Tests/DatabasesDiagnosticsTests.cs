@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Drawing;
 using System.Reflection;
 using Dapper;
@@ -46,14 +45,9 @@ public sealed class DatabasesDiagnosticsTests : IDisposable
         try { Directory.Delete(_profile, true); } catch { }
     }
 
-    private static void Pump(Func<bool> done)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!done() && sw.Elapsed < TimeSpan.FromSeconds(60)) { Application.DoEvents(); Thread.Sleep(5); }
-        Assert.True(done(), "timed out");
-    }
+    private static void Pump(Func<bool> done) => UiThread.PumpUntil(done, 60);
 
-    private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+    private static IEnumerable<Control> All(Control c) => UiThread.Descendants(c);
     private static object? Get(object o, string name) => o.GetType().GetField(name, Any)!.GetValue(o);
     private static void Raise(Control c, string method, EventArgs e) =>
         typeof(Control).GetMethod(method, Any)!.Invoke(c, new object[] { e });

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Reflection;
 using ClosedXML.Excel;
 using Dapper;
@@ -251,25 +250,9 @@ public class LaborViewTests : IDisposable
 
     // ── WinForms plumbing ─────────────────────────────────────────────────────
 
-    static IEnumerable<T> All<T>(Control root) where T : Control
-    {
-        foreach (Control c in root.Controls)
-        {
-            if (c is T t) yield return t;
-            foreach (var d in All<T>(c)) yield return d;
-        }
-    }
+    static IEnumerable<T> All<T>(Control root) where T : Control => UiThread.Descendants(root).OfType<T>();
 
-    static void Until(Func<bool> done, int seconds = 30)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!done())
-        {
-            if (sw.Elapsed.TotalSeconds > seconds) throw new TimeoutException();
-            Application.DoEvents();
-            Thread.Sleep(5);
-        }
-    }
+    static void Until(Func<bool> done, int seconds = 30) => UiThread.PumpUntil(done, seconds);
 
     static void Run(Task task)
     {

@@ -1,6 +1,5 @@
 using System.Collections;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.Reflection;
 using LordeNix;
 using LordeNix.Data;
@@ -182,18 +181,11 @@ public class ProjectsViewTests
 
     static void PumpUntil(Func<bool> done)
     {
-        var sw = Stopwatch.StartNew();
-        while (!done())
-        {
-            if (sw.Elapsed > TimeSpan.FromSeconds(30)) throw new TimeoutException();
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
+        UiThread.PumpUntil(done, 30);
         Application.DoEvents();
     }
 
-    static IEnumerable<Control> Descendants(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+    static IEnumerable<Control> Descendants(Control root) => UiThread.Descendants(root);
 
     // The closures of the paint handlers under root (the state each owner-drawn row paints)
     static IEnumerable<object> Closures(Control root)

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Reflection;
 using LordeNix.Views;
 using Xunit;
@@ -27,14 +26,9 @@ public sealed class SchemaViewTests : IDisposable
 
     public void Dispose() => _form.Dispose();
 
-    private static void Pump(Func<bool> done)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!done() && sw.Elapsed < TimeSpan.FromSeconds(60)) { Application.DoEvents(); Thread.Sleep(5); }
-        Assert.True(done(), "timed out");
-    }
+    private static void Pump(Func<bool> done) => UiThread.PumpUntil(done, 60);
 
-    private IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+    private IEnumerable<Control> All(Control c) => UiThread.Descendants(c);
     private TextBox Output => All(_host).OfType<TextBox>().Single(t => t.Multiline);
     private ComboBox Bids => All(_host).OfType<ComboBox>().Single();
     private Label Status => All(_host).OfType<FlowLayoutPanel>().Single().Controls.OfType<Label>().Single();

@@ -21,4 +21,16 @@ static class UiThread
             SynchronizationContext.SetSynchronizationContext(previous);
         }
     }
+
+    /// <summary>Pumps the test thread's message loop until <paramref name="done"/> holds; failing after <paramref name="seconds"/>.</summary>
+    public static void PumpUntil(Func<bool> done, int seconds)
+    {
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        while (!done() && sw.Elapsed < TimeSpan.FromSeconds(seconds)) { Application.DoEvents(); Thread.Sleep(5); }
+        if (!done()) throw new TimeoutException($"Not done within {seconds} s.");
+    }
+
+    /// <summary>Every control under <paramref name="root"/>, each before its own children.</summary>
+    public static IEnumerable<Control> Descendants(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => Descendants(c).Prepend(c));
 }
