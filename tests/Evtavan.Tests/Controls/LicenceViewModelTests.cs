@@ -1,18 +1,19 @@
 using System.ComponentModel;
 using Evtavan.Licensing;
 using Evtavan.Licensing.Wpf;
+using RenvaLinManager.Tests.Licensing;
 using Xunit;
 
 namespace Evtavan.Tests.Controls;
 
 /// <summary>The licence window's and About panel's view models over a LicenseService that talks to the refusing
 /// licence-server stand-in and keeps its licence in a fresh temporary folder (no stored licence).</summary>
-public sealed class LicenceViewModelTests : IClassFixture<LicenseServerFixture>, IDisposable
+public sealed class LicenceViewModelTests : IClassFixture<LicenseStandIn>, IDisposable
 {
     private readonly string _profile = Directory.CreateTempSubdirectory("evtavan-licence-").FullName;
     private readonly LicenseService _license;
 
-    public LicenceViewModelTests(LicenseServerFixture server)
+    public LicenceViewModelTests(LicenseStandIn server)
     {
         _license = new LicenseService(new LicenseOptions
         {

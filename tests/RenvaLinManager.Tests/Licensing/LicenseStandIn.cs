@@ -6,7 +6,7 @@ using Xunit;
 namespace RenvaLinManager.Tests.Licensing;
 
 /// <summary>
-/// Starts the licence-server stand-in (stubs/LicenseServerStandIn, built with these tests, run with dotnet)
+/// Starts the licence-server stand-in (stubs/LicenseServerStandIn, built with the tests, run with dotnet)
 /// on a free 127.0.0.1 port for the "Licensing" collection, and stops it afterwards.
 /// </summary>
 public sealed class LicenseStandIn : IDisposable
