@@ -21,7 +21,7 @@ public sealed class VendorSitesFixture : IDisposable
             build.StandardOutput.ReadToEnd();
             build.WaitForExit();
         }
-        int fbmPort = SqlStandInFixture.FreePort(), gatorPort = SqlStandInFixture.FreePort();
+        int fbmPort = Licensing.LicenseStandIn.FreePort(), gatorPort = Licensing.LicenseStandIn.FreePort();
         _sites = Process.Start(new ProcessStartInfo("dotnet", $"stubs/VendorSites/bin/Debug/net10.0/VendorSites.dll {fbmPort} {gatorPort}")
             { WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true })!;
         var ready = new TaskCompletionSource<bool>();

@@ -11,7 +11,7 @@ namespace RenvaLinManager.Tests;
 /// </summary>
 public sealed class SqlStandInFixture : IDisposable
 {
-    public int Port { get; } = FreePort();
+    public int Port { get; } = Licensing.LicenseStandIn.FreePort();
     public DatabaseConnection Db { get; } = new();
     public AppConfig Config { get; }
     readonly Process _standIn;
@@ -63,14 +63,6 @@ public sealed class SqlStandInFixture : IDisposable
         catch (SocketException) { return false; }
     }
 
-    internal static int FreePort()
-    {
-        var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     public void Dispose()
     {
