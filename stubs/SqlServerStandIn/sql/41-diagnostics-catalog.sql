@@ -164,7 +164,7 @@ CREATE VIEW sys.dm_os_wait_stats AS
         SELECT 'LCK_M_X', count(*), sum(extract(epoch FROM now() - state_change) * 1000), max(extract(epoch FROM now() - state_change) * 1000)
         FROM pg_stat_activity WHERE wait_event_type = 'Lock'
     ) w
-    WHERE w.ms > 0;
+    WHERE w.ms::bigint > 0;
 
 -- requests: the statements running now (a handle is the backend's process id)
 CREATE VIEW sys.dm_exec_requests AS
