@@ -58,8 +58,8 @@ public sealed class SchemaViewTests : IDisposable
 
         var gc = Click("GC Data Dump");
         Assert.Contains("GRANDCALC DATA  (BidUid = b0000000-0000-0000-0000-000000000001)", gc);
-        Assert.Contains("Total GCItems catalog items: 3", gc);
-        Assert.Contains("LABOR                x 1      -- Labor Items", gc);
+        Assert.Contains("Total GCItems catalog items: 4", gc);
+        Assert.Contains("LABOR                x 2      -- Labor Items", gc);
         Assert.Contains("GENERAL              x 2      -- General Company Terms", gc);
         Assert.Contains("Superintendent", gc);
         var recap = Click("Recap Data");
@@ -68,7 +68,7 @@ public sealed class SchemaViewTests : IDisposable
         Assert.Contains("GCSettings rows for this bid: 1", settings);
         Assert.Contains("BidTotal rows: 1", settings);
         var rates = Click("Labor Rates (Bid)");
-        Assert.Contains("LABOR RATES FOR BID", rates);
+        Assert.Matches(@"\n-- Foreman\r?\n  Default {19}Base Labor Rate {16}Reg:[\d,.]+  OT:[\d,.]+  DT:[\d,.]+", rates);   // a GC item's master class
         var crew = Click("Crew Data Dump");
         Assert.Contains("Project #1001 - Riverside Medical Office  |  Bid 1: Base Bid", crew);
         Assert.Contains("Total classes: 2", crew);
@@ -103,7 +103,7 @@ public sealed class SchemaViewTests : IDisposable
         Assert.Contains("5 classes   3 regions", labor);
         Assert.Matches(@"\n  North {21}Base Labor Rate {16}Reg:[\d,.]+  OT:[\d,.]+  DT:[\d,.]+", labor);   // the labor tests change the rates
         var catalog = Click("Material Catalog");
-        Assert.Contains("CON-3000                                 CY         $   145.0000 2026-11-20", catalog);
+        Assert.Contains($"CON-3000                                 CY         $   145.0000 {DateTime.Today.AddDays(-20):yyyy-MM-dd}", catalog);   // sample data: 20 days ago
         var regions = Click("Labor Regions");
         Assert.Contains("  [01] North  (Uid: a0000000-0000-0000-0000-000000000002)", regions);
         foreach (var text in new[] { labor, catalog, regions })
