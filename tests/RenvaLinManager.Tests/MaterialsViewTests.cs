@@ -176,6 +176,38 @@ public class MaterialsViewTests(SqlStandInFixture sql) : IClassFixture<VendorSit
         Assert.Equal(want, await StoredPrice("GWB12"));
     });
 
+    // The "Stale Pricing" count the Catalog Statistics side panel draws (its Paint handler's captured value).
+    static int StaleStatistic(MaterialsView view)
+    {
+        var side = (Panel)typeof(MaterialsView).GetField("_scrapePanel", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(view)!;
+        var pills = side.Controls.OfType<Panel>().Single(p => p.Height == 195);
+        var events = (System.ComponentModel.EventHandlerList)typeof(System.ComponentModel.Component)
+            .GetProperty("Events", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(pills)!;
+        var paint = events[typeof(Control).GetField("PaintEvent", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!]!;
+        return (int)paint.Target!.GetType().GetField("stale")!.GetValue(paint.Target)!;
+    }
+
+    [Fact]
+    public void Refresh_RereadsPricesChangedElsewhere_AndRebuildsTheStatistics() => OnUiThread(async panel =>
+    {
+        var (view, grid) = await OpenMaterialsAsync(panel);
+        int stale = StaleStatistic(view);
+        using var conn = await sql.Db.OpenConnectionAsync();
+        const string frmPly = "ab000000-0000-0000-0000-000000000003";   // a stale price (420 days)
+        var editDate = await conn.ExecuteScalarAsync<DateTime>("SELECT EditDate FROM dbo.MasterItemMaterialRow WHERE Uid = @frmPly", new { frmPly });
+        try
+        {
+            await conn.ExecuteAsync("UPDATE dbo.MasterItemMaterialRow SET EditDate = GETDATE() WHERE Uid = @frmPly", new { frmPly });
+            Btn(panel, "Refresh").PerformClick();
+            await Until(() => StaleStatistic(view) == stale - 1);
+            Assert.Equal(DateTime.Today.ToString("MM/dd/yyyy"), grid.Rows[Rows(grid).FindIndex(r => r.Code == "FRM-PLY")].Cells["LastChanged"].Value);
+        }
+        finally
+        {
+            await conn.ExecuteAsync("UPDATE dbo.MasterItemMaterialRow SET EditDate = @editDate WHERE Uid = @frmPly", new { editDate, frmPly });
+        }
+    });
+
     [Fact]
     public void Lookup_OfStaleRows_FindsVendorPrices_AndSaveSelectedStoresThem() => OnUiThread(async panel =>
     {

@@ -53,7 +53,7 @@ namespace LordeNix.Views
             btnUpdate.Click  += (s, e) => _ = HandlePriceEditAsync();
             btnMyFBM.Click += (s, e) => _ = StartScrapeAsync("myFBM");
             btnGator.Click += (s, e) => _ = StartScrapeAsync("GatorGypsum");
-            btnRefresh.Click += async (s, e) => { await RefreshRawAsync(); BuildRows(); UpdateGrid(); };
+            btnRefresh.Click += async (s, e) => { await RefreshRawAsync(); BuildRows(); UpdateGrid(); BuildStatsSidebar(); };
             var btnImport = MkBtn("⇪  Import", AppTheme.Purple, 80);
             btnImport.ContextMenuStrip = new ContextMenuStrip { Renderer = new DarkMenuRenderer() };
             btnImport.ContextMenuStrip.Items.Add("FBM price list...", null, (s, e) => _ = ImportFbmPriceListAsync());

@@ -167,7 +167,7 @@ public partial class MaterialsView : BaseView
                     new Point(0, (int)ty), new Point(0, (int)(ty + 16)),
                     Color.FromArgb(0xe2, 0xe8, 0xf0),
                     Color.FromArgb(0x64, 0x74, 0x8b));
-                g.DrawString(priceText, AppTheme.SmallFont, codeBrush, 36f, ty);
+                g.DrawString($"{code}  {priceText}", AppTheme.SmallFont, codeBrush, 36f, ty);
                 codeBrush.Dispose();
 
                 // Conf text — 7a90be top → 64748b bottom (same as OUTLINE AREA)
