@@ -23,6 +23,7 @@ namespace LordeNix
         static void Main()
         {
             ApplicationConfiguration.Initialize();
+            Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
             LordeNix.Data.EntraTokenProvider.Register();
 
             // Telemetry must wire up before the license screen so any startup errors are captured.
@@ -53,7 +54,6 @@ namespace LordeNix
                 }
                 Telemetry.Flush();
             };
-            Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
 
             Application.ApplicationExit += (_, _) => Telemetry.Flush();
 
