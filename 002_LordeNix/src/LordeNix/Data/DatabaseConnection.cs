@@ -166,8 +166,7 @@ public sealed class EntraTokenProvider : SqlAuthenticationProvider
             var accounts = (await app.GetAccountsAsync().ConfigureAwait(false)).ToList();
             var account = string.IsNullOrEmpty(userHint)
                 ? accounts.FirstOrDefault()
-                : accounts.FirstOrDefault(a => a.Username.Equals(userHint, StringComparison.OrdinalIgnoreCase))
-                  ?? accounts.FirstOrDefault();
+                : accounts.FirstOrDefault(a => a.Username.Equals(userHint, StringComparison.OrdinalIgnoreCase));
             if (account is null) return null;
             return await app.AcquireTokenSilent(scopes, account)
                             .ExecuteAsync().ConfigureAwait(false);
