@@ -440,6 +440,7 @@ namespace LordeNix.Theme
         {
             if (w < 1 || h < 1) return;
             r = Math.Min(r, Math.Min(w / 2, h / 2));
+            if (r < 1) { g.FillRectangle(b, x, y, w, h); return; }
             using var path = new System.Drawing.Drawing2D.GraphicsPath();
             path.AddArc(x, y, r * 2, r * 2, 180, 90);
             path.AddArc(x + w - r * 2, y, r * 2, r * 2, 270, 90);
@@ -465,6 +466,7 @@ namespace LordeNix.Theme
         {
             if (w < 1 || h < 1) return;
             r = Math.Min(r, Math.Min(w / 2, h / 2));
+            if (r < 1) { g.DrawRectangle(pen, x, y, w, h); return; }
             using var path = new System.Drawing.Drawing2D.GraphicsPath();
             path.AddArc(x, y, r * 2, r * 2, 180, 90);
             path.AddArc(x + w - r * 2, y, r * 2, r * 2, 270, 90);
