@@ -243,10 +243,12 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
     {
         using var form = new MainForm();
         form.Database.LoadFromConfig(sql.Config);
-        var opened = new List<string>();
+        var opened = new List<BaseView>();
         foreach (var title in new[] { "All Bids", "Bid Comparison", "Reports", "Win Rate Analytics", "Estimators" })
-            opened.Add((await form.OpenViewAsync(title)).GetType().Name);
-        Assert.Equal(new[] { "BidsView", "BidCompareView", "ReportsView", "WinRateView", "EstimatorsView" }, opened);
+            opened.Add(await form.OpenViewAsync(title));
+        Assert.Equal(new[] { "BidsView", "BidCompareView", "ReportsView", "WinRateView", "EstimatorsView" },
+                     opened.Select(v => v.GetType().Name));
+        Assert.All(opened.Take(4), v => Assert.True(v.IsDisposed));   // each view left is disposed
     });
 
     // ── Helpers ───────────────────────────────────────────────────────────

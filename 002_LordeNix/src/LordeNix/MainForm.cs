@@ -15,6 +15,7 @@ public class MainForm : Form
     private readonly DatabaseConnection _db = new();
     private readonly Panel _nav;
     private readonly List<Button> _navButtons = new();
+    private BaseView? _open;
 
     /// <summary>Navigation entries: title and how the view is created.</summary>
     private readonly List<(string Title, Func<DatabaseConnection, BaseView> Create)> _views = new()
@@ -97,8 +98,8 @@ public class MainForm : Form
     public IReadOnlyList<string> ViewTitles => _views.Select(v => v.Title).ToList();
 
     /// <summary>
-    /// Opens a view: clear <see cref="Content"/>, create the view with the
-    /// connection, add it, and let it fill the content area.
+    /// Opens a view: dispose what <see cref="Content"/> and the open view hold, create the view
+    /// with the connection, add it, and let it fill the content area.
     /// </summary>
     public async Task<BaseView> OpenViewAsync(string title)
     {
@@ -106,8 +107,9 @@ public class MainForm : Form
         for (int i = 0; i < _navButtons.Count; i++)
             _navButtons[i].BackColor = i == index ? AppTheme.SidebarActive : AppTheme.Sidebar;
 
-        Content.Controls.Clear();
-        var view = _views[index].Create(_db);
+        while (Content.Controls.Count > 0) Content.Controls[0].Dispose();
+        _open?.Dispose();   // the view fills Content with its own controls, so it has left Content itself
+        var view = _open = _views[index].Create(_db);
         view.Dock = DockStyle.Fill;
         Content.Controls.Add(view);
         UpdateCaption();
