@@ -23,7 +23,7 @@ public class ActivitySpinnerLabel : Label
 
     public void Start()
     {
-        _text = Text;
+        if (!_timer.Enabled) _text = Text;
         _frame = 0;
         Text = $"{Frames[0]}  {_text}";
         _timer.Start();
