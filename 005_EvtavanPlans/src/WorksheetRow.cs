@@ -83,7 +83,7 @@ public class WorksheetRow : ObservableObject
     /// Count of stored markups currently contributing to this row.
     /// </summary>
     [JsonIgnore]
-    public int ContributingMarkups { get => _contributingMarkups; set { if (SetProperty(ref _contributingMarkups, value, nameof(ContributingMarkups))) OnPropertyChanged(nameof(IsStale)); } }
+    public int ContributingMarkups { get => _contributingMarkups; set { if (SetProperty(ref _contributingMarkups, value, nameof(ContributingMarkups))) { OnPropertyChanged(nameof(IsStale)); OnPropertyChanged(nameof(ShowAutoSubtitle)); } } }
 
     /// <summary>
     /// <see cref="ContributingMarkups"/> == 0: nothing on the drawings is

@@ -193,11 +193,12 @@ public static class MarkupPersistence
             }
             ws.AdditionalCosts.Clear();
             ws.IndirectCosts.Clear();
-            var legacyOnly = dto.Worksheet.AdditionalCosts is not { Count: > 0 }
+            var legacyOnly = dto.Version < CurrentSchemaVersion
+                && dto.Worksheet.AdditionalCosts is not { Count: > 0 }
                 && dto.Worksheet.IndirectCosts is { Count: > 0 };
-            var addSrc = dto.Worksheet.AdditionalCosts is { Count: > 0 }
-                ? dto.Worksheet.AdditionalCosts
-                : dto.Worksheet.IndirectCosts ?? new List<IndirectCostDto>();
+            var addSrc = legacyOnly
+                ? dto.Worksheet.IndirectCosts
+                : dto.Worksheet.AdditionalCosts ?? new List<IndirectCostDto>();
             foreach (var c in addSrc)
             {
                 if (!Enum.TryParse(c.Type, ignoreCase: true, out Models.IndirectCostType ct))

@@ -160,6 +160,7 @@ public static class MarkupVisualBuilder
     {
         double dx = to.X - from.X, dy = to.Y - from.Y;
         double len = Math.Sqrt(dx * dx + dy * dy);
+        if (len == 0) return;
         int segs = Math.Max(1, (int)Math.Round(len / (r * 2)));
         double segLen = len / segs;
         double ux = dx / len, uy = dy / len;
@@ -496,7 +497,7 @@ public static class MarkupVisualBuilder
         // Caption in a bordered box, tilted like a rubber stamp.
         var border = new Border
         {
-            Background = Brush(Colors.Transparent),
+            Background = Brush(Colors.Transparent, 0),
             BorderBrush = Brush(m.Color),
             BorderThickness = new Thickness(2.5),
             Padding = new Thickness(8, 4, 8, 4),
