@@ -206,6 +206,45 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
             cards["Bid Volume by Size"].Select(r => (r.Name, r.Value, r.Sub2)));
     });
 
+    [Fact]
+    public void WinRate_TrendEndsWithThisMonth_AndChartRowsRunTopToBottom() => UiThread.Run(async () =>
+    {
+        // One bid a month across the 18-month look-back, this month included: 19 calendar months in all.
+        var projects = Enumerable.Range(0, 19).Select(k => new
+        {
+            Uid = Guid.NewGuid(), Name = $"Trend month {k}",
+            CreatedDate = k < 18 ? DateTime.Today.AddMonths(-k) : DateTime.Today.AddMonths(-k).AddDays(1).AddSeconds(-1),
+        }).ToList();
+        var ids = projects.Select(p => p.Uid).ToList();
+        using (var conn = await sql.Db.OpenConnectionAsync())
+        {
+            await conn.ExecuteAsync("INSERT INTO dbo.BidProject (Uid, Name, CreatedDate) VALUES (@Uid, @Name, @CreatedDate)", projects);
+            await conn.ExecuteAsync("INSERT INTO dbo.Bid (BidName, BidProjectUid, IsDeleted) VALUES (@Name, @Uid, 0)", projects);
+        }
+        try
+        {
+            using var form = HostForm(out var host);
+            await new WinRateView(sql.Db).LoadAsync(host);
+
+            // The trend shows the latest 18 months, oldest first, ending with this month.
+            var trend = (System.Collections.IList)Find<Panel>(host)
+                .Single(p => p.Tag is System.Collections.IList l && l.GetType().GetGenericArguments()[0].Name == "TrendRow").Tag;
+            var months = trend.Cast<object>().Select(r => (string)r.GetType().GetField("Month").GetValue(r)).ToList();
+            Assert.Equal(Enumerable.Range(0, 18).Reverse().Select(k => DateTime.Today.AddMonths(-k).ToString("yyyy-MM")), months);
+
+            // Chart rows 1, 2 and 3 from top to bottom.
+            var rowsInOrder = new[] { "Avg Bid Value by Estimator", "Bid Volume by Size", "Pipeline by Estimator" };
+            int Top(string card) => Find<Panel>(host).Single(p => p.Text == card).Parent.Top;
+            Assert.Equal(rowsInOrder, rowsInOrder.OrderBy(Top));
+        }
+        finally
+        {
+            using var conn = await sql.Db.OpenConnectionAsync();
+            await conn.ExecuteAsync("DELETE FROM dbo.Bid WHERE BidProjectUid IN @ids", new { ids });
+            await conn.ExecuteAsync("DELETE FROM dbo.BidProject WHERE Uid IN @ids", new { ids });
+        }
+    });
+
     // ── Estimators ────────────────────────────────────────────────────────
     [Theory]
     [InlineData("All", "")]

@@ -137,7 +137,7 @@ namespace LordeNix.Views
                     LEFT JOIN dbo.BidStatus bs ON b.BidStatusUid=bs.Uid
                     WHERE b.IsDeleted=0 AND bp.CreatedDate >= DATEADD(month,-18,GETDATE())
                     GROUP BY FORMAT(bp.CreatedDate,'yyyy-MM')
-                    ORDER BY FORMAT(bp.CreatedDate,'yyyy-MM');
+                    ORDER BY FORMAT(bp.CreatedDate,'yyyy-MM') DESC;
 
                     SELECT
                         COUNT(DISTINCT b.Uid) AS TotalBids,
@@ -209,7 +209,7 @@ namespace LordeNix.Views
                         Won = w,
                         WinRate = b > 0 ? (decimal)w / b * 100m : 0m
                     };
-                }).ToList();
+                }).OrderBy(r => r.Month).ToList();
 
                 int totBids = 0, totWon = 0, totLost = 0;
                 decimal wonVal = 0, totVal = 0;
@@ -331,7 +331,7 @@ namespace LordeNix.Views
                         FmtM(s.Value)))
                     .ToList(), new Padding(6, 0, 0, 0)), 1, 0);
 
-            body.Controls.Add(chartRow1);
+            ViewHelper.Add(body, chartRow1);
             AddSpacer(body, 10);
 
             // 4. Chart row 2: size distribution + trend
@@ -351,7 +351,7 @@ namespace LordeNix.Views
 
             chartRow2.Controls.Add(MakeTrendCard("Monthly Bid Volume (18 months)", trend), 1, 0);
 
-            body.Controls.Add(chartRow2);
+            ViewHelper.Add(body, chartRow2);
             AddSpacer(body, 10);
 
             // 5. Chart row 3: pipeline by estimator + sector
@@ -378,7 +378,7 @@ namespace LordeNix.Views
                         s.Decided > 0 ? $"{s.WinRate:N0}% win" : ""))
                     .ToList(), new Padding(6, 0, 0, 0)), 1, 0);
 
-            body.Controls.Add(chartRow3);
+            ViewHelper.Add(body, chartRow3);
             AddSpacer(body, 4);
 
             page.Controls.Add(body);
@@ -526,7 +526,7 @@ namespace LordeNix.Views
                 Dock      = DockStyle.Fill,
                 Margin    = new Padding(6, 0, 0, 0),
                 BackColor = AppTheme.BgCard,
-
+                Tag       = rows,
             };
             card.Paint += (s, e) =>
             {
@@ -803,7 +803,7 @@ namespace LordeNix.Views
 
         private static void AddSpacer(Panel p, int h)
         {
-            p.Controls.Add(new Panel
+            ViewHelper.Add(p, new Panel
             {
                 Dock      = DockStyle.Top,
                 Height    = h,
