@@ -225,14 +225,14 @@ namespace LordeNix.Views
                 int decidedTotal = totWon + totLost;
                 decimal overallWR = decidedTotal > 0 ? (decimal)totWon / decidedTotal * 100m : 0m;
 
-                panel.Controls.Clear();
+                while (panel.Controls.Count > 0) panel.Controls[0].Dispose();
                 panel.SuspendLayout();
                 BuildUI(panel, estRows, secRows, szRows, trendRows, totBids, totWon, totLost, wonVal, totVal, overallWR);
                 panel.ResumeLayout(true);
             }
             catch (Exception ex)
             {
-                panel.Controls.Clear();
+                while (panel.Controls.Count > 0) panel.Controls[0].Dispose();
                 panel.Controls.Add(new Panel
                 {
                     Dock      = DockStyle.Fill,
