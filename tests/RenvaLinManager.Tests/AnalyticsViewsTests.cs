@@ -109,6 +109,15 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
             .Select(f => chosen.Select(f).ToList()).ToList();
         Assert.Equal(expected, rows);
 
+        // A new choice rebuilds the grid and releases the one it replaces.
+        List<Control> Grid() => Find<TableLayoutPanel>(host).Where(t => t.Controls.Cast<Control>().Any(c => c.Tag is string))
+            .SelectMany(t => UiThread.Descendants(t).Prepend(t)).ToList();
+        var shown = Grid();
+        combos[2].SelectedIndex = 3;
+        Assert.NotEmpty(Grid());
+        Assert.All(shown, c => Assert.True(c.IsDisposed));
+
+        combos[2].SelectedIndex = 0;
         combos[1].SelectedIndex = 0;
         Assert.NotEmpty(Placeholder());
     });

@@ -144,7 +144,7 @@ namespace LordeNix.Views
         private void ShowPlaceholder()
         {
             if (_comparePanel == null) return;
-            _comparePanel.Controls.Clear();
+            while (_comparePanel.Controls.Count > 0) _comparePanel.Controls[0].Dispose();
             var lbl = new Label
             {
                 Text      = "\uE81E\n\nSelect 2 or more bids above to compare them side-by-side",
@@ -167,7 +167,7 @@ namespace LordeNix.Views
             if (bids.Count < 2) { ShowPlaceholder(); return; }
 
             if (_comparePanel == null) return;
-            _comparePanel.Controls.Clear();
+            while (_comparePanel.Controls.Count > 0) _comparePanel.Controls[0].Dispose();
             _comparePanel.SuspendLayout();
 
             BuildCompareGrid(bids!);
