@@ -285,6 +285,28 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
         Assert.Equal(expected, saved.Select(r => string.Join("|", r[0], r[3], r[5], r[6], r[7], r[8])));
     });
 
+    [Fact]
+    public void Estimators_RebuildingTheCardsReleasesThePreviousOnes() => UiThread.Run(async () =>
+    {
+        using var form = HostForm(out var host);
+        await new EstimatorsView(sql.Db).LoadAsync(host);
+        List<Control> Cards() => Find<Control>(host).Where(c => c.GetType().Name == "DoubleBuffered").ToList();
+
+        foreach (var change in new Action[]
+        {
+            () => Find<TextBox>(host).Single().Text = "a",
+            () => Find<Button>(host).Single(b => b.Text == "Active").PerformClick(),
+            () => Find<Button>(host).Single(b => b.Text == "List").PerformClick(),
+        })
+        {
+            var shown = Cards();
+            Assert.NotEmpty(shown);
+            change();
+            Assert.NotEmpty(Cards());
+            Assert.All(shown, c => Assert.True(c.IsDisposed));
+        }
+    });
+
     // ── Navigation ────────────────────────────────────────────────────────
     [Fact]
     public void MainForm_NavigationOpensEachAnalyticsView() => UiThread.Run(async () =>

@@ -88,12 +88,12 @@ public class EstimatorsView : BaseView
                 };
             }).ToList();
 
-            panel.SuspendLayout(); panel.Controls.Clear();
+            panel.SuspendLayout(); while (panel.Controls.Count > 0) panel.Controls[0].Dispose();
             BuildUI(panel);
             panel.ResumeLayout(true);
             Refilter();
         }
-        catch(Exception ex) { panel.Controls.Clear(); panel.Controls.Add(ViewHelper.CreateError("Estimators error: "+ex.Message)); }
+        catch(Exception ex) { while (panel.Controls.Count > 0) panel.Controls[0].Dispose(); panel.Controls.Add(ViewHelper.CreateError("Estimators error: "+ex.Message)); }
     }
 
     private void BuildUI(Panel panel)
@@ -169,7 +169,7 @@ public class EstimatorsView : BaseView
     private void RebuildCards()
     {
         if (_cards==null) return; _cards.Resize -= OnCardsResize;
-        _cards.SuspendLayout(); _cards.Controls.Clear();
+        _cards.SuspendLayout(); while (_cards.Controls.Count > 0) _cards.Controls[0].Dispose();
 
         if(_viewMode=="List")
         {
