@@ -76,10 +76,8 @@ public class EstimatorsView : BaseView
             _all = raw.Select(r => {
                 var d = (IDictionary<string,object>)r;
                 var name = d["Name"]?.ToString() ?? "";
-                var first = name.Split(' ')[0];
-                bool isMe = name.Contains(winUser, StringComparison.OrdinalIgnoreCase) ||
-                            (first.Length>0 && winUser.Contains(first, StringComparison.OrdinalIgnoreCase)) ||
-                            (dispName.Length>0 && name.Contains(dispName.Split(' ')[0], StringComparison.OrdinalIgnoreCase));
+                bool isMe = name.Equals(winUser, StringComparison.OrdinalIgnoreCase) ||
+                            (dispName.Length>0 && name.Equals(dispName, StringComparison.OrdinalIgnoreCase));
                 return new Est {
                     Name=name, Email=d["Email"]?.ToString()??"", Position=d["Position"]?.ToString()??"",
                     Projects=Convert.ToInt32(d["Projects"]), Bids=Convert.ToInt32(d["Bids"]),
