@@ -109,6 +109,15 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
             .Select(f => chosen.Select(f).ToList()).ToList();
         Assert.Equal(expected, rows);
 
+        // A new choice rebuilds the grid and releases the one it replaces.
+        List<Control> Grid() => Find<TableLayoutPanel>(host).Where(t => t.Controls.Cast<Control>().Any(c => c.Tag is string))
+            .SelectMany(t => UiThread.Descendants(t).Prepend(t)).ToList();
+        var shown = Grid();
+        combos[2].SelectedIndex = 3;
+        Assert.NotEmpty(Grid());
+        Assert.All(shown, c => Assert.True(c.IsDisposed));
+
+        combos[2].SelectedIndex = 0;
         combos[1].SelectedIndex = 0;
         Assert.NotEmpty(Placeholder());
     });
@@ -206,6 +215,45 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
             cards["Bid Volume by Size"].Select(r => (r.Name, r.Value, r.Sub2)));
     });
 
+    [Fact]
+    public void WinRate_TrendEndsWithThisMonth_AndChartRowsRunTopToBottom() => UiThread.Run(async () =>
+    {
+        // One bid a month across the 18-month look-back, this month included: 19 calendar months in all.
+        var projects = Enumerable.Range(0, 19).Select(k => new
+        {
+            Uid = Guid.NewGuid(), Name = $"Trend month {k}",
+            CreatedDate = k < 18 ? DateTime.Today.AddMonths(-k) : DateTime.Today.AddMonths(-k).AddDays(1).AddSeconds(-1),
+        }).ToList();
+        var ids = projects.Select(p => p.Uid).ToList();
+        using (var conn = await sql.Db.OpenConnectionAsync())
+        {
+            await conn.ExecuteAsync("INSERT INTO dbo.BidProject (Uid, Name, CreatedDate) VALUES (@Uid, @Name, @CreatedDate)", projects);
+            await conn.ExecuteAsync("INSERT INTO dbo.Bid (BidName, BidProjectUid, IsDeleted) VALUES (@Name, @Uid, 0)", projects);
+        }
+        try
+        {
+            using var form = HostForm(out var host);
+            await new WinRateView(sql.Db).LoadAsync(host);
+
+            // The trend shows the latest 18 months, oldest first, ending with this month.
+            var trend = (System.Collections.IList)Find<Panel>(host)
+                .Single(p => p.Tag is System.Collections.IList l && l.GetType().GetGenericArguments()[0].Name == "TrendRow").Tag;
+            var months = trend.Cast<object>().Select(r => (string)r.GetType().GetField("Month").GetValue(r)).ToList();
+            Assert.Equal(Enumerable.Range(0, 18).Reverse().Select(k => DateTime.Today.AddMonths(-k).ToString("yyyy-MM")), months);
+
+            // Chart rows 1, 2 and 3 from top to bottom.
+            var rowsInOrder = new[] { "Avg Bid Value by Estimator", "Bid Volume by Size", "Pipeline by Estimator" };
+            int Top(string card) => Find<Panel>(host).Single(p => p.Text == card).Parent.Top;
+            Assert.Equal(rowsInOrder, rowsInOrder.OrderBy(Top));
+        }
+        finally
+        {
+            using var conn = await sql.Db.OpenConnectionAsync();
+            await conn.ExecuteAsync("DELETE FROM dbo.Bid WHERE BidProjectUid IN @ids", new { ids });
+            await conn.ExecuteAsync("DELETE FROM dbo.BidProject WHERE Uid IN @ids", new { ids });
+        }
+    });
+
     // ── Estimators ────────────────────────────────────────────────────────
     [Theory]
     [InlineData("All", "")]
@@ -235,6 +283,28 @@ public class AnalyticsViewsTests(SqlStandInFixture sql)
 
         var saved = AssertExportMatches(Find<Button>(host).Single(b => b.Text == "Export"), null);
         Assert.Equal(expected, saved.Select(r => string.Join("|", r[0], r[3], r[5], r[6], r[7], r[8])));
+    });
+
+    [Fact]
+    public void Estimators_RebuildingTheCardsReleasesThePreviousOnes() => UiThread.Run(async () =>
+    {
+        using var form = HostForm(out var host);
+        await new EstimatorsView(sql.Db).LoadAsync(host);
+        List<Control> Cards() => Find<Control>(host).Where(c => c.GetType().Name == "DoubleBuffered").ToList();
+
+        foreach (var change in new Action[]
+        {
+            () => Find<TextBox>(host).Single().Text = "a",
+            () => Find<Button>(host).Single(b => b.Text == "Active").PerformClick(),
+            () => Find<Button>(host).Single(b => b.Text == "List").PerformClick(),
+        })
+        {
+            var shown = Cards();
+            Assert.NotEmpty(shown);
+            change();
+            Assert.NotEmpty(Cards());
+            Assert.All(shown, c => Assert.True(c.IsDisposed));
+        }
     });
 
     // ── Navigation ────────────────────────────────────────────────────────

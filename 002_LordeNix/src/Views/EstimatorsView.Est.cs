@@ -76,10 +76,8 @@ public class EstimatorsView : BaseView
             _all = raw.Select(r => {
                 var d = (IDictionary<string,object>)r;
                 var name = d["Name"]?.ToString() ?? "";
-                var first = name.Split(' ')[0];
-                bool isMe = name.Contains(winUser, StringComparison.OrdinalIgnoreCase) ||
-                            (first.Length>0 && winUser.Contains(first, StringComparison.OrdinalIgnoreCase)) ||
-                            (dispName.Length>0 && name.Contains(dispName.Split(' ')[0], StringComparison.OrdinalIgnoreCase));
+                bool isMe = name.Equals(winUser, StringComparison.OrdinalIgnoreCase) ||
+                            (dispName.Length>0 && name.Equals(dispName, StringComparison.OrdinalIgnoreCase));
                 return new Est {
                     Name=name, Email=d["Email"]?.ToString()??"", Position=d["Position"]?.ToString()??"",
                     Projects=Convert.ToInt32(d["Projects"]), Bids=Convert.ToInt32(d["Bids"]),
@@ -88,12 +86,12 @@ public class EstimatorsView : BaseView
                 };
             }).ToList();
 
-            panel.SuspendLayout(); panel.Controls.Clear();
+            panel.SuspendLayout(); while (panel.Controls.Count > 0) panel.Controls[0].Dispose();
             BuildUI(panel);
             panel.ResumeLayout(true);
             Refilter();
         }
-        catch(Exception ex) { panel.Controls.Clear(); panel.Controls.Add(ViewHelper.CreateError("Estimators error: "+ex.Message)); }
+        catch(Exception ex) { while (panel.Controls.Count > 0) panel.Controls[0].Dispose(); panel.Controls.Add(ViewHelper.CreateError("Estimators error: "+ex.Message)); }
     }
 
     private void BuildUI(Panel panel)
@@ -169,7 +167,7 @@ public class EstimatorsView : BaseView
     private void RebuildCards()
     {
         if (_cards==null) return; _cards.Resize -= OnCardsResize;
-        _cards.SuspendLayout(); _cards.Controls.Clear();
+        _cards.SuspendLayout(); while (_cards.Controls.Count > 0) _cards.Controls[0].Dispose();
 
         if(_viewMode=="List")
         {
