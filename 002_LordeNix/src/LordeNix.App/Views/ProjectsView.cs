@@ -55,6 +55,7 @@ public partial class ProjectsView : BaseView
 
             string projNum = $"{proj.Num}"; string projName = (string)proj.Name; string projSector = (string)proj.Sector ?? ""; string projEstimator = (string)proj.Estimator ?? ""; string projCreated = (string)proj.Created ?? "";
             int totalBids = (int)proj.TotalBids; int wonBids = (int)proj.WonBids;
+            int pendingBids = Math.Max(0, totalBids - wonBids - (int)proj.LostBids);
 
             // Header
             var header = new Panel { Dock = DockStyle.Top, Height = 90, BackColor = Theme.AppTheme.BgCard };
@@ -69,17 +70,19 @@ public partial class ProjectsView : BaseView
                 using (var f = new Font("Segoe UI", 9.5f))
                 using (var b = new SolidBrush(Theme.AppTheme.TextMedium))
                     g.DrawString($"{projSector} · Lead: {projEstimator} · Created {projCreated}", f, b, 20, 58);
-                var inkR = 20 + TextRenderer.MeasureText($"#{projNum} {projName}", new Font("Segoe UI Semibold", 20f)).Width + 28;
+                using var titleFont = new Font("Segoe UI Semibold", 20f);
+                using var numFont = new Font("Segoe UI Semibold", 18f);
+                var inkR = 20 + TextRenderer.MeasureText($"#{projNum} {projName}", titleFont).Width + 28;
                 int ix = inkR;
                 // Blue: Bids
-                g.FillRectangle(new SolidBrush(Theme.AppTheme.Blue), ix, 24, 42, 42);
-                g.DrawString($"{totalBids}", new Font("Segoe UI Semibold", 18f), Brushes.White, ix + 8, 30); ix += 56;
+                using (var b = new SolidBrush(Theme.AppTheme.Blue)) g.FillRectangle(b, ix, 24, 42, 42);
+                g.DrawString($"{totalBids}", numFont, Brushes.White, ix + 8, 30); ix += 56;
                 // Green: Won
-                g.FillRectangle(new SolidBrush(Theme.AppTheme.Green), ix, 24, 42, 42);
-                g.DrawString($"{wonBids}", new Font("Segoe UI Semibold", 18f), Brushes.White, ix + 8, 30); ix += 56;
+                using (var b = new SolidBrush(Theme.AppTheme.Green)) g.FillRectangle(b, ix, 24, 42, 42);
+                g.DrawString($"{wonBids}", numFont, Brushes.White, ix + 8, 30); ix += 56;
                 // Grey: Pending
-                g.FillRectangle(new SolidBrush(Theme.AppTheme.TextGhost), ix, 24, 42, 42);
-                g.DrawString($"{Math.Max(0, totalBids - wonBids)}", new Font("Segoe UI Semibold", 18f), Brushes.White, ix + 8, 30);
+                using (var b = new SolidBrush(Theme.AppTheme.TextGhost)) g.FillRectangle(b, ix, 24, 42, 42);
+                g.DrawString($"{pendingBids}", numFont, Brushes.White, ix + 8, 30);
             };
 
             // Split content: GC panel OR bid detail panel OR Crew panel
