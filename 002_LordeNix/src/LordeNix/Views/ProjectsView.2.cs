@@ -255,7 +255,8 @@ namespace LordeNix.Views
         OUTER APPLY (SELECT TOP 1
                          ISNULL(gs0.WorkDuration,0) AS WorkDuration,
                          ISNULL(NULLIF(gs0.WorkWeek,0),5) AS WorkWeek
-                     FROM dbo.GCSettings gs0 WHERE gs0.BidUid=gi.BidUid) gs
+                     FROM (SELECT 1 x) _
+                     LEFT JOIN dbo.GCSettings gs0 ON gs0.BidUid=gi.BidUid) gs
         OUTER APPLY (SELECT ISNULL(SUM(c.Cost),0) AS LaborAmt
                      FROM dbo.BidGCItemCategoryCost c WHERE c.ItemUid=gi.Uid) cc
         WHERE gi.BidUid = @bidUid
