@@ -17,7 +17,7 @@ namespace LordeNix.Views
         private async Task LoadGCTabAsync(Panel panel, Guid bidUid,
                                            Label? durationLbl = null)
         {
-            panel.Controls.Clear();
+            while (panel.Controls.Count > 0) panel.Controls[0].Dispose();
             try
             {
                 using var conn = await _db.OpenConnectionAsync();
@@ -44,7 +44,11 @@ namespace LordeNix.Views
                         workWeek     = (decimal)(ww > 0 ? ww : 5);
                     }
                 }
-                catch { }
+                catch (Exception sex)
+                {
+                    panel.Controls.Add(ViewHelper.CreateError("GC settings error:\n" + sex.Message));
+                    return;
+                }
 
                 if (durationLbl != null)
                 {
@@ -266,13 +270,13 @@ namespace LordeNix.Views
                 }
                 catch (Exception qex)
                 {
-                    panel.Controls.Clear();
+                    while (panel.Controls.Count > 0) panel.Controls[0].Dispose();
                     panel.Controls.Add(ViewHelper.CreateError("GC SQL error:\n" + qex.Message));
                     return;
                 }
 
                 panel.SuspendLayout();
-                panel.Controls.Clear();
+                while (panel.Controls.Count > 0) panel.Controls[0].Dispose();
                 var allRows = rows.ToList();
 
                 if (allRows.Count == 0)
@@ -314,8 +318,9 @@ namespace LordeNix.Views
             }
             catch (Exception ex)
             {
-                panel.Controls.Clear();
+                while (panel.Controls.Count > 0) panel.Controls[0].Dispose();
                 panel.Controls.Add(ViewHelper.CreateError("GC error: " + ex.Message));
+                panel.ResumeLayout(true);
             }
         }
 
