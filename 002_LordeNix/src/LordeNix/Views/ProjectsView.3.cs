@@ -421,7 +421,8 @@ namespace LordeNix.Views
                 var projHdr = new Panel { Dock=DockStyle.Top, Height=64,
                     BackColor=AppTheme.BgCard, Padding=new Padding(24,0,20,0) };
                 projHdr.Paint += (s,e) => {
-                    e.Graphics.DrawLine(new Pen(AppTheme.BorderMedium), 0, projHdr.Height-1, projHdr.Width, projHdr.Height-1);
+                    using var hp = new Pen(AppTheme.BorderMedium);
+                    e.Graphics.DrawLine(hp, 0, projHdr.Height-1, projHdr.Width, projHdr.Height-1);
                 };
                 var projTitleLbl = new Label {
                     Text = "#" + proj.ProjectNum + "  " + proj.Name,
