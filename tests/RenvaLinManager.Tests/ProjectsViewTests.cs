@@ -125,6 +125,37 @@ public class ProjectsViewTests
         Assert.Equal(1715000m - 12500m + 10500m + 4200m + 145000m + 79750m, summary.Single(r => r.Item1 == "Subtotal").Item2);
     }
 
+    // The detail pane's PROJECT INFO and PROJECT DETAILS rows show the project's own values, and its notes sit below
+    // the details rather than over the column headers.
+    [Fact]
+    public void ProjectDetail_ShowsStatus_OfficeHours_AndNotesBelowTheDetails()
+    {
+        var form = OpenProject("Riverside Medical Office");
+        Assert.Equal("Won", DetailValue(form.Content, "Status"));              // the status of its base bid
+        Assert.Equal("https://riverside.example.com", DetailValue(form.Content, "Site URL"));
+        Assert.Equal(80m.ToString("N2"), DetailValue(form.Content, "Office Hrs")); // office man-hours, not dollars
+        var notes = Descendants(form.Content).OfType<RichTextBox>().Single(r => r.Text == "Two-storey clinic").Parent!;
+        var lastDetail = Descendants(form.Content).OfType<Label>().Single(l => l.Text == "Est Value");
+        Assert.True(notes.Top > lastDetail.Top, $"notes at {notes.Top}, last detail row at {lastDetail.Top}");
+    }
+
+    // The header's pending count is the bids neither won nor lost.
+    [Fact]
+    public void BidsHeader_PendingCount_LeavesOutWonAndLostBids()
+    {
+        var screen = BidScreen(Riverside);                                     // a won base bid and a lost alternate
+        Assert.Equal((2, 1, 0), ((int)Captured(screen, "totalBids").Single(), (int)Captured(screen, "wonBids").Single(),
+                                 (int)Captured(screen, "pendingBids").Single()));
+    }
+
+    // The value a detail pane row shows beside its caption
+    static string DetailValue(Control root, string caption)
+    {
+        var labels = Descendants(root).OfType<Label>().ToList();
+        var cap = labels.Single(l => l.Text == caption);
+        return labels.Single(l => l.Parent == cap.Parent && l.Left == cap.Left + 75 && l.Top == cap.Top - 2).Text;
+    }
+
     // ── Going through the program as a user does ─────────────────────────────────
 
     MainForm OpenExplorer()

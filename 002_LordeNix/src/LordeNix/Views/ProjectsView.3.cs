@@ -400,7 +400,9 @@ namespace LordeNix.Views
                     "ISNULL(bpc.Name,'') AS SectorName," +
                     "ISNULL(lem.FirstName+' '+lem.LastName,'') AS LeadEstimatorName," +
                     "ISNULL(om.FirstName+' '+om.LastName,'') AS OperationsManagerName," +
-                    "ISNULL(p.Name,'') AS ProgramName " +
+                    "ISNULL(p.Name,'') AS ProgramName," +
+                    "ISNULL((SELECT TOP 1 bs.Name FROM dbo.Bid b JOIN dbo.BidStatus bs ON b.BidStatusUid=bs.Uid " +
+                    "WHERE b.BidProjectUid=bp.Uid AND b.IsDeleted=0 ORDER BY b.BidNo),'') AS StatusName " +
                     "FROM dbo.BidProject bp " +
                     "LEFT JOIN dbo.BidProjectClass bpc ON bp.BidProjectClassUid=bpc.Uid " +
                     "LEFT JOIN dbo.Employee lem ON bp.LeadEstimatorUid=lem.Uid " +
@@ -549,7 +551,7 @@ namespace LordeNix.Views
                 AddRow(gp,ref row,c,descW,lineH,"Sector",proj.SectorName??"");
                 AddRow(gp,ref row,c,descW,lineH,"Project #",$"Project #{proj.ProjectNum}");
                 AddRow(gp,ref row,c,descW,lineH,"Mailing",proj.Address??"");
-                AddRow(gp,ref row,c,descW,lineH,"Status", proj.ProjectURL??"");
+                AddRow(gp,ref row,c,descW,lineH,"Status", proj.StatusName??"");
                 AddRow(gp,ref row,c,descW,lineH,"Site URL", proj.ProjectURL??"");
                 AddRow(gp,ref row,c,descW,lineH,"Manager", proj.OperationsManagerName??"");
                 AddRow(gp,ref row,c,descW,lineH,"Lead Est", proj.LeadEstimatorName??"");
@@ -557,18 +559,18 @@ namespace LordeNix.Views
                 // ══ COL 2: PROJECT DETAILS ════════════════════════════════════
                 row=baseY; c=319;
                 Lbl(gp,"PROJECT DETAILS",AppTheme.FontMicroLabelSpaced,AppTheme.BluePale,c,row+2); row+=20;
-                AddRow(gp,ref row,c,descW,lineH,"Est Cost",proj.OfficeManHours!=null?"$"+proj.OfficeManHours.ToString("N2"):"--");
+                AddRow(gp,ref row,c,descW,lineH,"Office Hrs",proj.OfficeManHours!=null?proj.OfficeManHours.ToString("N2"):"--");
                 AddRow(gp,ref row,c,descW,lineH,"Duration",proj.EstimatedJobDuration?.ToString()??"--");
                 AddRow(gp,ref row,c,descW,lineH,"Contract Term",proj.ConstructionContractTerm?.ToString()??"--");
                 AddRow(gp,ref row,c,descW,lineH,"Type",proj.ConstructionContractType??"--");
-                AddRow(gp,ref row,c,descW,lineH,"Specified","Yes");
+                AddRow(gp,ref row,c,descW,lineH,"Specified",proj.IsConstructionContractAmountSpecified?"Yes":"No");
                 AddRow(gp,ref row,c,descW,lineH,"Est Value",proj.ConstructionContractAmount!=null?"$"+proj.ConstructionContractAmount.ToString("N2"):"--");
                 // Notes under PROJECT DETAILS for full column width
                 string noteText = (string?)proj.Note ?? "";
                 if (!string.IsNullOrWhiteSpace(noteText))
                 {
                     int nh = lineH + 4;
-                    var np = new Panel{Dock=DockStyle.Top,Height=nh,BackColor=AppTheme.BgCard};
+                    var np = new Panel{Top=row+24,Width=c+descW,Height=nh,BackColor=AppTheme.BgCard};
                     np.Paint += (s,pe)=>{using var bp=new Pen(AppTheme.BorderFaint); pe.Graphics.DrawLine(bp,0,nh-1,descW,nh-1);};
                     Lbl(np,"Notes",AppTheme.FontMicroLabelSpaced,AppTheme.BluePale,c+75,26);
                     var notesRtb = new RichTextBox{Left=c+75,Top=2,Width=descW-93,Font=new Font("Segoe UI",10.5f),ForeColor=AppTheme.TextDark,BackColor=AppTheme.BgCard,BorderStyle=BorderStyle.None,ReadOnly=true,ScrollBars=RichTextBoxScrollBars.None,Text=noteText,WordWrap=true,Height=nh-4,Multiline=true,Cursor=Cursors.Arrow,DetectUrls=true};
