@@ -188,6 +188,12 @@ STABLE LANGUAGE sql AS $$
     SELECT a.datid::bigint::integer, NULL::integer, NULL::smallint, false, a.query
     FROM pg_stat_activity a WHERE int4send(a.pid) = $1 $$;
 
+-- QUOTENAME / SCHEMA_NAME / PARSENAME, for the object names the maintenance statements are built from
+CREATE FUNCTION tsql.quotename(text) RETURNS text IMMUTABLE LANGUAGE sql AS $$ SELECT '[' || replace($1, ']', ']]') || ']' $$;
+CREATE FUNCTION tsql.schema_name(integer) RETURNS varchar(128) STABLE LANGUAGE sql AS $$ SELECT name FROM sys.schemas WHERE schema_id = $1 $$;
+CREATE FUNCTION tsql.parsename(text, integer) RETURNS text IMMUTABLE LANGUAGE sql
+    AS $$ SELECT nullif(replace(replace(reverse(split_part(reverse($1), '.', $2)), '[', ''), ']', ''), '') $$;
+
 -- DATALENGTH: bytes of an nvarchar value
 CREATE OR REPLACE FUNCTION tsql.datalength(text) RETURNS integer IMMUTABLE LANGUAGE sql AS 'SELECT 2 * length($1)';
 
