@@ -215,7 +215,7 @@ namespace LordeNix.Data
         mid.included_columns AS [Include Cols],
         CAST(migs.avg_user_impact AS DECIMAL(5,1)) AS [Avg Impact %],
         migs.user_seeks AS [Seeks], migs.user_scans AS [Scans],
-        'CREATE INDEX IX_' + REPLACE(REPLACE(mid.statement,']',''),'[','')
+        'CREATE INDEX ' + QUOTENAME('IX_' + PARSENAME(mid.statement,1) + '_' + CAST(mid.index_handle AS VARCHAR(12)))
             + ' ON ' + mid.statement
             + ' (' + ISNULL(mid.equality_columns,'')
             + CASE WHEN mid.inequality_columns IS NOT NULL THEN

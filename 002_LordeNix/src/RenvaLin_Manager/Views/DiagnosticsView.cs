@@ -17,6 +17,7 @@ namespace LordeNix.Views
         private static readonly Font LabelFont     = new Font("Segoe UI Semibold", 8f);
         private static readonly Font ChipFont      = new Font("Segoe UI Semibold", 8f);
         private static readonly Font TitleFont     = new Font("Segoe UI Semibold", 13.5f);
+        private static readonly Font GridBoldFont  = new Font(AppTheme.GridFont, FontStyle.Bold);
 
         private Panel? _navPanel;
         private Panel? _contentArea;
@@ -266,7 +267,7 @@ namespace LordeNix.Views
         mid.included_columns AS [Include Cols],
         CAST(migs.avg_user_impact AS DECIMAL(5,1)) AS [Avg Impact %],
         migs.user_seeks AS [Seeks], migs.user_scans AS [Scans],
-        'CREATE INDEX IX_' + REPLACE(REPLACE(mid.statement,']',''),'[','')
+        'CREATE INDEX ' + QUOTENAME('IX_' + PARSENAME(mid.statement,1) + '_' + CAST(mid.index_handle AS VARCHAR(12)))
             + ' ON ' + mid.statement
             + ' (' + ISNULL(mid.equality_columns,'')
             + CASE WHEN mid.inequality_columns IS NOT NULL THEN
@@ -287,6 +288,7 @@ namespace LordeNix.Views
             }
             catch (Exception ex)
             {
+                if (section != _activeSection) return;   // the user has moved on to another section
                 _contentArea.Controls.Clear();
                 _contentArea.Controls.Add(ViewHelper.CreateError(
                     "Error: " + ex.Message + "\n\nSome queries require VIEW SERVER STATE permission."));
@@ -297,8 +299,10 @@ namespace LordeNix.Views
         private async Task LoadGridSection(string desc, string sql)
         {
             if (_contentArea == null) return;
+            var section = _activeSection;
             using var conn = await _db.OpenConnectionAsync();
             var rows = (await conn.QueryAsync<dynamic>(sql)).ToList();
+            if (section != _activeSection) return;   // the user has moved on to another section
 
             _contentArea.SuspendLayout();
             _contentArea.Controls.Clear();
@@ -326,6 +330,7 @@ namespace LordeNix.Views
             using var conn = await _db.OpenConnectionAsync();
             var rows = (await conn.QueryAsync<dynamic>(
                 @"SELECT
+        SCHEMA_NAME(t.schema_id) AS [Schema],
         t.name AS [Table],
         i.name AS [Index],
         CAST(s.avg_fragmentation_in_percent AS DECIMAL(5,1)) AS [Frag %],
@@ -339,6 +344,7 @@ namespace LordeNix.Views
         WHERE s.avg_fragmentation_in_percent > 5 AND s.page_count > 100
           AND i.name IS NOT NULL
         ORDER BY s.avg_fragmentation_in_percent DESC")).ToList();
+            if (_activeSection != "indexes") return;   // the user has moved on to another section
 
             int rebuildCount = rows.Count(r => { try { return (string)r.Action == "REBUILD";     } catch { return false; } });
             int reorgCount   = rows.Count(r => { try { return (string)r.Action == "REORGANIZE";  } catch { return false; } });
@@ -374,7 +380,7 @@ namespace LordeNix.Views
                         "REORGANIZE" => AppTheme.Orange,
                         _            => AppTheme.Green,
                     };
-                    e.CellStyle.Font = new Font(AppTheme.GridFont, FontStyle.Bold);
+                    e.CellStyle.Font = GridBoldFont;
                 }
             };
 
@@ -411,6 +417,7 @@ namespace LordeNix.Views
             'XE_TIMER_EVENT','BROKER_EVENTHANDLER','CHECKPOINT_QUEUE',
             'DBMIRROR_EVENTS_QUEUE','SQLTRACE_WAIT_ENTRIES','WAIT_XTP_OFFLINE_CKPT_NEW_LOG')
         ORDER BY wait_time_ms DESC")).ToList();
+            if (_activeSection != "waits") return;   // the user has moved on to another section
 
             _contentArea.SuspendLayout();
             _contentArea.Controls.Clear();
@@ -424,7 +431,7 @@ namespace LordeNix.Views
                     decimal.TryParse(e.Value.ToString(), out var pct))
                 {
                     e.CellStyle.ForeColor = pct > 30 ? AppTheme.Red : pct > 10 ? AppTheme.Orange : AppTheme.Green;
-                    if (pct > 30) e.CellStyle.Font = new Font(AppTheme.GridFont, FontStyle.Bold);
+                    if (pct > 30) e.CellStyle.Font = GridBoldFont;
                 }
             };
 
@@ -457,6 +464,7 @@ namespace LordeNix.Views
         CROSS APPLY sys.dm_exec_sql_text(r.sql_handle) qt
         WHERE r.session_id <> @@SPID AND r.database_id = DB_ID()
         ORDER BY r.total_elapsed_time DESC")).ToList();
+            if (_activeSection != "active") return;   // the user has moved on to another section
 
             _contentArea.SuspendLayout();
             _contentArea.Controls.Clear();
@@ -470,7 +478,14 @@ namespace LordeNix.Views
             {
                 _contentArea.Controls.Clear();
                 _contentArea.Controls.Add(ViewHelper.CreateSpinner("Loading..."));
-                await LoadActiveSection();
+                try { await LoadActiveSection(); }
+                catch (Exception ex)
+                {
+                    if (_activeSection != "active") return;   // the user has moved on to another section
+                    _contentArea.Controls.Clear();
+                    _contentArea.Controls.Add(ViewHelper.CreateError(
+                        "Error: " + ex.Message + "\n\nSome queries require VIEW SERVER STATE permission."));
+                }
             };
             AddAction(bar, btnRefresh);
 
@@ -733,18 +748,17 @@ namespace LordeNix.Views
                 appendLog?.Invoke("  Note: this edition doesn't support ONLINE rebuilds - tables will be locked during rebuild.", AppTheme.Orange);
 
             var tables = (await conn.QueryAsync<string>(
-                "SELECT name FROM sys.tables WHERE is_ms_shipped=0 ORDER BY name")).ToList();
+                "SELECT QUOTENAME(SCHEMA_NAME(schema_id)) + '.' + QUOTENAME(name) FROM sys.tables WHERE is_ms_shipped=0 ORDER BY name")).ToList();
             int done = 0;
             foreach (var t in tables)
             {
                 log.Invoke(() => log.Text = $"Rebuilding {t}... ({done}/{tables.Count})");
-                appendLog?.Invoke($"  Rebuilding [{t}] ({done + 1}/{tables.Count})", null);
-                var sqlEscapedTable = t.Replace("]", "]]");
+                appendLog?.Invoke($"  Rebuilding {t} ({done + 1}/{tables.Count})", null);
                 try
                 {
-                    await conn.ExecuteAsync("ALTER INDEX ALL ON [" + sqlEscapedTable + "] REBUILD" + withClause, commandTimeout: timeout);
+                    await conn.ExecuteAsync("ALTER INDEX ALL ON " + t + " REBUILD" + withClause, commandTimeout: timeout);
                 }
-                catch (Exception ex) { appendLog?.Invoke($"  ⚠ [{t}]: {ex.Message}", AppTheme.Orange); }
+                catch (Exception ex) { appendLog?.Invoke($"  ⚠ {t}: {ex.Message}", AppTheme.Orange); }
                 done++;
             }
             log.Invoke(() =>
@@ -1029,12 +1043,13 @@ namespace LordeNix.Views
                 try
                 {
                     string action = r.Action;
+                    string schema = r.Schema;
                     string table  = r.Table;
                     string index  = r.Index;
                     if (action == "REBUILD")
-                        lines.Add($"ALTER INDEX [{index}] ON [{table}] REBUILD WITH (ONLINE=ON);");
+                        lines.Add($"ALTER INDEX [{index}] ON [{schema}].[{table}] REBUILD WITH (ONLINE=ON);");
                     else if (action == "REORGANIZE")
-                        lines.Add($"ALTER INDEX [{index}] ON [{table}] REORGANIZE;");
+                        lines.Add($"ALTER INDEX [{index}] ON [{schema}].[{table}] REORGANIZE;");
                 }
                 catch { }
             }
