@@ -25,6 +25,8 @@ public class DatabasesView : BaseView
 
     // Sync UI controls — kept as fields so mode switching can rebuild in-place
     private Panel? _syncPanel;
+    private Panel? _cardsPanel;
+    private EventHandler? _compareResize;
     private ComboBox? _sourceCombo;
     private Panel? _targetList;
     private Label? _syncStatusLbl;
@@ -112,7 +114,7 @@ public class DatabasesView : BaseView
         var divider = new Panel { Dock = DockStyle.Right, Width = 1, BackColor = cardBord };
 
         // Right pane — DATABASES card list
-        var rightPanel = new Panel { Dock = DockStyle.Right, Width = 300, BackColor = sideBg };
+        var rightPanel = _cardsPanel = new Panel { Dock = DockStyle.Right, Width = 300, BackColor = sideBg };
         BuildCardsPanel(rightPanel, cardBord, sideBg, cardBg);
 
         panel.Controls.Add(_syncPanel);
@@ -270,6 +272,8 @@ public class DatabasesView : BaseView
         content.Invoke(() =>
         {
             spinner.Visible = false;
+            // the tab was left (its content cleared) while the counts loaded
+            if (spinner.Parent != content) return;
 
             var hdrBg  = AppTheme.GridHeader;
             var curCol = AppTheme.AccentSubtle;
@@ -385,7 +389,9 @@ public class DatabasesView : BaseView
                 BuildCompareContent(content, onlineDbs, border, bg, cardBg);
             };
 
-            content.Resize += (s, e) => { grid.Width = content.Width - pad * 2; };
+            content.Resize -= _compareResize;
+            _compareResize = (s, e) => { grid.Width = content.Width - pad * 2; };
+            content.Resize += _compareResize;
 
             content.Controls.Add(grid);
             content.Controls.Add(legend);
@@ -819,10 +825,16 @@ public class DatabasesView : BaseView
             btnSwitch.Click += (s, e) =>
             {
                 _db.CurrentDatabase = db.Name;
+                foreach (var d in _dbs) d.IsCurrent = d.Name == db.Name;
                 if (_syncPanel != null)
                 {
                     _syncPanel.Controls.Clear();
                     BuildSyncPanel(_syncPanel, AppTheme.CardBorder, AppTheme.BgMain, AppTheme.BgCard);
+                }
+                if (_cardsPanel != null)
+                {
+                    _cardsPanel.Controls.Clear();
+                    BuildCardsPanel(_cardsPanel, AppTheme.CardBorder, AppTheme.BgMain, AppTheme.BgCard);
                 }
                 EvtavanDialog.Show($"Switched to {db.Name}.\nReload views to see data from the new database.",
                     "Database Switched", MessageBoxButtons.OK, MessageBoxIcon.Information);
