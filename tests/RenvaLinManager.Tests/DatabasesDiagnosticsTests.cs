@@ -72,6 +72,24 @@ public sealed class DatabasesDiagnosticsTests : IDisposable
         return await conn.ExecuteScalarAsync<T>(sql, args);
     }).GetAwaiter().GetResult();
 
+    private void Exec(string database, string sql) => Task.Run(async () =>
+    {
+        using var conn = await _sql.Db.OpenConnectionAsync(database);
+        await conn.ExecuteAsync(sql);
+    }).GetAwaiter().GetResult();
+
+    /// <summary>Clicks a tab of the Database Manager's tab strip (painted first, so it knows where its tabs are).</summary>
+    private static void SelectTab(DatabasesView view, string mode)
+    {
+        var tabs = ((Panel)Get(view, "_syncPanel")!).Controls.OfType<Panel>().Single(p => p.Dock == DockStyle.Top);
+        using (var bmp = new Bitmap(tabs.Width, tabs.Height))
+        using (var g = Graphics.FromImage(bmp))
+            Raise(tabs, "OnPaint", new PaintEventArgs(g, tabs.ClientRectangle));
+        for (int x = 0; x < tabs.Width && (string)Get(view, "_syncMode")! != mode; x += 8)
+            Raise(tabs, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, x, 20, 0));
+        Assert.Equal(mode, Get(view, "_syncMode"));
+    }
+
     private static string Cell(DataGridView grid, string keyColumn, string key, string column) =>
         grid.Rows.Cast<DataGridViewRow>().Single(r => Equals(r.Cells[keyColumn].Value?.ToString(), key)).Cells[column].Value?.ToString() ?? "";
 
@@ -144,6 +162,25 @@ public sealed class DatabasesDiagnosticsTests : IDisposable
         Assert.Contains("RenvaLin_Archive", ((System.Data.DataTable)files.DataSource).Rows.Cast<System.Data.DataRow>().Select(r => r["File"]));
     }
 
+    [Fact]
+    public void DatabaseManager_SyncTabOpenedWhileCountsLoad_KeepsItsOwnControls()
+    {
+        var db = new DatabaseConnection();
+        db.LoadFromConfig(Config("RenvaLin", "RenvaLin_Archive"));
+        var view = new DatabasesView(db);
+        Load(view);
+
+        // the compare tab's row counts are still loading when the user opens Labor Rates
+        var loading = All(_host).OfType<Label>().Single(l => l.Text == "Loading counts…");
+        Assert.True(loading.Visible);
+        SelectTab(view, "labor");
+        Pump(() => !loading.Visible);
+        var content = ((Panel)Get(view, "_syncPanel")!).Controls.OfType<Panel>().Single(p => p.Dock == DockStyle.Fill);
+        Assert.Empty(All(content).OfType<DataGridView>());
+        Assert.DoesNotContain(All(content).OfType<Button>(), b => b.Text == "↻  Refresh");
+        Assert.Contains(All(content).OfType<Button>(), b => b.Text == "Start labor sync");
+    }
+
     /// <summary>Clicks a Diagnostics section and waits for its grid (null for the sections without one).</summary>
     private static DataGridView Section(Control host, string id)
     {
@@ -196,5 +233,57 @@ public sealed class DatabasesDiagnosticsTests : IDisposable
         Section(_host, "crashes");
         Assert.NotEmpty(All(_host).OfType<Panel>().Where(p => p.Height == 76));
         Assert.Contains(message, File.ReadAllText((string)typeof(DiagnosticsView).GetField("CrashLogPath", Any)!.GetValue(null)!));
+    }
+
+    [Fact]
+    public void Diagnostics_TablesOutsideDbo_GetValidIndexNamesAndRebuild_ActiveRefreshShowsErrors()
+    {
+        // a table in a schema of its own: two foreign keys no index leads with, read by a sequential scan
+        Exec("RenvaLin", "CREATE SCHEMA audit");
+        var errors = new List<Exception>();
+        void OnUiError(object sender, ThreadExceptionEventArgs e) => errors.Add(e.Exception);
+        Application.ThreadException += OnUiError;
+        try
+        {
+            Exec("RenvaLin", @"CREATE TABLE audit.BidNote (Uid uuid NOT NULL PRIMARY KEY,   -- the stand-in's name for uniqueidentifier
+                BidUid uuid REFERENCES dbo.Bid (Uid), BidProjectUid uuid REFERENCES dbo.BidProject (Uid), Note varchar(200))");
+            Scalar<long>("RenvaLin", "SELECT COUNT(*) FROM audit.BidNote");
+            Pump(() => Scalar<int>("RenvaLin", "SELECT COUNT(*) FROM sys.dm_db_missing_index_details WHERE statement LIKE '%audit%'") == 2);
+
+            var db = new DatabaseConnection();
+            db.LoadFromConfig(Config("RenvaLin"));
+            var view = new DiagnosticsView(db);
+            Load(view);
+
+            // each suggested statement names its index with a one-part name, none twice
+            var statements = Section(_host, "missing").Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["Create Statement"].Value).ToList();
+            Assert.Equal(2, statements.Count(s => s.Contains(" ON [RenvaLin].[audit].[bidnote] (")));
+            var names = statements.Select(s => s.Substring("CREATE INDEX ".Length, s.IndexOf(" ON ") - "CREATE INDEX ".Length)).ToList();
+            Assert.All(names, n => Assert.DoesNotContain(".", n));
+            Assert.Equal(names.Count, names.Distinct().Count());
+
+            // Rebuild all indexes reaches the table outside dbo too
+            Section(_host, "repair");
+            var rebuild = All(_host).OfType<Button>().Where(b => b.Text == "Run").OrderBy(b => b.Parent!.Top).First();
+            rebuild.PerformClick();
+            Pump(() => rebuild.Enabled);
+            var log = All(_host).OfType<RichTextBox>().Single().Text;
+            Assert.Contains("Rebuilding [audit].[bidnote]", log);
+            Assert.DoesNotContain("⚠", log);
+
+            // Active Queries' Refresh when the database cannot be reached: the error is shown
+            Section(_host, "active");
+            db.CurrentDatabase = "RenvaLin_Offline";
+            All(_host).OfType<Button>().Single(b => b.Text == "↻  Refresh").PerformClick();
+            Pump(() => errors.Count > 0 || All(_host).OfType<Label>().Any(l => l.Text.StartsWith("Error")));
+            Assert.Empty(errors);
+            Assert.Contains("RenvaLin_Offline", All(_host).OfType<Label>().Single(l => l.Text.StartsWith("Error")).Text);
+        }
+        finally
+        {
+            Application.ThreadException -= OnUiError;
+            Exec("RenvaLin", "DROP TABLE IF EXISTS audit.BidNote");
+            Exec("RenvaLin", "DROP SCHEMA audit");
+        }
     }
 }
