@@ -63,6 +63,19 @@ public class ProjectsViewTests
         Assert.Equal((58m, 87m, 116m), ((decimal)foreman["RTRate"], (decimal)foreman["OTRate"], (decimal)foreman["DTRate"]));
     }
 
+    // An item's takeoff labor days are shared by its labor rows in proportion to their crew hours, and a class with base
+    // rates in two regions shows a row per region, its days counted once.
+    [Fact]
+    public void Crew_SplitsAnItemsLaborDaysOverItsLaborRows_AndShowsEachRegionsRates()
+    {
+        var crew = Captured(BidScreen(Lincoln), "_row").Select(Props).ToList();
+        var foreman = crew.Single(r => (string)r["ClassName"] == "Foreman");
+        Assert.Equal(149m, (decimal)foreman["TotalDays"]);     // 129 GC days (20 h a week × 12 months × 4.3 / 8) + half of 40
+        var apprentice = crew.Where(r => (string)r["ClassName"] == "Apprentice")
+            .Select(r => ((decimal)r["RTRate"], (decimal)r["TotalDays"])).OrderBy(r => r.Item1).ToList();
+        Assert.Equal(new[] { (29.45m, 0m), (33.48m, 20m) }, apprentice);   // North (region order 1) comes first
+    }
+
     [Fact]
     public void ProjectWithoutBids_SaysSo()
     {

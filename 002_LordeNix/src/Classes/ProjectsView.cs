@@ -103,8 +103,9 @@ namespace LordeNix.Views
                     decimal rt = DynDec(row.RTRate);
                     decimal rtHrs = 8m;
 
-                    decimal rtDays = daysByClass.TryGetValue(classUid, out var d) ? d : 0;
-                    if (rtDays == 0) continue;
+                    // A class's days count once, on the row of its first region
+                    if (!daysByClass.TryGetValue(classUid, out var rtDays)) continue;
+                    daysByClass[classUid] = 0;
                     string className = DynText(row.ClassName);
                     bool   otOn      = LineToBool(row.OTEnabled);
                     decimal burden     = rt * rtHrs;

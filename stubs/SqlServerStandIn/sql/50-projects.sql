@@ -31,3 +31,12 @@ BEGIN
           'c1000000-0000-0000-0000-000000000001', 'e0000000-0000-0000-0000-000000000002');
     END IF;
 END $$;
+
+-- Crew of the Lincoln base bid: the wall framing item's takeoff estimate (40 labor days) is worked by two labor rows
+-- (Foreman and Apprentice, 2 × 8 h each), and the Apprentice class has base rates in two regions (South and North).
+INSERT INTO dbo."BidItemLaborRow" ("ItemUid", "LaborClassUid", "Crew", "HrsPerDay", "HourlyRate", "IsActive", "TotalAmount") VALUES
+ ('1b000000-0000-0000-0000-000000000004', '7b000000-0000-0000-0000-000000000004', 2, 8, 29.45, true, 9424);
+INSERT INTO dbo."ConditionItem" ("BidUid", "BidItemUid", "LaborEstimate", "MaterialEstimate", "EquipmentEstimate", "SubsEstimate", "OtherEstimate") VALUES
+ ('b0000000-0000-0000-0000-000000000003', '1b000000-0000-0000-0000-000000000004', 40, 0, 0, 0, 0);
+INSERT INTO dbo."BidLaborClassItem" ("LaborClassUid", "LaborRegionUid", "ItemName", "ItemType", "Order", "RegularTimeVal", "OverTimeVal", "DoubleTimeVal", "Rate") VALUES
+ ('7b000000-0000-0000-0000-000000000004', 'a0000000-0000-0000-0000-000000000002', 'Base Labor Rate', 1, 1, 33.48, 50.22, 66.96, 33.48);

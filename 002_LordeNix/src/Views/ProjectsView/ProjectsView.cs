@@ -28,20 +28,16 @@ namespace LordeNix.Views
             ISNULL(base_r.DoubleTimeVal,  0) AS DTRate,
             ISNULL(burden_r.Rate,         0) AS BurdenRate
         FROM dbo.BidLaborClass blc
-        OUTER APPLY (
-            SELECT TOP 1
-                   RegularTimeVal, OverTimeVal, DoubleTimeVal, LaborRegionUid
-            FROM   dbo.BidLaborClassItem
-            WHERE  LaborClassUid = blc.Uid
-              AND  ItemName      = 'Base Labor Rate'
-            ORDER BY [Order]
-        ) base_r
+        LEFT JOIN dbo.BidLaborClassItem base_r
+               ON base_r.LaborClassUid = blc.Uid
+              AND base_r.ItemName      = 'Base Labor Rate'
         LEFT JOIN dbo.LaborRegions lr ON lr.Uid = base_r.LaborRegionUid
         OUTER APPLY (
             SELECT TOP 1 Rate
             FROM   dbo.BidLaborClassItem
             WHERE  LaborClassUid = blc.Uid
               AND  ItemType      = 2
+              AND  (base_r.LaborRegionUid IS NULL OR LaborRegionUid = base_r.LaborRegionUid)
             ORDER BY [Order]
         ) burden_r
         WHERE blc.BidUid = @bidUid
@@ -50,7 +46,8 @@ namespace LordeNix.Views
         // Sums labor days per LaborClassUid from two sources:
         //
         // BID ITEMS — one of two paths, depending on subtract conditions:
-        //   No subtract conditions: ConditionItem.LaborEstimate (already in days)
+        //   No subtract conditions: ConditionItem.LaborEstimate (already in days), shared over
+        //   the item's BidItemLaborRows by their Crew × HrsPerDay (equally when that is 0)
         //   Subtract conditions present: Crew × HrsPerDay / 8 per BidItemLaborRow
         //
         // GC ITEMS — all items with a real labour class, times QtyAmount:
@@ -76,10 +73,12 @@ namespace LordeNix.Views
         -- Used when bid has NO subtract conditions
         CIRows AS (
             SELECT r.LaborClassUid,
-                   SUM(ci.LaborEstimate) AS Days
+                   SUM(ci.LaborEstimate * CASE WHEN rt.CrewHrs > 0 THEN r.Crew * r.HrsPerDay / rt.CrewHrs ELSE 1.0 / rt.Cnt END) AS Days
             FROM dbo.ConditionItem ci
             JOIN dbo.BidItem bi        ON bi.Uid  = ci.BidItemUid AND bi.BidUid = @bidUid
             JOIN dbo.BidItemLaborRow r ON r.ItemUid = bi.Uid
+            JOIN (SELECT ItemUid, SUM(Crew * HrsPerDay) AS CrewHrs, COUNT(*) AS Cnt
+                  FROM dbo.BidItemLaborRow GROUP BY ItemUid) rt ON rt.ItemUid = bi.Uid
             CROSS JOIN HasSubtract hs
             WHERE hs.Flag = 0
               AND ci.LaborEstimate > 0
