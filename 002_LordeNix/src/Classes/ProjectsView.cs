@@ -17,7 +17,7 @@ namespace LordeNix.Views
     {
         private async System.Threading.Tasks.Task LoadCrewTabAsync(Panel panel, Guid bidUid)
         {
-            panel.Controls.Clear();
+            while (panel.Controls.Count > 0) panel.Controls[0].Dispose();
 
             try
             {
@@ -68,7 +68,11 @@ namespace LordeNix.Views
                         catch { }
                     }
                 }
-                catch { /* Non-blocking */ }
+                catch (Exception ex)
+                {
+                    panel.Controls.Add(ViewHelper.CreateError("Crew days query error:\n" + ex.Message));
+                    return;
+                }
 
                 // ── Step 3: Fetch bid header for project label ─────────────────
                 string bidLabel  = "Base Bid";
@@ -121,7 +125,7 @@ namespace LordeNix.Views
 
                 // ── Step 5: Render ─────────────────────────────────────────────
                 panel.SuspendLayout();
-                panel.Controls.Clear();
+                while (panel.Controls.Count > 0) panel.Controls[0].Dispose();
 
                 // Bid label, with the region appended when one is known
                 string panelLabel = string.IsNullOrEmpty(lastRegion)
@@ -139,7 +143,7 @@ namespace LordeNix.Views
             }
             catch (Exception ex)
             {
-                panel.Controls.Clear();
+                while (panel.Controls.Count > 0) panel.Controls[0].Dispose();
                 panel.Controls.Add(ViewHelper.CreateError("Crew tab error: " + ex.Message));
             }
         }
