@@ -63,7 +63,7 @@ namespace LordeNix.Views
             rows.Add(new RecapRow(RecapRowKind.Section, "", $"▼  {bidNumber} · {bid.Name}", 0, 0, 0, 0, 0, 0)); // Root node
             rows.Add(new RecapRow(RecapRowKind.GroupLabel, "", "▼  Construction Costs", 0, 0, 0, 0, 0, 0));
             rows.AddRange(recapData);
-            rows.Add(new RecapRow(RecapRowKind.SectionSub, "TOTALS", "Adjust Section Totals", bidLabor, bidMat, bidEq, bidSub, bidOther, bidTotal));
+            rows.Add(new RecapRow(RecapRowKind.SectionSub, "TOTALS", "Adjust Section Totals", varL, varM, varE, varS, varO, varT));
             rows.Add(new RecapRow(RecapRowKind.GroupLabel, "IND", "▼  Indirect Costs", 0, 0, 0, 0, 0, 0));
             rows.Add(new RecapRow(RecapRowKind.SectionSub, "IND", "Indirect Costs Total", 0, 0, 0, 0, 0, 0));
             rows.Add(new RecapRow(RecapRowKind.BidTotal, "", $"{bidNumber} · {bid.Name}  -  Bid Total", bidLabor, bidMat, bidEq, bidSub, bidOther, bidTotal));
@@ -199,7 +199,7 @@ namespace LordeNix.Views
                         AppTheme.TextDark : textClr),
                     x + (hasIcon ? 22 : 10), y + rowH / 2, new StringFormat { LineAlignment = StringAlignment.Center });
                 // Header bid name column (at root node only)
-                if (row.Kind == RecapRowKind.Section)
+                if (i == 0)
                 {
                     g.DrawString(row.Kind == RecapRowKind.Section ? $"({bidNumber})" : "", AppTheme.FontSmall,
                         new SolidBrush(row.Kind == RecapRowKind.Section ? AppTheme.TextLight : textClr),
