@@ -169,12 +169,12 @@ if (items.Count == 0)
         bool tqrHasCq = tqrCols.Any(c => c.Equals("ConditionQuantityUid", StringComparison.OrdinalIgnoreCase));
         bool tqrHasBid = tqrCols.Any(c => c.Equals("BidUid", StringComparison.OrdinalIgnoreCase));
         bool tqrHasQty = tqrCols.Any(c => c.Equals("Quantity", StringComparison.OrdinalIgnoreCase));
-        // Find original cost columns (prefer Original)
-        string lc = "LabOriginal";
-        string mc = estCols.Any(c => c.Equals("MatOriginal", StringComparison.OrdinalIgnoreCase)) ? "MatOriginal" : lc;
-        string eqc = estCols.Any(c => c.Equals("EquOriginal", StringComparison.OrdinalIgnoreCase)) ? "EquOriginal" : lc;
-        string subc = estCols.Any(c => c.Equals("SubOriginal", StringComparison.OrdinalIgnoreCase)) ? "SubOriginal" : lc;
-        string othc = estCols.Any(c => c.Equals("OthOriginal", StringComparison.OrdinalIgnoreCase)) ? "OthOriginal" : lc;
+        // Original cost columns; a category whose column is missing has no value
+        string lc = "e.[LabOriginal]";
+        string mc = estCols.Any(c => c.Equals("MatOriginal", StringComparison.OrdinalIgnoreCase)) ? "e.[MatOriginal]" : "CAST(NULL AS decimal(18,2))";
+        string eqc = estCols.Any(c => c.Equals("EquOriginal", StringComparison.OrdinalIgnoreCase)) ? "e.[EquOriginal]" : "CAST(NULL AS decimal(18,2))";
+        string subc = estCols.Any(c => c.Equals("SubOriginal", StringComparison.OrdinalIgnoreCase)) ? "e.[SubOriginal]" : "CAST(NULL AS decimal(18,2))";
+        string othc = estCols.Any(c => c.Equals("OthOriginal", StringComparison.OrdinalIgnoreCase)) ? "e.[OthOriginal]" : "CAST(NULL AS decimal(18,2))";
         if (tqrHasCq && tqrHasBid && tqrHasQty)
         {
             var ciCols = new List<string>();
@@ -206,20 +206,20 @@ if (items.Count == 0)
                 ? "LEFT JOIN CIAgg cit ON cit.ConditionQuantityUid = e.ConditionQuantityUid"
                 : "";
             string labExpr = ciHasLab && ciHasMat && ciHasCq && ciHasBid
-                ? $"ISNULL(e.[{lc}], ISNULL(cit.CILab, 0))"
-                : $"ISNULL(e.[{lc}], 0)";
+                ? $"ISNULL({lc}, ISNULL(cit.CILab, 0))"
+                : $"ISNULL({lc}, 0)";
             string matExpr = ciHasLab && ciHasMat && ciHasCq && ciHasBid
-                ? $"ISNULL(e.[{mc}], ISNULL(cit.CIMat, 0))"
-                : $"ISNULL(e.[{mc}], 0)";
+                ? $"ISNULL({mc}, ISNULL(cit.CIMat, 0))"
+                : $"ISNULL({mc}, 0)";
             string equExpr = ciHasLab && ciHasMat && ciHasCq && ciHasBid
-                ? $"ISNULL(e.[{eqc}], ISNULL(cit.CIEqu, 0))"
-                : $"ISNULL(e.[{eqc}], 0)";
+                ? $"ISNULL({eqc}, ISNULL(cit.CIEqu, 0))"
+                : $"ISNULL({eqc}, 0)";
             string subExpr = ciHasLab && ciHasMat && ciHasCq && ciHasBid
-                ? $"ISNULL(e.[{subc}], ISNULL(cit.CISub, 0))"
-                : $"ISNULL(e.[{subc}], 0)";
+                ? $"ISNULL({subc}, ISNULL(cit.CISub, 0))"
+                : $"ISNULL({subc}, 0)";
             string othExpr = ciHasLab && ciHasMat && ciHasCq && ciHasBid
-                ? $"ISNULL(e.[{othc}], ISNULL(cit.CIOth, 0))"
-                : $"ISNULL(e.[{othc}], 0)";
+                ? $"ISNULL({othc}, ISNULL(cit.CIOth, 0))"
+                : $"ISNULL({othc}, 0)";
             items = (await conn.QueryAsync($@"
                             WITH TQRTotals AS (
                                 SELECT tqr.ConditionQuantityUid,
@@ -249,12 +249,12 @@ if (items.Count == 0)
             items = (await conn.QueryAsync($@"
                             SELECT e.SectionUid AS BidSectionUid,
                                    '' AS Uid, '' AS Code, '' AS ItemName,
-                                   ISNULL(SUM(e.[{lc}]),0) AS Labor,
-                                   ISNULL(SUM(e.[{mc}]),0) AS Material,
-                                   ISNULL(SUM(e.[{eqc}]),0) AS Equipment,
-                                   ISNULL(SUM(e.[{subc}]),0) AS Subcontract,
-                                   ISNULL(SUM(e.[{othc}]),0) AS Other,
-                                   ISNULL(SUM(e.[{lc}]+e.[{mc}]+e.[{eqc}]+e.[{subc}]+e.[{othc}]),0) AS Total
+                                   ISNULL(SUM({lc}),0) AS Labor,
+                                   ISNULL(SUM({mc}),0) AS Material,
+                                   ISNULL(SUM({eqc}),0) AS Equipment,
+                                   ISNULL(SUM({subc}),0) AS Subcontract,
+                                   ISNULL(SUM({othc}),0) AS Other,
+                                   ISNULL(SUM(ISNULL({lc},0)+ISNULL({mc},0)+ISNULL({eqc},0)+ISNULL({subc},0)+ISNULL({othc},0)),0) AS Total
                             FROM dbo.Estimate e
                             WHERE e.BidUid=@bidUid
                             GROUP BY e.SectionUid", new { bidUid })).ToList();
