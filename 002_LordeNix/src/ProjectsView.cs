@@ -519,6 +519,8 @@ catch { }
 var indirectMarkups = new List<dynamic>();
 try
 {
+    try
+    {
     var bicsCols = (await conn.QueryAsync<string>(
         "SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='BidIndirectCostItem' AND TABLE_SCHEMA='dbo'")).ToList();
     if (bicsCols.Count > 0)
@@ -571,7 +573,8 @@ try
                     bSql = $"SELECT ISNULL(i.[{bName}],'') AS Name, {pSel.Replace("[", "i.[")} AS Pct, {aSel.Replace("[", "i.[")} AS Amount " +
                            $"FROM dbo.BidIndirectCostMarkupEntity me " +
                            $"JOIN dbo.BidIndirectCostItem i ON i.Uid=me.[{bFkCol}] " +
-                           $"WHERE me.BidUid=@bidUid ORDER BY me.SeqId";
+                           $"WHERE me.BidUid=@bidUid {fl.Replace("AND ", "AND i.")} " +
+                           $"ORDER BY {(_fkCols.Any(c => c.Equals("SeqId", StringComparison.OrdinalIgnoreCase)) ? "me.SeqId" : "1")}";
                 }
                 else
                 {
@@ -590,7 +593,9 @@ try
             }).ToList();
         }
     }
-    // Fall back to BidIndirectCostMarkupEntity if BidIndirectCostItem yielded nothing.
+    }
+    catch { }
+    // Fall back to BidIndirectCostMarkupEntity if BidIndirectCostItem yielded nothing or failed.
     // Use a text-typed column for the Name so FK/numeric columns don't end up as names.
     if (indirectMarkups.Count == 0)
     {
