@@ -26,7 +26,7 @@ namespace LordeNix.Views
     {
         private async System.Threading.Tasks.Task LoadBidRecapAsync(Panel panel, Guid bidUid)
     {
-        panel.Controls.Clear();
+        while (panel.Controls.Count > 0) panel.Controls[0].Dispose();
         try
         {
             using var conn = await _db.OpenConnectionAsync();
@@ -49,7 +49,7 @@ namespace LordeNix.Views
         LEFT JOIN dbo.BidTotal bt ON b.Uid=bt.BidUid
         WHERE b.Uid=@bidUid", new { bidUid });
             var bid = bidRows.FirstOrDefault();
-            if (bid == null) { panel.Controls.Clear(); return; }
+            if (bid == null) { while (panel.Controls.Count > 0) panel.Controls[0].Dispose(); return; }
             // Sections — discover column names first
 var sections = new List<dynamic>();
 try
@@ -449,7 +449,7 @@ if (items.Count == 0)
 }
 catch (Exception loadEx)
 {
-    panel.Controls.Clear();
+    while (panel.Controls.Count > 0) panel.Controls[0].Dispose();
     var errorLabel = new Label
     {
         Text = "⚠ Recap load error:\n" + loadEx.Message,
@@ -682,7 +682,7 @@ try
     catch { }
 // ── Rebuild as Panel for correct full-width sizing ─────────────────────
 panel.SuspendLayout();
-panel.Controls.Clear();
+while (panel.Controls.Count > 0) panel.Controls[0].Dispose();
 var recapHost = new Panel { Dock = DockStyle.Fill, BackColor = Theme.AppTheme.BgMain };
 var summaryCard = BuildRecapSummaryCard(bid, markups, adjustments, indirectMarkups);
 summaryCard.Dock = DockStyle.Right;
@@ -698,7 +698,7 @@ panel.ResumeLayout(true);
 }
 catch (Exception ex)
 {
-    panel.Controls.Clear();
+    while (panel.Controls.Count > 0) panel.Controls[0].Dispose();
     panel.Controls.Add(Helpers.ViewHelper.CreateError("Bid recap error: " + ex.Message));
 }
 }
