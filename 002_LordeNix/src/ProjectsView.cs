@@ -26,7 +26,7 @@ namespace LordeNix.Views
     {
         private async System.Threading.Tasks.Task LoadBidRecapAsync(Panel panel, Guid bidUid)
     {
-        panel.Controls.Clear();
+        while (panel.Controls.Count > 0) panel.Controls[0].Dispose();
         try
         {
             using var conn = await _db.OpenConnectionAsync();
@@ -49,7 +49,7 @@ namespace LordeNix.Views
         LEFT JOIN dbo.BidTotal bt ON b.Uid=bt.BidUid
         WHERE b.Uid=@bidUid", new { bidUid });
             var bid = bidRows.FirstOrDefault();
-            if (bid == null) { panel.Controls.Clear(); return; }
+            if (bid == null) { while (panel.Controls.Count > 0) panel.Controls[0].Dispose(); return; }
             // Sections — discover column names first
 var sections = new List<dynamic>();
 try
@@ -169,12 +169,12 @@ if (items.Count == 0)
         bool tqrHasCq = tqrCols.Any(c => c.Equals("ConditionQuantityUid", StringComparison.OrdinalIgnoreCase));
         bool tqrHasBid = tqrCols.Any(c => c.Equals("BidUid", StringComparison.OrdinalIgnoreCase));
         bool tqrHasQty = tqrCols.Any(c => c.Equals("Quantity", StringComparison.OrdinalIgnoreCase));
-        // Find original cost columns (prefer Original)
-        string lc = "LabOriginal";
-        string mc = estCols.Any(c => c.Equals("MatOriginal", StringComparison.OrdinalIgnoreCase)) ? "MatOriginal" : lc;
-        string eqc = estCols.Any(c => c.Equals("EquOriginal", StringComparison.OrdinalIgnoreCase)) ? "EquOriginal" : lc;
-        string subc = estCols.Any(c => c.Equals("SubOriginal", StringComparison.OrdinalIgnoreCase)) ? "SubOriginal" : lc;
-        string othc = estCols.Any(c => c.Equals("OthOriginal", StringComparison.OrdinalIgnoreCase)) ? "OthOriginal" : lc;
+        // Original cost columns; a category whose column is missing has no value
+        string lc = "e.[LabOriginal]";
+        string mc = estCols.Any(c => c.Equals("MatOriginal", StringComparison.OrdinalIgnoreCase)) ? "e.[MatOriginal]" : "CAST(NULL AS decimal(18,2))";
+        string eqc = estCols.Any(c => c.Equals("EquOriginal", StringComparison.OrdinalIgnoreCase)) ? "e.[EquOriginal]" : "CAST(NULL AS decimal(18,2))";
+        string subc = estCols.Any(c => c.Equals("SubOriginal", StringComparison.OrdinalIgnoreCase)) ? "e.[SubOriginal]" : "CAST(NULL AS decimal(18,2))";
+        string othc = estCols.Any(c => c.Equals("OthOriginal", StringComparison.OrdinalIgnoreCase)) ? "e.[OthOriginal]" : "CAST(NULL AS decimal(18,2))";
         if (tqrHasCq && tqrHasBid && tqrHasQty)
         {
             var ciCols = new List<string>();
@@ -206,20 +206,20 @@ if (items.Count == 0)
                 ? "LEFT JOIN CIAgg cit ON cit.ConditionQuantityUid = e.ConditionQuantityUid"
                 : "";
             string labExpr = ciHasLab && ciHasMat && ciHasCq && ciHasBid
-                ? $"ISNULL(e.[{lc}], ISNULL(cit.CILab, 0))"
-                : $"ISNULL(e.[{lc}], 0)";
+                ? $"ISNULL({lc}, ISNULL(cit.CILab, 0))"
+                : $"ISNULL({lc}, 0)";
             string matExpr = ciHasLab && ciHasMat && ciHasCq && ciHasBid
-                ? $"ISNULL(e.[{mc}], ISNULL(cit.CIMat, 0))"
-                : $"ISNULL(e.[{mc}], 0)";
+                ? $"ISNULL({mc}, ISNULL(cit.CIMat, 0))"
+                : $"ISNULL({mc}, 0)";
             string equExpr = ciHasLab && ciHasMat && ciHasCq && ciHasBid
-                ? $"ISNULL(e.[{eqc}], ISNULL(cit.CIEqu, 0))"
-                : $"ISNULL(e.[{eqc}], 0)";
+                ? $"ISNULL({eqc}, ISNULL(cit.CIEqu, 0))"
+                : $"ISNULL({eqc}, 0)";
             string subExpr = ciHasLab && ciHasMat && ciHasCq && ciHasBid
-                ? $"ISNULL(e.[{subc}], ISNULL(cit.CISub, 0))"
-                : $"ISNULL(e.[{subc}], 0)";
+                ? $"ISNULL({subc}, ISNULL(cit.CISub, 0))"
+                : $"ISNULL({subc}, 0)";
             string othExpr = ciHasLab && ciHasMat && ciHasCq && ciHasBid
-                ? $"ISNULL(e.[{othc}], ISNULL(cit.CIOth, 0))"
-                : $"ISNULL(e.[{othc}], 0)";
+                ? $"ISNULL({othc}, ISNULL(cit.CIOth, 0))"
+                : $"ISNULL({othc}, 0)";
             items = (await conn.QueryAsync($@"
                             WITH TQRTotals AS (
                                 SELECT tqr.ConditionQuantityUid,
@@ -249,12 +249,12 @@ if (items.Count == 0)
             items = (await conn.QueryAsync($@"
                             SELECT e.SectionUid AS BidSectionUid,
                                    '' AS Uid, '' AS Code, '' AS ItemName,
-                                   ISNULL(SUM(e.[{lc}]),0) AS Labor,
-                                   ISNULL(SUM(e.[{mc}]),0) AS Material,
-                                   ISNULL(SUM(e.[{eqc}]),0) AS Equipment,
-                                   ISNULL(SUM(e.[{subc}]),0) AS Subcontract,
-                                   ISNULL(SUM(e.[{othc}]),0) AS Other,
-                                   ISNULL(SUM(e.[{lc}]+e.[{mc}]+e.[{eqc}]+e.[{subc}]+e.[{othc}]),0) AS Total
+                                   ISNULL(SUM({lc}),0) AS Labor,
+                                   ISNULL(SUM({mc}),0) AS Material,
+                                   ISNULL(SUM({eqc}),0) AS Equipment,
+                                   ISNULL(SUM({subc}),0) AS Subcontract,
+                                   ISNULL(SUM({othc}),0) AS Other,
+                                   ISNULL(SUM(ISNULL({lc},0)+ISNULL({mc},0)+ISNULL({eqc},0)+ISNULL({subc},0)+ISNULL({othc},0)),0) AS Total
                             FROM dbo.Estimate e
                             WHERE e.BidUid=@bidUid
                             GROUP BY e.SectionUid", new { bidUid })).ToList();
@@ -449,7 +449,7 @@ if (items.Count == 0)
 }
 catch (Exception loadEx)
 {
-    panel.Controls.Clear();
+    while (panel.Controls.Count > 0) panel.Controls[0].Dispose();
     var errorLabel = new Label
     {
         Text = "⚠ Recap load error:\n" + loadEx.Message,
@@ -519,6 +519,8 @@ catch { }
 var indirectMarkups = new List<dynamic>();
 try
 {
+    try
+    {
     var bicsCols = (await conn.QueryAsync<string>(
         "SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='BidIndirectCostItem' AND TABLE_SCHEMA='dbo'")).ToList();
     if (bicsCols.Count > 0)
@@ -571,7 +573,8 @@ try
                     bSql = $"SELECT ISNULL(i.[{bName}],'') AS Name, {pSel.Replace("[", "i.[")} AS Pct, {aSel.Replace("[", "i.[")} AS Amount " +
                            $"FROM dbo.BidIndirectCostMarkupEntity me " +
                            $"JOIN dbo.BidIndirectCostItem i ON i.Uid=me.[{bFkCol}] " +
-                           $"WHERE me.BidUid=@bidUid ORDER BY me.SeqId";
+                           $"WHERE me.BidUid=@bidUid {fl.Replace("AND ", "AND i.")} " +
+                           $"ORDER BY {(_fkCols.Any(c => c.Equals("SeqId", StringComparison.OrdinalIgnoreCase)) ? "me.SeqId" : "1")}";
                 }
                 else
                 {
@@ -590,7 +593,9 @@ try
             }).ToList();
         }
     }
-    // Fall back to BidIndirectCostMarkupEntity if BidIndirectCostItem yielded nothing.
+    }
+    catch { }
+    // Fall back to BidIndirectCostMarkupEntity if BidIndirectCostItem yielded nothing or failed.
     // Use a text-typed column for the Name so FK/numeric columns don't end up as names.
     if (indirectMarkups.Count == 0)
     {
@@ -677,7 +682,7 @@ try
     catch { }
 // ── Rebuild as Panel for correct full-width sizing ─────────────────────
 panel.SuspendLayout();
-panel.Controls.Clear();
+while (panel.Controls.Count > 0) panel.Controls[0].Dispose();
 var recapHost = new Panel { Dock = DockStyle.Fill, BackColor = Theme.AppTheme.BgMain };
 var summaryCard = BuildRecapSummaryCard(bid, markups, adjustments, indirectMarkups);
 summaryCard.Dock = DockStyle.Right;
@@ -693,7 +698,7 @@ panel.ResumeLayout(true);
 }
 catch (Exception ex)
 {
-    panel.Controls.Clear();
+    while (panel.Controls.Count > 0) panel.Controls[0].Dispose();
     panel.Controls.Add(Helpers.ViewHelper.CreateError("Bid recap error: " + ex.Message));
 }
 }
