@@ -261,14 +261,25 @@ namespace LordeNix.Views
 
             List<string[]> rows;
 
-            if (isXlsx)
+            if (path.EndsWith(".xls", StringComparison.OrdinalIgnoreCase))
+            {
+                rows = new List<string[]>();
+                using var stream = System.IO.File.OpenRead(path);
+                using var reader = ExcelDataReader.ExcelReaderFactory.CreateBinaryReader(stream);
+                while (reader.Read())
+                {
+                    var cells = Enumerable.Range(0, reader.FieldCount).Select(c => reader.GetValue(c)?.ToString()).ToArray();
+                    if (cells.Any(c => !string.IsNullOrEmpty(c))) rows.Add(cells);
+                }
+            }
+            else if (isXlsx)
             {
                 try
                 {
                     rows = new List<string[]>();
                     using var wb = new XLWorkbook(path);
                     var ws = wb.Worksheets.First();
-                    int maxCol = ws.ColumnsUsed(XLCellsUsedOptions.AllContents).Count();
+                    int maxCol = ws.LastColumnUsed(XLCellsUsedOptions.AllContents)?.ColumnNumber() ?? 0;
                     foreach (var row in ws.RowsUsed(XLCellsUsedOptions.AllContents))
                     {
                         var cells = new string[maxCol];
@@ -281,7 +292,7 @@ namespace LordeNix.Views
                         rows.Add(cells);
                     }
                 }
-                catch { return result; }
+                catch (Exception ex) { throw new System.IO.InvalidDataException("The workbook could not be read: " + ex.Message, ex); }
             }
             else
             {
