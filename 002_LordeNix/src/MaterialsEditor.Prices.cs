@@ -426,8 +426,8 @@ namespace LordeNix.Views
                         {
                             // Code pass: prefer a URL whose normalized slug matches or
                             // contains our normalized code; fall back to token overlap.
-                            if (slugNorm == ourNormCode) score = 1.0;
-                            else if (slugNorm.Contains(ourNormCode) || ourNormCode.Contains(slugNorm)) score = 0.9;
+                            if (ourNormCode.Length > 0 && slugNorm == ourNormCode) score = 1.0;
+                            else if (ourNormCode.Length > 0 && slugNorm.Length > 0 && (slugNorm.Contains(ourNormCode) || ourNormCode.Contains(slugNorm))) score = 0.9;
                             else score = TokenOverlapScore(ourTokens, slugTokens) * 0.8;
                         }
                         else
