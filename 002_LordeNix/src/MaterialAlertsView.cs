@@ -20,6 +20,8 @@ namespace LordeNix.Views
         static readonly Font _fRow      = new Font("Segoe UI", 9f);
         static readonly Font _fRowBold  = new Font("Segoe UI Semibold", 9f);
         static readonly Font _fColHdr   = new Font("Segoe UI Semibold", 7.5f);
+        static readonly Font _fEmpty    = new Font("Segoe UI", 13f);
+        static readonly Font _fDismiss  = new Font("Segoe UI", 8f);
 
         private Panel _listPanel;
         private Label _summaryLbl;
@@ -223,7 +225,7 @@ namespace LordeNix.Views
         {
             if (_listPanel == null) return;
             _listPanel.SuspendLayout();
-            _listPanel.Controls.Clear();
+            while (_listPanel.Controls.Count > 0) _listPanel.Controls[0].Dispose();
 
             var visible = _items.Where(i =>
                 !i.Dismissed &&
@@ -243,7 +245,7 @@ namespace LordeNix.Views
                     Dock      = DockStyle.Fill,
                     TextAlign = ContentAlignment.MiddleCenter,
                     ForeColor = _filterSeverity == "All" ? AppTheme.Green : AppTheme.TextMedium,
-                    Font      = new Font("Segoe UI", 13f),
+                    Font      = _fEmpty,
                     BackColor = AppTheme.BgMain,
                 });
                 _listPanel.ResumeLayout();
@@ -422,7 +424,7 @@ namespace LordeNix.Views
             var dismissBtn = new Button
             {
                 Text = "✕", Size = new Size(26, 20),
-                FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 8f),
+                FlatStyle = FlatStyle.Flat, Font = _fDismiss,
                 ForeColor = AppTheme.TextLight, BackColor = Color.Transparent,
                 Cursor = Cursors.Hand,
                 Anchor = AnchorStyles.Top | AnchorStyles.Right,
