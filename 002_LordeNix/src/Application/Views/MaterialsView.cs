@@ -357,8 +357,8 @@ ORDER BY SectionCode, ItemCode";
                     Description = secGrp.Key,
                     SectionTotal = secTotal,
                 });
-                _rows.AddRange(secGrp.OrderBy(x => x.ItemCode)
-                                     .ThenBy(x => x.Description));
+                _rows.AddRange(string.IsNullOrEmpty(search) ? secGrp.OrderBy(x => x.ItemCode)
+                                     .ThenBy(x => x.Description) : secGrp);
             }
 
             UpdateGrid();
