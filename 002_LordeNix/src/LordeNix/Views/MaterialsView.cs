@@ -13,6 +13,9 @@ namespace LordeNix.Views;
 
 public partial class MaterialsView : BaseView
 {
+    private static readonly Font _linkFont = new Font(AppTheme.SmallFont.FontFamily, 9f);
+    private static readonly Font _staleCellFont = new Font(AppTheme.GridFont, FontStyle.Bold);
+
     // ----------------------------------------------------------------
     //  VENDOR SCRAPE RESULTS OVERLAY
     // ----------------------------------------------------------------
@@ -20,7 +23,7 @@ public partial class MaterialsView : BaseView
     {
         if (_scrapePanel == null) return;
         _scrapePanel.SuspendLayout();
-        _scrapePanel.Controls.Clear();
+        while (_scrapePanel.Controls.Count > 0) _scrapePanel.Controls[0].Dispose();
         _scrapePanel.Width = 300;
 
         var bg = AppTheme.BgSunken;
@@ -128,7 +131,7 @@ public partial class MaterialsView : BaseView
             {
                 var lnkBtn = new Label
                 {
-                    Text = "🔗", Font = new Font(AppTheme.SmallFont.FontFamily, 9f),
+                    Text = "🔗", Font = _linkFont,
                     ForeColor = Color.FromArgb(100, 140, 210),
                     BackColor = Color.Transparent,
                     Cursor    = Cursors.Hand,
@@ -333,7 +336,7 @@ public partial class MaterialsView : BaseView
         if (col == "LastChanged" && row.IsStale)
         {
             e.CellStyle!.ForeColor = AppTheme.Red;
-            e.CellStyle.Font = new Font(AppTheme.GridFont, FontStyle.Bold);
+            e.CellStyle.Font = _staleCellFont;
         }
         if (col == "LastChanged" && !row.LastChanged.HasValue)
             e.CellStyle!.ForeColor = Color.FromArgb(155, 155, 165);

@@ -18,7 +18,7 @@ namespace LordeNix.Views
         {
             if (_scrapePanel == null) return;
             _scrapePanel.SuspendLayout();
-            _scrapePanel.Controls.Clear();
+            while (_scrapePanel.Controls.Count > 0) _scrapePanel.Controls[0].Dispose();
             _scrapePanel.Width = 300;
             Color Surf    = AppTheme.BgSunken;
             Color Border2 = AppTheme.InputBorder;
@@ -134,7 +134,7 @@ namespace LordeNix.Views
                         g.DrawString(catName, AppTheme.SmallFont, name, new PointF(x, y));
                     // Count bar
                     using (var track = new SolidBrush(Color.FromArgb(AppTheme.IsDark ? 40 : 30, AppTheme.Blue)))
-                        g.FillRectangle(track, x, y+14, barW2, 4);
+                        g.FillRectangle(track, x, y+14, cw - 54, 4);
                     using (var fill = new SolidBrush(AppTheme.Blue))
                         g.FillRectangle(fill, x, y+14, barW2, 4);
                     using (var cntBrush = new SolidBrush(AppTheme.TextLight)) {
@@ -161,7 +161,7 @@ namespace LordeNix.Views
         {
             if (_scrapePanel == null) return;
             _scrapePanel.SuspendLayout();
-            _scrapePanel.Controls.Clear();
+            while (_scrapePanel.Controls.Count > 0) _scrapePanel.Controls[0].Dispose();
             _scrapePanel.Width = 300;
             _scrapePanel.Visible = true;
             Color Surf    = AppTheme.BgSunken;
