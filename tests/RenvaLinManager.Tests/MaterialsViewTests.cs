@@ -260,6 +260,69 @@ public class MaterialsViewTests(SqlStandInFixture sql) : IClassFixture<VendorSit
             Results(view).Where(r => r.CanSave).Select(r => (r.Target.ItemCode, r.Sku, r.Price, r.Confidence)).OrderBy(r => r.Item1));
     });
 
+    // A price list sheet whose table starts in column B with an empty column C: B SKU, D Description, E Price.
+    static readonly (string Sku, string Desc, double Price)[] SheetRows = { ("JCAP", "Joint compound all purpose", 17.90), ("ACT-2424-P", "Acoustic tile", 1.72) };
+
+    static void WriteXlsx(string path)
+    {
+        using var wb = new ClosedXML.Excel.XLWorkbook();
+        var ws = wb.AddWorksheet("Prices");
+        ws.Cell(1, 2).Value = "SKU"; ws.Cell(1, 4).Value = "Description"; ws.Cell(1, 5).Value = "Price";
+        for (int i = 0; i < SheetRows.Length; i++)
+        {
+            ws.Cell(i + 2, 2).Value = SheetRows[i].Sku; ws.Cell(i + 2, 4).Value = SheetRows[i].Desc; ws.Cell(i + 2, 5).Value = SheetRows[i].Price;
+        }
+        wb.SaveAs(path);
+    }
+
+    // The same sheet as a legacy binary workbook (BIFF records: BOF, LABEL and NUMBER cells, EOF).
+    static void WriteXls(string path)
+    {
+        using var w = new BinaryWriter(File.Create(path));
+        void Record(ushort id, byte[] data) { w.Write(id); w.Write((ushort)data.Length); w.Write(data); }
+        void Cell(int row, int col, ushort id, byte[] value) =>
+            Record(id, BitConverter.GetBytes((ushort)row).Concat(BitConverter.GetBytes((ushort)col)).Concat(new byte[3]).Concat(value).ToArray());
+        void Text(int row, int col, string text) => Cell(row, col, 0x0004, new[] { (byte)text.Length }.Concat(System.Text.Encoding.ASCII.GetBytes(text)).ToArray());
+        Record(0x0009, new byte[] { 2, 0, 0x10, 0 });
+        Text(0, 1, "SKU"); Text(0, 3, "Description"); Text(0, 4, "Price");
+        for (int i = 0; i < SheetRows.Length; i++)
+        {
+            Text(i + 1, 1, SheetRows[i].Sku); Text(i + 1, 3, SheetRows[i].Desc); Cell(i + 1, 4, 0x0003, BitConverter.GetBytes(SheetRows[i].Price));
+        }
+        Record(0x000A, new byte[0]);
+    }
+
+    [Theory]
+    [InlineData("xlsx")]
+    [InlineData("xls")]
+    public void ImportPriceList_ReadsExcelSheetsNotStartingInColumnA(string extension) => OnUiThread(async panel =>
+    {
+        var file = Path.Combine(Path.GetTempPath(), "fbm-prices-sheet." + extension);
+        if (extension == "xlsx") WriteXlsx(file); else WriteXls(file);
+        var (view, _) = await OpenMaterialsAsync(panel);
+        Answer("Import FBM Price List", dlg =>
+        {
+            Find<ComboBox>(dlg, c => c.DropDownStyle == ComboBoxStyle.DropDown)!.Text = file;
+            Btn(dlg, "Open").PerformClick();
+        });
+        Btn(panel, "Import").ContextMenuStrip.Items[0].PerformClick();
+        await Until(() => Btn(panel, "Save Selected") != null);
+
+        Assert.Equal(new[] { ("ACT-2424", "ACT-2424-P", 1.72m, "Partial code"), ("JC-AP", "JCAP", 17.90m, "SKU match") },
+            Results(view).Where(r => r.CanSave).Select(r => (r.Target.ItemCode, r.Sku, r.Price, r.Confidence)).OrderBy(r => r.Item1));
+    });
+
+    [Fact]
+    public void Lookup_OfARowWithoutItemCode_TakesNoProductByCode() => OnUiThread(async _ =>
+    {
+        // A row with a description but no item code: "Board 1/2in" finds both a gypsum and a cement board on myFBM;
+        // an empty code is in every product address, so neither may count as a code match.
+        var view = new MaterialsView(sql.Db);
+        var lookup = (Task<(decimal? price, string url)>)typeof(MaterialsView)
+            .GetMethod("FetchFbmSearchAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(view, new object[] { "", "Board 1/2in" })!;
+        Assert.Equal(((decimal?)null, ""), await lookup);
+    });
+
     [Fact]
     public void Alerts_ListStaleBidMaterials_BySeverity_AndDismissHidesACard() => OnUiThread(async panel =>
     {
@@ -273,8 +336,10 @@ public class MaterialsViewTests(SqlStandInFixture sql) : IClassFixture<VendorSit
         Assert.Equal(21570m, items.Sum(i => i.Total));
 
         var summary = Find<Label>(panel, l => l.Text.StartsWith("Showing"))!;
+        var firstCard = Find<Button>(panel, b => b.Text == "✕")!.Parent;
         Btn(panel, "Critical").PerformClick();
         Assert.Equal("Showing 1 of 3 items", summary.Text);
+        Assert.True(firstCard.IsDisposed);   // the rebuilt list releases the cards it replaced
         Btn(panel, "All").PerformClick();
         Find<Button>(panel, b => b.Text == "✕")!.PerformClick();
         Assert.Equal("Showing 2 of 2 items", summary.Text);
