@@ -62,28 +62,26 @@ namespace LordeNix.Views
             foreach (var b in new[] { btnUpdate, btnMyFBM, btnGator, btnImport, btnRefresh }) Pos(b, 4);
 
 
-            // Stale banner label (shown while any item is stale; recounted when the stale age changes)
-            var lblStaleTop = new Label
+            // Stale banner label
+            int staleCount = _rows.Count(r => r.Kind == RowKind.Item && r.IsStale);
+            if (staleCount > 0)
             {
-                AutoSize  = false,
-                Height    = 26,
-                Font      = new Font(AppTheme.GridFont.FontFamily, 8f, FontStyle.Bold),
-                ForeColor = Color.FromArgb(155,85,0),
-                BackColor = Color.FromArgb(255,240,195),
-                Padding   = new Padding(5,0,5,0),
-                Cursor    = Cursors.Hand,
-                TextAlign = ContentAlignment.MiddleLeft,
-            };
-            void UpdateStaleBanner()
-            {
-                int staleCount = _rows.Count(r => r.Kind == RowKind.Item && r.IsStale);
-                lblStaleTop.Text    = $"  ⚠  {staleCount} stale (>{_staleAgeDays} days)";
-                lblStaleTop.Width   = TextRenderer.MeasureText(lblStaleTop.Text, lblStaleTop.Font).Width + 18;
-                lblStaleTop.Visible = staleCount > 0;
+                var lblStaleTop = new Label
+                {
+                    Text      = $"  ⚠  {staleCount} stale (>{_staleAgeDays} days)",
+                    AutoSize  = false,
+                    Height    = 26,
+                    Font      = new Font(AppTheme.GridFont.FontFamily, 8f, FontStyle.Bold),
+                    ForeColor = Color.FromArgb(155,85,0),
+                    BackColor = Color.FromArgb(255,240,195),
+                    Padding   = new Padding(5,0,5,0),
+                    Cursor    = Cursors.Hand,
+                    TextAlign = ContentAlignment.MiddleLeft,
+                };
+                lblStaleTop.Width = TextRenderer.MeasureText(lblStaleTop.Text, lblStaleTop.Font).Width + 18;
+                lblStaleTop.Click += (s, e) => { _priceFilter = _priceFilter == "Stale" ? "All" : "Stale"; BuildRows(); RefreshFilterBtnStyles(); };
+                Pos(lblStaleTop, 0);
             }
-            UpdateStaleBanner();
-            lblStaleTop.Click += (s, e) => { _priceFilter = _priceFilter == "Stale" ? "All" : "Stale"; BuildRows(); RefreshFilterBtnStyles(); };
-            Pos(lblStaleTop, 0);
 
             // Measure text box height
             var testTb = new System.Windows.Forms.TextBox { Font = AppTheme.GridFont, Parent = panel };
@@ -124,7 +122,7 @@ namespace LordeNix.Views
             var nud = new NumericUpDown { Minimum=30, Maximum=3650, Value = _staleAgeDays,
                 Font = AppTheme.GridFont, Width = 62,
                 BackColor = AppTheme.InputBg, ForeColor = AppTheme.TextDark };
-            nud.ValueChanged += (s, e) => { _staleAgeDays = (int)nud.Value; BuildRows(); UpdateScrapeStatus(); UpdateStaleBanner(); };
+            nud.ValueChanged += (s, e) => { _staleAgeDays = (int)nud.Value; BuildRows(); UpdateScrapeStatus(); };
             P2(nud, 3);
             {
                 var lblDay = new Label { Text = "day", Width = 28, Font = AppTheme.GridFont,
