@@ -86,7 +86,7 @@ namespace LordeNix.Views
         private void PopulateClassList(IEnumerable<LaborClass> classes)
         {
             if (_classList == null) return;
-            _classList.Controls.Clear();
+            while (_classList.Controls.Count > 0) _classList.Controls[0].Dispose();
             _classList.SuspendLayout();
             foreach (var cls in classes)
             {
@@ -130,7 +130,7 @@ namespace LordeNix.Views
             btn.BackColor = AccentSubtle;
             btn.ForeColor = Blue;
             btn.FlatAppearance.BorderSize = 0;
-            btn.Font = new Font(GridFont, FontStyle.Bold);
+            btn.Font = _boldGridFont;
         }
 
         private void ClearSelectedStyles()
@@ -344,6 +344,8 @@ namespace LordeNix.Views
         // ===================================================================
         // GRID
         // ===================================================================
+        private static readonly Font _regionFont = new Font(GridFont.FontFamily, 9f, FontStyle.Bold);
+
         private DataGridView BuildGrid(LaborClass cls)
         {
             var dt = new DataTable();
@@ -399,7 +401,7 @@ namespace LordeNix.Views
                 RowTemplate = { Height = 32 }
             };
             grid.ColumnHeadersDefaultCellStyle.BackColor = HoverBg;
-            grid.ColumnHeadersDefaultCellStyle.Font = new Font(GridFont.FontFamily, 8.5f, FontStyle.Bold);
+            grid.ColumnHeadersDefaultCellStyle.Font = _headerFont;
 
             grid.DataBindingComplete += (s, e) =>
             {
@@ -409,7 +411,7 @@ namespace LordeNix.Views
                     {
                         case "Region":
                             col.Width = 200; col.Frozen = true;
-                            col.DefaultCellStyle.Font = new Font(GridFont.FontFamily, 9f, FontStyle.Bold);
+                            col.DefaultCellStyle.Font = _regionFont;
                             col.DefaultCellStyle.BackColor = Bronze;
                             break;
                         case "_RegionUid":
@@ -431,7 +433,7 @@ namespace LordeNix.Views
             grid.CellClick += (s, e) =>
             {
                 if (e.RowIndex < 0) return;
-                var region = _regions[e.RowIndex];
+                var region = _regions.First(r => r.Uid.ToString() == (string)grid.Rows[e.RowIndex].Cells["_RegionUid"].Value);
                 ShowRegionEditor(region, cls);
             };
 
@@ -444,11 +446,11 @@ namespace LordeNix.Views
                 // Bottom border line
                 g.DrawLine(new Pen(CardBorder), e.CellBounds.Left, e.CellBounds.Bottom - 1, e.CellBounds.Right, e.CellBounds.Bottom - 1);
                 // Left accent bar
-                Color avatarColor = _regions[e.RowIndex].Name.Equals("Default", StringComparison.OrdinalIgnoreCase) ? Bronze : Blue;
+                Color avatarColor = ((string)e.Value).Equals("Default", StringComparison.OrdinalIgnoreCase) ? Bronze : Blue;
                 g.FillRectangle(new SolidBrush(avatarColor), e.CellBounds.Left, e.CellBounds.Top + 6, 3, e.CellBounds.Height - 12);
                 // Avatar circle
-                string initials = Initials(_regions[e.RowIndex].Name);
-                int avatarBase = _regions[e.RowIndex].Name.Equals("Default", StringComparison.OrdinalIgnoreCase) ? Bronze.ToArgb() : Blue.ToArgb();
+                string initials = Initials((string)e.Value);
+                int avatarBase = ((string)e.Value).Equals("Default", StringComparison.OrdinalIgnoreCase) ? Bronze.ToArgb() : Blue.ToArgb();
                 int avatarIdx = Math.Abs(initials.GetHashCode()) % GroupColors.Length;
                 Color avBg = Color.FromArgb(35, Color.FromArgb(avatarBase));
                 Color avFg = Color.FromArgb(avatarBase);
@@ -462,7 +464,7 @@ namespace LordeNix.Views
                 g.DrawString(initials, avFont, new SolidBrush(avFg),
                     ax + (avSize - sz.Width) / 2, ay + (avSize - sz.Height) / 2);
                 // Name text
-                g.DrawString(_regions[e.RowIndex].Name, new Font(GridFont.FontFamily, 9f, FontStyle.Bold),
+                g.DrawString((string)e.Value, new Font(GridFont.FontFamily, 9f, FontStyle.Bold),
                     new SolidBrush(TextDark), ax + avSize + 6, e.CellBounds.Top + 9);
                 e.Handled = true;
             };
@@ -633,7 +635,7 @@ namespace LordeNix.Views
             };
 
             RefreshEditorState();
-            _editorPanel.Resize += (s, e) => PositionEdClose();
+            edHeader.Resize += (s, e) => PositionEdClose();
 
             edHeader.Controls.Add(btnSaveRegion);
             edHeader.Controls.Add(btnCopyDefault);
