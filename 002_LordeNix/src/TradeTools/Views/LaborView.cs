@@ -48,10 +48,12 @@ public partial class LaborView : BaseView
             using var conn = await _db.OpenConnectionAsync();
             foreach (var cls in _classes)
             {
-                // Worksheet names have a 31-char limit and can't contain
-                // a few special chars. Trim + sanitize.
-                var sheetName = cls.Name.Length > 31 ? cls.Name[..31] : cls.Name;
-                sheetName = string.Join("_", sheetName.Split(Path.GetInvalidFileNameChars()));
+                // Worksheet names have a 31-char limit, can't be empty, start or end with ' or contain
+                // : \ / ? * [ ], and must be unique. Trim + sanitize, then number a repeated name.
+                var cleanName = string.Join("_", cls.Name.Split(':', '\\', '/', '?', '*', '[', ']')).Trim('\'').PadRight(1, '_');
+                var sheetName = cleanName.Length > 31 ? cleanName[..31] : cleanName;
+                for (int n = 2; wb.Worksheets.Contains(sheetName); n++)
+                    sheetName = cleanName[..Math.Min(cleanName.Length, 28 - n.ToString().Length)] + $" ({n})";
                 var ws = wb.Worksheets.Add(sheetName);
 
                 var rows = (await conn.QueryAsync<dynamic>(@"
@@ -68,9 +70,10 @@ public partial class LaborView : BaseView
             ISNULL(i.Rate,0)           AS RatePct
         FROM dbo.LaborRegions r
         CROSS JOIN (
-            SELECT DISTINCT ItemName, [Order]
+            SELECT ItemName, MIN([Order]) AS [Order]
             FROM dbo.MasterLaborClassItem
             WHERE LaborClassUid = @classUid
+            GROUP BY ItemName
         ) items
         LEFT JOIN dbo.MasterLaborClassItem i
             ON i.LaborClassUid=@classUid
