@@ -69,7 +69,7 @@ public partial class LaborView
                         cell.DT = dtv;
                         saved++;
                     }
-                    catch { errors++; }
+                    catch { errors++; throw; }
                 }
             }
 
@@ -145,7 +145,7 @@ public partial class LaborView
                     cell.ChangeType = 0;
                     saved++;
                 }
-                catch { errors++; }
+                catch { errors++; throw; }
             }
 
             tx.Commit();
