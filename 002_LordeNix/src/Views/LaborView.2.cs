@@ -96,6 +96,8 @@ namespace LordeNix.Views
                 .ToList();
         }
 
+        private static readonly Font _headerFont = new Font(AppTheme.GridFont.FontFamily, 8.5f, FontStyle.Bold);
+
         private void ConfigureGrid(DataGridView grid, DataTable table, LaborClass cls)
         {
             // DataBindingComplete is needed for column-level config.
@@ -108,11 +110,11 @@ namespace LordeNix.Views
                 cv.ReadOnly = true;
                 cv.Width = 155; cv.MinimumWidth = 120;
                 cv.DefaultCellStyle.Padding = new Padding(10, 0, 0, 0);
-                cv.DefaultCellStyle.Font = new Font(AppTheme.GridFont, FontStyle.Bold);
+                cv.DefaultCellStyle.Font = _boldGridFont;
                 cv.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleLeft;
                 cv.HeaderCell.Style.BackColor = AppTheme.HoverBg;
                 cv.HeaderCell.Style.ForeColor = AppTheme.TextDark;
-                cv.HeaderCell.Style.Font = new Font(AppTheme.GridFont.FontFamily, 8.5f, FontStyle.Bold);
+                cv.HeaderCell.Style.Font = _headerFont;
                 cv.HeaderCell.Style.Alignment = DataGridViewContentAlignment.MiddleLeft;
                 cv.HeaderCell.Style.Padding = new Padding(10, 0, 0, 0);
                 grid.DefaultCellStyle.SelectionBackColor = Color.Transparent;
@@ -207,6 +209,16 @@ namespace LordeNix.Views
                     e.Graphics.FillRectangle(hdrBrush, hdrRect);
                     using var hdrLinePen = new Pen(Color.FromArgb(AppTheme.IsDark ? 180 : 140, gc), 2f);
                     e.Graphics.DrawLine(hdrLinePen, hdrRect.X, hdrRect.Bottom - 1, hdrRect.Right - 1, hdrRect.Bottom - 1);
+                    // The group name the Regular column drew runs on into this cell: draw it again, clipped to this band.
+                    int spanX = e.CellBounds.X - grid.Columns[CK(group, "Reg")].Width - (sub == "DT" ? grid.Columns[CK(group, "OT")].Width : 0);
+                    int spanW = grid.Columns[CK(group, "Reg")].Width + grid.Columns[CK(group, "OT")].Width + grid.Columns[CK(group, "DT")].Width;
+                    using var gf = new Font(AppTheme.GridFont.FontFamily, 8f, FontStyle.Bold);
+                    using var gb = new SolidBrush(gc);
+                    var gsf = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter };
+                    var state = e.Graphics.Save();
+                    e.Graphics.SetClip(hdrRect, CombineMode.Intersect);
+                    e.Graphics.DrawString(group.Length > 30 ? group.Substring(0, 28) + "\u2026" : group, gf, gb, new RectangleF(spanX + 6, hdrRect.Y, spanW - 8, hdrRect.Height), gsf);
+                    e.Graphics.Restore(state);
                 }
 
                 // Sub-header: the Regular/OT/DT label below the group band.

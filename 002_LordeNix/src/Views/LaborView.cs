@@ -9,6 +9,8 @@ namespace LordeNix.Views
     public partial class LaborView : BaseView
     {
         // ── Grid: region row highlight ────────────────────────────────────────
+        private static readonly Font _boldGridFont = new Font(AppTheme.GridFont, FontStyle.Bold);
+
         private void ApplyGridRowHighlight()
         {
             if (_grid?.DataSource is not DataTable) return;
@@ -30,13 +32,13 @@ namespace LordeNix.Views
                 {
                     g.Rows[i].DefaultCellStyle.BackColor = selBg;
                     g.Rows[i].DefaultCellStyle.ForeColor = selFg;
-                    g.Rows[i].DefaultCellStyle.Font      = new Font(AppTheme.GridFont, FontStyle.Bold);
+                    g.Rows[i].DefaultCellStyle.Font      = _boldGridFont;
                 }
                 else if (isDefault)
                 {
                     g.Rows[i].DefaultCellStyle.BackColor = dk ? Color.FromArgb(20, 40, 80) : Color.FromArgb(224, 234, 255);
                     g.Rows[i].DefaultCellStyle.ForeColor = dk ? Color.FromArgb(130, 180, 255) : Color.FromArgb(30, 70, 160);
-                    g.Rows[i].DefaultCellStyle.Font      = new Font(AppTheme.GridFont, FontStyle.Bold);
+                    g.Rows[i].DefaultCellStyle.Font      = _boldGridFont;
                 }
                 else
                 {
@@ -196,7 +198,7 @@ namespace LordeNix.Views
                 AND  t.ItemName       = src.ItemName
           )", args, txn);
                     }
-                    catch { err++; }
+                    catch { err++; throw; }
                 }
 
                 txn.Commit();
