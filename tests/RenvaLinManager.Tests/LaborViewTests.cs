@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Reflection;
 using ClosedXML.Excel;
 using Dapper;
@@ -95,6 +96,41 @@ public class LaborViewTests : IDisposable
         Assert.Equal(before, Rates("Apprentice"));
     }
 
+    // Sorted by a header click, a row still opens its own region in the editor (South's 29.45, not Default's 31.00).
+    [Fact]
+    public void SortedGrid_ClickingARow_EditsThatRowsRegion()
+    {
+        var grid = ChooseClass("Apprentice");
+        grid.Sort(grid.Columns["Region"], ListSortDirection.Descending);
+
+        ClickRow(grid, "South");
+
+        var south = Rates("Apprentice").Single(r => r.RegionName == "South" && r.RateItem == "Base Labor Rate");
+        Assert.NotNull(Box(south.Regular.ToString("N2")));
+    }
+
+    // A region with no stored row for an item of its class still has that item's cell: a rate typed there is saved.
+    [Fact]
+    public void RegionLackingAnItem_TypingARateAndSaving_InsertsIt()
+    {
+        var uid = Guid.NewGuid();
+        Execute("INSERT INTO dbo.MasterLaborClass (Uid, Name, [Order]) VALUES (@uid, 'Welder', 90)", new { uid });
+        Execute(@"INSERT INTO dbo.MasterLaborClassItem (LaborClassUid, LaborRegionUid, ItemName, ItemType, [Order], RegularTimeVal, OverTimeVal, DoubleTimeVal, Rate)
+                  VALUES (@uid, @Default, 'Base Labor Rate', 1, 0, 30, 45, 60, 30)", new { uid, Default });
+        try
+        {
+            Run(_main.OpenViewAsync("Labor Rates"));
+            ClickRow(ChooseClass("Welder"), "North");
+
+            All<TextBox>(Content).First(t => t.Parent is TableLayoutPanel).Text = "31.50";
+            Click("💾  Save Region");
+
+            Until(() => Labels().Any(l => l.Text == "✓ 1 changes saved."));
+            Assert.Equal(31.50m, Rates("Welder").Single(r => r.RegionUid == North).Regular);
+        }
+        finally { DeleteClass(uid); }
+    }
+
     // Push Default overwrites what a region has and inserts what it lacks (Laborer: North lacks Burden, South all).
     [Theory]
     [InlineData("Foreman", "✓ Pushed to 2 regions  (+0 new)")]
@@ -174,6 +210,33 @@ public class LaborViewTests : IDisposable
         File.Delete(path);
     }
 
+    // Classes whose names share their first 31 characters each get a sheet of their own.
+    [Fact]
+    public void ExportAll_GivesClassesWithLongAlikeNamesASheetEach()
+    {
+        var uids = new[] { Guid.NewGuid(), Guid.NewGuid() };
+        Execute("INSERT INTO dbo.MasterLaborClass (Uid, Name, [Order]) VALUES (@a, 'Journeyman Electrician Wireman Day Shift', 91), (@b, 'Journeyman Electrician Wireman Night Shift', 92)",
+                new { a = uids[0], b = uids[1] });
+        try
+        {
+            Run(_main.OpenViewAsync("Labor Rates"));
+            ChooseClass("Apprentice");
+            var path = Path.Combine(Path.GetTempPath(), $"LaborRates_{Guid.NewGuid():N}.xlsx");
+            AnswerSaveDialog(path);
+
+            Click("⬇  Export All");
+
+            Until(() => _dialogs.Any(d => d.StartsWith("Export")));
+            Assert.Contains(_dialogs, d => d.StartsWith("Exported "));
+            using var wb = new XLWorkbook(path);
+            var names = wb.Worksheets.Select(ws => ws.Name).ToList();
+            Assert.Equal(Query<string>("SELECT Name FROM dbo.MasterLaborClass").Count, names.Distinct(StringComparer.OrdinalIgnoreCase).Count());
+            Assert.Equal(2, names.Count(n => n.StartsWith("Journeyman Electrician Wire")));
+            File.Delete(path);
+        }
+        finally { foreach (var uid in uids) DeleteClass(uid); }
+    }
+
     // ── The view, as a user drives it ─────────────────────────────────────────
 
     Panel Content => _main.Content;
@@ -240,6 +303,16 @@ public class LaborViewTests : IDisposable
     }
 
     static (decimal, decimal, decimal) Values(Rate r) => (r.Regular, r.OT, r.DT);
+
+    void Execute(string sql, object args) =>
+        Task.Run(async () =>
+        {
+            using var conn = await _sql.Db.OpenConnectionAsync();
+            await conn.ExecuteAsync(sql, args);
+        }).Wait();
+
+    void DeleteClass(Guid uid) =>
+        Execute("DELETE FROM dbo.MasterLaborClassItem WHERE LaborClassUid = @uid; DELETE FROM dbo.MasterLaborClass WHERE Uid = @uid", new { uid });
 
     List<T> Query<T>(string sql, object? args = null) =>
         Task.Run(async () =>
