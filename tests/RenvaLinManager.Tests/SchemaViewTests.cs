@@ -48,12 +48,23 @@ public sealed class SchemaViewTests : IDisposable
     }
 
     [Fact]
+    public void BidAnalysis_OpensOnTheFirstBid_SoItsQueriesRunWithoutTouchingTheBidList()
+    {
+        // the list opens on the newest project's first bid (#1004, Library Base Bid), not on the heading above it
+        Assert.Contains("Bid 0   -   Base Bid", Bids.SelectedItem!.ToString());
+
+        var gc = Click("GC Data Dump");
+        Assert.Contains("GRANDCALC DATA  (BidUid = b0000000-0000-0000-0000-000000000007)", gc);
+        var rates = Click("Labor Rates (Bid)");
+        Assert.Contains("LABOR RATES FOR BID", rates);
+        Assert.Contains("Done", Status.Text);
+        foreach (var text in new[] { gc, rates })
+            Assert.DoesNotContain("ERROR", text);
+    }
+
+    [Fact]
     public void BidAnalysis_EachEntryDumpsTheSelectedBid()
     {
-        // the list opens on a project heading: no bid chosen yet
-        Assert.Contains("Select a bid first", Click("GC Data Dump"));
-        Assert.Contains("No bid selected", Status.Text);
-
         SelectProject("#1001");
 
         var gc = Click("GC Data Dump");

@@ -92,7 +92,7 @@ namespace LordeNix.Views
                 _bidCombo.Items.Add(new BidItem { Uid = b.Uid.ToString(),
                     Display = $"    Bid {b.BidNo}   -   {b.BidName}" });
             }
-            if (_bidCombo.Items.Count > 0) _bidCombo.SelectedIndex = 0;
+            if (_bidCombo.Items.Count > 1) _bidCombo.SelectedIndex = 1;
 
             _bidCombo.DrawItem += (s, e) =>
             {
