@@ -108,6 +108,20 @@ public sealed class SchemaViewTests : IDisposable
     }
 
     [Fact]
+    public void SchemaText_ListsEachColumnOnceUnderItsOwnType()
+    {
+        var dump = _view.GetSchemaTxtAsync();
+        Pump(() => dump.IsCompleted);
+
+        // the Bid table's block: its name, then one line per column (nvarchar shares its system type with sysname)
+        var lines = dump.Result.Replace("\r", "").Split('\n').ToList();
+        var bid = lines.Skip(lines.IndexOf("Bid") + 1).TakeWhile(l => l != "").ToList();
+        Assert.Equal(10, bid.Count);
+        Assert.Single(bid, "    BidName - nvarchar");
+        Assert.DoesNotContain("sysname", dump.Result);
+    }
+
+    [Fact]
     public void MasterData_EachEntryDumpsTheMasterTables()
     {
         var labor = Click("Labor Classes + Rates");

@@ -44,9 +44,10 @@ CREATE VIEW sys.tables AS
     FROM sys.objects o
     WHERE o.type = 'U';
 
--- SQL Server's built-in types
+-- SQL Server's built-in types, and the alias type sysname over nvarchar (its own user_type_id)
 CREATE VIEW sys.types AS
-    SELECT t.name::varchar(128) AS name, t.system_type_id, t.system_type_id AS user_type_id, 4 AS schema_id,
+    SELECT t.name::varchar(128) AS name, t.system_type_id,
+           (CASE t.name WHEN 'sysname' THEN 256 ELSE t.system_type_id END) AS user_type_id, 4 AS schema_id,
            NULL::integer AS principal_id, t.max_length::smallint AS max_length, t.precision::smallint AS precision,
            t.scale::smallint AS scale, true AS is_nullable, false AS is_user_defined, false AS is_assembly_type
     FROM (VALUES ('image', 34, 16, 0, 0), ('text', 35, 16, 0, 0), ('uniqueidentifier', 36, 16, 0, 0),
@@ -58,7 +59,8 @@ CREATE VIEW sys.types AS
                  ('decimal', 106, 17, 38, 38), ('numeric', 108, 17, 38, 38), ('smallmoney', 122, 4, 10, 4),
                  ('bigint', 127, 8, 19, 0), ('varbinary', 165, 8000, 0, 0), ('varchar', 167, 8000, 0, 0),
                  ('binary', 173, 8000, 0, 0), ('char', 175, 8000, 0, 0), ('timestamp', 189, 8, 0, 0),
-                 ('nvarchar', 231, 8000, 0, 0), ('nchar', 239, 8000, 0, 0), ('xml', 241, -1, 0, 0))
+                 ('nvarchar', 231, 8000, 0, 0), ('nchar', 239, 8000, 0, 0), ('xml', 241, -1, 0, 0),
+                 ('sysname', 231, 256, 0, 0))
          AS t(name, system_type_id, max_length, precision, scale);
 
 -- columns of tables and views, each PostgreSQL type as the SQL Server type it stands for

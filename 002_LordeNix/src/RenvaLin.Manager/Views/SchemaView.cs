@@ -15,15 +15,15 @@ namespace LordeNix.Views
             var builder = new StringBuilder();
             using (SqlConnection conn = await _db.OpenConnectionAsync())
             {
-                var tableNames = (await conn.QueryAsync("SELECT T.Name FROM dbo.SYSOBJECTS AS T WHERE (T.XType = N'U') ORDER BY T.Name")).ToList();
+                var tableNames = (await conn.QueryAsync("SELECT T.Name, T.id FROM dbo.SYSOBJECTS AS T WHERE (T.XType = N'U') ORDER BY T.Name")).ToList();
 
                 foreach (var tableRow in tableNames)
                 {
                     var tableName = tableRow.Name;
                     builder.AppendLine(tableName);
                     var tableColumns = await conn.QueryAsync(@"
-                        SELECT C.name ColumnName, T.name ColumnType FROM sys.columns C INNER JOIN sys.types T ON C.system_type_id = T.system_type_id WHERE C.object_id = OBJECT_ID(@tableName)
-                    ", new { tableName = (string)tableName });
+                        SELECT C.name ColumnName, T.name ColumnType FROM sys.columns C INNER JOIN sys.types T ON C.user_type_id = T.user_type_id WHERE C.object_id = @objectId
+                    ", new { objectId = (int)tableRow.id });
 
                     foreach (var columnRow in tableColumns)
                     {
