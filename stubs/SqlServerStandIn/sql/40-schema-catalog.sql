@@ -14,6 +14,10 @@ CREATE VIEW sys.schemas AS
     FROM pg_namespace n
     WHERE n.nspname NOT LIKE 'pg\_%' AND n.nspname NOT IN ('information_schema', 'INFORMATION_SCHEMA', 'tsql', 'sys');
 
+-- SCHEMA_ID(name): that schema's schema_id (without a name, the default schema dbo's)
+CREATE FUNCTION tsql.schema_id(text DEFAULT NULL) RETURNS integer STABLE LANGUAGE sql AS $$
+    SELECT schema_id FROM sys.schemas WHERE lower(name) = lower(coalesce($1, 'dbo')) $$;
+
 -- tables and views of those schemas, but for views marked 'SQL Server system view' (dbo.sysobjects below)
 CREATE VIEW sys.pg_relations AS
     SELECT c.oid, c.relname, c.relkind, c.relnamespace

@@ -301,7 +301,7 @@ namespace LordeNix.Data
             (SELECT SUM(p.rows)
              FROM sys.tables st
              JOIN sys.partitions p ON st.object_id=p.object_id AND p.index_id IN (0,1)
-             WHERE st.name=t.TABLE_NAME AND st.schema_id=SCHEMA_ID('dbo')) AS RowCount
+             WHERE st.name=t.TABLE_NAME AND st.schema_id=SCHEMA_ID('dbo')) AS [RowCount]
         FROM INFORMATION_SCHEMA.TABLES t
         JOIN INFORMATION_SCHEMA.COLUMNS c ON c.TABLE_NAME=t.TABLE_NAME AND c.TABLE_SCHEMA=t.TABLE_SCHEMA
         WHERE t.TABLE_SCHEMA='dbo' AND t.TABLE_TYPE='BASE TABLE'
@@ -309,16 +309,16 @@ namespace LordeNix.Data
         public const string TableInventory = @"
         SELECT
             st.name                                     AS TableName,
-            SUM(p.rows)                                 AS RowCount,
+            p.RowTotal                                  AS [RowCount],
             COUNT(c.COLUMN_NAME)                        AS ColumnCount,
             STRING_AGG(c.COLUMN_NAME, ', ')
                 WITHIN GROUP (ORDER BY c.ORDINAL_POSITION) AS Columns
         FROM sys.tables st
-        JOIN sys.partitions p ON st.object_id=p.object_id AND p.index_id IN (0,1)
+        JOIN (SELECT object_id, SUM(rows) AS RowTotal FROM sys.partitions WHERE index_id IN (0,1) GROUP BY object_id) p ON st.object_id=p.object_id
         JOIN INFORMATION_SCHEMA.COLUMNS c ON c.TABLE_NAME=st.name AND c.TABLE_SCHEMA='dbo'
         WHERE st.schema_id=SCHEMA_ID('dbo')
-        GROUP BY st.name
-        ORDER BY SUM(p.rows) DESC";
+        GROUP BY st.name, p.RowTotal
+        ORDER BY p.RowTotal DESC";
         // ═══════════════════════════════════════════════════════════════
         //  G.C. ITEMS  (used by TrySqlGCMatrix)
         // ═══════════════════════════════════════════════════════════════
@@ -1041,8 +1041,8 @@ namespace LordeNix.Data
         0 AS Equipment, 0 AS Subcontract, 0 AS Other,
         ISNULL(SUM(lr.TotalAmount),0)+ISNULL(SUM(mr.TotalAmount),0) AS Total
         FROM dbo.BidItem bi
-        LEFT JOIN dbo.BidItemLaborRow lr ON bi.Uid=lr.ItemUid AND lr.IsActive=1
-        LEFT JOIN dbo.BidItemMaterialRow mr ON bi.Uid=mr.ItemUid AND mr.IsActive=1
+        LEFT JOIN (SELECT ItemUid, SUM(TotalAmount) AS TotalAmount FROM dbo.BidItemLaborRow WHERE IsActive=1 GROUP BY ItemUid) lr ON bi.Uid=lr.ItemUid
+        LEFT JOIN (SELECT ItemUid, SUM(TotalAmount) AS TotalAmount FROM dbo.BidItemMaterialRow WHERE IsActive=1 GROUP BY ItemUid) mr ON bi.Uid=mr.ItemUid
         WHERE bi.BidUid=@bidUid AND bi.IsActive=1
         GROUP BY bi.Code, bi.ItemName ORDER BY bi.Code";
 
