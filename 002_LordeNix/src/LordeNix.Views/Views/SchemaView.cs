@@ -134,14 +134,14 @@ namespace LordeNix.Views
                 try
                 {
                     // Clipboard can be busy with other processes - retry up to 3 times
-                    for (int attempt = 0; attempt < 3; attempt++)
+                    for (int attempt = 0; ; attempt++)
                     {
                         try
                         {
                             System.Windows.Forms.Clipboard.SetText(_output.Text);
                             break;
                         }
-                        catch { System.Threading.Thread.Sleep(50); }
+                        catch when (attempt < 2) { System.Threading.Thread.Sleep(50); }
                     }
                     SetStatus("Copied to clipboard");
                 }
