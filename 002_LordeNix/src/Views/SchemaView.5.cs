@@ -24,7 +24,6 @@ namespace LordeNix.Views
 
                 if (string.IsNullOrEmpty(bidType))
                 {
-                    _logger.LogMethodExit();
                     return "❌ No bid type found";
                 }
 
@@ -39,7 +38,8 @@ namespace LordeNix.Views
                         SOLDAmount,
                         UnitCost,
                         NumberOfUnits,
-                        Fees
+                        Fees,
+                        Revenue
                     FROM Machines
                     WHERE RenvaLinUid = @BidUid
                     AND IsRemoved = 0",
