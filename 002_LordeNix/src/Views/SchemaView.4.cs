@@ -38,12 +38,12 @@ namespace LordeNix.Views
                             WHERE TABLE_NAME = @t AND TABLE_SCHEMA = 'dbo'
                             ORDER BY ORDINAL_POSITION", new { t })).ToList();
 
-                        int count = 0;
+                        string count;
                         try
                         {
-                            count = await conn.ExecuteScalarAsync<int>($"SELECT COUNT(*) FROM dbo.[{t}]");
+                            count = (await conn.ExecuteScalarAsync<int>($"SELECT COUNT(*) FROM dbo.[{t}]")).ToString();
                         }
-                        catch { }
+                        catch (Exception ex) { count = $"unknown ({ex.Message})"; }
 
                         sb.AppendLine($"Total rows in table: {count}");
                         sb.AppendLine($"{"Column",-44} {"Type",-22} {"Null",-6} {"Default"}");
@@ -73,7 +73,7 @@ namespace LordeNix.Views
                                     sb.AppendLine("  " + DumpRow(row));
                             }
                         }
-                        catch { }
+                        catch (Exception ex) { sb.AppendLine($"\nSample rows: (failed: {ex.Message})"); }
                     }
                     catch (Exception ex)
                     {
