@@ -98,6 +98,7 @@ namespace LordeNix.Views
                 // ── 4. BidItemLaborRow aggregated per class ───────────────────
                 sb.AppendLine("\n── 4. BidItemLaborRow - SUM(Crew × HrsPerDay / 8) per class ─");
                 Dictionary<string, double> bilrDays = new();
+                int bilrRows = 0;
                 try
                 {
                     var rows = await conn.QueryAsync<dynamic>(@"
@@ -114,6 +115,7 @@ namespace LordeNix.Views
                     ORDER BY ManDays DESC", new { bidUid });
 
                     var rowList = rows.ToList();
+                    bilrRows = rowList.Sum(r => (int)r.Cnt);
                     sb.AppendLine($"  Total rows in BidItemLaborRow for this bid: {rowList.Sum(r => (int)r.Cnt)}");
                     sb.AppendLine($"  Formula: SUM(bi.Qty × r.Crew × r.HrsPerDay / 8)  where HrsPerDay = labor hrs per unit of material");
                     sb.AppendLine($"  {"LaborClassUid",-38} {"ClassName",-40} {"Rows",-6} {"TotCrew",-10} {"TotQty",-12} {"ManDays",-10}");
@@ -343,8 +345,8 @@ namespace LordeNix.Views
                         new { bidUid });
                     sb.AppendLine($"\n  Total BidItemLaborRow rows for this bid's BidItems: {rowCount}");
                     sb.AppendLine($"  Our BILR query returned: {bilrDays.Keys.Count} distinct classes, {bilrDays.Values.Sum():N0} total man-days");
-                    if (rowCount != bilrDays.Values.Count)
-                        sb.AppendLine($"  NOTE: row counts differ - all {rowCount} BILR rows ARE included (grouped by class).");
+                    if (rowCount != bilrRows)
+                        sb.AppendLine($"  NOTE: row counts differ - our BILR query grouped {bilrRows} of the {rowCount} rows.");
                 }
                 catch (Exception ex) { sb.AppendLine($"  ERROR: {ex.Message}"); }
             }
