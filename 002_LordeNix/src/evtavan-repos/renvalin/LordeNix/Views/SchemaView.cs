@@ -346,7 +346,7 @@ namespace LordeNix.Views
                                 uomNote = $"  [Exp M{expMethod}/{new[]{"Day","WK","MO","Yr"}[Math.Min(expDurUOM,3)]}]";
                         }
                         sb.AppendLine($"  [{(isRec?"R":"NR")}] {row.Item,-35} L:{Convert.ToDecimal(row.LAmt),10:N2}  M:{mAmt,9:N2}  E:{eAmt,9:N2}  O:{oAmt,9:N2}  Tot:{Convert.ToDecimal(row.Total),10:N2}{uomNote}");
-                        } catch {}
+                        } catch (Exception ex) { sb.AppendLine($"  ERROR in row {row.Item}: {ex.Message}"); }
                     }
                 }
                 catch (Exception ex)
