@@ -92,7 +92,7 @@ namespace LordeNix.Views
                 _bidCombo.Items.Add(new BidItem { Uid = b.Uid.ToString(),
                     Display = $"    Bid {b.BidNo}   -   {b.BidName}" });
             }
-            if (_bidCombo.Items.Count > 0) _bidCombo.SelectedIndex = 0;
+            if (_bidCombo.Items.Count > 1) _bidCombo.SelectedIndex = 1;
 
             _bidCombo.DrawItem += (s, e) =>
             {
@@ -134,14 +134,14 @@ namespace LordeNix.Views
                 try
                 {
                     // Clipboard can be busy with other processes - retry up to 3 times
-                    for (int attempt = 0; attempt < 3; attempt++)
+                    for (int attempt = 0; ; attempt++)
                     {
                         try
                         {
                             System.Windows.Forms.Clipboard.SetText(_output.Text);
                             break;
                         }
-                        catch { System.Threading.Thread.Sleep(50); }
+                        catch when (attempt < 2) { System.Threading.Thread.Sleep(50); }
                     }
                     SetStatus("Copied to clipboard");
                 }
