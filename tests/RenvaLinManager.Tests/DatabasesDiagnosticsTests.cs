@@ -168,12 +168,17 @@ public sealed class DatabasesDiagnosticsTests : IDisposable
         var db = new DatabaseConnection();
         db.LoadFromConfig(Config("RenvaLin", "RenvaLin_Archive"));
         var view = new DatabasesView(db);
+        // an open transaction that altered Employee (the last table counted) holds the row counts back
+        using var hold = Task.Run(() => _sql.Db.OpenConnectionAsync("RenvaLin")).GetAwaiter().GetResult();
+        var tx = hold.BeginTransaction();
+        hold.Execute("ALTER TABLE dbo.Employee ADD HeldByTest INT", transaction: tx);
         Load(view);
 
         // the compare tab's row counts are still loading when the user opens Labor Rates
         var loading = All(_host).OfType<Label>().Single(l => l.Text == "Loading counts…");
         Assert.True(loading.Visible);
         SelectTab(view, "labor");
+        tx.Rollback();
         Pump(() => !loading.Visible);
         var content = ((Panel)Get(view, "_syncPanel")!).Controls.OfType<Panel>().Single(p => p.Dock == DockStyle.Fill);
         Assert.Empty(All(content).OfType<DataGridView>());
