@@ -90,6 +90,18 @@ public class MaterialsViewTests(SqlStandInFixture sql) : IClassFixture<VendorSit
         root.Controls.OfType<T>().FirstOrDefault(c => match?.Invoke(c) ?? true)
         ?? root.Controls.Cast<Control>().Select(c => Find(c, match)).FirstOrDefault(c => c != null);
 
+    /// <summary>Import › the FBM price list <paramref name="path"/>, picked in the file dialog; waits for the results.</summary>
+    static async Task ImportPriceListAsync(Panel panel, string path)
+    {
+        Answer("Import FBM Price List", dlg =>
+        {
+            Find<ComboBox>(dlg, c => c.DropDownStyle == ComboBoxStyle.DropDown)!.Text = path;
+            Btn(dlg, "Open").PerformClick();
+        });
+        Btn(panel, "Import").ContextMenuStrip.Items[0].PerformClick();
+        await Until(() => Btn(panel, "Save Selected") != null);
+    }
+
     static Button Btn(Control root, string text) => Find<Button>(root, b => b.Text.Contains(text))!;
 
     // Answers the next modal window titled <title> (a dialog the view opens) once it is up.
@@ -248,13 +260,7 @@ public class MaterialsViewTests(SqlStandInFixture sql) : IClassFixture<VendorSit
         File.WriteAllText(csv, "SKU,Description,Price\nJCAP,Joint compound all purpose,17.90\nACT-2424-P,Acoustic tile,\"$1.72\"\n" +
                                "XX-99,Form plywood 3/4in,44.00\nZZ-1,Paint,9.99\n");
         var (view, _) = await OpenMaterialsAsync(panel);
-        Answer("Import FBM Price List", dlg =>
-        {
-            Find<ComboBox>(dlg, c => c.DropDownStyle == ComboBoxStyle.DropDown)!.Text = csv;
-            Btn(dlg, "Open").PerformClick();
-        });
-        Btn(panel, "Import").ContextMenuStrip.Items[0].PerformClick();
-        await Until(() => Btn(panel, "Save Selected") != null);
+        await ImportPriceListAsync(panel, csv);
 
         Assert.Equal(new[] { ("ACT-2424", "ACT-2424-P", 1.72m, "Partial code"), ("FRM-PLY", "XX-99", 44.00m, "Name match"), ("JC-AP", "JCAP", 17.90m, "SKU match") },
             Results(view).Where(r => r.CanSave).Select(r => (r.Target.ItemCode, r.Sku, r.Price, r.Confidence)).OrderBy(r => r.Item1));
@@ -300,13 +306,7 @@ public class MaterialsViewTests(SqlStandInFixture sql) : IClassFixture<VendorSit
         var file = Path.Combine(Path.GetTempPath(), "fbm-prices-sheet." + extension);
         if (extension == "xlsx") WriteXlsx(file); else WriteXls(file);
         var (view, _) = await OpenMaterialsAsync(panel);
-        Answer("Import FBM Price List", dlg =>
-        {
-            Find<ComboBox>(dlg, c => c.DropDownStyle == ComboBoxStyle.DropDown)!.Text = file;
-            Btn(dlg, "Open").PerformClick();
-        });
-        Btn(panel, "Import").ContextMenuStrip.Items[0].PerformClick();
-        await Until(() => Btn(panel, "Save Selected") != null);
+        await ImportPriceListAsync(panel, file);
 
         Assert.Equal(new[] { ("ACT-2424", "ACT-2424-P", 1.72m, "Partial code"), ("JC-AP", "JCAP", 17.90m, "SKU match") },
             Results(view).Where(r => r.CanSave).Select(r => (r.Target.ItemCode, r.Sku, r.Price, r.Confidence)).OrderBy(r => r.Item1));
