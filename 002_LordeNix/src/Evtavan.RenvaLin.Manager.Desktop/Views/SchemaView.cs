@@ -116,7 +116,7 @@ namespace LordeNix.Views
 
                     var rowList = rows.ToList();
                     bilrRows = rowList.Sum(r => (int)r.Cnt);
-                    sb.AppendLine($"  Total rows in BidItemLaborRow for this bid: {rowList.Sum(r => (int)r.Cnt)}");
+                    sb.AppendLine($"  Total rows in BidItemLaborRow for this bid: {bilrRows}");
                     sb.AppendLine($"  Formula: SUM(bi.Qty × r.Crew × r.HrsPerDay / 8)  where HrsPerDay = labor hrs per unit of material");
                     sb.AppendLine($"  {"LaborClassUid",-38} {"ClassName",-40} {"Rows",-6} {"TotCrew",-10} {"TotQty",-12} {"ManDays",-10}");
                     sb.AppendLine($"  {new string('-', 125)}");
