@@ -77,6 +77,7 @@ namespace LordeNix.Theme
         public static readonly Font BrandSubFont  = new Font("Segoe UI Semibold", 8, FontStyle.Regular);
         public static readonly Font GridHeaderFont = new Font("Segoe UI Semibold", 8.5f, FontStyle.Regular);
         public static readonly Font GridFont      = new Font("Segoe UI", 9, FontStyle.Regular);
+        public static readonly Font GridBoldFont  = new Font(GridFont, FontStyle.Bold);
         public static readonly Font ChartLabelFont= new Font("Segoe UI", 8.5f, FontStyle.Regular);
         public static readonly Font ChartValueFont= new Font("Segoe UI Semibold", 9, FontStyle.Regular);
         public static readonly Font BadgeFont     = new Font("Segoe UI Semibold", 7.5f, FontStyle.Regular);

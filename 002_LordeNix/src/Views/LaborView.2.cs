@@ -110,7 +110,7 @@ namespace LordeNix.Views
                 cv.ReadOnly = true;
                 cv.Width = 155; cv.MinimumWidth = 120;
                 cv.DefaultCellStyle.Padding = new Padding(10, 0, 0, 0);
-                cv.DefaultCellStyle.Font = _boldGridFont;
+                cv.DefaultCellStyle.Font = AppTheme.GridBoldFont;
                 cv.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleLeft;
                 cv.HeaderCell.Style.BackColor = AppTheme.HoverBg;
                 cv.HeaderCell.Style.ForeColor = AppTheme.TextDark;

@@ -9,8 +9,6 @@ namespace LordeNix.Views
     public partial class LaborView : BaseView
     {
         // ── Grid: region row highlight ────────────────────────────────────────
-        private static readonly Font _boldGridFont = new Font(AppTheme.GridFont, FontStyle.Bold);
-
         private void ApplyGridRowHighlight()
         {
             if (_grid?.DataSource is not DataTable) return;
@@ -32,13 +30,13 @@ namespace LordeNix.Views
                 {
                     g.Rows[i].DefaultCellStyle.BackColor = selBg;
                     g.Rows[i].DefaultCellStyle.ForeColor = selFg;
-                    g.Rows[i].DefaultCellStyle.Font      = _boldGridFont;
+                    g.Rows[i].DefaultCellStyle.Font      = AppTheme.GridBoldFont;
                 }
                 else if (isDefault)
                 {
                     g.Rows[i].DefaultCellStyle.BackColor = dk ? Color.FromArgb(20, 40, 80) : Color.FromArgb(224, 234, 255);
                     g.Rows[i].DefaultCellStyle.ForeColor = dk ? Color.FromArgb(130, 180, 255) : Color.FromArgb(30, 70, 160);
-                    g.Rows[i].DefaultCellStyle.Font      = _boldGridFont;
+                    g.Rows[i].DefaultCellStyle.Font      = AppTheme.GridBoldFont;
                 }
                 else
                 {

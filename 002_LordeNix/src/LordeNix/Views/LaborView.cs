@@ -130,7 +130,7 @@ namespace LordeNix.Views
             btn.BackColor = AccentSubtle;
             btn.ForeColor = Blue;
             btn.FlatAppearance.BorderSize = 0;
-            btn.Font = _boldGridFont;
+            btn.Font = GridBoldFont;
         }
 
         private void ClearSelectedStyles()

@@ -14,7 +14,6 @@ namespace LordeNix.Views;
 public partial class MaterialsView : BaseView
 {
     private static readonly Font _linkFont = new Font(AppTheme.SmallFont.FontFamily, 9f);
-    private static readonly Font _staleCellFont = new Font(AppTheme.GridFont, FontStyle.Bold);
 
     // ----------------------------------------------------------------
     //  VENDOR SCRAPE RESULTS OVERLAY
@@ -336,7 +335,7 @@ public partial class MaterialsView : BaseView
         if (col == "LastChanged" && row.IsStale)
         {
             e.CellStyle!.ForeColor = AppTheme.Red;
-            e.CellStyle.Font = _staleCellFont;
+            e.CellStyle.Font = AppTheme.GridBoldFont;
         }
         if (col == "LastChanged" && !row.LastChanged.HasValue)
             e.CellStyle!.ForeColor = Color.FromArgb(155, 155, 165);

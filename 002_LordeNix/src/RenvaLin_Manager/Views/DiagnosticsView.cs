@@ -17,7 +17,6 @@ namespace LordeNix.Views
         private static readonly Font LabelFont     = new Font("Segoe UI Semibold", 8f);
         private static readonly Font ChipFont      = new Font("Segoe UI Semibold", 8f);
         private static readonly Font TitleFont     = new Font("Segoe UI Semibold", 13.5f);
-        private static readonly Font GridBoldFont  = new Font(AppTheme.GridFont, FontStyle.Bold);
 
         private Panel? _navPanel;
         private Panel? _contentArea;
@@ -380,7 +379,7 @@ namespace LordeNix.Views
                         "REORGANIZE" => AppTheme.Orange,
                         _            => AppTheme.Green,
                     };
-                    e.CellStyle.Font = GridBoldFont;
+                    e.CellStyle.Font = AppTheme.GridBoldFont;
                 }
             };
 
@@ -431,7 +430,7 @@ namespace LordeNix.Views
                     decimal.TryParse(e.Value.ToString(), out var pct))
                 {
                     e.CellStyle.ForeColor = pct > 30 ? AppTheme.Red : pct > 10 ? AppTheme.Orange : AppTheme.Green;
-                    if (pct > 30) e.CellStyle.Font = GridBoldFont;
+                    if (pct > 30) e.CellStyle.Font = AppTheme.GridBoldFont;
                 }
             };
 
