@@ -248,7 +248,7 @@ ON Leads(SourceUrl);");
                 con.Execute(@"CREATE UNIQUE INDEX IF NOT EXISTS UX_Leads_Source_Address_Name
 ON Leads(Source, Address, Name);");
             }
-            catch (SqliteException ex) when (ex.SqliteErrorCode == 19) // constraint violation
+            catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
             {
                 con.Execute(@"DELETE FROM Leads
 WHERE Id NOT IN (
