@@ -24,7 +24,7 @@ public enum SnapKind
     PdfContent,
 }
 
-/// <summary>SDD-001 §0.2 / §0.3 — one snap point the cursor can lock onto, plus its kind. Used by the displayed indicator and to label tooltips ("snaps to: endpoint").</summary>
+/// <summary>One snap point the cursor can lock onto, plus its kind. Used by the displayed indicator and to label tooltips ("snaps to: endpoint").</summary>
 public readonly record struct SnapTarget(Point Point, SnapKind Kind)
 {
     public string Label => Kind switch
@@ -40,7 +40,7 @@ public readonly record struct SnapTarget(Point Point, SnapKind Kind)
     };
 }
 
-/// <summary>SDD-001 §0.1 — object snap engine. Computes candidate snap points from existing markups and from in-progress tool state, then picks the nearest within tolerance. Pure WPF Point arithmetic.</summary>
+/// <summary>Object snap engine. Computes candidate snap points from existing markups and from in-progress tool state, then picks the nearest within tolerance. Pure WPF Point arithmetic.</summary>
 public static class SnapEngine
 {
     /// <summary>Enumerates every snap candidate from the committed markups on this page. Closed shapes yield corners, edge midpoints and their center; single-point markups yield a center; other markups yield endpoints, interior vertices and segment midpoints.</summary>
@@ -97,7 +97,7 @@ public static class SnapEngine
         }
     }
 
-    /// <summary>SDD-001 §0.1 — snap targets from the vertices of a polyline that is still being drawn: the first and latest points as endpoints, the rest as vertices.</summary>
+    /// <summary>Snap targets from the vertices of a polyline that is still being drawn: the first and latest points as endpoints, the rest as vertices.</summary>
     public static IEnumerable<SnapTarget> EnumerateInProgress(IReadOnlyList<Point> inProgress)
     {
         if (inProgress.Count == 0) yield break;
@@ -206,7 +206,7 @@ public static class SnapEngine
         }
     }
 
-    /// <summary>SDD-001 §0.3 — lock-to-square: move <paramref name="cursor"/> onto the diagonal through <paramref name="anchor"/> in the cursor's quadrant, using the larger delta as the side length. Shared by Rectangle/Ellipse/HighlightArea draws.</summary>
+    /// <summary>Lock-to-square: move <paramref name="cursor"/> onto the diagonal through <paramref name="anchor"/> in the cursor's quadrant, using the larger delta as the side length. Shared by Rectangle/Ellipse/HighlightArea draws.</summary>
     public static Point LockToSquare(Point anchor, Point cursor)
     {
         var dx = cursor.X - anchor.X;

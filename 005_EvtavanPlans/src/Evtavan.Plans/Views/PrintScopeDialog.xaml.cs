@@ -6,7 +6,7 @@ using Evtavan.Plans.Models;
 namespace Evtavan.Plans.Views;
 
 /// <summary>
-/// modal asking the user which pages to print. Options that would
+/// Modal asking the user which pages to print. Options that would
 /// resolve to nothing are disabled.
 /// </summary>
 public partial class PrintScopeDialog : Window
