@@ -69,7 +69,7 @@ public class PathMiddleEllipsisConverter : IValueConverter
         // UNC root (\\server\share) is preserved verbatim; other prefixes (drive root, /abs) are
         // re-prepended uniformly via the separator we detect below.
         var unc = path.StartsWith(@"\\");
-        var reserved = unc ? maxLen - 2 : maxLen;  // segments only; the UNC marker isn't counted
+        var budget = unc ? maxLen - 2 : maxLen;  // segments only; the UNC marker isn't counted
 
         var sep = path.IndexOf('\\') >= 0 ? '\\' : '/';
         var parts = path.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
@@ -87,16 +87,16 @@ public class PathMiddleEllipsisConverter : IValueConverter
         var used = parts[0].Length + 1 + parts[^1].Length + 3; // +1 sep, +3 for "…" plus a separator each side
         var hi = 1;                  // next head candidate index
         var ti = parts.Length - 2;     // next tail candidate index (last is already in tail)
-        var growHead = true;
+        var growTail = true;
         while (hi <= ti)
         {
-            var candidateLen = growHead ? parts[ti] : parts[hi];
-            var nextUsed = used + candidateLen.Length + 1;
-            if (nextUsed > reserved) break;
+            var candidate = growTail ? parts[ti] : parts[hi];
+            var nextUsed = used + candidate.Length + 1;
+            if (nextUsed > budget) break;
             used = nextUsed;
-            if (growHead) { tail.Insert(0, parts[ti]); ti--; }
+            if (growTail) { tail.Insert(0, parts[ti]); ti--; }
             else          { head.Add(parts[hi]); hi++; }
-            growHead = !growHead;
+            growTail = !growTail;
         }
 
         if (hi > ti)
