@@ -60,12 +60,11 @@ public static class PdfVectorExtractor
 
             foreach (var obj in ops)
             {
-                if (obj is not COperator o)
+                if (obj is not COperator op)
                     continue;
-                string name = o.OpCode.Name;
-                var os = o.Operands;
+                var os = op.Operands;
 
-                switch (name)
+                switch (op.OpCode.Name)
                 {
                     case "q":
                         stack.Push((double[])ctm.Clone());
@@ -120,10 +119,10 @@ public static class PdfVectorExtractor
 
                     case "c":
                         if (os.Count < 6 || !hasStart) continue;
-                        (double c, double cy3) = Apply(ctm, Num(os[4]), Num(os[5]));
+                        (double curveX, double curveY) = Apply(ctm, Num(os[4]), Num(os[5]));
                         segs.Add((ToMarkup(cx, cy, pageW, pageH, rotate),
-                                  ToMarkup(c, cy3, pageW, pageH, rotate)));
-                        (cx, cy) = (c, cy3);
+                                  ToMarkup(curveX, curveY, pageW, pageH, rotate)));
+                        (cx, cy) = (curveX, curveY);
                         continue;
 
                     case "v":
