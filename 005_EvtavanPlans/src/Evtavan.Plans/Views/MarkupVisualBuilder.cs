@@ -345,18 +345,18 @@ public static class MarkupVisualBuilder
         var holes = (m as MeasurementMarkup)?.Holes;
         if (m.Kind == MarkupKind.AreaMeasurement && holes is not null && holes.Count > 0 && holes.Any(h => h.Count >= 3))
         {
-            var pgBuilder = new System.Windows.Media.PathGeometry { FillRule = System.Windows.Media.FillRule.EvenOdd };
-            pgBuilder.Figures.Add(BuildClosedFigure(pc));
+            var areaGeometry = new System.Windows.Media.PathGeometry { FillRule = System.Windows.Media.FillRule.EvenOdd };
+            areaGeometry.Figures.Add(BuildClosedFigure(pc));
             foreach (var hole in holes)
             {
                 if (hole.Count < 3) continue;
                 var hpc = new PointCollection(hole.Count);
                 foreach (var p in hole) hpc.Add(toPx(p));
-                pgBuilder.Figures.Add(BuildClosedFigure(hpc));
+                areaGeometry.Figures.Add(BuildClosedFigure(hpc));
             }
             yield return new System.Windows.Shapes.Path
             {
-                Data = pgBuilder,
+                Data = areaGeometry,
                 Stroke = Brush(m.Color, m.Opacity),
                 StrokeThickness = m.Thickness * strokeScale,
                 Fill = Brush(m.Color, 0.12)
