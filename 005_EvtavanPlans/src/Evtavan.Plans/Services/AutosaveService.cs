@@ -7,7 +7,7 @@ namespace Evtavan.Plans.Services;
 
 /// <summary>
 /// Periodically writes the open SheetSet to <c>{ProjectPath}.autosave</c> (or to
-/// %TEMP%\VersoPlans\{name}.{hash}.versoplans.autosave when the doc has no project
+/// %TEMP%\EvtavanPlans\{name}.{hash}.versoplans.autosave when the doc has no project
 /// path) so a kill / power loss / forced exit between manual saves doesn't wipe
 /// the user's session. Fires every <see cref="TickInterval"/> and only acts when
 /// the doc is dirty — an idle session writes nothing.
