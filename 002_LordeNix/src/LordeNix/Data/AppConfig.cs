@@ -76,7 +76,7 @@ public class AppConfig
         Path.Combine(AppContext.BaseDirectory, "appsettings.json");
 
     /// <summary>
-    /// Loads settings from <c>%APPDATA%\BuzzBidManager\appsettings.json</c>.
+    /// Loads settings from <c>%APPDATA%\LordeNix\appsettings.json</c>.
     /// If that user copy doesn't exist yet, the file shipped next to the
     /// application is read instead. A user copy that fails to load is
     /// copied aside as <c>.corrupt</c> and defaults are returned.
@@ -107,7 +107,7 @@ public class AppConfig
     }
 
     /// <summary>
-    /// Writes settings to <c>%APPDATA%\BuzzBidManager\appsettings.json</c>
+    /// Writes settings to <c>%APPDATA%\LordeNix\appsettings.json</c>
     /// atomically (via a <c>.tmp</c> + rename) so a crash mid-write can't
     /// corrupt the file.
     /// </summary>
