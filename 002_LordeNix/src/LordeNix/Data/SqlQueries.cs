@@ -320,7 +320,7 @@ namespace LordeNix.Data
         GROUP BY st.name, p.RowTotal
         ORDER BY p.RowTotal DESC";
         // ═══════════════════════════════════════════════════════════════
-        //  G.C. ITEMS  (used by TrySqlGCMatrix)
+        //  G.C. ITEMS
         // ═══════════════════════════════════════════════════════════════
 
         public const string GCSettingsForBid = @"SELECT TOP 1
