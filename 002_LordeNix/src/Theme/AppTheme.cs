@@ -335,7 +335,7 @@ namespace LordeNix.Theme
         /// <summary>Styles a ComboBox to match the active theme (flat style, owner-drawn items in dark mode).</summary>
         public static void StyleComboBox(ComboBox cb)
         {
-            cb.BackColor = IsDark ? Color.FromArgb(22, 33, 54) : Color.White;
+            cb.BackColor = InputBg;
             cb.ForeColor = TextDark;
             cb.FlatStyle = FlatStyle.Flat;
 
@@ -346,7 +346,7 @@ namespace LordeNix.Theme
             cb.DrawItem += (s, e) =>
             {
                 bool selected = (e.State & DrawItemState.Selected) == DrawItemState.Selected;
-                var bg = selected ? Color.FromArgb(38, 58, 96) : Color.FromArgb(22, 33, 54);
+                var bg = selected ? Color.FromArgb(38, 58, 96) : InputBg;
                 var fg = selected ? Color.White : TextDark;
                 using var bst = new SolidBrush(bg);
                 e.Graphics.FillRectangle(bst, e.Bounds);
@@ -380,7 +380,7 @@ namespace LordeNix.Theme
                         if (txt.ForeColor == SystemColors.WindowText)
                           txt.ForeColor = TextDark;
                         if (txt.BackColor == SystemColors.Window)
-                          txt.BackColor = IsDark ? Color.FromArgb(22, 33, 54) : Color.White;
+                          txt.BackColor = InputBg;
                         break;
                     case CheckBox chk when chk.ForeColor == SystemColors.ControlText:
                         chk.ForeColor = TextDark;
@@ -490,9 +490,9 @@ namespace LordeNix.Theme
         public static readonly Dictionary<string, (Color Bg, Color Fg)> StatusBadge =
             new(StringComparer.OrdinalIgnoreCase)
         {
-            ["Won"]         = (Color.FromArgb(220, 252, 231), Color.FromArgb(22, 101, 52)),
-            ["Awarded"]     = (Color.FromArgb(220, 252, 231), Color.FromArgb(22, 101, 52)),
-            ["Lost"]        = (Color.FromArgb(254, 226, 226), Color.FromArgb(153, 27, 27)),
+            ["Won"]         = (GreenLight, Color.FromArgb(22, 101, 52)),
+            ["Awarded"]     = (GreenLight, Color.FromArgb(22, 101, 52)),
+            ["Lost"]        = (RedLight, Color.FromArgb(153, 27, 27)),
             ["In-Progress"] = (Color.FromArgb(219, 234, 254), Color.FromArgb(30, 64, 175)),
             ["In Progress"] = (Color.FromArgb(219, 234, 254), Color.FromArgb(30, 64, 175)),
             ["Pending"]     = (Color.FromArgb(254, 249, 195), Color.FromArgb(133, 77, 14)),
