@@ -66,7 +66,7 @@ public class DatabasesView : BaseView
                     return new DbInfo
                     {
                         Name = name, Online = true,
-                        Projects = (int)row.P, Bids = (int)row.B, Value = (decimal)Convert.ToDecimal(row.V),
+                        Projects = (int)row.P, Bids = (int)row.B, Value = Convert.ToDecimal(row.V),
                         SizeMb = userFilesMb,
                         IsCurrent = name == _db.CurrentDatabase
                     };
@@ -189,7 +189,7 @@ public class DatabasesView : BaseView
 
         tabStrip.MouseClick += (s, e) =>
         {
-            foreach (var (mode, _, _) in tabs.Select(t => (t.Item1, t.Item2, 0)))
+            foreach (var (mode, _) in tabs)
                 if (tabRects.TryGetValue(mode, out var r) && r.Contains(e.Location))
                     { if (_syncMode != mode) selectMode(mode); return; }
         };
@@ -285,7 +285,7 @@ public class DatabasesView : BaseView
 
             var grid = new DataGridView
             {
-                Left = 20, Top = gridTop + 12,
+                Left = pad, Top = gridTop + 12,
                 Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top,
                 Width = content.Width - pad * 2,
                 AllowUserToAddRows = false, AllowUserToDeleteRows = false,
@@ -298,9 +298,9 @@ public class DatabasesView : BaseView
                 ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.None,
                 EnableHeadersVisualStyles = false,
                 Font = AppTheme.GridFont,
-                ColumnHeadersHeight = 34,
+                ColumnHeadersHeight = headerH,
                 ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing,
-                RowTemplate = { Height = 30 }
+                RowTemplate = { Height = rowPx }
             };
             grid.DefaultCellStyle.BackColor          = AppTheme.BgCard;
             grid.DefaultCellStyle.ForeColor          = AppTheme.TextDark;
@@ -353,7 +353,7 @@ public class DatabasesView : BaseView
 
                 for (int i = 0; i < dbResults.Length; i++)
                 {
-                    var dbName    = dbResults[i].Item1;
+                    var dbName    = dbResults[i].name;
                     bool isCurrent = dbName == _db.CurrentDatabase;
                     long val      = dbResults[i].counts.TryGetValue(label, out var v) ? v : -1;
 
@@ -405,17 +405,17 @@ public class DatabasesView : BaseView
     private void BuildSyncContent(Panel content, List<string> onlineDbs,
         Color border, Color bg, Color cardBg)
     {
-        bool isLaborCapture = _syncMode == "labor";
+        bool isLaborSync = _syncMode == "labor";
         content.SuspendLayout();
 
         var lblMode = new Label
         {
-            Text = isLaborCapture ? "Sync labor rates" : "Sync material prices",
+            Text = isLaborSync ? "Sync labor rates" : "Sync material prices",
             Font = TitleFont, ForeColor = AppTheme.TextDark, AutoSize = true, Top = 0, Left = 0
         };
         var lblDesc = new Label
         {
-            Text = isLaborCapture
+            Text = isLaborSync
                 ? "Copies all labor class rates from the source database to the selected targets. Existing rates are overwritten."
                 : "Pushes the latest material price from source to targets. Only updates rows that exist in both databases.",
             Font = AppTheme.GridFont, ForeColor = AppTheme.TextMedium,
@@ -497,7 +497,7 @@ public class DatabasesView : BaseView
         lnkNone.LinkClicked += (s, e) => { foreach (CheckBox c in _targetList.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<CheckBox>())) c.Checked = false; };
 
         int btnY = 182 + ty + 28;
-        _btnSync = AppTheme.MakeButton(isLaborCapture ? "Start labor sync" : "Start material sync",
+        _btnSync = AppTheme.MakeButton(isLaborSync ? "Start labor sync" : "Start material sync",
             primary: true, width: 190, height: 38);
         _btnSync.Top  = btnY;
         _btnSync.Left = 0;
@@ -509,7 +509,6 @@ public class DatabasesView : BaseView
             Font = AppTheme.GridFont, ForeColor = AppTheme.TextMedium
         };
 
-        bool localLaborMode = isLaborCapture;
         _btnSync.Click += async (s, e) =>
         {
             string? src = _sourceCombo.SelectedItem?.ToString();
@@ -519,7 +518,7 @@ public class DatabasesView : BaseView
             if (src == null || targets.Count == 0)
             { EvtavanDialog.Show("Select a source and at least one different target database.", "Sync"); return; }
 
-            var mode = localLaborMode ? "labor rates" : "material prices";
+            var mode = isLaborSync ? "labor rates" : "material prices";
             var confirmMsg =
                 $"This will OVERWRITE {mode} in {targets.Count} database(s):\n\n" +
                 $"    • {string.Join("\n    • ", targets)}\n\n" +
@@ -535,16 +534,16 @@ public class DatabasesView : BaseView
             _syncStatusLbl!.Text = $"Syncing to {targets.Count} database(s)…";
             _syncStatusLbl.ForeColor = AppTheme.TextMedium;
 
-            var (ok, err) = localLaborMode
+            var (ok, err) = isLaborSync
                 ? await SyncLaborAsync(src, targets)
                 : await SyncMaterialsAsync(src, targets);
 
             _syncStatusLbl.Text = err == 0
-                ? $"✓ Done — {ok} {(localLaborMode ? "rates" : "prices")} synced to {targets.Count} database(s)"
+                ? $"✓ Done — {ok} {(isLaborSync ? "rates" : "prices")} synced to {targets.Count} database(s)"
                 : $"Completed with issues — {ok} synced, {err} database(s) failed" +
                       (_lastSyncError != null ? $"  ({_lastSyncError})" : "");
             _syncStatusLbl.ForeColor = err == 0 ? AppTheme.Green : AppTheme.Red;
-            btn.Enabled = true; btn.Text = localLaborMode ? "Start labor sync" : "Start material sync";
+            btn.Enabled = true; btn.Text = isLaborSync ? "Start labor sync" : "Start material sync";
         };
 
         content.Controls.AddRange(new Control[]
@@ -675,12 +674,11 @@ public class DatabasesView : BaseView
                     int tgtOk = 0;
                     foreach (var r in prices)
                     {
-                        int n = await tgtConn.ExecuteAsync(
+                        tgtOk += await tgtConn.ExecuteAsync(
                             @"UPDATE dbo.BidItemMaterialRow
                               SET Price=@newPrice, EditDate=GETDATE()
                               WHERE MaterialID=@materialId AND IsActive=1",
                             new { newPrice = Convert.ToDecimal(r.Price), materialId = r.MaterialID }, txn);
-                        tgtOk += n;
                     }
                     txn.Commit();
                     ok += tgtOk;
