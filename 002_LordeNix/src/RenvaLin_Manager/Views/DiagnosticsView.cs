@@ -118,15 +118,14 @@ namespace LordeNix.Views
             int y = 4;
             foreach (var (id, label) in Sections)
             {
-                var sid = id;
                 var btn = new Panel
                 {
                     Left   = 0, Top = y,
                     Width  = _navPanel.ClientSize.Width,
                     Height = 36,
-                    BackColor  = sid == _activeSection ? accentSubtle : Color.Transparent,
+                    BackColor  = id == _activeSection ? accentSubtle : Color.Transparent,
                     Cursor     = Cursors.Hand,
-                    Tag        = sid,
+                    Tag        = id,
                 };
 
                 btn.Paint += (s, e) =>
@@ -172,10 +171,10 @@ namespace LordeNix.Views
                 btn.MouseLeave += (s, e) => { if ((string)btn.Tag! != _activeSection) btn.BackColor = Color.Transparent; };
                 btn.Click += async (s, e) =>
                 {
-                    if (_activeSection == sid) return;
-                    _activeSection = sid;
+                    if (_activeSection == id) return;
+                    _activeSection = id;
                     RebuildNavButtons();
-                    await LoadSectionAsync(sid);
+                    await LoadSectionAsync(id);
                 };
 
                 _navPanel.Controls.Add(btn);
@@ -611,10 +610,8 @@ namespace LordeNix.Views
             };
 
             var rowPanels = new List<Panel>();
-            foreach (var (lbl, hint, sql, accent, capturedMethod) in tools)
+            foreach (var (lbl, hint, sql, accent, method) in tools)
             {
-                var capturedLabel = lbl;
-
                 var row = new Panel
                 {
                     Dock      = DockStyle.Top,
@@ -675,7 +672,7 @@ namespace LordeNix.Views
                 runBtn.Click += async (s, e) =>
                 {
                     var confirm = EvtavanDialog.Show(
-                        $"Run '{capturedLabel}' on {_db.CurrentDatabase}?\n\nThis may take several minutes. Do not close the app.",
+                        $"Run '{lbl}' on {_db.CurrentDatabase}?\n\nThis may take several minutes. Do not close the app.",
                         "Confirm",
                         MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                     if (confirm != DialogResult.Yes) return;
@@ -684,12 +681,12 @@ namespace LordeNix.Views
                     runBtn.Text    = "Running…";
                     statusLbl.Text      = "Running...";
                     statusLbl.ForeColor = AppTheme.Orange;
-                    AppendLog($"▶ Starting: {capturedLabel}", AppTheme.Blue);
+                    AppendLog($"▶ Starting: {lbl}", AppTheme.Blue);
 
                     try
                     {
                         using var conn = await _db.OpenConnectionAsync();
-                        switch (capturedMethod)
+                        switch (method)
                         {
                             case nameof(RunRebuildAllAsync):
                                 await RunRebuildAllAsync(conn, statusLbl, appendLog: AppendLog);
@@ -929,9 +926,8 @@ namespace LordeNix.Views
                 g.DrawLine(tb, 0, bar.Height - 1, bar.Width, bar.Height - 1);
 
                 // Description — left
-                var desc_color = statusColor ?? AppTheme.TextDark;
                 using var df = new Font("Segoe UI Semibold", 9.5f);
-                using var db = new SolidBrush(desc_color);
+                using var db = new SolidBrush(statusColor ?? AppTheme.TextDark);
                 g.DrawString(desc, df, db, new PointF(16, 14));
                 float cx = 16 + g.MeasureString(desc, df).Width + 10;
 
