@@ -734,7 +734,7 @@ namespace LordeNix.Views
 
         // ── Repair operation methods ──────────────────────────────────────────
 
-        private static async Task RunRebuildAllAsync(SqlConnection conn, Label log, int timeout = 600, Action<string, Color?>? appendLog = null)
+        private static async Task RunRebuildAllAsync(SqlConnection conn, Label status, int timeout = 600, Action<string, Color?>? appendLog = null)
         {
             int engineEdition = await conn.ExecuteScalarAsync<int>("SELECT CAST(SERVERPROPERTY('EngineEdition') AS int)");
             bool onlineSupported = engineEdition is 3 or 5 or 8;
@@ -748,7 +748,7 @@ namespace LordeNix.Views
             int done = 0;
             foreach (var t in tables)
             {
-                log.Invoke(() => log.Text = $"Rebuilding {t}... ({done}/{tables.Count})");
+                status.Invoke(() => status.Text = $"Rebuilding {t}... ({done}/{tables.Count})");
                 appendLog?.Invoke($"  Rebuilding {t} ({done + 1}/{tables.Count})", null);
                 try
                 {
@@ -757,28 +757,28 @@ namespace LordeNix.Views
                 catch (Exception ex) { appendLog?.Invoke($"  ⚠ {t}: {ex.Message}", AppTheme.Orange); }
                 done++;
             }
-            log.Invoke(() =>
+            status.Invoke(() =>
             {
-                log.Text      = $"✓ Done - {tables.Count} tables rebuilt";
-                log.ForeColor = AppTheme.Green;
+                status.Text      = $"✓ Done - {tables.Count} tables rebuilt";
+                status.ForeColor = AppTheme.Green;
             });
             appendLog?.Invoke($"✓ Rebuild complete - {tables.Count} tables processed", AppTheme.Green);
         }
 
-        private static async Task RunUpdateStatsAsync(SqlConnection conn, Label log, int timeout = 600)
+        private static async Task RunUpdateStatsAsync(SqlConnection conn, Label status, int timeout = 600)
         {
             await conn.ExecuteAsync("EXEC sp_updatestats", commandTimeout: timeout);
-            log.Text      = "✓ Statistics updated";
-            log.ForeColor = AppTheme.Green;
+            status.Text      = "✓ Statistics updated";
+            status.ForeColor = AppTheme.Green;
         }
 
-        private static async Task RunShrinkLogAsync(SqlConnection conn, Label log, int timeout = 600)
+        private static async Task RunShrinkLogAsync(SqlConnection conn, Label status, int timeout = 600)
         {
             int engineEdition = await conn.ExecuteScalarAsync<int>("SELECT CAST(SERVERPROPERTY('EngineEdition') AS int)");
             if (engineEdition == 5)
             {
-                log.Text      = "Not applicable on Azure SQL Database (log is auto-managed).";
-                log.ForeColor = AppTheme.Orange;
+                status.Text      = "Not applicable on Azure SQL Database (log is auto-managed).";
+                status.ForeColor = AppTheme.Orange;
                 return;
             }
 
@@ -788,23 +788,23 @@ namespace LordeNix.Views
 
             if (string.IsNullOrWhiteSpace(logFileName))
             {
-                log.Text      = "No log file found.";
-                log.ForeColor = AppTheme.Orange;
+                status.Text      = "No log file found.";
+                status.ForeColor = AppTheme.Orange;
                 return;
             }
 
             string escaped = logFileName.Replace("'", "''");
             await conn.ExecuteAsync("DBCC SHRINKFILE (N'" + escaped + "', TRUNCATEONLY)", commandTimeout: timeout);
-            log.Text      = "✓ Log free space released";
-            log.ForeColor = AppTheme.Green;
+            status.Text      = "✓ Log free space released";
+            status.ForeColor = AppTheme.Green;
         }
 
-        private static async Task RunIntegrityCheckAsync(SqlConnection conn, Label log, int timeout = 600)
+        private static async Task RunIntegrityCheckAsync(SqlConnection conn, Label status, int timeout = 600)
         {
-            log.Text = "Running DBCC CHECKDB...";
+            status.Text = "Running DBCC CHECKDB...";
             await conn.ExecuteAsync("DBCC CHECKDB WITH NO_INFOMSGS", commandTimeout: timeout);
-            log.Text      = "✓ No integrity issues found";
-            log.ForeColor = AppTheme.Green;
+            status.Text      = "✓ No integrity issues found";
+            status.ForeColor = AppTheme.Green;
         }
 
         // ── App Crash / Error Log ─────────────────────────────────────────────
