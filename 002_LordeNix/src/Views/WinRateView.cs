@@ -326,7 +326,7 @@ namespace LordeNix.Views
 
             chartRow1.Controls.Add(MakeBarCard("Bids by Market Sector", AppTheme.Green,
                 sectors.OrderByDescending(s => s.Bids).Take(10)
-                    .Select(s => ((string?)s.Name, (decimal)s.Bids,
+                    .Select(s => (s.Name, (decimal)s.Bids,
                         $"{s.Bids} bids",
                         FmtM(s.Value)))
                     .ToList(), new Padding(6, 0, 0, 0)), 1, 0);
@@ -345,7 +345,7 @@ namespace LordeNix.Views
             chartRow2.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 60f));
 
             chartRow2.Controls.Add(MakeBarCard("Bid Volume by Size", AppTheme.Orange,
-                sizes.Select(r => ((string?)r.Bucket, (decimal)r.Bids,
+                sizes.Select(r => (r.Bucket, (decimal)r.Bids,
                     $"{r.Bids} bids", r.Won > 0 ? $"{r.Won} won" : "")).ToList(),
                 new Padding(0, 0, 6, 0)), 0, 0);
 
@@ -366,14 +366,14 @@ namespace LordeNix.Views
 
             chartRow3.Controls.Add(MakeBarCard("Pipeline by Estimator", AppTheme.Blue,
                 ests.OrderByDescending(e => e.Value).Take(10)
-                    .Select(e => ((string?)e.Name, e.Value,
+                    .Select(e => (e.Name, e.Value,
                         FmtM(e.Value),
                         e.Decided > 0 ? $"{e.WinRate:N0}% win" : ""))
                     .ToList(), new Padding(0, 0, 6, 0)), 0, 0);
 
             chartRow3.Controls.Add(MakeBarCard("Pipeline by Market Sector", AppTheme.Teal,
                 sectors.OrderByDescending(s => s.Value).Take(10)
-                    .Select(s => ((string?)s.Name, s.Value,
+                    .Select(s => (s.Name, s.Value,
                         FmtM(s.Value),
                         s.Decided > 0 ? $"{s.WinRate:N0}% win" : ""))
                     .ToList(), new Padding(6, 0, 0, 0)), 1, 0);
@@ -445,8 +445,8 @@ namespace LordeNix.Views
 
                 if (rows.Count == 0)
                 {
-                    using var noDateBr = new SolidBrush(AppTheme.TextLight);
-                    g.DrawString("No data", _fLabel, noDateBr, new PointF(12, 56));
+                    using var noDataBr = new SolidBrush(AppTheme.TextLight);
+                    g.DrawString("No data", _fLabel, noDataBr, new PointF(12, 56));
                     return;
                 }
 
@@ -553,8 +553,8 @@ namespace LordeNix.Views
 
                 if (rows.Count < 2)
                 {
-                    using var noDateBr = new SolidBrush(AppTheme.TextLight);
-                    g.DrawString("Not enough data", _fLabel, noDateBr,
+                    using var noDataBr = new SolidBrush(AppTheme.TextLight);
+                    g.DrawString("Not enough data", _fLabel, noDataBr,
                         new PointF(16, 56));
                     return;
                 }
@@ -604,10 +604,10 @@ namespace LordeNix.Views
                     // X label (every 3rd)
                     if (i % 3 == 0)
                     {
-                        var parts = rows[i].Month.Length >= 7 ? rows[i].Month.Substring(2) : rows[i].Month;
+                        var monthLabel = rows[i].Month.Length >= 7 ? rows[i].Month.Substring(2) : rows[i].Month;
                         using var mBr = new SolidBrush(AppTheme.TextLight);
                         using var sfC = new StringFormat { Alignment = StringAlignment.Center };
-                        g.DrawString(parts, _fSmall, mBr,
+                        g.DrawString(monthLabel, _fSmall, mBr,
                             new PointF(pts[i].X, chartY + chartH + 4));
                         using var vBr = new SolidBrush(AppTheme.TextMedium);
                         g.DrawString(rows[i].Bids.ToString(), _fSmall, vBr,
@@ -631,7 +631,6 @@ namespace LordeNix.Views
                 Height    = 52,
                 BackColor = AppTheme.GridHeader
             };
-            int estCount = ests.Count;
             titlePanel.Paint += (s, e) =>
             {
                 var g = e.Graphics;
@@ -663,7 +662,7 @@ namespace LordeNix.Views
                     new RectangleF(44, 3, tw - 14 - 30 - 80, th - 3), tFmt);
 
                 // Count pill
-                string cnt = estCount.ToString();
+                string cnt = ests.Count.ToString();
                 using var cntFont = new Font("Segoe UI Semibold", 8f);
                 var cntMeasure = g.MeasureString(cnt, cntFont);
                 int cntW = (int)cntMeasure.Width + 14, cntH = 20;
@@ -701,11 +700,10 @@ namespace LordeNix.Views
             var scroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = AppTheme.BgCard };
             AppTheme.ApplyDarkScrollbars(scroll);
 
-            int totalH = ests.Count * 38 + 4;
             var card = new Panel
             {
                 Dock      = DockStyle.Top,
-                Height    = totalH,
+                Height    = ests.Count * 38 + 4,
                 BackColor = AppTheme.BgCard,
             };
             card.Paint += (s, e) =>
