@@ -133,7 +133,6 @@ public class ReportsView : BaseView
 
             });
 
-            dynamic? overview = overviewRow;
             _allBids = bids;
 
             // attach office in memory
@@ -159,7 +158,7 @@ public class ReportsView : BaseView
             var secLabel = BuildSectionLabel("Detailed bid list  -  filter by view / status, then export");
             var breakdowns = BuildBreakdowns();
             var monthTrend = BuildMonthTrend();
-            var overviewPanel = BuildOverview(overview);
+            var overviewPanel = BuildOverview(overviewRow);
 
             // Docking order: children of body are processed bottom-up — so we add the
             // fill grid FIRST, then the bottom items in order from the bottom up.
