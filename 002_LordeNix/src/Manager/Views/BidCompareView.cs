@@ -95,7 +95,6 @@ namespace LordeNix.Views
 
             for (int i = 0; i < MAX_BIDS; i++)
             {
-                int idx = i;
                 var cb = new ComboBox
                 {
                     Anchor        = AnchorStyles.Left | AnchorStyles.Right,
@@ -117,8 +116,8 @@ namespace LordeNix.Views
                 cb.SelectedIndex = 0;
                 cb.SelectedIndexChanged += (s, e) => RefreshCompare();
 
-                _combos[idx] = cb;
-                comboRow.Controls.Add(cb, idx + 1, 0);
+                _combos[i] = cb;
+                comboRow.Controls.Add(cb, i + 1, 0);
             }
 
             // ── Scrollable compare host ───────────────────────────────────────
@@ -251,7 +250,6 @@ namespace LordeNix.Views
             var colorSet = new[] { AppTheme.Blue, AppTheme.Teal, AppTheme.Purple, AppTheme.Orange };
             for (int i = 0; i < count; i++)
             {
-                int ci = i;
                 var bid  = bids[i];
                 var card = new Panel
                 {
@@ -259,7 +257,7 @@ namespace LordeNix.Views
                     Margin    = new Padding(4, 0, 4, 0),
                     BackColor = AppTheme.BgCard,
                 };
-                var accent = colorSet[ci % colorSet.Length];
+                var accent = colorSet[i % colorSet.Length];
                 card.Paint += (s, e) =>
                 {
                     var g2 = e.Graphics;
@@ -285,7 +283,7 @@ namespace LordeNix.Views
                     var projRect = new RectangleF(10, 54, card.Width - 20, 20);
                     g2.DrawString(bid.Project, _fSub, bProj, projRect, sf);
                 };
-                headerGrid.Controls.Add(card, ci + 1, 0);
+                headerGrid.Controls.Add(card, i + 1, 0);
             }
             // Pad remaining columns with empty cells
             for (int i = count; i < MAX_BIDS; i++)
@@ -326,26 +324,25 @@ namespace LordeNix.Views
                         BackColor = Color.Transparent,
                         Margin    = new Padding(0, 12, 0, 4)
                     };
-                    string secLabel = row.Label;
                     sec.Paint += (s, e) =>
                     {
                         var g2 = e.Graphics;
                         g2.SmoothingMode     = SmoothingMode.AntiAlias;
                         g2.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
-                        int cy = sec.Width;
+                        int w = sec.Width;
                         // pill background
                         using var pillBrush = new SolidBrush(AppTheme.IsDark
                             ? Color.FromArgb(20, 32, 58)
                             : Color.FromArgb(237, 240, 246));
-                        AppTheme.FillRoundedRectangle(g2, pillBrush, 0, 8, Math.Max(1, cy - 8), 26, 6);
-                        // indigo left accent bar
+                        AppTheme.FillRoundedRectangle(g2, pillBrush, 0, 8, Math.Max(1, w - 8), 26, 6);
+                        // left accent bar
                         using var bar = new SolidBrush(AppTheme.Blue);
                         AppTheme.FillRoundedRectangle(g2, bar, 12, 13, 4, 16, 2);
                         using var txtBrush = new SolidBrush(AppTheme.TextDark);
                         using var font     = new Font("Segoe UI Semibold", 9.5f);
                         using var sf2      = new StringFormat { LineAlignment = StringAlignment.Center };
-                        g2.DrawString(secLabel, font, txtBrush,
-                            new RectangleF(24, 8, cy - 40, 26), sf2);
+                        g2.DrawString(row.Label, font, txtBrush,
+                            new RectangleF(24, 8, w - 40, 26), sf2);
                     };
                     outer.Controls.Add(sec);
                     sec.BringToFront();
@@ -372,8 +369,6 @@ namespace LordeNix.Views
 
                 // Row label cell
                 var labelCell = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent };
-                string lText = row.Label;
-                var lAccent  = row.Accent;
                 labelCell.Paint += (s, e) =>
                 {
                     var g2 = e.Graphics;
@@ -381,21 +376,19 @@ namespace LordeNix.Views
                     g2.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
                     int cy = labelCell.Height / 2;
                     // Accent dot
-                    using var dot = new SolidBrush(Color.FromArgb(200, lAccent));
+                    using var dot = new SolidBrush(Color.FromArgb(200, row.Accent));
                     g2.FillEllipse(dot, 0, cy - 4, 8, 8);
                     using var txtBrush = new SolidBrush(AppTheme.TextMedium);
                     var rect = new RectangleF(14, 0, labelCell.Width - 18, labelCell.Height);
                     using var sf = new StringFormat { LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter };
-                    g2.DrawString(lText, _fLabel, txtBrush, rect, sf);
+                    g2.DrawString(row.Label, _fLabel, txtBrush, rect, sf);
                 };
                 rowPanel.Controls.Add(labelCell, 0, 0);
 
-                var rowAccent = row.Accent;
                 bool isPct    = row.Field.EndsWith("Pct");
                 for (int i = 0; i < count; i++)
                 {
-                    int bidIdx = i;
-                    decimal val = vals[bidIdx];
+                    decimal val = vals[i];
                     bool isMax  = val == maxV && maxV > 0;
                     bool isMin  = val == minV && minV != maxV;
                     double frac = maxV > 0 ? (double)(val / maxV) : 0;
@@ -479,7 +472,7 @@ namespace LordeNix.Views
                         if (fillW >= 3)
                         {
                             // Highest = accent color full strength; others = 60% opacity
-                            using var barFill = new SolidBrush(isMax ? rowAccent : Color.FromArgb(150, rowAccent));
+                            using var barFill = new SolidBrush(isMax ? row.Accent : Color.FromArgb(150, row.Accent));
                             AppTheme.FillRoundedRectangle(g2, barFill, barX, barY, fillW, barH, 3);
                         }
                     };
