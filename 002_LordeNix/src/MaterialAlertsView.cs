@@ -169,23 +169,22 @@ namespace LordeNix.Views
                 ("All","All"), ("Critical","CRITICAL"),
                 ("Warning","WARNING"), ("Review","REVIEW")})
             {
-                string sv = val;
                 var fb = new Button
                 {
                     Text      = lbl,
-                    Tag       = sv,
+                    Tag       = val,
                     Location  = new Point(fx, 0),
                     Size      = new Size(96, 28),
                     FlatStyle = FlatStyle.Flat,
                     Font      = new Font("Segoe UI Semibold", 8.5f),
                     Cursor    = Cursors.Hand,
                 };
-                SetFilterBtn(fb, _filterSeverity == sv);
+                SetFilterBtn(fb, _filterSeverity == val);
                 fb.Click += (_, __) =>
                 {
-                    _filterSeverity = sv;
+                    _filterSeverity = val;
                     foreach (var x in filterBtns)
-                        SetFilterBtn(x, (string)x.Tag == sv);
+                        SetFilterBtn(x, (string)x.Tag == val);
                     RefreshList();
                 };
                 filterBar.Controls.Add(fb);
@@ -271,8 +270,6 @@ namespace LordeNix.Views
                     Dock = DockStyle.Top, Height = 32,
                     BackColor = Color.Transparent,
                 };
-                string sevLabel = sev;
-                int grpCount = group.Count;
                 secHdr.Paint += (s, e) =>
                 {
                     var g = e.Graphics;
@@ -284,13 +281,13 @@ namespace LordeNix.Views
                     using var dot = new SolidBrush(sevColor);
                     g.FillEllipse(dot, 24, 12, 8, 8);
                     using var sb = new SolidBrush(sevColor);
-                    g.DrawString(sevLabel, _fSection, sb, new PointF(38, 8));
-                    float sw = g.MeasureString(sevLabel, _fSection).Width;
+                    g.DrawString(sev, _fSection, sb, new PointF(38, 8));
+                    float sw = g.MeasureString(sev, _fSection).Width;
 
                     // Count label next to badge
                     using var font8 = new System.Drawing.Font("Segoe UI", 8.5f);
                     using var tb    = new SolidBrush(AppTheme.TextMedium);
-                    g.DrawString($"·  {grpCount} items", font8, tb, new PointF(38 + sw + 6, 9));
+                    g.DrawString($"·  {group.Count} items", font8, tb, new PointF(38 + sw + 6, 9));
                 };
                 _listPanel.Controls.Add(secHdr);
                 secHdr.BringToFront();
