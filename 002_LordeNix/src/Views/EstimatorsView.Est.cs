@@ -117,7 +117,7 @@ public class EstimatorsView : BaseView
         var tabs = new[]{"All","Active","New","Online"};
         _filterBtns = tabs.Select(lbl => {
             var w = lbl=="All"?36: lbl=="Active"?56: lbl=="New"?44: 62;
-            var b = new Button { Text=lbl, Width=w, Height=26, FlatStyle=FlatStyle.Flat, Font=AppTheme.SmallFont, Cursor=Cursors.Hand, Tag=(object)lbl };
+            var b = new Button { Text=lbl, Width=w, Height=26, FlatStyle=FlatStyle.Flat, Font=AppTheme.SmallFont, Cursor=Cursors.Hand, Tag=lbl };
             StyleTab(b, lbl==_filter);
             b.Click += (_,_)=>{ _filter=lbl; foreach(var ob in _filterBtns) StyleTab(ob,ob.Tag is string t&&t==lbl); Refilter(); };
             Add(b, 3); return b;
@@ -142,7 +142,7 @@ public class EstimatorsView : BaseView
         int vx=6;
         _viewBtns = new[]{"Cards","Compact","List"}.Select(m=>{
             var w=m=="Compact"?66:m=="Cards"?52:44;
-            var b=new Button{Text=m,Tag=(object)m,Width=w,Height=26,Top=(tb.Height-26)/2,Left=vx,FlatStyle=FlatStyle.Flat,Font=AppTheme.SmallFont,Cursor=Cursors.Hand};
+            var b=new Button{Text=m,Tag=m,Width=w,Height=26,Top=(tb.Height-26)/2,Left=vx,FlatStyle=FlatStyle.Flat,Font=AppTheme.SmallFont,Cursor=Cursors.Hand};
             vx+=b.Width+3;
             StyleTab(b,m==_viewMode);
             b.Click+=(_,_)=>{ _viewMode=m; foreach(var ob in _viewBtns) StyleTab(ob,(string)ob.Tag==m); RebuildCards(); };
