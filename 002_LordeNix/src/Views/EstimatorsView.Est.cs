@@ -217,7 +217,7 @@ public class EstimatorsView : BaseView
         return cols;
     }
 
-    private static void DrawCellE(Graphics g, string text, Font f, Color c, int x, int wdt, int h, bool right)
+    private static void DrawCell(Graphics g, string text, Font f, Color c, int x, int wdt, int h, bool right)
     {
         using var b=new SolidBrush(c);
         using var fmt=new StringFormat{LineAlignment=StringAlignment.Center,Alignment=right?StringAlignment.Far:StringAlignment.Near,
@@ -282,12 +282,12 @@ public class EstimatorsView : BaseView
                 using(var bt=new SolidBrush(bg)) { using var fmt=new StringFormat{Alignment=StringAlignment.Center,LineAlignment=StringAlignment.Center}; g.DrawString(lbl,bf,bt,new RectangleF(bx,by,bw,15),fmt); }
                 break;
               }
-              case "Bids":  DrawCellE(g,r.Bids.ToString(),_fRowB,AppTheme.TextDark,x,cw,h,true); break;
-              case "Won":   DrawCellE(g,r.Won.ToString(),_fRow,r.Won>0?AppTheme.Green:AppTheme.TextLight,x,cw,h,true); break;
-              case "Lost":  DrawCellE(g,r.Lost.ToString(),_fRow,r.Lost>0?AppTheme.Red:AppTheme.TextLight,x,cw,h,true); break;
-              case "Win":   DrawCellE(g,r.Bids==0?"-":$"{r.WinRate:N0}%",_fRowB,r.WinRate>=50?AppTheme.Green:r.WinRate>=25?AppTheme.Yellow:r.Bids==0?AppTheme.TextLight:AppTheme.Red,x,cw,h,true); break;
-              case "Pipeline": DrawCellE(g,r.TotalValue>0?Fmt(r.TotalValue):"$0",_fRowB,r.TotalValue>0?AppTheme.Green:AppTheme.TextLight,x,cw,h,true); break;
-              case "Proj":  DrawCellE(g,r.Projects>0?r.Projects.ToString():"-",_fRow,AppTheme.TextMedium,x,cw,h,true); break;
+              case "Bids":  DrawCell(g,r.Bids.ToString(),_fRowB,AppTheme.TextDark,x,cw,h,true); break;
+              case "Won":   DrawCell(g,r.Won.ToString(),_fRow,r.Won>0?AppTheme.Green:AppTheme.TextLight,x,cw,h,true); break;
+              case "Lost":  DrawCell(g,r.Lost.ToString(),_fRow,r.Lost>0?AppTheme.Red:AppTheme.TextLight,x,cw,h,true); break;
+              case "Win":   DrawCell(g,r.Bids==0?"-":$"{r.WinRate:N0}%",_fRowB,r.WinRate>=50?AppTheme.Green:r.WinRate>=25?AppTheme.Yellow:r.Bids==0?AppTheme.TextLight:AppTheme.Red,x,cw,h,true); break;
+              case "Pipeline": DrawCell(g,r.TotalValue>0?Fmt(r.TotalValue):"$0",_fRowB,r.TotalValue>0?AppTheme.Green:AppTheme.TextLight,x,cw,h,true); break;
+              case "Proj":  DrawCell(g,r.Projects>0?r.Projects.ToString():"-",_fRow,AppTheme.TextMedium,x,cw,h,true); break;
             }
         }
         using var p=new Pen(AppTheme.GridBorder); g.DrawLine(p,3,h-1,w,h-1);
