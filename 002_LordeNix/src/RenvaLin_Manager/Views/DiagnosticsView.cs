@@ -118,15 +118,14 @@ namespace LordeNix.Views
             int y = 4;
             foreach (var (id, label) in Sections)
             {
-                var sid = id;
                 var btn = new Panel
                 {
                     Left   = 0, Top = y,
                     Width  = _navPanel.ClientSize.Width,
                     Height = 36,
-                    BackColor  = sid == _activeSection ? accentSubtle : Color.Transparent,
+                    BackColor  = id == _activeSection ? accentSubtle : Color.Transparent,
                     Cursor     = Cursors.Hand,
-                    Tag        = sid,
+                    Tag        = id,
                 };
 
                 btn.Paint += (s, e) =>
@@ -172,10 +171,10 @@ namespace LordeNix.Views
                 btn.MouseLeave += (s, e) => { if ((string)btn.Tag! != _activeSection) btn.BackColor = Color.Transparent; };
                 btn.Click += async (s, e) =>
                 {
-                    if (_activeSection == sid) return;
-                    _activeSection = sid;
+                    if (_activeSection == id) return;
+                    _activeSection = id;
                     RebuildNavButtons();
-                    await LoadSectionAsync(sid);
+                    await LoadSectionAsync(id);
                 };
 
                 _navPanel.Controls.Add(btn);
@@ -611,10 +610,8 @@ namespace LordeNix.Views
             };
 
             var rowPanels = new List<Panel>();
-            foreach (var (lbl, hint, sql, accent, capturedMethod) in tools)
+            foreach (var (lbl, hint, sql, accent, method) in tools)
             {
-                var capturedLabel = lbl;
-
                 var row = new Panel
                 {
                     Dock      = DockStyle.Top,
@@ -675,7 +672,7 @@ namespace LordeNix.Views
                 runBtn.Click += async (s, e) =>
                 {
                     var confirm = EvtavanDialog.Show(
-                        $"Run '{capturedLabel}' on {_db.CurrentDatabase}?\n\nThis may take several minutes. Do not close the app.",
+                        $"Run '{lbl}' on {_db.CurrentDatabase}?\n\nThis may take several minutes. Do not close the app.",
                         "Confirm",
                         MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                     if (confirm != DialogResult.Yes) return;
@@ -684,12 +681,12 @@ namespace LordeNix.Views
                     runBtn.Text    = "Running…";
                     statusLbl.Text      = "Running...";
                     statusLbl.ForeColor = AppTheme.Orange;
-                    AppendLog($"▶ Starting: {capturedLabel}", AppTheme.Blue);
+                    AppendLog($"▶ Starting: {lbl}", AppTheme.Blue);
 
                     try
                     {
                         using var conn = await _db.OpenConnectionAsync();
-                        switch (capturedMethod)
+                        switch (method)
                         {
                             case nameof(RunRebuildAllAsync):
                                 await RunRebuildAllAsync(conn, statusLbl, appendLog: AppendLog);
@@ -737,7 +734,7 @@ namespace LordeNix.Views
 
         // ── Repair operation methods ──────────────────────────────────────────
 
-        private static async Task RunRebuildAllAsync(SqlConnection conn, Label log, int timeout = 600, Action<string, Color?>? appendLog = null)
+        private static async Task RunRebuildAllAsync(SqlConnection conn, Label status, int timeout = 600, Action<string, Color?>? appendLog = null)
         {
             int engineEdition = await conn.ExecuteScalarAsync<int>("SELECT CAST(SERVERPROPERTY('EngineEdition') AS int)");
             bool onlineSupported = engineEdition is 3 or 5 or 8;
@@ -751,7 +748,7 @@ namespace LordeNix.Views
             int done = 0;
             foreach (var t in tables)
             {
-                log.Invoke(() => log.Text = $"Rebuilding {t}... ({done}/{tables.Count})");
+                status.Invoke(() => status.Text = $"Rebuilding {t}... ({done}/{tables.Count})");
                 appendLog?.Invoke($"  Rebuilding {t} ({done + 1}/{tables.Count})", null);
                 try
                 {
@@ -760,28 +757,28 @@ namespace LordeNix.Views
                 catch (Exception ex) { appendLog?.Invoke($"  ⚠ {t}: {ex.Message}", AppTheme.Orange); }
                 done++;
             }
-            log.Invoke(() =>
+            status.Invoke(() =>
             {
-                log.Text      = $"✓ Done - {tables.Count} tables rebuilt";
-                log.ForeColor = AppTheme.Green;
+                status.Text      = $"✓ Done - {tables.Count} tables rebuilt";
+                status.ForeColor = AppTheme.Green;
             });
             appendLog?.Invoke($"✓ Rebuild complete - {tables.Count} tables processed", AppTheme.Green);
         }
 
-        private static async Task RunUpdateStatsAsync(SqlConnection conn, Label log, int timeout = 600)
+        private static async Task RunUpdateStatsAsync(SqlConnection conn, Label status, int timeout = 600)
         {
             await conn.ExecuteAsync("EXEC sp_updatestats", commandTimeout: timeout);
-            log.Text      = "✓ Statistics updated";
-            log.ForeColor = AppTheme.Green;
+            status.Text      = "✓ Statistics updated";
+            status.ForeColor = AppTheme.Green;
         }
 
-        private static async Task RunShrinkLogAsync(SqlConnection conn, Label log, int timeout = 600)
+        private static async Task RunShrinkLogAsync(SqlConnection conn, Label status, int timeout = 600)
         {
             int engineEdition = await conn.ExecuteScalarAsync<int>("SELECT CAST(SERVERPROPERTY('EngineEdition') AS int)");
             if (engineEdition == 5)
             {
-                log.Text      = "Not applicable on Azure SQL Database (log is auto-managed).";
-                log.ForeColor = AppTheme.Orange;
+                status.Text      = "Not applicable on Azure SQL Database (log is auto-managed).";
+                status.ForeColor = AppTheme.Orange;
                 return;
             }
 
@@ -791,23 +788,23 @@ namespace LordeNix.Views
 
             if (string.IsNullOrWhiteSpace(logFileName))
             {
-                log.Text      = "No log file found.";
-                log.ForeColor = AppTheme.Orange;
+                status.Text      = "No log file found.";
+                status.ForeColor = AppTheme.Orange;
                 return;
             }
 
             string escaped = logFileName.Replace("'", "''");
             await conn.ExecuteAsync("DBCC SHRINKFILE (N'" + escaped + "', TRUNCATEONLY)", commandTimeout: timeout);
-            log.Text      = "✓ Log free space released";
-            log.ForeColor = AppTheme.Green;
+            status.Text      = "✓ Log free space released";
+            status.ForeColor = AppTheme.Green;
         }
 
-        private static async Task RunIntegrityCheckAsync(SqlConnection conn, Label log, int timeout = 600)
+        private static async Task RunIntegrityCheckAsync(SqlConnection conn, Label status, int timeout = 600)
         {
-            log.Text = "Running DBCC CHECKDB...";
+            status.Text = "Running DBCC CHECKDB...";
             await conn.ExecuteAsync("DBCC CHECKDB WITH NO_INFOMSGS", commandTimeout: timeout);
-            log.Text      = "✓ No integrity issues found";
-            log.ForeColor = AppTheme.Green;
+            status.Text      = "✓ No integrity issues found";
+            status.ForeColor = AppTheme.Green;
         }
 
         // ── App Crash / Error Log ─────────────────────────────────────────────
@@ -929,9 +926,8 @@ namespace LordeNix.Views
                 g.DrawLine(tb, 0, bar.Height - 1, bar.Width, bar.Height - 1);
 
                 // Description — left
-                var desc_color = statusColor ?? AppTheme.TextDark;
                 using var df = new Font("Segoe UI Semibold", 9.5f);
-                using var db = new SolidBrush(desc_color);
+                using var db = new SolidBrush(statusColor ?? AppTheme.TextDark);
                 g.DrawString(desc, df, db, new PointF(16, 14));
                 float cx = 16 + g.MeasureString(desc, df).Width + 10;
 
