@@ -7,14 +7,14 @@ namespace LordeNix;
 /// </summary>
 public static class BidInstance
 {
-    public static readonly LaborRateSet Bidmgr = new();
+    public static readonly BidManager Bidmgr = new();
 
     public static readonly Color Bronze      = Color.FromArgb(176, 122, 62);
     public static readonly Font  HeadingFont = new Font("Segoe UI Semibold", 11f, FontStyle.Regular);
 }
 
 /// <summary>The labor class whose rates are loaded: rate items in order and the cells by (region, item).</summary>
-public sealed class LaborRateSet
+public sealed class BidManager
 {
     public List<string> RateItems { get; set; } = new();
     public System.Collections.IDictionary? ClassCells { get; set; }
