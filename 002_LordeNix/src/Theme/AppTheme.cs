@@ -346,7 +346,7 @@ namespace LordeNix.Theme
             cb.DrawItem += (s, e) =>
             {
                 bool selected = (e.State & DrawItemState.Selected) == DrawItemState.Selected;
-                var bg = selected ? Color.FromArgb(38, 58, 96) : InputBg;
+                var bg = selected ? Color.FromArgb(38, 58, 96) : Color.FromArgb(22, 33, 54);
                 var fg = selected ? Color.White : TextDark;
                 using var bst = new SolidBrush(bg);
                 e.Graphics.FillRectangle(bst, e.Bounds);
