@@ -53,13 +53,13 @@ public class ProjectsViewTests
     {
         var form = OpenProject("Lincoln Elementary Addition");
         Click((Control)Captured(form.Content, "viewBidBtn").First());
-        PumpUntil(() => Captured(form.Content, "_row").Any());
+        PumpUntil(() => Captured(form.Content, "cr").Any());
 
         Assert.Equal("1.0  ·  Base Bid", Descendants(form.Content).OfType<ComboBox>().Single().Text);
         Assert.Equal("Bid Duration Months: 17  ", Descendants(form.Content).Single(c => c.Text.StartsWith("Bid Duration")).Text);
         Assert.Equal(14400m, GcRow(form.Content, "Temporary power")["mAmt"]);   // 1,200 a month × 12 work months
         Assert.Equal(83800m, RecapRow(form.Content, "Framing")["T"]);          // its active item
-        var foreman = Captured(form.Content, "_row").Select(Props).Single(r => (string)r["ClassName"] == "Foreman");
+        var foreman = Captured(form.Content, "cr").Select(Props).Single(r => (string)r["ClassName"] == "Foreman");
         Assert.Equal((58m, 87m, 116m), ((decimal)foreman["RTRate"], (decimal)foreman["OTRate"], (decimal)foreman["DTRate"]));
     }
 
@@ -68,7 +68,7 @@ public class ProjectsViewTests
     [Fact]
     public void Crew_SplitsAnItemsLaborDaysOverItsLaborRows_AndShowsEachRegionsRates()
     {
-        var crew = Captured(BidScreen(Lincoln), "_row").Select(Props).ToList();
+        var crew = Captured(BidScreen(Lincoln), "cr").Select(Props).ToList();
         var foreman = crew.Single(r => (string)r["ClassName"] == "Foreman");
         Assert.Equal(149m, (decimal)foreman["TotalDays"]);     // 129 GC days (20 h a week × 12 months × 4.3 / 8) + half of 40
         var apprentice = crew.Where(r => (string)r["ClassName"] == "Apprentice")

@@ -72,8 +72,7 @@ public partial class ProjectsView : BaseView
                     g.DrawString($"{projSector} · Lead: {projEstimator} · Created {projCreated}", f, b, 20, 58);
                 using var titleFont = new Font("Segoe UI Semibold", 20f);
                 using var numFont = new Font("Segoe UI Semibold", 18f);
-                var inkR = 20 + TextRenderer.MeasureText($"#{projNum} {projName}", titleFont).Width + 28;
-                int ix = inkR;
+                int ix = 20 + TextRenderer.MeasureText($"#{projNum} {projName}", titleFont).Width + 28;
                 // Blue: Bids
                 using (var b = new SolidBrush(Theme.AppTheme.Blue)) g.FillRectangle(b, ix, 24, 42, 42);
                 g.DrawString($"{totalBids}", numFont, Brushes.White, ix + 8, 30); ix += 56;
@@ -171,7 +170,7 @@ toolBar.Controls.Add(durationLabel);
 
             bidCombo.SelectedIndexChanged += (s, ev) => {
                 if (bidCombo.SelectedItem is BidComboItem bi) {
-                    ShowBidGC((Guid)bi.Uid);
+                    ShowBidGC(bi.Uid);
                     LoadCrewTabAsync(crewScroll, bi.Uid);
                 }
             };

@@ -118,10 +118,10 @@ try
 {
 // Discover BidItemTotal columns first (needed for both new-schema and fallback query)
 List<string> bitCols = new List<string>();
-try { var _bc = await conn.QueryAsync<string>(@"SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='BidItemTotal' AND TABLE_SCHEMA='dbo'"); bitCols = _bc.ToList(); } catch { }
+try { bitCols = (await conn.QueryAsync<string>(@"SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='BidItemTotal' AND TABLE_SCHEMA='dbo'")).ToList(); } catch { }
 // Pre-discover BidItem cols
 List<string> biCols0 = new List<string>();
-try { var _bi = await conn.QueryAsync<string>(@"SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='BidItem' AND TABLE_SCHEMA='dbo'"); biCols0 = _bi.ToList(); } catch { }
+try { biCols0 = (await conn.QueryAsync<string>(@"SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='BidItem' AND TABLE_SCHEMA='dbo'")).ToList(); } catch { }
 bool bitHasNew = bitCols.Any(c => c.Equals("LRealTotalAmount", StringComparison.OrdinalIgnoreCase));
 bool bitHasAmt = bitCols.Any(c => c.Equals("LAmount", StringComparison.OrdinalIgnoreCase));
 bool biHasSecUid = biCols0.Any(c => c.Equals("SectionUid", StringComparison.OrdinalIgnoreCase));
@@ -157,7 +157,7 @@ if (rows.Sum(r => { try { return Convert.ToDecimal((object)r.Total); } catch { r
 if (items.Count == 0)
 {
     var estCols = new List<string>();
-    try { var _ec = await conn.QueryAsync<string>(@"SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='Estimate' AND TABLE_SCHEMA='dbo'"); estCols = _ec.ToList(); } catch { }
+    try { estCols = (await conn.QueryAsync<string>(@"SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='Estimate' AND TABLE_SCHEMA='dbo'")).ToList(); } catch { }
     bool hasBidUid = estCols.Any(c => c.Equals("BidUid", StringComparison.OrdinalIgnoreCase));
     bool hasSecUid = estCols.Any(c => c.Equals("SectionUid", StringComparison.OrdinalIgnoreCase));
     bool hasLab    = estCols.Any(c => c.Equals("LabOriginal", StringComparison.OrdinalIgnoreCase));
@@ -165,7 +165,7 @@ if (items.Count == 0)
     {
         // Use TakeoffQuantityResult x Estimate unit rates when quantity rows exist; otherwise use plain column sums.
         var tqrCols = new List<string>();
-        try { var _tc = await conn.QueryAsync<string>(@"SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='TakeoffQuantityResult' AND TABLE_SCHEMA='dbo'"); tqrCols = _tc.ToList(); } catch { }
+        try { tqrCols = (await conn.QueryAsync<string>(@"SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='TakeoffQuantityResult' AND TABLE_SCHEMA='dbo'")).ToList(); } catch { }
         bool tqrHasCq = tqrCols.Any(c => c.Equals("ConditionQuantityUid", StringComparison.OrdinalIgnoreCase));
         bool tqrHasBid = tqrCols.Any(c => c.Equals("BidUid", StringComparison.OrdinalIgnoreCase));
         bool tqrHasQty = tqrCols.Any(c => c.Equals("Quantity", StringComparison.OrdinalIgnoreCase));
@@ -178,7 +178,7 @@ if (items.Count == 0)
         if (tqrHasCq && tqrHasBid && tqrHasQty)
         {
             var ciCols = new List<string>();
-            try { var _cc = await conn.QueryAsync<string>(@"SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='ConditionItem' AND TABLE_SCHEMA='dbo'"); ciCols = _cc.ToList(); } catch { }
+            try { ciCols = (await conn.QueryAsync<string>(@"SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='ConditionItem' AND TABLE_SCHEMA='dbo'")).ToList(); } catch { }
             bool ciHasLab = ciCols.Any(c => c.Equals("LaborEstimate", StringComparison.OrdinalIgnoreCase));
             bool ciHasMat = ciCols.Any(c => c.Equals("MaterialEstimate", StringComparison.OrdinalIgnoreCase));
             bool ciHasEqu = ciCols.Any(c => c.Equals("EquipmentEstimate", StringComparison.OrdinalIgnoreCase));
@@ -328,10 +328,10 @@ if (items.Count == 0)
 
     // Per-item totals straight from BidItemTotal when that table exists
     var fbCols = new List<string>();
-            try { var _fc = await conn.QueryAsync<string>(@"SELECT COLUMN_NAME
+            try { fbCols = (await conn.QueryAsync<string>(@"SELECT COLUMN_NAME
         FROM INFORMATION_SCHEMA.COLUMNS
         WHERE TABLE_NAME='BidItemTotal' AND TABLE_SCHEMA='dbo'
-        ORDER BY ORDINAL_POSITION"); fbCols = _fc.ToList(); } catch { }
+        ORDER BY ORDINAL_POSITION")).ToList(); } catch { }
 
     if (fbCols.Count > 0)
     {

@@ -21,7 +21,6 @@ namespace LordeNix.Views
             foreach(CrewRow cr in rows)
             {
                 var rp=new DoubleBufferedPanel{Dock=System.Windows.Forms.DockStyle.Top,Height=28,BackColor=ri++%2==0?AppTheme.BgCard:LordeNix.Theme.AppTheme.GridAltRow};
-                var _row=cr;
                 rp.Paint+=(s,e)=>{
                     var g=e.Graphics;int W=rp.Width;
                     g.SmoothingMode=SmoothingMode.AntiAlias;
@@ -38,15 +37,15 @@ namespace LordeNix.Views
                         g.FillRectangle(hb,hx,0,hw,28);}
                     // Col 10 total highlight
                     {int hx=CX(W,10);using var hb=new SolidBrush(Color.FromArgb(8,44,90,145));g.FillRectangle(hb,hx,0,CW(W,10),28);}
-                    string burdenStr=_row.BurdenPct>0m?_row.BurdenPct.ToString("P2").Replace(" ",""):"";
-                    var vals=new object[]{null,_row.ClassName,_row.ComputedDailyRate>0m?(object)_row.ComputedDailyRate:null,burdenStr.Length>0?burdenStr:null,_row.RTRate>0m?(object)_row.RTRate:null,_row.TotalDays>0m?(object)_row.TotalDays:null,_row.OTRate>0m?(object)_row.OTRate:null,null,_row.DTRate>0m?(object)_row.DTRate:null,null,_row.TotalDays>0m?(object)_row.TotalDays:null,null};
+                    string burdenStr=cr.BurdenPct>0m?cr.BurdenPct.ToString("P2").Replace(" ",""):"";
+                    var vals=new object[]{null,cr.ClassName,cr.ComputedDailyRate>0m?(object)cr.ComputedDailyRate:null,burdenStr.Length>0?burdenStr:null,cr.RTRate>0m?(object)cr.RTRate:null,cr.TotalDays>0m?(object)cr.TotalDays:null,cr.OTRate>0m?(object)cr.OTRate:null,null,cr.DTRate>0m?(object)cr.DTRate:null,null,cr.TotalDays>0m?(object)cr.TotalDays:null,null};
                     for(int ci=0;ci<vals.Length;ci++){
                         int cx=CX(W,ci),cw=CW(W,ci);
                         if(ci>0)g.DrawLine(firstColDivP,cx,3,cx,25);
                         if(ci==0){
                             // OT checkbox — centered in col0
                             int cbSz=13, cbX=cx+(cw-cbSz)/2, cbY=(28-cbSz)/2;
-                            DrawCrewCheckbox(g,new Rectangle(cbX,cbY,cbSz,cbSz),_row.OTEnabled);
+                            DrawCrewCheckbox(g,new Rectangle(cbX,cbY,cbSz,cbSz),cr.OTEnabled);
                             continue;
                         }
                         if(vals[ci]==null)continue;

@@ -23,7 +23,7 @@ namespace LordeNix.Views
             {
                 using var conn = await _db.OpenConnectionAsync();
 
-                // ── Step 1: Fetch rate structure (all labor classes) ───────────
+                // ── Fetch rate structure (all labor classes) ───────────
                 IEnumerable<dynamic> rateRows;
                 try
                 {
@@ -51,7 +51,7 @@ namespace LordeNix.Views
                     return;
                 }
 
-                // ── Step 2: Fetch roster day counts, keyed by classUid ─────────
+                // ── Fetch roster day counts, keyed by classUid ─────────
                 var daysByClass = new Dictionary<Guid, decimal>();
                 try
                 {
@@ -61,9 +61,7 @@ namespace LordeNix.Views
                     {
                         try
                         {
-                            var cid   =            (Guid) row.LaborClassUid;
-                            var total = System.Convert.ToDecimal(row.TotalDays);
-                            daysByClass[cid] = total;
+                            daysByClass[(Guid)row.LaborClassUid] = System.Convert.ToDecimal(row.TotalDays);
                         }
                         catch { }
                     }
@@ -74,7 +72,7 @@ namespace LordeNix.Views
                     return;
                 }
 
-                // ── Step 3: Fetch bid header for project label ─────────────────
+                // ── Fetch bid header for project label ─────────────────
                 string bidLabel  = "Base Bid";
                 bool   bidActive = true;
                 try
@@ -92,7 +90,7 @@ namespace LordeNix.Views
                 }
                 catch { }
 
-                // ── Step 4: Build pivot rows ───────────────────────────────────
+                // ── Build pivot rows ───────────────────────────────────
                 var crewRows = new List<CrewRow>();
                 string lastRegion = "";
                 foreach (var row in rateList)
@@ -112,18 +110,18 @@ namespace LordeNix.Views
                     daysByClass[classUid] = 0;
                     string className = DynText(row.ClassName);
                     bool   otOn      = LineToBool(row.OTEnabled);
-                    decimal burden     = rt * rtHrs;
+                    decimal dailyRate  = rt * rtHrs;
                     decimal burdenRate = DynDec(row.BurdenRate);
 
                     crewRows.Add(new CrewRow(
                         classUid, className, otOn,
-                        burden, burdenRate,
+                        dailyRate, burdenRate,
                         rt, DynDec(row.OTRate), DynDec(row.DTRate),
                         Math.Round(rtDays, 0)
                     ));
                 }
 
-                // ── Step 5: Render ─────────────────────────────────────────────
+                // ── Render ─────────────────────────────────────────────
                 panel.SuspendLayout();
                 while (panel.Controls.Count > 0) panel.Controls[0].Dispose();
 
@@ -180,14 +178,14 @@ namespace LordeNix.Views
                 for (int i = 0; i < _crewColLabels.Length; i++)
                 {
                     int x = CX(pw, i), w = CW(pw, i);
-                    var sp = System.Linq.Enumerable.FirstOrDefault(_crewSpans, cs => i >= cs.Item1 && i < cs.Item1 + cs.Item2);
+                    var sp = System.Linq.Enumerable.FirstOrDefault(_crewSpans, cs => i >= cs.Start && i < cs.Start + cs.Span);
 
-                    Color _bBot2 = sp.Item6 == default ? AppTheme.GridHeader    : sp.Item6;
-                    Color _fBot = sp.Item7 == default ? AppTheme.TextMedium : sp.Item7;
+                    Color bodyBg = sp.BodyBg == default ? AppTheme.GridHeader : sp.BodyBg;
+                    Color bodyFg = sp.BodyFg == default ? AppTheme.TextMedium : sp.BodyFg;
 
-                    using var sb2 = new SolidBrush(_bBot2);
+                    using var sb2 = new SolidBrush(bodyBg);
                     g.FillRectangle(sb2, x, 22, w, 24);
-                    using (var tb = new SolidBrush(_fBot))
+                    using (var tb = new SolidBrush(bodyFg))
                         g.DrawString(_crewColLabels[i], _fCardSub, tb,
                             new RectangleF(x + 2, 22, w - 4, 24), sf);
                     g.DrawLine(dp, x, 22, x, 46);

@@ -138,8 +138,6 @@ namespace LordeNix.Views
                 bool  even = ri++ % 2 == 0;
                 var   rp   = new Panel { Dock = DockStyle.Top, Height = 22,
                                          BackColor = even ? AppTheme.BgCard : AppTheme.GridAltRow };
-                bool  _isRec = isRecurring;
-                var   _cols  = cols;
 
                 rp.Paint += (s,e) =>
                 {
@@ -162,7 +160,7 @@ namespace LordeNix.Views
                     using var shadBrush = new SolidBrush(Color.FromArgb(12, 15, 108, 189));
                     g.FillRectangle(shadBrush, shadX, 0, ColW(cols, 18, w), 22);
 
-                    var colVals = _isRec
+                    var colVals = isRecurring
                         ? new object?[] { code, item,
                             qty>0?qty:(decimal?)null, uom,
                             durQty>0?durQty:(decimal?)null, durUOM,
@@ -195,10 +193,10 @@ namespace LordeNix.Views
                         Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Center,
                         FormatFlags = StringFormatFlags.NoWrap };
 
-                    for (int ci = 0; ci < _cols.Length; ci++)
+                    for (int ci = 0; ci < cols.Length; ci++)
                     {
-                        int x  = ColX(_cols, ci, w);
-                        int cw = ColW(_cols, ci, w);
+                        int x  = ColX(cols, ci, w);
+                        int cw = ColW(cols, ci, w);
 
                         if (ci == 0)
                         {
@@ -213,13 +211,13 @@ namespace LordeNix.Views
                             : colVals[ci]!.ToString()!;
                         if (string.IsNullOrWhiteSpace(val)) continue;
 
-                        int cat = _cols[ci].Cat;
+                        int cat = cols[ci].Cat;
                         using var txtBrush = new SolidBrush(
                             ci==0 ? (AppTheme.IsDark ? AppTheme.TextMedium : Color.FromArgb(85,100,125))
                                   : cat>0 ? _catAmt[cat] : (AppTheme.IsDark ? AppTheme.TextDark : Color.FromArgb(30,40,60)));
 
                         var font = ci==18 ? _fTblBold : ci==0 ? _fCode : _fTblCell;
-                        var sf   = ci==0 ? sfC : _cols[ci].Right ? sfR : sfL;
+                        var sf   = ci==0 ? sfC : cols[ci].Right ? sfR : sfL;
                         g.DrawString(val, font, txtBrush, new RectangleF(x+2, 0, cw-4, 22), sf);
                     }
                     g.DrawLine(gridPen, 0, 21, w, 21);
@@ -228,7 +226,6 @@ namespace LordeNix.Views
             }
 
             // Per-section totals row
-            decimal _tL = tL, _tM = tM, _tE = tE, _tS = tS, _tO = tO, _tT = tT;
             var totRow = new Panel { Dock = DockStyle.Top, Height = 28, BackColor = AppTheme.Blue };
             totRow.Paint += (s,e) =>
             {
@@ -248,7 +245,7 @@ namespace LordeNix.Views
 
                 // Totals on the amount columns and the grand total column
                 int[] totalCols = { 9, 11, 13, 15, 17, 18 };
-                decimal[] totalVals = { _tL, _tM, _tE, _tS, _tO, _tT };
+                decimal[] totalVals = { tL, tM, tE, tS, tO, tT };
                 for (int ci = 0; ci < cols.Length; ci++)
                 {
                     int x  = ColX(cols, ci, w);

@@ -81,11 +81,5 @@ public partial class ProjectsView : BaseView
 
 
 
-    // The view the project pane's buttons act for (finds the MainForm)
-    private readonly Control? _owner;
-
-    public ProjectsView(DatabaseConnection db) : base(db)
-    {
-        _owner = this;
-    }
+    public ProjectsView(DatabaseConnection db) : base(db) { }
 }

@@ -182,9 +182,7 @@ namespace LordeNix.Views
 
                 foreach (var row in summRows)
                 {
-                    var (alt, pct, rawAmt, bar, rawColor) = row;
-                    var pmt   = rawAmt;
-                    var color = rawColor;
+                    var (name, pct, amt, bar, color) = row;
                     int rh    = RowHeightForStyle(bar);
                     int ryTop = vcalc - vpos;
 
@@ -220,14 +218,14 @@ namespace LordeNix.Views
                     using var brCol = new SolidBrush(cC);
                     using var brPct = new SolidBrush(AppTheme.TextLight);
 
-                    g.DrawString(alt,  fRow, brFg,  new RectangleF(10, ryTop, pnlW * 0.44f, rh), sfL);
+                    g.DrawString(name, fRow, brFg,  new RectangleF(10, ryTop, pnlW * 0.44f, rh), sfL);
                     if (bar == 0 && pct > 0)
                     {
                         g.DrawString($"{pct:N2}%", _fTblCell, brPct,
                             new RectangleF(pnlW * 0.44f, ryTop, pnlW * 0.23f, rh), sfR);
                     }
                     string disp = isCatHeader ? "0"
-                                : pmt == 0 ? "-" : FmtMoney(pmt);
+                                : amt == 0 ? "-" : FmtMoney(amt);
                     g.DrawString(disp, fRow, brCol,
                         new RectangleF(pnlW * 0.67f, ryTop, pnlW * 0.31f - 4, rh), sfR);
 

@@ -145,7 +145,7 @@ namespace LordeNix.Views
                 if (availW > fixedW)
                     labelW = availW - fixedW;
                 else
-                    labelW = 200;
+                    labelW = CanvasLabelW;
 
                 for (int i = 0; i < rows.Count; i++)
                 {

@@ -16,7 +16,7 @@ namespace LordeNix.Views
         private static readonly int _cFixed = 660;
 
         private static readonly (int Start, int Span, string Label, Color Bg, Color Fg,
-                                 Color Rate, Color LabelFg)[] _crewSpans =
+                                 Color BodyBg, Color BodyFg)[] _crewSpans =
         {
             (0,  4, "Crew Rates",   Color.FromArgb(233, 237, 242), Color.FromArgb(63, 74, 92),
                                     Color.FromArgb(243, 245, 248), Color.FromArgb(90, 100, 116)),

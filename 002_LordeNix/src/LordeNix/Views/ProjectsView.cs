@@ -51,7 +51,7 @@ namespace LordeNix.Views
             titleRefBtn.MouseLeave += (s, e) => { _titleRefHover = false; titleRefBtn.Invalidate(); };
             titleRefBtn.MouseDown  += (s, e) => { _titleRefPress = true;  titleRefBtn.Invalidate(); };
             titleRefBtn.MouseUp    += (s, e) => { _titleRefPress = false; titleRefBtn.Invalidate(); };
-            titleRefBtn.Click += async (s, e) => { await Task.Delay(AppTheme.BtnRefDelay); ((ProjectsView)_owner!).Invalidate(); };
+            titleRefBtn.Click += async (s, e) => { await Task.Delay(AppTheme.BtnRefDelay); Invalidate(); };
             titleRefBtn.Left = 360 - titleRefBtn.Width - 14;
             titleRefBtn.Top  = (56 - titleRefBtn.Height) / 2;
             titleBar.Controls.Add(titleRefBtn);
@@ -342,8 +342,7 @@ namespace LordeNix.Views
                 left.Resize += (s, e) =>
                 {
                     searchBox.Width = left.Width - 48;
-                    int cbtn = left.Width - 8 - 4 - 20;
-                    clearBtn.Left = cbtn;
+                    clearBtn.Left = left.Width - 8 - 4 - 20;
                 };
 
                 left.Controls.Add(lvCanvas);
@@ -474,14 +473,14 @@ namespace LordeNix.Views
                 viewBidBtn.MouseUp    += (s,e) => { _viewPress=false; viewBidBtn.Invalidate(); };
                 viewBidBtn.Click += async (s,e) => {
                     await Task.Delay(100);
-                    var pg = ((ProjectsView)_owner!).FindForm() as MainForm;
-                    if (pg != null && pg.Content != null)
+                    var mainForm = FindForm() as MainForm;
+                    if (mainForm != null && mainForm.Content != null)
                     {
-                        pg.Content.Controls.Clear();
+                        mainForm.Content.Controls.Clear();
                         var bidsView = new ProjectBidsView(_db, proj.Uid, proj.Name, proj.ProjectNum);
                         bidsView.Dock = DockStyle.Fill;
-                        pg.Content.Controls.Add(bidsView);
-                        await bidsView.LoadAsync(pg.Content);
+                        mainForm.Content.Controls.Add(bidsView);
+                        await bidsView.LoadAsync(mainForm.Content);
                     }
                 };
                 projHdr.Controls.Add(viewBidBtn);
@@ -520,14 +519,14 @@ namespace LordeNix.Views
                 attBtn.MouseUp    += (s,e) => { _attPress=false; attBtn.Invalidate(); };
                 attBtn.Click += async (s,e) => {
                     await Task.Delay(100);
-                    var pg = ((ProjectsView)_owner!).FindForm() as MainForm;
-                    if (pg != null && pg.Content != null)
+                    var mainForm = FindForm() as MainForm;
+                    if (mainForm != null && mainForm.Content != null)
                     {
-                        pg.Content.Controls.Clear();
+                        mainForm.Content.Controls.Clear();
                         var attView = new ProjectPlanRoomView(proj.Uid, proj.Name, proj.ProjectNum);
                         attView.Dock = DockStyle.Fill;
-                        pg.Content.Controls.Add(attView);
-                        await attView.LoadAsync(pg.Content);
+                        mainForm.Content.Controls.Add(attView);
+                        await attView.LoadAsync(mainForm.Content);
                     }
                 };
                 projHdr.Controls.Add(attBtn);
@@ -591,16 +590,16 @@ namespace LordeNix.Views
                 if (proj.RecordDueDate != null){ if (DateTime.TryParse($"{proj.RecordDueDate}", out var dt)) due=dt; }
                 if (proj.LockDate != null)    { if (DateTime.TryParse($"{proj.LockDate}", out var dt)) locked=dt; }
 
-                string? langUrl = !string.IsNullOrWhiteSpace((string?)proj.ProjectURL) ? (string?)proj.ProjectURL : null;
+                string? projectUrl = !string.IsNullOrWhiteSpace((string?)proj.ProjectURL) ? (string?)proj.ProjectURL : null;
 
-                if (langUrl != null) 
+                if (projectUrl != null) 
                 {
-                    QueueDetailTask(DetailTaskType.ProjectMap, langUrl, panel, gp, 24, row);
+                    QueueDetailTask(DetailTaskType.ProjectMap, projectUrl, panel, gp, 24, row);
                 }
 
-                AddDateHistory(gp, 24, row + (langUrl != null ? 340 : 0), created, recordedAt, due, locked);
+                AddDateHistory(gp, 24, row + (projectUrl != null ? 340 : 0), created, recordedAt, due, locked);
                 ViewHelper.Add(panel, pp);
-                Guid capUid = projectUid; QueueDetailTask(DetailTaskType.RelatedContent, "bidProject:" + capUid, panel, gp, 854, 40);
+                QueueDetailTask(DetailTaskType.RelatedContent, "bidProject:" + projectUid, panel, gp, 854, 40);
             }
             catch (Exception ex) { panel.Controls.Add(ViewHelper.CreateError("Error: " + ex.Message)); }
         }
