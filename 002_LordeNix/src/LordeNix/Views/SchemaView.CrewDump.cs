@@ -9,7 +9,7 @@ namespace LordeNix.Views
 {
     public partial class SchemaView : BaseView
     {
-        public async Task<string> _DumpCrewData(string bidUid)
+        public async Task<string> DumpCrewDataAsync(string bidUid)
         {
             var sb = new StringBuilder();
             sb.AppendLine(new string('=', 70));
@@ -156,7 +156,7 @@ namespace LordeNix.Views
                     sb.AppendLine($"  {"Description",-42} {"ClassUid",-10} {"Method",-8} {"UOM",-6} {"LaborQty",-10} {"HrsPerWk",-10} {"HrsPer",-8} {"QtyAmt",-8} {"CalcDays",-10}");
                     sb.AppendLine($"  {new string('-', 120)}");
 
-                    var classNames2 = bidClasses.ToDictionary(c => ((Guid)c.Uid).ToString().ToLower(), c => (string)c.Name);
+                    var classNames = bidClasses.ToDictionary(c => ((Guid)c.Uid).ToString().ToLower(), c => (string)c.Name);
                     foreach (var gi in recList)
                     {
                         var classUid = ((Guid)gi.LaborClassUid).ToString().ToLower();
@@ -197,7 +197,7 @@ namespace LordeNix.Views
                         var classStr = classUid.Length > 8 ? classUid.Substring(0, 8) : classUid;
                         sb.AppendLine($"  {desc,-42} {classStr,-10} {method,-8} {uom,-6} {laborQty,-10:N2} {hrsWeek,-10:N2} {hrsPer,-8:N2} {qtyAmt,-8:N2} {calcDays,-10:N1}{note}");
                         if (!string.IsNullOrEmpty(formula))
-                            sb.AppendLine($"    → {formula} = {calcDays:N2} days  |  class: {(classNames2.TryGetValue(classUid, out var cn) ? cn : "?")}");
+                            sb.AppendLine($"    → {formula} = {calcDays:N2} days  |  class: {(classNames.TryGetValue(classUid, out var cn) ? cn : "?")}");
                     }
                     sb.AppendLine($"  GC RECURRING DAYS TOTAL: {gcDays.Values.Sum():N1}");
                 }
@@ -220,20 +220,20 @@ namespace LordeNix.Views
 
                     var nrList = nr.ToList();
                     sb.AppendLine($"  Non-recurring method=3 items: {nrList.Count}");
-                    var classNames3 = bidClasses.ToDictionary(c => ((Guid)c.Uid).ToString().ToLower(), c => (string)c.Name);
+                    var classNames = bidClasses.ToDictionary(c => ((Guid)c.Uid).ToString().ToLower(), c => (string)c.Name);
                     foreach (var gi in nrList)
                     {
                         var classUid = ((Guid)gi.LaborClassUid).ToString().ToLower();
                         double laborQty = Convert.ToDouble(gi.LaborQty ?? 0);
-                        double nr_days = Convert.ToDouble(gi.NonReocurringLaborDays ?? 0);
+                        double nrDays = Convert.ToDouble(gi.NonReocurringLaborDays ?? 0);
                         double qtyAmt = Convert.ToDouble(gi.QtyAmount ?? 0);
-                        double totalDays = qtyAmt * laborQty * nr_days;
+                        double totalDays = qtyAmt * laborQty * nrDays;
 
                         if (!gcNrDays.ContainsKey(classUid)) gcNrDays[classUid] = 0;
                         gcNrDays[classUid] += totalDays;
 
-                        var cn = classNames3.TryGetValue(classUid, out var c) ? c : "?";
-                        sb.AppendLine($"  {gi.Description,-42} class={cn,-30} LaborQty={laborQty} NRDays={nr_days} QtyAmt={qtyAmt} → {totalDays:N2} days");
+                        var cn = classNames.TryGetValue(classUid, out var c) ? c : "?";
+                        sb.AppendLine($"  {gi.Description,-42} class={cn,-30} LaborQty={laborQty} NRDays={nrDays} QtyAmt={qtyAmt} → {totalDays:N2} days");
                     }
                     sb.AppendLine($"  GC METHOD-3 DAYS TOTAL: {gcNrDays.Values.Sum():N1}");
                 }
@@ -253,12 +253,12 @@ namespace LordeNix.Views
                     (gcDays.TryGetValue(k, out var b) ? b : 0) +
                     (gcNrDays.TryGetValue(k, out var c) ? c : 0)))
                 {
-                    double a2 = bilrDays.TryGetValue(classUid, out var bv) ? bv : 0;
-                    double b2 = gcDays.TryGetValue(classUid, out var gv) ? gv : 0;
-                    double c2 = gcNrDays.TryGetValue(classUid, out var cv) ? cv : 0;
-                    double tot = a2 + b2 + c2;
+                    double bilr = bilrDays.TryGetValue(classUid, out var bv) ? bv : 0;
+                    double gcRec = gcDays.TryGetValue(classUid, out var gv) ? gv : 0;
+                    double gcNr = gcNrDays.TryGetValue(classUid, out var cv) ? cv : 0;
+                    double tot = bilr + gcRec + gcNr;
                     var name = allUids.TryGetValue(classUid, out var nm) ? nm : $"UNKNOWN({classUid.Substring(0, 8)})";
-                    sb.AppendLine($"  {name,-42} {a2,-12:N1} {b2,-14:N1} {c2,-12:N1} {tot,-12:N1}");
+                    sb.AppendLine($"  {name,-42} {bilr,-12:N1} {gcRec,-14:N1} {gcNr,-12:N1} {tot,-12:N1}");
                     grandTotal += tot;
                 }
                 sb.AppendLine($"  {new string('-', 95)}");
@@ -314,16 +314,16 @@ namespace LordeNix.Views
                     LEFT  JOIN dbo.BidLaborClass blc ON blc.Uid = r.LaborClassUid
                     WHERE bi.BidUid = @bidUid
                     ORDER BY r.HrsPerDay DESC", new { bidUid });
-                    var cls = sample.ToList();
+                    var sampleRows = sample.ToList();
                     sb.AppendLine($"  Top 20 rows by HrsPerDay:");
                     sb.AppendLine($"  {"ClassName",-35} {"ItemCode",-12} {"Crew",-6} {"HrsPerDay",-12} {"HourlyRate",-12} {"CalcDays",-10}");
                     sb.AppendLine($"  {new string('-', 90)}");
-                    foreach (var r in cls)
+                    foreach (var r in sampleRows)
                         sb.AppendLine($"  {r.ClassName ?? "?",-35} {r.ItemCode ?? "",-12} {r.Crew,-6:N0} {r.HrsPerDay,-12:N2} {r.HourlyRate,-12:N2} {r.ComputedDays,-10:N2}");
 
-                    double mx = cls.Count > 0 ? cls.Max(r => (double)(r.HrsPerDay ?? 0)) : 0;
-                    sb.AppendLine($"\n  MAX HrsPerDay in top 20: {mx:N2}");
-                    if (mx <= 8)
+                    double maxHrsPerDay = sampleRows.Count > 0 ? sampleRows.Max(r => (double)(r.HrsPerDay ?? 0)) : 0;
+                    sb.AppendLine($"\n  MAX HrsPerDay in top 20: {maxHrsPerDay:N2}");
+                    if (maxHrsPerDay <= 8)
                         sb.AppendLine("  → HrsPerDay ≤ 8 on all sampled rows: likely a daily-rate (8 hrs/day standard).");
                     else
                         sb.AppendLine("  → HrsPerDay > 8 on some rows: likely TOTAL project hours for that assignment!");

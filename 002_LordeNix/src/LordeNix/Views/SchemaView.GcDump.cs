@@ -14,7 +14,7 @@ namespace LordeNix.Views
     /// </summary>
     public partial class SchemaView : BaseView
     {
-        private async Task<string> RefreshAsync(string bidUid)
+        private async Task<string> DumpGCCalculationAsync(string bidUid)
         {
             var sb = new StringBuilder();
             sb.AppendLine("==================================================================");
@@ -333,9 +333,9 @@ namespace LordeNix.Views
                     {
                         try {
                         bool isRec = (bool)row.IsReoccurring;
-                        decimal mAmt = (decimal)Convert.ToDecimal(row.MAmt);
-                        decimal eAmt = (decimal)Convert.ToDecimal(row.EAmt);
-                        decimal oAmt = (decimal)Convert.ToDecimal(row.OAmt);
+                        decimal mAmt = Convert.ToDecimal(row.MAmt);
+                        decimal eAmt = Convert.ToDecimal(row.EAmt);
+                        decimal oAmt = Convert.ToDecimal(row.OAmt);
                         string uomNote = "";
                         if (isRec)
                         {

@@ -11,7 +11,7 @@ namespace LordeNix.Views
 {
     public partial class SchemaView : BaseView
     {
-        private async Task<string> GetSchemaSummaryAsync()
+        private async Task<string> GetGCSchemaSummaryAsync()
         {
             var sb = new StringBuilder();
             sb.AppendLine("==================================================================");

@@ -109,20 +109,17 @@ namespace LordeNix.Views
 
         private Task<string> DumpSelectedBidGCDataAsync()
         {
-            var bid = GetSelectedBid();
-            return DumpGCDataAsync(bid.Uid);
+            return DumpGCDataAsync(GetSelectedBid().Uid);
         }
 
         private Task<string> DumpSelectedBidRecapDataAsync()
         {
-            var bid = GetSelectedBid();
-            return DumpBidRecapDataAsync(bid.Uid);
+            return DumpBidRecapDataAsync(GetSelectedBid().Uid);
         }
 
         private Task<string> DumpSelectedBidSettingsAsync()
         {
-            var bid = GetSelectedBid();
-            return DumpBidSettingsAsync(bid.Uid);
+            return DumpBidSettingsAsync(GetSelectedBid().Uid);
         }
 
         // ── Full diagnostic: every dump of the selected bid, one after another ──
@@ -133,7 +130,7 @@ namespace LordeNix.Views
             sb.AppendLine(await DumpBidRecapDataAsync(bid.Uid));
             sb.AppendLine(await DumpBidSettingsAsync(bid.Uid));
             sb.AppendLine(await DumpBidLaborRatesAsync(bid.Uid));
-            sb.AppendLine(await _DumpCrewData(bid.Uid));
+            sb.AppendLine(await DumpCrewDataAsync(bid.Uid));
             return sb.ToString();
         }
     }

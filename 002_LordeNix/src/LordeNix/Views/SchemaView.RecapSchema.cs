@@ -9,7 +9,7 @@ namespace LordeNix.Views
 {
     public partial class SchemaView : BaseView
     {
-        public async Task<string> GetSchemaTextAsync()
+        public async Task<string> GetRecapSchemaTextAsync()
         {
             var sb = new System.Text.StringBuilder();
             sb.AppendLine("==================================================================");

@@ -256,12 +256,12 @@ namespace LordeNix.Views
             AddBtn("📊", "Recap Data",      AppTheme.Teal,    () => DumpSelectedBidRecapDataAsync(),     true);
             AddBtn("⚙",  "Bid Settings",    AppTheme.Purple,  () => DumpSelectedBidSettingsAsync(),    true);
             AddBtn("🔢", "Labor Rates (Bid)",AppTheme.Orange,  () => DumpBidLaborRatesAsync(GetSelectedBid().Uid),   true);
-            AddBtn("👷", "Crew Data Dump",   AppTheme.Green,   () => _DumpCrewData(GetSelectedBid().Uid),    true);
+            AddBtn("👷", "Crew Data Dump",   AppTheme.Green,   () => DumpCrewDataAsync(GetSelectedBid().Uid),    true);
             AddGap();
             // Schema
             AddSection("Schema");
-            AddBtn("🔍", "GC Schema",       AppTheme.Blue,    () => GetSchemaSummaryAsync(),          false);
-            AddBtn("📋", "Recap Schema",    AppTheme.Teal,    () => GetSchemaTextAsync(),       false);
+            AddBtn("🔍", "GC Schema",       AppTheme.Blue,    () => GetGCSchemaSummaryAsync(),          false);
+            AddBtn("📋", "Recap Schema",    AppTheme.Teal,    () => GetRecapSchemaTextAsync(),       false);
             AddBtn("📐", "All Tables + Counts", AppTheme.Purple, () => DumpAllTablesAsync(),  false);
             AddBtn("🔑", "Indexes & Keys",  AppTheme.Orange,  () => DumpIndexesAsync(),          false);
             AddBtn("📎", "Foreign Keys",    AppTheme.Yellow,  () => DumpForeignKeysAsync(),      false);
