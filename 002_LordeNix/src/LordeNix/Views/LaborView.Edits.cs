@@ -89,7 +89,7 @@ namespace LordeNix.Views
                 foreach (string item in _rateItems)
                     foreach (string sub in new[] { "Reg", "OT", "DT" })
                     {
-                        string col = CK(item, sub);
+                        string col = ColKey(item, sub);
                         if (!dt.Columns.Contains(col)) continue;
                         decimal cur = Convert.ToDecimal(row[col]);
                         row[col] = Math.Round(cur * (1m + factor), 4);
@@ -155,7 +155,7 @@ namespace LordeNix.Views
                     var args = new { classUid = cls.Uid, fromRegionUid = defRegion.Uid, toRegionUid = region.Uid };
                     try
                     {
-                        // Step 1 – overwrite matching items
+                        // Overwrite matching items
                         updated += await conn.ExecuteAsync(@"
         UPDATE target
         SET   RegularTimeVal = src.RegularTimeVal,
@@ -170,7 +170,7 @@ namespace LordeNix.Views
         WHERE target.LaborClassUid  = @classUid
           AND target.LaborRegionUid = @toRegionUid", args, txn);
 
-                        // Step 2 – insert items that don't exist yet in target region
+                        // Insert items that don't exist yet in target region
                         inserted += await conn.ExecuteAsync(@"
         INSERT INTO dbo.MasterLaborClassItem
             (Uid, LaborClassUid, LaborRegionUid, ItemName, [Order],
@@ -241,7 +241,7 @@ namespace LordeNix.Views
                 Padding   = new Padding(14, 10, 0, 0),
                 ForeColor = AppTheme.TextDark
             };
-            var hint2 = new Label
+            var hint = new Label
             {
                 Text      = "Enter %  (e.g.  5  =  +5%    /    -3  =  −3%)",
                 Dock      = DockStyle.Top,
@@ -280,7 +280,7 @@ namespace LordeNix.Views
 
             dlg.Controls.Add(btnRow);
             dlg.Controls.Add(pctRow);
-            dlg.Controls.Add(hint2);
+            dlg.Controls.Add(hint);
             dlg.Controls.Add(lbl);
             dlg.AcceptButton = btnApply;
             dlg.CancelButton = btnCancel;
@@ -309,7 +309,7 @@ namespace LordeNix.Views
 
         // ── Column key builder & toolbar button helper ────────────────────────
 
-        private static string CK(string item, string sub)
+        private static string ColKey(string item, string sub)
         {
             string safe = new string(item.Where(char.IsLetterOrDigit).ToArray());
             return "_" + safe + "_" + sub;

@@ -49,8 +49,7 @@ namespace LordeNix.Views
             foreach (var pct in new[] { 5, 10, 15, 25 })
             {
                 var item = new ToolStripMenuItem($"Up to {pct}%");
-                int pctCap = pct;
-                item.Click += (s, e) => ApplyQuickScale((decimal)pctCap / 100m, cls);
+                item.Click += (s, e) => ApplyQuickScale(pct / 100m, cls);
                 scaleMenu.Items.Add(item);
             }
             var quickScale = AppTheme.MakeButton("Quick Scale", (s, e) => scaleMenu.Show((Control)s, new System.Drawing.Point(0, ((Control)s).Height)));
@@ -124,7 +123,7 @@ namespace LordeNix.Views
                 {
                     foreach (var sub in new[] { "Reg", "OT", "DT" })
                     {
-                        var col = grid.Columns[CK(item, sub)];
+                        var col = grid.Columns[ColKey(item, sub)];
                         if (col != null)
                         {
                             col.Width = 90;
@@ -169,7 +168,7 @@ namespace LordeNix.Views
                 string sub = "";
                 foreach (var item in _rateItems)
                     foreach (var suffix in new[] { "Reg", "OT", "DT" })
-                        if (col.Name == CK(item, suffix)) { group = item; sub = suffix; break; }
+                        if (col.Name == ColKey(item, suffix)) { group = item; sub = suffix; break; }
                 if (group == null) return;
 
                 e.Handled = true;
@@ -184,9 +183,9 @@ namespace LordeNix.Views
                 if (sub == "Reg")
                 {
                     // The Regular column draws the group header band across all three of its columns.
-                    var regCol = grid.Columns[CK(group, "Reg")];
-                    var otCol = grid.Columns[CK(group, "OT")];
-                    var dtCol = grid.Columns[CK(group, "DT")];
+                    var regCol = grid.Columns[ColKey(group, "Reg")];
+                    var otCol = grid.Columns[ColKey(group, "OT")];
+                    var dtCol = grid.Columns[ColKey(group, "DT")];
                     if (regCol != null && otCol != null && dtCol != null)
                     {
                         int spanW = regCol.Width + otCol.Width + dtCol.Width;
@@ -210,8 +209,8 @@ namespace LordeNix.Views
                     using var hdrLinePen = new Pen(Color.FromArgb(AppTheme.IsDark ? 180 : 140, gc), 2f);
                     e.Graphics.DrawLine(hdrLinePen, hdrRect.X, hdrRect.Bottom - 1, hdrRect.Right - 1, hdrRect.Bottom - 1);
                     // The group name the Regular column drew runs on into this cell: draw it again, clipped to this band.
-                    int spanX = e.CellBounds.X - grid.Columns[CK(group, "Reg")].Width - (sub == "DT" ? grid.Columns[CK(group, "OT")].Width : 0);
-                    int spanW = grid.Columns[CK(group, "Reg")].Width + grid.Columns[CK(group, "OT")].Width + grid.Columns[CK(group, "DT")].Width;
+                    int spanX = e.CellBounds.X - grid.Columns[ColKey(group, "Reg")].Width - (sub == "DT" ? grid.Columns[ColKey(group, "OT")].Width : 0);
+                    int spanW = grid.Columns[ColKey(group, "Reg")].Width + grid.Columns[ColKey(group, "OT")].Width + grid.Columns[ColKey(group, "DT")].Width;
                     using var gf = new Font(AppTheme.GridFont.FontFamily, 8f, FontStyle.Bold);
                     using var gb = new SolidBrush(gc);
                     var gsf = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter };

@@ -12,7 +12,7 @@ namespace LordeNix.Views
 {
     public partial class LaborView : BaseView
     {
-        private async Task RateClassWithWait(LaborClass cls)
+        private async Task ReadClassRatesAsync(LaborClass cls)
         {
             if (_rightPanel == null) return;
 

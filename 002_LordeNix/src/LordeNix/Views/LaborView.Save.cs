@@ -34,9 +34,9 @@ public partial class LaborView
                 foreach (var item in _rateItems)
                 {
                     if (!_cells.TryGetValue((regionUid, item), out var cell)) continue;
-                    var reg = Convert.ToDecimal(row[CK(item, "Reg")]);
-                    var ot = Convert.ToDecimal(row[CK(item, "OT")]);
-                    var dtv = Convert.ToDecimal(row[CK(item, "DT")]);
+                    var reg = Convert.ToDecimal(row[ColKey(item, "Reg")]);
+                    var ot = Convert.ToDecimal(row[ColKey(item, "OT")]);
+                    var dtv = Convert.ToDecimal(row[ColKey(item, "DT")]);
                     try
                     {
                         if (cell.IsNew)
@@ -159,9 +159,9 @@ public partial class LaborView
                     foreach (var item in _rateItems)
                     {
                         if (!inputs.TryGetValue(item, out var t)) continue;
-                        row[CK(item, "Reg")] = ParseRate(t.Reg.Text);
-                        row[CK(item, "OT")] = ParseRate(t.Ot.Text);
-                        row[CK(item, "DT")] = ParseRate(t.Dt.Text);
+                        row[ColKey(item, "Reg")] = ParseRate(t.Reg.Text);
+                        row[ColKey(item, "OT")] = ParseRate(t.Ot.Text);
+                        row[ColKey(item, "DT")] = ParseRate(t.Dt.Text);
                     }
                     break;
                 }

@@ -202,7 +202,7 @@ namespace LordeNix.Views
                 _selectedClass = cls;
                 _rateItems = new List<string>();
                 _cells = new Dictionary<(Guid, string), RateCell>();
-                await RateClassWithWait(cls);
+                await ReadClassRatesAsync(cls);
                 Bidmgr.RateItems = _rateItems;
                 Bidmgr.ClassCells = _cells;
                 spinner.Stop();
@@ -344,8 +344,6 @@ namespace LordeNix.Views
         // ===================================================================
         // GRID
         // ===================================================================
-        private static readonly Font _regionFont = new Font(GridFont.FontFamily, 9f, FontStyle.Bold);
-
         private DataGridView BuildGrid(LaborClass cls)
         {
             var dt = new DataTable();
@@ -353,9 +351,9 @@ namespace LordeNix.Views
             dt.Columns.Add("_RegionUid", typeof(string));
             foreach (var item in _rateItems)
             {
-                dt.Columns.Add(CK(item, "Reg"), typeof(decimal));
-                dt.Columns.Add(CK(item, "OT"), typeof(decimal));
-                dt.Columns.Add(CK(item, "DT"), typeof(decimal));
+                dt.Columns.Add(ColKey(item, "Reg"), typeof(decimal));
+                dt.Columns.Add(ColKey(item, "OT"), typeof(decimal));
+                dt.Columns.Add(ColKey(item, "DT"), typeof(decimal));
             }
 
             foreach (var region in _regions)
@@ -367,15 +365,15 @@ namespace LordeNix.Views
                 {
                     if (_cells.TryGetValue((region.Uid, item), out var cell))
                     {
-                        row[CK(item, "Reg")] = cell.Reg;
-                        row[CK(item, "OT")] = cell.OT;
-                        row[CK(item, "DT")] = cell.DT;
+                        row[ColKey(item, "Reg")] = cell.Reg;
+                        row[ColKey(item, "OT")] = cell.OT;
+                        row[ColKey(item, "DT")] = cell.DT;
                     }
                     else
                     {
-                        row[CK(item, "Reg")] = 0m;
-                        row[CK(item, "OT")] = 0m;
-                        row[CK(item, "DT")] = 0m;
+                        row[ColKey(item, "Reg")] = 0m;
+                        row[ColKey(item, "OT")] = 0m;
+                        row[ColKey(item, "DT")] = 0m;
                     }
                 }
                 dt.Rows.Add(row);
@@ -411,7 +409,7 @@ namespace LordeNix.Views
                     {
                         case "Region":
                             col.Width = 200; col.Frozen = true;
-                            col.DefaultCellStyle.Font = _regionFont;
+                            col.DefaultCellStyle.Font = GridBoldFont;
                             col.DefaultCellStyle.BackColor = Bronze;
                             break;
                         case "_RegionUid":
@@ -464,7 +462,7 @@ namespace LordeNix.Views
                 g.DrawString(initials, avFont, new SolidBrush(avFg),
                     ax + (avSize - sz.Width) / 2, ay + (avSize - sz.Height) / 2);
                 // Name text
-                g.DrawString((string)e.Value, new Font(GridFont.FontFamily, 9f, FontStyle.Bold),
+                g.DrawString((string)e.Value, GridBoldFont,
                     new SolidBrush(TextDark), ax + avSize + 6, e.CellBounds.Top + 9);
                 e.Handled = true;
             };
@@ -483,7 +481,6 @@ namespace LordeNix.Views
 
             Color bgInset = BgInset;
             Color edBorder = InputBorder;
-            Color inputBg = InputBg;
 
             _editorPanel.SuspendLayout();
             _editorPanel.Controls.Clear();
@@ -491,7 +488,6 @@ namespace LordeNix.Views
 
             bool isDefault = region.Name.Equals("Default", StringComparison.OrdinalIgnoreCase);
             Color hColor = isDefault ? Blue : TextDark;
-            var edSmallFont = SmallFont;
 
             // Header
             var edHeader = new Panel { Dock = DockStyle.Top, Height = 80, BackColor = bgInset };
@@ -499,7 +495,7 @@ namespace LordeNix.Views
             {
                 var g = e.Graphics;
                 g.DrawLine(new Pen(edBorder), 0, edHeader.Height - 1, edHeader.Width, edHeader.Height - 1);
-                g.DrawString("REGION", edSmallFont, new SolidBrush(TextMedium), 14, 6);
+                g.DrawString("REGION", SmallFont, new SolidBrush(TextMedium), 14, 6);
                 using var nameFont = new Font(HeadingFont.FontFamily, 11f, FontStyle.Bold);
                 using var br = new SolidBrush(hColor);
                 g.DrawString(region.Name, nameFont, br, 14, 20);
@@ -527,7 +523,7 @@ namespace LordeNix.Views
             // Inputs scroll area
             var inputs = new Dictionary<string, (TextBox Reg, TextBox OT, TextBox DT)>();
             var scrollArea = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = bgInset };
-            var inputsMtPanel = new Panel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowOnly, BackColor = bgInset };
+            var inputsPanel = new Panel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowOnly, BackColor = bgInset };
 
             foreach (var (item, i) in _rateItems.Select((x, i) => (x, i)))
             {
@@ -576,7 +572,7 @@ namespace LordeNix.Views
                         Text = val == 0 ? "" : val.ToString("N2"),
                         Font = new Font(GridFont.FontFamily, 10f),
                         TextAlign = HorizontalAlignment.Center,
-                        BackColor = inputBg,
+                        BackColor = InputBg,
                         ForeColor = TextDark,
                         BorderStyle = BorderStyle.FixedSingle,
                         Margin = new Padding(ci == 1 ? 2 : 0, 0, ci == 1 ? 2 : 0, 0)
@@ -592,16 +588,16 @@ namespace LordeNix.Views
                 {
                     tbl.Width = group.Width - 28;
                 };
-                inputsMtPanel.Controls.Add(group);
+                inputsPanel.Controls.Add(group);
             }
 
             // Reverse so Dock.Top renders in correct order
-            var reversedGroups = inputsMtPanel.Controls.Cast<Control>().Reverse().ToList();
-            inputsMtPanel.Controls.Clear();
-            foreach (var c in reversedGroups) inputsMtPanel.Controls.Add(c);
+            var reversedGroups = inputsPanel.Controls.Cast<Control>().Reverse().ToList();
+            inputsPanel.Controls.Clear();
+            foreach (var c in reversedGroups) inputsPanel.Controls.Add(c);
 
             // Scroll area uses DockStyle.Fill so it fills remaining space
-            scrollArea.Controls.Add(inputsMtPanel);
+            scrollArea.Controls.Add(inputsPanel);
 
             var btnSaveRegion = MakeButton("💾  Save Region", true, 130, false, 26);
             btnSaveRegion.Top = 48; btnSaveRegion.Left = 14;
