@@ -62,16 +62,14 @@ namespace LordeNix.Views
 
             foreach (int pct in new[] { 3, 5, 10, 15, 20 })
             {
-                int captured = pct;
-                cm.Items.Add($"▲  Increase by {captured}%", null, async (s, ev) =>
-                    await ApplyPriceAdjustmentAsync(targets, captured / 100m));
+                cm.Items.Add($"▲  Increase by {pct}%", null, async (s, ev) =>
+                    await ApplyPriceAdjustmentAsync(targets, pct / 100m));
             }
             cm.Items.Add(new ToolStripSeparator());
             foreach (int pct in new[] { 3, 5, 10, 15, 20 })
             {
-                int captured = pct;
-                cm.Items.Add($"▼  Decrease by {captured}%", null, async (s, ev) =>
-                    await ApplyPriceAdjustmentAsync(targets, -(captured / 100m)));
+                cm.Items.Add($"▼  Decrease by {pct}%", null, async (s, ev) =>
+                    await ApplyPriceAdjustmentAsync(targets, -(pct / 100m)));
             }
             cm.Items.Add(new ToolStripSeparator());
             cm.Items.Add("✎  Set custom %...", null, async (s, ev) =>
@@ -168,13 +166,13 @@ namespace LordeNix.Views
             if (dlg.ShowDialog() != DialogResult.OK) return;
 
             if (!decimal.TryParse(tb.Text.Trim().Replace("%", "").Replace(",", "."),
-                    NumberStyles.Any, CultureInfo.InvariantCulture, out decimal pct2) || pct2 == 0)
+                    NumberStyles.Any, CultureInfo.InvariantCulture, out decimal pct) || pct == 0)
             {
                 EvtavanDialog.Show("Invalid percentage - enter a number like 7.5 or -4.",
                     "Invalid Input", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            await ApplyPriceAdjustmentAsync(targets, pct2 / 100m);
+            await ApplyPriceAdjustmentAsync(targets, pct / 100m);
         }
 
         // Pulls the item's bulk per-1,000 (MLF / MSF / MCF / MBF) unit price out of a myFBM

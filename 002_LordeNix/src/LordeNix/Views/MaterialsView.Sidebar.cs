@@ -20,8 +20,8 @@ namespace LordeNix.Views
             _scrapePanel.SuspendLayout();
             while (_scrapePanel.Controls.Count > 0) _scrapePanel.Controls[0].Dispose();
             _scrapePanel.Width = 300;
-            Color Surf    = AppTheme.BgSunken;
-            Color Border2 = AppTheme.InputBorder;
+            Color surface = AppTheme.BgSunken;
+            Color border  = AppTheme.InputBorder;
 
             // Compute stats from raw data
             int total      = _raw.Rows.Count;
@@ -31,9 +31,9 @@ namespace LordeNix.Views
             int fresh      = hasPrice - stale;
 
             // Title bar
-            var titleBar = new Panel { Dock = DockStyle.Top, Height = 42, BackColor = Surf };
+            var titleBar = new Panel { Dock = DockStyle.Top, Height = 42, BackColor = surface };
             titleBar.Paint += (s, e) => {
-                using (var p = new Pen(Border2, 1f))
+                using (var p = new Pen(border, 1f))
                     e.Graphics.DrawLine(p, 0, titleBar.Height-1, titleBar.Width, titleBar.Height-1);
                 using (var bf = new Font(AppTheme.GridFont.FontFamily, 9.5f, FontStyle.Bold)) {
                 using (var bb = new SolidBrush(AppTheme.TextDark))
@@ -43,7 +43,7 @@ namespace LordeNix.Views
 
             // Stats pills
             var pillsPanel = new Panel { Dock = DockStyle.Top, Height = 195,
-                BackColor = Surf, Padding = new Padding(14, 8, 14, 0) };
+                BackColor = surface, Padding = new Padding(14, 8, 14, 0) };
 
             pillsPanel.Paint += (s, e) => {
                 var panel = s as Panel;
@@ -99,10 +99,10 @@ namespace LordeNix.Views
             };
 
             // Divider
-            var divider = new Panel { Dock = DockStyle.Top, Height = 1, BackColor = Border2 };
+            var divider = new Panel { Dock = DockStyle.Top, Height = 1, BackColor = border };
 
             // Top categories
-            var catsPanel = new Panel { Dock = DockStyle.Top, BackColor = Surf };
+            var catsPanel = new Panel { Dock = DockStyle.Top, BackColor = surface };
             catsPanel.Paint += (s, e) => {
                 var panel = s as Panel;
                 if (panel == null) return;
@@ -129,14 +129,14 @@ namespace LordeNix.Views
                 foreach (var grp in topCats) {
                     string catName = grp.Key.Length > 22 ? grp.Key.Substring(0,20)+"…" : grp.Key;
                     int cnt = grp.Count();
-                    int barW2 = Math.Max(4, (int)((cnt / (double)maxCount) * (cw - 54)));
+                    int barW = Math.Max(4, (int)((cnt / (double)maxCount) * (cw - 54)));
                     using (var name = new SolidBrush(AppTheme.TextMedium))
                         g.DrawString(catName, AppTheme.SmallFont, name, new PointF(x, y));
                     // Count bar
                     using (var track = new SolidBrush(Color.FromArgb(AppTheme.IsDark ? 40 : 30, AppTheme.Blue)))
                         g.FillRectangle(track, x, y+14, cw - 54, 4);
                     using (var fill = new SolidBrush(AppTheme.Blue))
-                        g.FillRectangle(fill, x, y+14, barW2, 4);
+                        g.FillRectangle(fill, x, y+14, barW, 4);
                     using (var cntBrush = new SolidBrush(AppTheme.TextLight)) {
                     var sz = g.MeasureString(cnt.ToString(), AppTheme.SmallFont);
                     g.DrawString(cnt.ToString(), AppTheme.SmallFont, cntBrush,
@@ -164,12 +164,12 @@ namespace LordeNix.Views
             while (_scrapePanel.Controls.Count > 0) _scrapePanel.Controls[0].Dispose();
             _scrapePanel.Width = 300;
             _scrapePanel.Visible = true;
-            Color Surf    = AppTheme.BgSunken;
-            Color Border2 = AppTheme.InputBorder;
+            Color surface = AppTheme.BgSunken;
+            Color border  = AppTheme.InputBorder;
 
-            var titleBar = new Panel { Dock = DockStyle.Top, Height = 42, BackColor = Surf };
+            var titleBar = new Panel { Dock = DockStyle.Top, Height = 42, BackColor = surface };
             titleBar.Paint += (s, e) => {
-                using (var p = new Pen(Border2, 1f))
+                using (var p = new Pen(border, 1f))
                     e.Graphics.DrawLine(p, 0, titleBar.Height-1, titleBar.Width, titleBar.Height-1);
                 using (var bf = new Font(AppTheme.GridFont.FontFamily, 9.5f, FontStyle.Bold)) {
                 using (var bb = new SolidBrush(AppTheme.TextDark))
@@ -182,13 +182,13 @@ namespace LordeNix.Views
                 Font = AppTheme.SmallFont, ForeColor = AppTheme.TextMedium };
 
             var progressPanel = new Panel { Dock = DockStyle.Top, Height = 80,
-                BackColor = Surf, Padding = new Padding(14, 8, 14, 8) };
+                BackColor = surface, Padding = new Padding(14, 8, 14, 8) };
 
             _scanBar = new ProgressBar {
                 Dock = DockStyle.Top, Height = 8,
                 Style = ProgressBarStyle.Continuous, Maximum = Math.Max(1, total)
             };
-            var divider2 = new Panel { Dock = DockStyle.Top, Height = 6, BackColor = Color.Transparent };
+            var spacer = new Panel { Dock = DockStyle.Top, Height = 6, BackColor = Color.Transparent };
             _scanLblCurrent = new Label {
                 Dock = DockStyle.Top, Height = 22,
                 Font = AppTheme.GridFont, ForeColor = AppTheme.TextDark, Text = "Starting..."
@@ -197,13 +197,13 @@ namespace LordeNix.Views
                 Dock = DockStyle.Top, Height = 18,
                 Font = AppTheme.SmallFont, ForeColor = AppTheme.TextMedium, Text = ""
             };
-            foreach (var c in new Control[]{ _scanLblSub, _scanLblCurrent, divider2, _scanBar })
+            foreach (var c in new Control[]{ _scanLblSub, _scanLblCurrent, spacer, _scanBar })
                 progressPanel.Controls.Add(c);
 
             _scanBtnStop = MkBtn("⬛  Stop", Color.FromArgb(160, 40, 40), 90);
             _scanBtnStop.Height = 28;
             var btnPanel = new Panel { Dock = DockStyle.Top, Height = 40,
-                BackColor = Surf, Padding = new Padding(14, 6, 14, 0) };
+                BackColor = surface, Padding = new Padding(14, 6, 14, 0) };
             _scanBtnStop.Dock = DockStyle.Fill;
             _scanBtnStop.Click += (s, e) => _scrapeCancelled = true;
             btnPanel.Controls.Add(_scanBtnStop);

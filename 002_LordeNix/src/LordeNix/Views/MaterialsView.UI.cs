@@ -43,9 +43,9 @@ namespace LordeNix.Views
 
             var btnClear = MkBtn("✕  Clear", tbBdr, 68);
             btnClear.Click += (s, e) => { _cmbSection.SelectedIndex = 0; _cmbCostCode.SelectedIndex = 0; };
-            Pos(_cmbSection, 4); Pos(_cmbCostCode, 4); Pos(btnClear, 12);
+            PlaceOnTopBar(_cmbSection, 4); PlaceOnTopBar(_cmbCostCode, 4); PlaceOnTopBar(btnClear, 12);
             var divLine = new System.Windows.Forms.Panel { Width = 1, Height = 20, BackColor = AppTheme.InputBorder };
-            Pos(divLine, 12);
+            PlaceOnTopBar(divLine, 12);
             var btnUpdate  = MkBtn("✎  Update Price",     AppTheme.Blue,  128);
             var btnMyFBM = MkBtn("⇩  Scrape myFBM",      AppTheme.Green,  124);
             var btnGator = MkBtn("⇩  Scrape GatorGypsum", AppTheme.Orange, 148);
@@ -59,7 +59,7 @@ namespace LordeNix.Views
             btnImport.ContextMenuStrip.Items.Add("FBM price list...", null, (s, e) => _ = ImportFbmPriceListAsync());
             btnImport.ContextMenuStrip.Items.Add("GatorGypsum price file...", null, (s, e) => _ = ImportGatorPriceListAsync());
             btnImport.Click += (s, e) => btnImport.ContextMenuStrip.Show(btnImport, 0, btnImport.Height);
-            foreach (var b in new[] { btnUpdate, btnMyFBM, btnGator, btnImport, btnRefresh }) Pos(b, 4);
+            foreach (var b in new[] { btnUpdate, btnMyFBM, btnGator, btnImport, btnRefresh }) PlaceOnTopBar(b, 4);
 
 
             // Stale banner label
@@ -80,22 +80,22 @@ namespace LordeNix.Views
                 };
                 lblStaleTop.Width = TextRenderer.MeasureText(lblStaleTop.Text, lblStaleTop.Font).Width + 18;
                 lblStaleTop.Click += (s, e) => { _priceFilter = _priceFilter == "Stale" ? "All" : "Stale"; BuildRows(); RefreshFilterBtnStyles(); };
-                Pos(lblStaleTop, 0);
+                PlaceOnTopBar(lblStaleTop, 0);
             }
 
             // Measure text box height
             var testTb = new System.Windows.Forms.TextBox { Font = AppTheme.GridFont, Parent = panel };
             int tbH = testTb.Height; testTb.Parent = null; testTb.Dispose();
-            int TBH2 = tbH + 12;
+            int toolbarH = tbH + 12;
 
             // ── Price filter toolbar ──────────────────────────────
-            var toolbar = new System.Windows.Forms.Panel { Dock = DockStyle.Top, Height = TBH2, BackColor = AppTheme.BgCard };
+            var toolbar = new System.Windows.Forms.Panel { Dock = DockStyle.Top, Height = toolbarH, BackColor = AppTheme.BgCard };
             toolbar.Paint += (s, e) =>
             {
                 using var pen = new Pen(AppTheme.BorderLight, 1);
                 e.Graphics.DrawLine(pen, 0, 0, toolbar.Width, 0);
             };
-            int cx2 = 8;
+            int toolbarX = 8;
 
             // Filter toggle buttons
             string[] filterNames = { "All", "No Price", "Stale", "Has Price" };
@@ -108,26 +108,26 @@ namespace LordeNix.Views
                 b.Cursor = Cursors.Hand; b.Tag = fn;
                 MaterialAlertsView.SetFilterBtn(b, fn == _priceFilter);
                 b.Click += (s, e) => { _priceFilter = fn; BuildRows(); RefreshFilterBtnStyles(); };
-                P2(b, 4); _filterBtns.Add(b);
+                PlaceOnToolbar(b, 4); _filterBtns.Add(b);
             }
 
-            cx2 += 10; // gap before stale control
+            toolbarX += 10; // gap before stale control
 
             // Stale-age control with inline left label
             {
                 var lblStale = new Label { Text = "Stale after:", Width = 62, Font = AppTheme.GridFont,
                     ForeColor = AppTheme.TextMedium, TextAlign = ContentAlignment.MiddleRight };
-                P2(lblStale, 3);
+                PlaceOnToolbar(lblStale, 3);
             }
             var nud = new NumericUpDown { Minimum=30, Maximum=3650, Value = _staleAgeDays,
                 Font = AppTheme.GridFont, Width = 62,
                 BackColor = AppTheme.InputBg, ForeColor = AppTheme.TextDark };
             nud.ValueChanged += (s, e) => { _staleAgeDays = (int)nud.Value; BuildRows(); UpdateScrapeStatus(); };
-            P2(nud, 3);
+            PlaceOnToolbar(nud, 3);
             {
                 var lblDay = new Label { Text = "day", Width = 28, Font = AppTheme.GridFont,
                     ForeColor = AppTheme.TextMedium, TextAlign = ContentAlignment.MiddleLeft };
-                P2(lblDay, 12);
+                PlaceOnToolbar(lblDay, 12);
             }
 
             // Search textbox with placeholder
@@ -135,14 +135,14 @@ namespace LordeNix.Views
                 Width = 200, BackColor = AppTheme.InputBg, ForeColor = AppTheme.TextDark,
                 PlaceholderText = "Search item code, description..." };
             _searchBox.TextChanged += (s, e) => BuildRows();
-            P2(_searchBox, 2);
+            PlaceOnToolbar(_searchBox, 2);
 
             // ✕ clear search link
             var btnClearSearch = new LinkLabel { Text = "x", Width = 14,
                 Font = AppTheme.SmallFont, LinkColor = AppTheme.TextMedium,
                 ActiveLinkColor = AppTheme.Red, TextAlign = ContentAlignment.MiddleCenter };
             btnClearSearch.LinkClicked += (s, e) => _searchBox.Clear();
-            P2(btnClearSearch, 10);
+            PlaceOnToolbar(btnClearSearch, 10);
 
 
             // ── Hide $0 checkbox ─────────────────────────────────
@@ -152,7 +152,7 @@ namespace LordeNix.Views
                 Checked = _hideNoPrice, CheckAlign = ContentAlignment.MiddleLeft };
             chkHide.TextAlign = ContentAlignment.MiddleLeft;
             chkHide.CheckedChanged += (s, e) => { _hideNoPrice = chkHide.Checked; BuildRows(); };
-            P2(chkHide, 0);
+            PlaceOnToolbar(chkHide, 0);
 
             // ── Count label (right edge, vertically centred in toolbar) ──
             _countLabel = new System.Windows.Forms.Label { Text = "", AutoSize = true,
@@ -229,7 +229,7 @@ namespace LordeNix.Views
             panel.Controls.Add(ViewHelper.CreatePageHeader("Materials", "Catalog pricing, stale detection and price sync", AppTheme.Blue));
             BuildStatsSidebar();
 
-            void Pos(Control c, int gap)
+            void PlaceOnTopBar(Control c, int gap)
             {
                 c.Left = tx;
                 c.Top  = (topBar.Height - c.Height) / 2;
@@ -237,12 +237,12 @@ namespace LordeNix.Views
                 tx += c.Width + gap;
             }
 
-            void P2(Control c, int gap)
+            void PlaceOnToolbar(Control c, int gap)
             {
-                c.Left = cx2;
-                c.Top  = (TBH2 - c.Height) / 2;
+                c.Left = toolbarX;
+                c.Top  = (toolbarH - c.Height) / 2;
                 toolbar.Controls.Add(c);
-                cx2 += c.Width + gap;
+                toolbarX += c.Width + gap;
             }
         }
 

@@ -102,8 +102,7 @@ namespace LordeNix.Views
 
                 var bPanel = new Panel { Dock = DockStyle.Bottom, Height = 44,
                     BackColor = AppTheme.BgCard, Padding = new Padding(12, 8, 12, 8) };
-                var toolbarBtnColor = AppTheme.Blue;
-                var btnOK   = MkBtn("✔  Save Price", toolbarBtnColor, 110);
+                var btnOK   = MkBtn("✔  Save Price", AppTheme.Blue, 110);
                 var btnCanc = MkBtn("Cancel", Color.FromArgb(65,80,108), 76);
                 btnOK.DialogResult   = DialogResult.OK;   btnOK.Height   = 28; btnOK.Dock   = DockStyle.Right;
                 btnCanc.DialogResult = DialogResult.Cancel; btnCanc.Height = 28; btnCanc.Dock = DockStyle.Right;
@@ -116,22 +115,22 @@ namespace LordeNix.Views
                 if (dlg.ShowDialog() != DialogResult.OK) return;
 
                 string raw = txt.Text.Trim().Replace("$","").Replace(",","");
-                if (string.IsNullOrEmpty(raw) || !decimal.TryParse(raw, out decimal nPr)) return;
+                if (string.IsNullOrEmpty(raw) || !decimal.TryParse(raw, out decimal newPrice)) return;
 
                 if (row.EstUid is null) { EvtavanDialog.Show("Cannot update - no UID for this item.", "Update Failed", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                 using var conn = await _db.OpenConnectionAsync();
-                int a = await conn.ExecuteAsync(
+                int updated = await conn.ExecuteAsync(
                     "UPDATE dbo.MasterItemMaterialRow SET Price=@p, EditDate=GETDATE() WHERE Uid=@uid",
-                    new { p = nPr, uid = row.EstUid });
-                if (a == 0)
-                    a = await conn.ExecuteAsync(
+                    new { p = newPrice, uid = row.EstUid });
+                if (updated == 0)
+                    updated = await conn.ExecuteAsync(
                         "UPDATE dbo.MasterItem SET MaterialPrice=@p, LastChanged=GETDATE() WHERE MaterialRowUid=@uid",
-                        new { p = nPr, uid = row.EstUid });
+                        new { p = newPrice, uid = row.EstUid });
 
-                if (a > 0)
+                if (updated > 0)
                 {
-                    row.Price = nPr; row.Total = nPr * row.Qty;
-                    row.LastChanged = DateTime.Today; row.NoPrice = nPr == 0m; row.IsStale = false;
+                    row.Price = newPrice; row.Total = newPrice * row.Qty;
+                    row.LastChanged = DateTime.Today; row.NoPrice = newPrice == 0m; row.IsStale = false;
                     var sec = _rows.FirstOrDefault(r => r.Kind == RowKind.SectionHeader && r.Section == row.Section);
                     if (sec != null) sec.SectionTotal = _rows.Where(r => r.Kind == RowKind.Item && r.Section == row.Section).Sum(r => r.Total);
                     _grid?.InvalidateRow(idx);
@@ -434,8 +433,8 @@ namespace LordeNix.Views
                     var (best, matchType) = FindBestFbmMatch(t.ItemCode, t.Description, _fbmCatalog);
                     if (best != null)
                     {
-                        var (sysPrice2, conversion2) = ConvertVendorPriceToSystem(best.Price, t);
-                        _scrapeResults.Add(new ScrapeResult(t, best.Sku, sysPrice2, matchType, true, best.Price, conversion2, best.Url));
+                        var (sysPrice, conversion) = ConvertVendorPriceToSystem(best.Price, t);
+                        _scrapeResults.Add(new ScrapeResult(t, best.Sku, sysPrice, matchType, true, best.Price, conversion, best.Url));
                     }
                     else
                     {
