@@ -317,13 +317,13 @@ if (items.Count == 0)
         WHERE TABLE_NAME='BidItem' AND TABLE_SCHEMA='dbo'
         ORDER BY ORDINAL_POSITION")).ToList();
     bool hasItemName = biCols2.Any(c => c.Equals("ItemName", StringComparison.OrdinalIgnoreCase));
-    bool hasActive2  = biCols2.Any(c => c.Equals("IsActive", StringComparison.OrdinalIgnoreCase));
+    bool hasActive   = biCols2.Any(c => c.Equals("IsActive", StringComparison.OrdinalIgnoreCase));
     bool hasBidSecUid= biCols2.Any(c => c.Equals("BidSectionUid", StringComparison.OrdinalIgnoreCase));
-    bool hasSecUid2  = biCols2.Any(c => c.Equals("SectionUid", StringComparison.OrdinalIgnoreCase));
+    bool hasSecUid   = biCols2.Any(c => c.Equals("SectionUid", StringComparison.OrdinalIgnoreCase));
     bool hasSortOrder= biCols2.Any(c => c.Equals("SortOrder", StringComparison.OrdinalIgnoreCase));
     string nameSel  = hasItemName ? "ISNULL(bi.ItemName,'(No Name)')" : "ISNULL(bi.Description,'(No Name)')";
-    string activeF  = hasActive2  ? "AND bi.IsActive=1" : "";
-    string secSel   = hasBidSecUid? "bi.BidSectionUid" : hasSecUid2 ? "bi.SectionUid" : "CAST(NULL AS uniqueidentifier)";
+    string activeF  = hasActive   ? "AND bi.IsActive=1" : "";
+    string secSel   = hasBidSecUid? "bi.BidSectionUid" : hasSecUid ? "bi.SectionUid" : "CAST(NULL AS uniqueidentifier)";
     string orderBy  = hasSortOrder? "bi.SortOrder, bi.Code" : "bi.Code";
 
     // Per-item totals straight from BidItemTotal when that table exists
@@ -416,7 +416,7 @@ if (items.Count == 0)
             string oSel = fO != null ? $"ISNULL(SUM(t.[{fO}]),0)" : "0";
             string tSel = fT != null ? $"ISNULL(SUM(t.[{fT}]),0)" : $"({lSel}+{mSel}+{eSel}+{sSel}+{oSel})";
             string nameExpr = hasItemName ? "bi.ItemName" : "bi.Description";
-            string secGroup = hasBidSecUid ? "bi.BidSectionUid" : hasSecUid2 ? "bi.SectionUid" : "bi.Uid";
+            string secGroup = hasBidSecUid ? "bi.BidSectionUid" : hasSecUid ? "bi.SectionUid" : "bi.Uid";
             string fbSql = $@"
                             SELECT bi.Uid, ISNULL(bi.Code,'') AS Code, {nameSel} AS ItemName,
                                    {secSel} AS BidSectionUid,
@@ -434,7 +434,7 @@ if (items.Count == 0)
         else
         {
             // tertiary fallback: no cost data at all
-            var itemRows2 = await conn.QueryAsync($@"
+            var itemRows = await conn.QueryAsync($@"
                             SELECT bi.Uid, ISNULL(bi.Code,'') AS Code, {nameSel} AS ItemName,
                                    {secSel} AS BidSectionUid,
                                    0 AS Labor, 0 AS Material, 0 AS Equipment,
@@ -442,7 +442,7 @@ if (items.Count == 0)
                             FROM dbo.BidItem bi
                             WHERE bi.BidUid=@bidUid {activeF}
                             ORDER BY {orderBy}", new { bidUid });
-            items = itemRows2.ToList();
+            items = itemRows.ToList();
         }
     }
 }
@@ -475,17 +475,17 @@ try
         string mName   = mkCols.FirstOrDefault(c => c.Equals("MarkupName",   StringComparison.OrdinalIgnoreCase))
                       ?? mkCols.FirstOrDefault(c => c.Equals("Name",          StringComparison.OrdinalIgnoreCase))
                       ?? mkCols[0];
-        string? mPct2  = mkCols.FirstOrDefault(c => c.Equals("MarkupPercent", StringComparison.OrdinalIgnoreCase))
+        string? mPct   = mkCols.FirstOrDefault(c => c.Equals("MarkupPercent", StringComparison.OrdinalIgnoreCase))
                       ?? mkCols.FirstOrDefault(c => c.Equals("Percent",       StringComparison.OrdinalIgnoreCase))
                       ?? mkCols.FirstOrDefault(c => c.Equals("Pct",           StringComparison.OrdinalIgnoreCase));
         string? mAmt   = mkCols.FirstOrDefault(c => c.Equals("MarkupAmount",  StringComparison.OrdinalIgnoreCase))
                       ?? mkCols.FirstOrDefault(c => c.Equals("Amount",        StringComparison.OrdinalIgnoreCase));
         string? mSort  = mkCols.FirstOrDefault(c => c.Equals("SortOrder",     StringComparison.OrdinalIgnoreCase))
                       ?? mkCols.FirstOrDefault(c => c.Equals("DisplayOrder",  StringComparison.OrdinalIgnoreCase));
-        string pctSel2 = mPct2 != null ? $"ISNULL([{mPct2}],0)" : "0";
+        string pctSel = mPct != null ? $"ISNULL([{mPct}],0)" : "0";
         string amtSel  = mAmt  != null ? $"ISNULL([{mAmt}],0)"  : "0";
         string ordBy   = mSort != null ? $"[{mSort}]"           : "1";
-        var rows = await conn.QueryAsync($@"SELECT ISNULL([{mName}],'') AS Name, {pctSel2} AS Pct, {amtSel} AS Amount FROM dbo.BidMarkup WHERE BidUid=@bidUid ORDER BY {ordBy}", new { bidUid });
+        var rows = await conn.QueryAsync($@"SELECT ISNULL([{mName}],'') AS Name, {pctSel} AS Pct, {amtSel} AS Amount FROM dbo.BidMarkup WHERE BidUid=@bidUid ORDER BY {ordBy}", new { bidUid });
         markups = rows.ToList();
     }
 }
@@ -604,20 +604,20 @@ try
         if (bmeAllCols.Count > 0)
         {
             // Prefer a text column containing "Name", else the first text column
-            string mName2  = bmeAllCols.FirstOrDefault(c => c.Contains("Name",      StringComparison.OrdinalIgnoreCase))
+            string nameCol  = bmeAllCols.FirstOrDefault(c => c.Contains("Name",      StringComparison.OrdinalIgnoreCase))
                           ?? bmeAllCols[0];
             // Percent/Amount come from numeric columns (any type, by keyword)
             var bmeNumCols = (await conn.QueryAsync<string>(
                 "SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='BidIndirectCostMarkupEntity' AND TABLE_SCHEMA='dbo'")).ToList();
-            string? mPct2  = bmeNumCols.FirstOrDefault(c => c.Contains("Percent", StringComparison.OrdinalIgnoreCase))
+            string? pctCol  = bmeNumCols.FirstOrDefault(c => c.Contains("Percent", StringComparison.OrdinalIgnoreCase))
                           ?? bmeNumCols.FirstOrDefault(c => c.Contains("Rate",    StringComparison.OrdinalIgnoreCase));
-            string? mAmt2  = bmeNumCols.FirstOrDefault(c => c.Contains("Amount",  StringComparison.OrdinalIgnoreCase));
-            string? mSort2 = bmeNumCols.FirstOrDefault(c => c.Equals("SeqId",     StringComparison.OrdinalIgnoreCase));
-            string pctSel3 = mPct2  != null ? $"ISNULL([{mPct2}],0)"  : "0";
-            string amtSel2 = mAmt2  != null ? $"ISNULL([{mAmt2}],0)"  : "0";
-            string ordBy2  = mSort2 != null ? $"[{mSort2}]"           : "1";
-            string mSql = $"SELECT ISNULL(CAST([{mName2}] AS nvarchar(200)),'') AS Name, {pctSel3} AS Pct, {amtSel2} AS Amount " +
-                          $"FROM dbo.BidIndirectCostMarkupEntity WHERE BidUid=@bidUid ORDER BY {ordBy2}";
+            string? amtCol  = bmeNumCols.FirstOrDefault(c => c.Contains("Amount",  StringComparison.OrdinalIgnoreCase));
+            string? sortCol = bmeNumCols.FirstOrDefault(c => c.Equals("SeqId",     StringComparison.OrdinalIgnoreCase));
+            string pctSel = pctCol  != null ? $"ISNULL([{pctCol}],0)"  : "0";
+            string amtSel = amtCol  != null ? $"ISNULL([{amtCol}],0)"  : "0";
+            string ordBy  = sortCol != null ? $"[{sortCol}]"           : "1";
+            string mSql = $"SELECT ISNULL(CAST([{nameCol}] AS nvarchar(200)),'') AS Name, {pctSel} AS Pct, {amtSel} AS Amount " +
+                          $"FROM dbo.BidIndirectCostMarkupEntity WHERE BidUid=@bidUid ORDER BY {ordBy}";
                 var rows = await conn.QueryAsync(mSql, new { bidUid });
                 // Only include rows whose name contains a letter (genuine dimension name)
                 indirectMarkups = rows.Where(r => {
@@ -636,41 +636,41 @@ try
         {
             try
             {
-            var bicsCols2   = (await conn.QueryAsync<string>("SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='DefaultIndirectCostMarkup' AND TABLE_SCHEMA='dbo'")).ToList();
-            var bmeCols2    = (await conn.QueryAsync<string>("SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='BidIndirectCostMarkupEntity' AND TABLE_SCHEMA='dbo'")).ToList();
-            if (bicsCols2.Count > 0)
+            var defaultCols = (await conn.QueryAsync<string>("SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='DefaultIndirectCostMarkup' AND TABLE_SCHEMA='dbo'")).ToList();
+            var entityCols  = (await conn.QueryAsync<string>("SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='BidIndirectCostMarkupEntity' AND TABLE_SCHEMA='dbo'")).ToList();
+            if (defaultCols.Count > 0)
             {
-                var d2StrCols  = (await conn.QueryAsync<string>("SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='DefaultIndirectCostMarkup' AND TABLE_SCHEMA='dbo' AND DATA_TYPE IN ('nvarchar','varchar','nchar','char')")).ToList();
-                string? d2Name   = d2StrCols.FirstOrDefault(c => c.Equals("Name",        StringComparison.OrdinalIgnoreCase))
-                                ?? d2StrCols.FirstOrDefault(c => c.Equals("DisplayName",  StringComparison.OrdinalIgnoreCase))
-                                ?? d2StrCols.FirstOrDefault(c => c.Equals("Caption",      StringComparison.OrdinalIgnoreCase))
-                                ?? d2StrCols.FirstOrDefault(c => c.Equals("Description",  StringComparison.OrdinalIgnoreCase))
-                                ?? d2StrCols.FirstOrDefault(c => c.Contains("Name",       StringComparison.OrdinalIgnoreCase));
-                string? fkCol2   = bmeCols2.FirstOrDefault(c => c.Contains("DefaultIndirectCostMarkup", StringComparison.OrdinalIgnoreCase) && c.EndsWith("Uid", StringComparison.OrdinalIgnoreCase))
-                                ?? bmeCols2.FirstOrDefault(c => c.Contains("DefaultMarkup",             StringComparison.OrdinalIgnoreCase) && c.EndsWith("Uid", StringComparison.OrdinalIgnoreCase))
-                                ?? bmeCols2.FirstOrDefault(c => c.Contains("MarkupUid",                 StringComparison.OrdinalIgnoreCase) && !c.Equals("Uid", StringComparison.OrdinalIgnoreCase));
-                string? pctCol2  = bmeCols2.FirstOrDefault(c => c.Contains("Percent", StringComparison.OrdinalIgnoreCase))
-                                ?? bmeCols2.FirstOrDefault(c => c.Contains("Rate",    StringComparison.OrdinalIgnoreCase));
-                string? amtCol2  = bmeCols2.FirstOrDefault(c => c.Contains("Amount",  StringComparison.OrdinalIgnoreCase));
-                string? ordCol2  = bmeCols2.FirstOrDefault(c => c.Equals("SeqId",     StringComparison.OrdinalIgnoreCase))
-                                ?? bmeCols2.FirstOrDefault(c => c.Equals("SortOrder", StringComparison.OrdinalIgnoreCase))
-                                ?? bmeCols2.FirstOrDefault(c => c.Equals("Order",     StringComparison.OrdinalIgnoreCase));
-                string pctSel4 = pctCol2 != null ? $"ISNULL(me.[{pctCol2}],0)" : "0";
-                string amtSel3 = amtCol2 != null ? $"ISNULL(me.[{amtCol2}],0)" : "0";
-                string ordExpr = ordCol2 != null ? $"me.[{ordCol2}]"            : "1";
-                if (d2Name != null && fkCol2 != null)
+                var defaultTextCols = (await conn.QueryAsync<string>("SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='DefaultIndirectCostMarkup' AND TABLE_SCHEMA='dbo' AND DATA_TYPE IN ('nvarchar','varchar','nchar','char')")).ToList();
+                string? nameCol  = defaultTextCols.FirstOrDefault(c => c.Equals("Name",        StringComparison.OrdinalIgnoreCase))
+                                ?? defaultTextCols.FirstOrDefault(c => c.Equals("DisplayName",  StringComparison.OrdinalIgnoreCase))
+                                ?? defaultTextCols.FirstOrDefault(c => c.Equals("Caption",      StringComparison.OrdinalIgnoreCase))
+                                ?? defaultTextCols.FirstOrDefault(c => c.Equals("Description",  StringComparison.OrdinalIgnoreCase))
+                                ?? defaultTextCols.FirstOrDefault(c => c.Contains("Name",       StringComparison.OrdinalIgnoreCase));
+                string? fkCol    = entityCols.FirstOrDefault(c => c.Contains("DefaultIndirectCostMarkup", StringComparison.OrdinalIgnoreCase) && c.EndsWith("Uid", StringComparison.OrdinalIgnoreCase))
+                                ?? entityCols.FirstOrDefault(c => c.Contains("DefaultMarkup",             StringComparison.OrdinalIgnoreCase) && c.EndsWith("Uid", StringComparison.OrdinalIgnoreCase))
+                                ?? entityCols.FirstOrDefault(c => c.Contains("MarkupUid",                 StringComparison.OrdinalIgnoreCase) && !c.Equals("Uid", StringComparison.OrdinalIgnoreCase));
+                string? pctCol   = entityCols.FirstOrDefault(c => c.Contains("Percent", StringComparison.OrdinalIgnoreCase))
+                                ?? entityCols.FirstOrDefault(c => c.Contains("Rate",    StringComparison.OrdinalIgnoreCase));
+                string? amtCol   = entityCols.FirstOrDefault(c => c.Contains("Amount",  StringComparison.OrdinalIgnoreCase));
+                string? ordCol   = entityCols.FirstOrDefault(c => c.Equals("SeqId",     StringComparison.OrdinalIgnoreCase))
+                                ?? entityCols.FirstOrDefault(c => c.Equals("SortOrder", StringComparison.OrdinalIgnoreCase))
+                                ?? entityCols.FirstOrDefault(c => c.Equals("Order",     StringComparison.OrdinalIgnoreCase));
+                string pctSel = pctCol != null ? $"ISNULL(me.[{pctCol}],0)" : "0";
+                string amtSel = amtCol != null ? $"ISNULL(me.[{amtCol}],0)" : "0";
+                string ordExpr = ordCol != null ? $"me.[{ordCol}]"            : "1";
+                if (nameCol != null && fkCol != null)
                 {
-                    string jSql = $"SELECT ISNULL(d.[{d2Name}],'') AS Name, {pctSel4} AS Pct, {amtSel3} AS Amount " +
+                    string jSql = $"SELECT ISNULL(d.[{nameCol}],'') AS Name, {pctSel} AS Pct, {amtSel} AS Amount " +
                                   $"FROM dbo.BidIndirectCostMarkupEntity me " +
-                                  $"JOIN dbo.DefaultIndirectCostMarkup d ON d.Uid = me.[{fkCol2}] " +
+                                  $"JOIN dbo.DefaultIndirectCostMarkup d ON d.Uid = me.[{fkCol}] " +
                                   $"WHERE me.BidUid=@bidUid ORDER BY {ordExpr}";
                     var rows = await conn.QueryAsync(jSql, new { bidUid });
                     indirectMarkups = rows.Where(r => { try { string v = Convert.ToString(r.Name) ?? ""; return v.Length > 1 && v.Length < 150 && !Guid.TryParse(v, out _) && v.Any(char.IsLetter); } catch { return false; } }).ToList();
                 }
-                else if (d2Name != null)
+                else if (nameCol != null)
                 {
                     // No FK either — show distinct default markup names with no amounts
-                    string dSql = $"SELECT ISNULL([{d2Name}],'') AS Name, 0 AS Pct, 0 AS Amount FROM dbo.DefaultIndirectCostMarkup ORDER BY 1";
+                    string dSql = $"SELECT ISNULL([{nameCol}],'') AS Name, 0 AS Pct, 0 AS Amount FROM dbo.DefaultIndirectCostMarkup ORDER BY 1";
                     var rows = await conn.QueryAsync(dSql, new { bidUid });
                     indirectMarkups = rows.Where(r => { try { string v = Convert.ToString(r.Name) ?? ""; return v.Length > 1 && v.Length < 150 && v.Any(char.IsLetter); } catch { return false; } }).ToList();
                 }

@@ -61,13 +61,13 @@ namespace LordeNix.Views
                 // COST CATEGORY bands — row 1
                 foreach (var (catCol, span, cat, label) in _catSpans)
                 {
-                    int cx2 = ColX(cols, catCol, w);
-                    int cw2 = Enumerable.Range(catCol, span).Sum(i => ColW(cols, i, w));
+                    int bandX = ColX(cols, catCol, w);
+                    int bandW = Enumerable.Range(catCol, span).Sum(i => ColW(cols, i, w));
                     using var cb  = new SolidBrush(_catHdr[cat]);
                     using var ct  = new SolidBrush(cat == 0 && AppTheme.IsDark ? AppTheme.TextDark : _catFg[cat]);
-                    g.FillRectangle(cb, cx2, 0, cw2, 20);
-                    g.DrawString(label, _fCardSub, ct, new RectangleF(cx2, 0, cw2, 20), sfC);
-                    g.DrawLine(gridPen, cx2, 0, cx2, 20);
+                    g.FillRectangle(cb, bandX, 0, bandW, 20);
+                    g.DrawString(label, _fCardSub, ct, new RectangleF(bandX, 0, bandW, 20), sfC);
+                    g.DrawLine(gridPen, bandX, 0, bandX, 20);
                 }
 
                 // ── Column sub-header row — locked to same category colors ──
